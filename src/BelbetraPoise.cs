@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace ChildrenOfTheAncientHeart;
+
+/// <summary>
+/// Marks a creature for poise handling.
+/// </summary>
+public sealed class BelbetraPoise : MonoBehaviour
+{
+}
