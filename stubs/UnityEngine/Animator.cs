@@ -30,15 +30,6 @@ namespace UnityEngine
         // Stand-in extra: the parameters an Animator using this controller starts with.
         public List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
     }
-    public class AnimatorOverrideController : RuntimeAnimatorController
-    {
-        public AnimatorOverrideController() { }
-        public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        readonly Dictionary<string, AnimationClip> m_over = new Dictionary<string, AnimationClip>();
-        public AnimationClip this[string name] { get => m_over.TryGetValue(name, out AnimationClip c) ? c : null; set => m_over[name] = value; }
-        public AnimationClip this[AnimationClip clip] { get => clip == null ? null : this[clip.name]; set { if (clip != null) this[clip.name] = value; } }
-    }
     public class AnimationClip : Object
     {
         public float length { get; set; } = 1f;
@@ -111,8 +102,6 @@ namespace UnityEngine
         public bool keepAnimatorStateOnDisable { get; set; }
         public bool logWarnings { get; set; } = true;
         public bool fireEvents { get; set; } = true;
-        public Avatar avatar { get; set; }
-        public bool isHuman => avatar != null && avatar.isHuman;
         public bool hasBoundPlayables => false;
         public bool isInitialized => true;
         public int layerCount => 1;
@@ -231,12 +220,6 @@ namespace UnityEngine
         public void WriteDefaultValues() { }
         public void StartPlayback() { }
         public void StopPlayback() { }
-        public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) { }
-        public void SetIKPositionWeight(AvatarIKGoal goal, float value) { }
-        public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) { }
-        public void SetIKRotationWeight(AvatarIKGoal goal, float value) { }
-        public void SetLookAtPosition(Vector3 lookAtPosition) { }
-        public void SetLookAtWeight(float weight) { }
 
         public void Update(float deltaTime) => Advance(deltaTime);
         internal void Advance(float dt)
@@ -264,17 +247,5 @@ namespace UnityEngine
         internal override void OnAdded() { s_all.Add(this); }
         internal override void MarkDestroyed() { base.MarkDestroyed(); s_all.Remove(this); }
     }
-    public enum AvatarIKGoal { LeftFoot = 0, RightFoot = 1, LeftHand = 2, RightHand = 3 }
-    public class Avatar : Object { public bool isValid => true; public bool isHuman { get; set; } }
 
-    public class Animation : Behaviour
-    {
-        public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
-        public WrapMode wrapMode { get; set; }
-        public bool isPlaying { get; private set; }
-        public bool Play() { isPlaying = true; return true; }
-        public bool Play(string animation) { isPlaying = true; return true; }
-        public void Stop() { isPlaying = false; }
-    }
 }

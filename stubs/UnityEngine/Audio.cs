@@ -5,9 +5,6 @@ namespace UnityEngine.Audio
 {
     public class AudioMixer : Object
     {
-        public AudioMixerGroup[] FindMatchingGroups(string subPath) => new AudioMixerGroup[0];
-        public bool SetFloat(string name, float value) => true;
-        public bool GetFloat(string name, out float value) { value = 0f; return true; }
     }
     public class AudioMixerGroup : Object { public AudioMixer audioMixer { get; set; } }
 }
@@ -25,12 +22,6 @@ namespace UnityEngine
         public int channels { get; internal set; } = 1;
         public int frequency { get; internal set; } = 44100;
         public AudioDataLoadState loadState { get; internal set; } = AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { m_name = name, samples = lengthSamples, channels = channels, frequency = frequency, length = frequency > 0 ? lengthSamples / (float)frequency : 0f };
-        public bool GetData(float[] data, int offsetSamples) => true;
-        public bool SetData(float[] data, int offsetSamples) => true;
     }
 
     public sealed class AudioSource : Behaviour
@@ -45,35 +36,19 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
-        public float spread { get; set; }
         public float dopplerLevel { get; set; } = 1f;
-        public float panStereo { get; set; }
-        public float reverbZoneMix { get; set; } = 1f;
-        public int priority { get; set; } = 128;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public bool bypassEffects { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
         public bool isPlaying => m_playing && clip != null && isActiveAndEnabled && (loop || m_time + (Time.time - m_started) < clip.length);
         float m_started;
         public float time { get => m_playing ? m_time + (Time.time - m_started) : m_time; set { m_time = value; m_started = Time.time; } }
         public int timeSamples { get => clip != null ? (int)(time * clip.frequency) : 0; set => time = clip != null && clip.frequency > 0 ? value / (float)clip.frequency : 0f; }
         public void Play() { m_playing = true; m_started = Time.time; }
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { m_playing = false; m_time = 0f; }
         public void Pause() { m_time = time; m_playing = false; }
-        public void UnPause() => Play();
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f) { }
         internal override void OnGameObjectActivated() { if (playOnAwake && clip != null && m_enabled) Play(); }
-    }
-    public sealed class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 }

@@ -33,7 +33,6 @@ namespace UnityEngine
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
         public static void DrawRay(Vector3 start, Vector3 dir) { }
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
-        public static bool isDebugBuild => false;
     }
 
     public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13, WindowsServer = 47, LinuxServer = 48 }
@@ -47,27 +46,19 @@ namespace UnityEngine
         public static bool runInBackground { get; set; } = true;
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "enginestandin");
         public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => System.IO.Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string temporaryCachePath => System.IO.Path.GetTempPath();
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static string version { get; set; } = "1.0.0";
         public static string unityVersion => "6000.0.0f1";
-        public static string productName { get; set; } = "Game";
         public static int targetFrameRate { get; set; } = -1;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static event Action quitting;
         public static void Quit() { quitting?.Invoke(); }
         public static void Quit(int exitCode) => Quit();
-        public static void OpenURL(string url) { }
     }
-    public enum SystemLanguage { English = 10, Unknown = 42 }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
     }
 
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
@@ -96,17 +87,8 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetKeyUp(string name) => false;
         public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
-        public static bool GetButton(string name) => false;
-        public static bool GetButtonDown(string name) => false;
         public static float GetAxis(string name) => 0f;
-        public static float GetAxisRaw(string name) => 0f;
         public static Vector3 mousePosition => Vector3.zero;
-        public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static bool anyKey => false;
-        public static bool anyKeyDown => false;
-        public static string inputString => "";
     }
 
     public static class PlayerPrefs
@@ -130,13 +112,11 @@ namespace UnityEngine
         internal static readonly List<Camera> s_cameras = new List<Camera>();
         public static Camera main => s_cameras.FirstOrDefault(c => c && c.isActiveAndEnabled && c.gameObject.tag == "MainCamera");
         public static Camera[] allCameras => s_cameras.Where(c => c && c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
         internal override void OnAdded() { s_cameras.Add(this); }
         internal override void MarkDestroyed() { base.MarkDestroyed(); s_cameras.Remove(this); }
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
@@ -144,13 +124,8 @@ namespace UnityEngine
         public Color backgroundColor { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public Vector3 WorldToScreenPoint(Vector3 p) => Vector3.zero;
-        public Vector3 WorldToViewportPoint(Vector3 p) => Vector3.zero;
         public Ray ScreenPointToRay(Vector3 p) => new Ray(transform.position, transform.forward);
-        public Vector3 ScreenToWorldPoint(Vector3 p) => transform.position;
-        public void Render() { }
     }
 }
 

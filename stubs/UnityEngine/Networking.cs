@@ -105,8 +105,4 @@ namespace UnityEngine.Networking
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
         public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) => GetAudioClip(uri.AbsoluteUri, audioType);
     }
-    public static class UnityWebRequestTexture
-    {
-        public static UnityWebRequest GetTexture(string uri) => UnityWebRequest.Get(uri);
-    }
 }

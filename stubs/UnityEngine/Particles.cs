@@ -15,7 +15,6 @@ namespace UnityEngine
     public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
     public enum ParticleSystemTrailMode { PerParticle = 0, Ribbon = 1 }
-    public enum ParticleSystemTrailTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
 
     public sealed class ParticleSystem : Component
     {
@@ -59,13 +58,6 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
-        [Serializable]
-        public struct Burst
-        {
-            public float time { get; set; } public MinMaxCurve count { get; set; } public int cycleCount { get; set; } public float repeatInterval { get; set; } public float probability { get; set; }
-            public Burst(float time, short count) { this.time = time; this.count = count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
-            public Burst(float time, float count) { this.time = time; this.count = count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
-        }
 
         // All module values live in one keyed store, so copies carry them and module structs can write through.
         Dictionary<string, object> m_values = new Dictionary<string, object>();
@@ -81,9 +73,6 @@ namespace UnityEngine
         public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(this);
         public TrailModule trails => new TrailModule(this);
         public CustomDataModule customData => new CustomDataModule(this);
-        public NoiseModule noise => new NoiseModule(this);
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
-        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
 
         public bool isPlaying => m_playing && !m_paused;
         public bool isEmitting => m_playing && !m_paused;
@@ -138,12 +127,6 @@ namespace UnityEngine
             public float rateOverTimeMultiplier { get => rateOverTime.constant; set { var c = rateOverTime; c.constant = value; rateOverTime = c; } }
             public MinMaxCurve rateOverDistance { get => s.Get("emission.rateOverDistance", new MinMaxCurve(0f)); set => s.Set("emission.rateOverDistance", value); }
             public float rateOverDistanceMultiplier { get => rateOverDistance.constant; set { var c = rateOverDistance; c.constant = value; rateOverDistance = c; } }
-            public int burstCount { get => Bursts.Length; set { var b = Bursts; Array.Resize(ref b, value); Bursts = b; } }
-            Burst[] Bursts { get => s.Get("emission.bursts", new Burst[0]); set => s.Set("emission.bursts", value); }
-            public void SetBursts(Burst[] bursts) => Bursts = (Burst[])bursts.Clone();
-            public int GetBursts(Burst[] bursts) { var b = Bursts; Array.Copy(b, bursts, Math.Min(b.Length, bursts.Length)); return b.Length; }
-            public Burst GetBurst(int index) => Bursts[index];
-            public void SetBurst(int index, Burst burst) { var b = Bursts; b[index] = burst; Bursts = b; }
         }
         public struct ShapeModule
         {
@@ -199,28 +182,6 @@ namespace UnityEngine
             public MinMaxCurve GetVector(ParticleSystemCustomData stream, int component) => s.Get("customData.vector" + (int)stream + "." + component, new MinMaxCurve(0f));
             public void SetVector(ParticleSystemCustomData stream, int component, MinMaxCurve curve) => s.Set("customData.vector" + (int)stream + "." + component, curve);
         }
-        public struct NoiseModule
-        {
-            readonly ParticleSystem s; internal NoiseModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.Get("noise.enabled", false); set => s.Set("noise.enabled", value); }
-            public MinMaxCurve strength { get => s.Get("noise.strength", new MinMaxCurve(1f)); set => s.Set("noise.strength", value); }
-            public float frequency { get => s.Get("noise.frequency", 0.5f); set => s.Set("noise.frequency", value); }
-        }
-        public struct VelocityOverLifetimeModule
-        {
-            readonly ParticleSystem s; internal VelocityOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.Get("velocityOverLifetime.enabled", false); set => s.Set("velocityOverLifetime.enabled", value); }
-            public MinMaxCurve x { get => s.Get("velocityOverLifetime.x", new MinMaxCurve(0f)); set => s.Set("velocityOverLifetime.x", value); }
-            public MinMaxCurve y { get => s.Get("velocityOverLifetime.y", new MinMaxCurve(0f)); set => s.Set("velocityOverLifetime.y", value); }
-            public MinMaxCurve z { get => s.Get("velocityOverLifetime.z", new MinMaxCurve(0f)); set => s.Set("velocityOverLifetime.z", value); }
-            public ParticleSystemSimulationSpace space { get => s.Get("velocityOverLifetime.space", ParticleSystemSimulationSpace.Local); set => s.Set("velocityOverLifetime.space", value); }
-        }
-        public struct SizeOverLifetimeModule
-        {
-            readonly ParticleSystem s; internal SizeOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.Get("sizeOverLifetime.enabled", false); set => s.Set("sizeOverLifetime.enabled", value); }
-            public MinMaxCurve size { get => s.Get("sizeOverLifetime.size", new MinMaxCurve(1f)); set => s.Set("sizeOverLifetime.size", value); }
-        }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -236,32 +197,4 @@ namespace UnityEngine
         public Vector3 pivot { get; set; }
     }
 
-    public class TrailRenderer : Renderer
-    {
-        public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; } = new Gradient();
-        public bool emitting { get; set; } = true;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool autodestruct { get; set; }
-        public void Clear() { }
-    }
-    public class LineRenderer : Renderer
-    {
-        Vector3[] m_positions = new Vector3[0];
-        public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, value); }
-        public bool useWorldSpace { get; set; } = true;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public bool loop { get; set; }
-        public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
-        public Vector3 GetPosition(int index) => m_positions[index];
-        public void SetPositions(Vector3[] positions) => m_positions = (Vector3[])positions.Clone();
-        public int GetPositions(Vector3[] positions) { Array.Copy(m_positions, positions, Math.Min(positions.Length, m_positions.Length)); return m_positions.Length; }
-    }
 }

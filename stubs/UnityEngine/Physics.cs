@@ -53,9 +53,7 @@ namespace UnityEngine
         public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
         public Transform transform => m_Collider != null ? (m_Collider.attachedRigidbody != null ? m_Collider.attachedRigidbody.transform : m_Collider.transform) : null;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public ArticulationBody articulationBody => null;
     }
-    public sealed class ArticulationBody : Behaviour { }
 
     public class PhysicsMaterial : Object
     {
@@ -349,19 +347,6 @@ namespace UnityEngine
         }
     }
 
-    public class CharacterController : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public Vector3 center { get; set; }
-        public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
-        public bool isGrounded { get; set; }
-        public Vector3 velocity { get; set; }
-        public CollisionFlags Move(Vector3 motion) { transform.position += motion; return CollisionFlags.None; }
-        public bool SimpleMove(Vector3 speed) { transform.position += speed * Time.deltaTime; return true; }
-    }
-    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
     public class Rigidbody : Component
     {
@@ -446,10 +431,6 @@ namespace UnityEngine
 
     [Serializable] public struct SoftJointLimit { public float limit { get; set; } public float bounciness { get; set; } public float contactDistance { get; set; } }
     [Serializable] public struct SoftJointLimitSpring { public float spring { get; set; } public float damper { get; set; } }
-    [Serializable] public struct JointDrive { public float positionSpring { get; set; } public float positionDamper { get; set; } public float maximumForce { get; set; } public bool useAcceleration { get; set; } }
-    [Serializable] public struct JointLimits { public float min { get; set; } public float max { get; set; } public float bounciness { get; set; } }
-    [Serializable] public struct JointSpring { public float spring; public float damper; public float targetPosition; }
-    public enum JointProjectionMode { None = 0, PositionAndRotation = 1 }
 
     public class Joint : Component
     {
@@ -466,24 +447,6 @@ namespace UnityEngine
         public float connectedMassScale { get; set; } = 1f;
         public Vector3 currentForce => Vector3.zero;
         public Vector3 currentTorque => Vector3.zero;
-    }
-    public class FixedJoint : Joint { }
-    public class HingeJoint : Joint
-    {
-        public bool useLimits { get; set; }
-        public bool useSpring { get; set; }
-        public bool useMotor { get; set; }
-        public JointLimits limits { get; set; }
-        public JointSpring spring { get; set; }
-        public float angle => 0f;
-    }
-    public class SpringJoint : Joint
-    {
-        public float spring { get; set; } = 10f;
-        public float damper { get; set; } = 0.2f;
-        public float minDistance { get; set; }
-        public float maxDistance { get; set; }
-        public float tolerance { get; set; } = 0.025f;
     }
     public class CharacterJoint : Joint
     {
@@ -515,16 +478,6 @@ namespace UnityEngine
         public SoftJointLimit angularZLimit { get; set; }
         public SoftJointLimitSpring angularXLimitSpring { get; set; }
         public SoftJointLimitSpring angularYZLimitSpring { get; set; }
-        public JointDrive xDrive { get; set; }
-        public JointDrive yDrive { get; set; }
-        public JointDrive zDrive { get; set; }
-        public JointDrive angularXDrive { get; set; }
-        public JointDrive angularYZDrive { get; set; }
-        public JointDrive slerpDrive { get; set; }
-        public Vector3 targetPosition { get; set; }
-        public Vector3 targetVelocity { get; set; }
-        public Quaternion targetRotation { get; set; } = Quaternion.identity;
-        public JointProjectionMode projectionMode { get; set; }
         public float projectionDistance { get; set; } = 0.1f;
         public float projectionAngle { get; set; } = 180f;
         public bool configuredInWorldSpace { get; set; }
@@ -552,9 +505,6 @@ namespace UnityEngine
             if (ignore) { s_ignored.Add((a, b)); s_ignored.Add((b, a)); } else { s_ignored.Remove((a, b)); s_ignored.Remove((b, a)); }
         }
         public static bool GetIgnoreCollision(Collider a, Collider b) => s_ignored.Contains((a, b));
-        static readonly bool[,] s_layerIgnore = new bool[32, 32];
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { s_layerIgnore[a, b] = ignore; s_layerIgnore[b, a] = ignore; }
-        public static bool GetIgnoreLayerCollision(int a, int b) => s_layerIgnore[a, b];
 
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {

@@ -9,22 +9,13 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
     public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, Int = 5 }
-    public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
 }
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
-    public enum LODFadeMode { None = 0, CrossFade = 1, SpeedTree = 2 }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, DXT1 = 10, DXT5 = 12, BGRA32 = 14, RGBAHalf = 17, RGBAFloat = 20, BC7 = 25, DXT1Crunched = 28, DXT5Crunched = 29 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
@@ -72,8 +63,6 @@ namespace UnityEngine
         void SetUV(int ch, Vector2[] v) => m_uvs[ch] = v == null ? new Vector4[0] : v.Select(x => (Vector4)x).ToArray();
         public Vector2[] uv { get => GetUV(0); set => SetUV(0, value); }
         public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, value); }
-        public Vector2[] uv3 { get => GetUV(2); set => SetUV(2, value); }
-        public Vector2[] uv4 { get => GetUV(3); set => SetUV(3, value); }
         public int[] triangles
         {
             get => (int[])m_triangles.Clone();
@@ -91,7 +80,6 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, baseVertex);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetTriangles(indices, submesh, calculateBounds, baseVertex);
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
@@ -145,7 +133,6 @@ namespace UnityEngine
         }
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
         internal override Object CloneAsset()
         {
             var m = new Mesh
@@ -188,16 +175,7 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public int lightmapIndex { get; set; } = -1;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
-        public Transform probeAnchor { get; set; }
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
         public virtual Bounds bounds
         {
             get
@@ -231,14 +209,10 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (m_block != null) dest.CopyFrom(m_block); }
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
         public bool HasPropertyBlock() => m_block != null && !m_block.isEmpty;
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_materials); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
         internal override void AfterClone() { m_instanced = false; }
     }
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
     }
     public class SkinnedMeshRenderer : Renderer
     {
@@ -247,10 +221,6 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
-        readonly Dictionary<int, float> m_weights = new Dictionary<int, float>();
-        public float GetBlendShapeWeight(int index) => m_weights.TryGetValue(index, out float w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => m_weights[index] = value;
         public override Bounds bounds { get => rootBone != null ? Geo.Transform(localBounds, rootBone.localToWorldMatrix) : base.bounds; set { } }
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale)
@@ -303,10 +273,7 @@ namespace UnityEngine
         static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();
         static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
         internal (string name, ShaderPropertyType type)[] m_props;
-        public int maximumLOD { get; set; } = -1;
         public int renderQueue { get; internal set; } = 2000;
-        public bool isSupported => true;
-        public static int globalMaximumLOD { get; set; } = int.MaxValue;
         Shader(string name, params (string, ShaderPropertyType)[] props) { m_name = name; m_props = props; }
 
         const ShaderPropertyType C = ShaderPropertyType.Color, T = ShaderPropertyType.Texture, F = ShaderPropertyType.Float, R = ShaderPropertyType.Range, V = ShaderPropertyType.Vector;
@@ -363,20 +330,8 @@ namespace UnityEngine
         internal static string NameOf(int id) { lock (s_ids) return s_names.TryGetValue(id, out string n) ? n : null; }
         public int GetPropertyCount() => m_props.Length;
         public string GetPropertyName(int index) => m_props[index].name;
-        public int GetPropertyNameId(int index) => PropertyToID(m_props[index].name);
         public ShaderPropertyType GetPropertyType(int index) => m_props[index].type;
-        public int FindPropertyIndex(string name) => Array.FindIndex(m_props, p => p.name == name);
         internal bool Has(string name) => Array.Exists(m_props, p => p.name == name);
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
-        public static void SetGlobalFloat(string name, float value) { }
-        public static void SetGlobalFloat(int id, float value) { }
-        public static void SetGlobalColor(string name, Color value) { }
-        public static void SetGlobalColor(int id, Color value) { }
-        public static void SetGlobalVector(string name, Vector4 value) { }
-        public static void SetGlobalVector(int id, Vector4 value) { }
-        public static void SetGlobalTexture(string name, Texture value) { }
-        public static void SetGlobalTexture(int id, Texture value) { }
     }
 
     public class Material : Object
@@ -396,9 +351,7 @@ namespace UnityEngine
         public Shader shader { get => m_shader; set => m_shader = value; }
         public int renderQueue { get => m_renderQueue >= 0 ? m_renderQueue : m_shader != null ? m_shader.renderQueue : 2000; set => m_renderQueue = value; }
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public int passCount => 1;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
@@ -445,9 +398,6 @@ namespace UnityEngine
         public void SetMatrix(string name, Matrix4x4 value) => m_values[Shader.PropertyToID(name)] = value;
         public string[] GetTexturePropertyNames() => m_shader == null ? new string[0] : m_shader.m_props.Where(p => p.type == ShaderPropertyType.Texture).Select(p => p.name).ToArray();
         public void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.m_values) m_values[kv.Key] = kv.Value; m_keywords = new HashSet<string>(mat.m_keywords); }
-        public void SetOverrideTag(string tag, string val) { }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => defaultValue;
-        public void SetPass(int pass) { }
         internal override Object CloneAsset() => new Material(this);
     }
     [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
@@ -480,8 +430,6 @@ namespace UnityEngine
             m_pixels = new Color32[m_width * m_height];
             for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = new Color32(205, 205, 205, 205);
         }
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 16).ToArray()); return t; } }
-        public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.SetPixels32(Enumerable.Repeat(new Color32(0, 0, 0, 255), 16).ToArray()); return t; } }
         internal void SetSize(int w, int h) { m_width = w; m_height = h; m_pixels = new Color32[w * h]; }
         int Idx(int x, int y)
         {
@@ -492,7 +440,6 @@ namespace UnityEngine
         }
         public Color GetPixel(int x, int y) { int i = Idx(x, y); return i < 0 ? Color.clear : (Color)m_pixels[i]; }
         public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_width), (int)(v * m_height));
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = color; }
         public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
         public Color[] GetPixels() => m_pixels.Select(c => (Color)c).ToArray();
@@ -529,8 +476,6 @@ namespace UnityEngine
                 for (int x = 0; x < (int)source.width; x++)
                     SetPixel(destX + x, destY + y, src != null ? src.Read((int)source.x + x, (int)source.y + y) : Color.black);
         }
-        public byte[] GetRawTextureData() => m_pixels.SelectMany(c => new[] { c.r, c.g, c.b, c.a }).ToArray();
-        public void LoadRawTextureData(byte[] data) { for (int i = 0; i < m_pixels.Length && i * 4 + 3 < data.Length; i++) m_pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]); }
         internal Color32[] Pixels => m_pixels;
         internal override Object CloneAsset()
         {
@@ -548,13 +493,9 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { m_width = width; m_height = height; this.depth = depth; this.format = format; m_data = new Color[width * height]; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
         public static RenderTexture active { get; set; }
         public bool Create() => true;
         public void Release() { }
-        public bool IsCreated() => true;
-        public void DiscardContents() { }
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
@@ -578,8 +519,6 @@ namespace UnityEngine
                 }
         }
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void CopyTexture(Texture src, Texture dst) { if (src is Texture2D a && dst is Texture2D b) b.SetPixels32(a.GetPixels32()); }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
     }
 
     public static class ImageConversion
@@ -625,8 +564,6 @@ namespace UnityEngine
             return false;
         }
         public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex);
-        public static byte[] EncodeToJPG(this Texture2D tex) => Png.Encode(tex);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Png.Encode(tex);
     }
 
     // A minimal valid PNG (8-bit RGBA, stored deflate blocks).
@@ -696,22 +633,10 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
-        public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
-        public float bounceIntensity { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
-        public LightRenderMode renderMode { get; set; }
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
-        public Texture cookie { get; set; }
-        public Flare flare { get; set; }
-        public int renderingLayerMask { get; set; } = 1;
     }
-    public sealed class Flare : Object { }
 
     [Serializable]
     public struct LOD
@@ -728,12 +653,9 @@ namespace UnityEngine
         public Vector3 localReferencePoint { get; set; }
         public float size { get; set; } = 1f;
         public int lodCount => m_lods.Length;
-        public LODFadeMode fadeMode { get; set; }
-        public bool animateCrossFading { get; set; }
         public LOD[] GetLODs() => m_lods.Select(l => new LOD(l.screenRelativeTransitionHeight, l.renderers == null ? new Renderer[0] : (Renderer[])l.renderers.Clone()) { fadeTransitionWidth = l.fadeTransitionWidth }).ToArray();
         public void SetLODs(LOD[] lods) { m_lods = lods == null ? new LOD[0] : lods.Select(l => new LOD(l.screenRelativeTransitionHeight, l.renderers == null ? new Renderer[0] : (Renderer[])l.renderers.Clone()) { fadeTransitionWidth = l.fadeTransitionWidth }).ToArray(); }
         public void RecalculateBounds() { }
-        public void ForceLOD(int index) { }
     }
 
     // Meshes and objects for GameObject.CreatePrimitive and the built-in meshes.

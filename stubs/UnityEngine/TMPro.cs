@@ -15,12 +15,9 @@ namespace TMPro
         MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, MidlineJustified = 4104,
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, Converted = 65535
     }
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
-    public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-    public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Heavy = 800, Black = 900 }
 
     public abstract class TMP_Asset : ScriptableObject { public int instanceID => GetInstanceID(); public Material material { get; set; } }
 
@@ -38,10 +35,7 @@ namespace TMPro
         }
         public bool HasCharacter(int character) => HasCharacter((char)character);
         public bool HasCharacters(string text) { foreach (char c in text ?? "") if (!HasCharacter(c)) return false; return true; }
-        public static TMP_FontAsset CreateFontAsset(Font font) => new TMP_FontAsset { m_name = font != null ? font.name + " SDF" : "SDF" };
     }
-    public class TMP_SpriteAsset : TMP_Asset { }
-    public class TMP_StyleSheet : ScriptableObject { }
 
     public class TMP_Settings : ScriptableObject
     {
@@ -49,7 +43,6 @@ namespace TMPro
         public static TMP_FontAsset defaultFontAsset { get => s_default ? s_default : s_default = new TMP_FontAsset { m_name = "LiberationSans SDF" }; set => s_default = value; }
         public static float defaultFontSize => 36f;
         public static bool enableWordWrapping => true;
-        public static TMP_SpriteAsset defaultSpriteAsset => null;
         public static TMP_Settings instance => s_instance ? s_instance : s_instance = CreateInstance<TMP_Settings>();
         static TMP_Settings s_instance;
     }
@@ -67,37 +60,20 @@ namespace TMPro
         public bool enableAutoSizing { get; set; }
         public bool autoSizeTextContainer { get; set; }
         public FontStyles fontStyle { get; set; }
-        public FontWeight fontWeight { get; set; } = FontWeight.Regular;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public HorizontalAlignmentOptions horizontalAlignment { get => (HorizontalAlignmentOptions)((int)alignment & 0xFF); set => alignment = (TextAlignmentOptions)(((int)alignment & ~0xFF) | (int)value); }
-        public VerticalAlignmentOptions verticalAlignment { get => (VerticalAlignmentOptions)((int)alignment & 0xFF00); set => alignment = (TextAlignmentOptions)(((int)alignment & 0xFF) | (int)value); }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public bool enableWordWrapping { get => textWrappingMode == TextWrappingModes.Normal || textWrappingMode == TextWrappingModes.PreserveWhitespace; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
-        public bool isRightToLeftText { get; set; }
-        public bool enableKerning { get; set; } = true;
-        public bool extraPadding { get; set; }
-        public bool parseCtrlCharacters { get; set; } = true;
         public float characterSpacing { get; set; }
-        public float wordSpacing { get; set; }
         public float lineSpacing { get; set; }
-        public float paragraphSpacing { get; set; }
         public Vector4 margin { get; set; }
-        public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
-        public Color outlineColor { get; set; } = Color.black;
-        public float outlineWidth { get; set; }
         public int maxVisibleCharacters { get; set; } = 99999;
         public int maxVisibleLines { get; set; } = 99999;
-        public int pageToDisplay { get; set; } = 1;
-        public bool isTextOverflowing => false;
-        public int firstOverflowCharacterIndex => -1;
         public float preferredWidth => GetPreferredValues().x;
         public float preferredHeight => GetPreferredValues().y;
-        public Bounds textBounds => new Bounds(Vector3.zero, GetPreferredValues());
         public void SetText(string sourceText) => text = sourceText;
         public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-        public void SetText(string format, float arg0) => text = format.Replace("{0}", arg0.ToString());
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
         public Vector2 GetPreferredValues() => GetPreferredValues(text);
         public Vector2 GetPreferredValues(string t)
@@ -106,29 +82,11 @@ namespace TMPro
             int longest = 0; foreach (string l in lines) longest = Math.Max(longest, l.Length);
             return new Vector2(longest * fontSize * 0.5f, lines.Length * fontSize * 1.2f);
         }
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues();
-        public string GetParsedText() => text;
     }
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text
     {
         public int sortingOrder { get; set; }
         public Renderer renderer => GetComponent<Renderer>();
-    }
-    public class TMP_InputField : Selectable
-    {
-        [Serializable] public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
-        [Serializable] public class SubmitEvent : UnityEngine.Events.UnityEvent<string> { }
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        string m_Text = "";
-        public string text { get => m_Text; set { string v = value ?? ""; if (v == m_Text) return; m_Text = v; onValueChanged.Invoke(v); } }
-        public TMP_Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
-        public int characterLimit { get; set; }
-        public bool isFocused => false;
-        public void ActivateInputField() { }
-        public void DeactivateInputField(bool clearSelection = false) { }
     }
 }

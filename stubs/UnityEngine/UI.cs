@@ -51,22 +51,12 @@ namespace UnityEngine.EventSystems
         public virtual bool IsActive() => isActiveAndEnabled;
         public bool IsDestroyed() => this == null;
     }
-    public class EventSystem : UIBehaviour
-    {
-        public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) { currentSelectedGameObject = selected; }
-        public bool IsPointerOverGameObject() => false;
-    }
 }
 
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
     public enum TextAnchor { UpperLeft = 0, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
 
     public sealed class Canvas : Behaviour
     {
@@ -88,13 +78,6 @@ namespace UnityEngine
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
-    }
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { m_name = name; }
-        public int fontSize { get; set; } = 16;
-        public bool HasCharacter(char c) => true;
     }
     [Serializable]
     public class RectOffset
@@ -120,7 +103,6 @@ namespace UnityEngine.UI
         public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>(true);
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public static Material defaultGraphicMaterial => s_default ? s_default : s_default = new Material(Shader.Find("UI/Default"));
         static Material s_default;
         public virtual void SetAllDirty() { }
@@ -130,13 +112,6 @@ namespace UnityEngine.UI
         public virtual void SetNativeSize() { }
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { color = targetColor; }
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { Color c = color; c.a = alpha; color = c; }
-    }
-    public sealed class CanvasRenderer : Component
-    {
-        public float GetAlpha() => m_alpha; public void SetAlpha(float a) => m_alpha = a; float m_alpha = 1f;
-        public Color GetColor() => m_color; public void SetColor(Color c) => m_color = c; Color m_color = Color.white;
-        public bool cull { get; set; }
-        public void Clear() { }
     }
     public abstract class MaskableGraphic : Graphic
     {
@@ -163,29 +138,6 @@ namespace UnityEngine.UI
         public bool hasBorder => sprite != null && sprite.border.sqrMagnitude > 0f;
         public override Texture mainTexture => sprite != null ? sprite.texture : null;
     }
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public override Texture mainTexture => texture;
-    }
-    public class Text : MaskableGraphic
-    {
-        public virtual string text { get; set; } = "";
-        public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
-        public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
-        public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
-        public float lineSpacing { get; set; } = 1f;
-        public float preferredWidth => (text ?? "").Length * fontSize * 0.5f;
-        public float preferredHeight => fontSize * 1.2f;
-    }
 
     [Serializable]
     public struct ColorBlock
@@ -203,13 +155,6 @@ namespace UnityEngine.UI
     {
         public Sprite highlightedSprite { get; set; } public Sprite pressedSprite { get; set; } public Sprite selectedSprite { get; set; } public Sprite disabledSprite { get; set; }
     }
-    [Serializable]
-    public struct Navigation
-    {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
-        public Mode mode { get; set; }
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
-    }
     public class Selectable : UIBehaviour
     {
         public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
@@ -217,7 +162,6 @@ namespace UnityEngine.UI
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public SpriteState spriteState { get; set; }
-        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Graphic targetGraphic { get; set; }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public virtual bool IsInteractable() => interactable && isActiveAndEnabled;
@@ -231,81 +175,8 @@ namespace UnityEngine.UI
         public virtual void OnSubmit(object eventData) { if (IsInteractable()) onClick.Invoke(); }
         public virtual void OnPointerClick(object eventData) { if (IsInteractable()) onClick.Invoke(); }
     }
-    public class Toggle : Selectable
-    {
-        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public Graphic graphic { get; set; }
-        public ToggleGroup group { get; set; }
-        bool m_IsOn;
-        public bool isOn { get => m_IsOn; set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); } }
-        public void SetIsOnWithoutNotify(bool value) { m_IsOn = value; }
-    }
-    public class ToggleGroup : UIBehaviour { public bool allowSwitchOff { get; set; } }
-    public class Slider : Selectable
-    {
-        [Serializable] public class SliderEvent : UnityEvent<float> { }
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1f;
-        public bool wholeNumbers { get; set; }
-        public RectTransform fillRect { get; set; }
-        public RectTransform handleRect { get; set; }
-        float m_Value;
-        public float value { get => m_Value; set { float v = Mathf.Clamp(value, minValue, maxValue); if (wholeNumbers) v = Mathf.Round(v); if (v == m_Value) return; m_Value = v; onValueChanged.Invoke(v); } }
-        public float normalizedValue { get => Mathf.InverseLerp(minValue, maxValue, value); set => this.value = Mathf.Lerp(minValue, maxValue, value); }
-        public void SetValueWithoutNotify(float v) { m_Value = Mathf.Clamp(v, minValue, maxValue); }
-    }
-    public class Scrollbar : Selectable
-    {
-        [Serializable] public class ScrollEvent : UnityEvent<float> { }
-        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-        float m_Value;
-        public float value { get => m_Value; set { float v = Mathf.Clamp01(value); if (v == m_Value) return; m_Value = v; onValueChanged.Invoke(v); } }
-        public float size { get; set; } = 0.2f;
-        public int numberOfSteps { get; set; }
-        public RectTransform handleRect { get; set; }
-    }
-    public class ScrollRect : UIBehaviour
-    {
-        [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
-        public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
-        public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float scrollSensitivity { get; set; } = 1f;
-        public bool inertia { get; set; } = true;
-        public Scrollbar horizontalScrollbar { get; set; }
-        public Scrollbar verticalScrollbar { get; set; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
-        public Vector2 normalizedPosition { get; set; }
-        public float horizontalNormalizedPosition { get => normalizedPosition.x; set => normalizedPosition = new Vector2(value, normalizedPosition.y); }
-        public float verticalNormalizedPosition { get => normalizedPosition.y; set => normalizedPosition = new Vector2(normalizedPosition.x, value); }
-        public Vector2 velocity { get; set; }
-        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-        public void StopMovement() { velocity = Vector2.zero; }
-    }
-    public class InputField : Selectable
-    {
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        string m_Text = "";
-        public string text { get => m_Text; set { string v = value ?? ""; if (v == m_Text) return; m_Text = v; onValueChanged.Invoke(v); } }
-        public int characterLimit { get; set; }
-        public Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
-        public bool isFocused => false;
-        public void ActivateInputField() { }
-        public void DeactivateInputField() { }
-    }
     public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; public Graphic graphic => GetComponent<Graphic>(); }
-    public class RectMask2D : UIBehaviour { public Vector4 padding { get; set; } public Vector2Int softness { get; set; } }
+    public class RectMask2D : UIBehaviour { public Vector4 padding { get; set; } }
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
@@ -370,26 +241,8 @@ namespace UnityEngine.UI
         public bool useGraphicAlpha { get; set; } = true;
     }
     public class Outline : Shadow { }
-    public class CanvasScaler : UIBehaviour
-    {
-        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
-        public ScaleMode uiScaleMode { get; set; }
-        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        public float matchWidthOrHeight { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-    }
-    public class GraphicRaycaster : UIBehaviour { }
 }
 
 namespace UnityEngine
 {
-    [Serializable]
-    public struct Vector2Int
-    {
-        public int x { get; set; } public int y { get; set; }
-        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-        public static Vector2Int zero => new Vector2Int(0, 0);
-        public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
-        public override string ToString() => "(" + x + ", " + y + ")";
-    }
 }
