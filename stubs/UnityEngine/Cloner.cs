@@ -131,7 +131,7 @@ namespace UnityEngine
                 bool engine = IsEngine(x);
                 foreach (FieldInfo f in x.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || f.IsLiteral) continue;
+                    if ((f.Attributes & FieldAttributes.NotSerialized) != 0 || f.IsLiteral) continue;
                     if (!engine && (f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false)))) continue;
                     if (!Serializable(f.FieldType, engine)) continue;
                     list.Add(new FieldPlan { Field = f, Plain = IsPlain(f.FieldType) });
@@ -166,7 +166,7 @@ namespace UnityEngine
             if (t.IsInterface || t.IsAbstract || t.ContainsGenericParameters) return false;
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Nullable<>)) return false;
             if (s_serializable.TryGetValue(t, out bool s)) return s;
-            s = (t.IsSerializable || IsEngine(t)) && (t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null || IsEngine(t))
+            s = ((t.Attributes & TypeAttributes.Serializable) != 0 || t.IsEnum || IsEngine(t)) && (t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null || IsEngine(t))
                 && t.Namespace != "System" && !(t.Namespace ?? "").StartsWith("System.");
             s_serializable[t] = s;
             return s;

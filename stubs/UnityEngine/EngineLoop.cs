@@ -236,7 +236,11 @@ namespace UnityEngine
                 return;
             }
         }
-        static void Finish(Coroutine co) { co.m_done = true; s_coroutines.Remove(co); }
+        static void Finish(Coroutine co)
+        {
+            co.m_done = true; s_coroutines.Remove(co);
+            foreach (Coroutine w in s_coroutines.ToArray()) if (!w.m_done && ReferenceEquals(w.m_wait, co)) { w.m_wait = null; Advance(w); }
+        }
         static bool Resumable(Coroutine co, Phase phase)
         {
             object w = co.m_wait;

@@ -691,7 +691,7 @@ namespace UnityEngine
                 int i = v.Count;
                 v.Add(c - a - b); v.Add(c - a + b); v.Add(c + a + b); v.Add(c + a - b);
                 uv.Add(new Vector2(0, 0)); uv.Add(new Vector2(0, 1)); uv.Add(new Vector2(1, 1)); uv.Add(new Vector2(1, 0));
-                t.AddRange(new[] { i, i + 1, i + 2, i, i + 2, i + 3 });
+                t.AddRange(new[] { i, i + 2, i + 1, i, i + 3, i + 2 });
             }
             void Ring(float radius, float y0, float y1, int seg)
             {
@@ -702,7 +702,7 @@ namespace UnityEngine
                     int i = v.Count;
                     v.Add(p0 + Vector3.up * y0); v.Add(p0 + Vector3.up * y1); v.Add(p1 + Vector3.up * y1); v.Add(p1 + Vector3.up * y0);
                     uv.Add(Vector2.zero); uv.Add(Vector2.up); uv.Add(Vector2.one); uv.Add(Vector2.right);
-                    t.AddRange(new[] { i, i + 2, i + 1, i, i + 3, i + 2 });
+                    t.AddRange(new[] { i, i + 1, i + 2, i, i + 2, i + 3 });
                 }
             }
             void Cap(float radius, float y, bool top, int seg)
