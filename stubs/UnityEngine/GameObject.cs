@@ -87,6 +87,7 @@ namespace UnityEngine
         {
             if (m_destroyed) throw new MissingReferenceException("The object of type 'GameObject' has been destroyed but you are still trying to access it.");
             if (type == typeof(Transform)) return m_transform;
+            if (type == typeof(RectTransform)) return m_transform as RectTransform ?? ReplaceTransform();
             if (type.IsAbstract || !typeof(Component).IsAssignableFrom(type)) { Debug.LogError("AddComponent asking for invalid type " + type); return null; }
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (Type t in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
@@ -96,6 +97,20 @@ namespace UnityEngine
             c.OnAdded();
             if (m_activeInHierarchy) c.OnGameObjectActivated();
             return c;
+        }
+
+        // A plain Transform becomes a RectTransform in place, keeping its place in the hierarchy.
+        RectTransform ReplaceTransform()
+        {
+            Transform old = m_transform;
+            var rt = new RectTransform { m_gameObject = this, m_localPosition = old.m_localPosition, m_localRotation = old.m_localRotation, m_localScale = old.m_localScale, m_parent = old.m_parent };
+            rt.m_children.AddRange(old.m_children);
+            foreach (Transform c in rt.m_children) c.m_parent = rt;
+            if (old.m_parent != null) old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = rt;
+            m_components[m_components.IndexOf(old)] = rt;
+            m_transform = rt;
+            old.m_children.Clear(); old.m_parent = null; old.m_destroyed = true;
+            return rt;
         }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));

@@ -234,16 +234,26 @@ namespace UnityEngine
             if (sharedMesh == null) { var mf = GetComponent<MeshFilter>(); if (mf != null) sharedMesh = mf.sharedMesh; }
         }
         bool HasTris => sharedMesh != null && sharedMesh.m_triangles.Length >= 3 && sharedMesh.m_vertices.Length > 0;
+        [NonSerialized] Vector3[] m_world, m_worldSrc; [NonSerialized] Matrix4x4 m_worldAt;
+        // The mesh's vertices in world space, kept until the mesh or the transform changes.
+        Vector3[] World()
+        {
+            Matrix4x4 m = transform.localToWorldMatrix; Vector3[] v = sharedMesh.m_vertices;
+            if (m_world != null && ReferenceEquals(m_worldSrc, v) && m_worldAt == m) return m_world;
+            var w = new Vector3[v.Length];
+            for (int i = 0; i < v.Length; i++) w[i] = m.MultiplyPoint3x4(v[i]);
+            m_world = w; m_worldSrc = v; m_worldAt = m;
+            return w;
+        }
         public override Bounds bounds => sharedMesh == null ? new Bounds(transform.position, Vector3.zero) : Geo.Transform(sharedMesh.bounds, transform.localToWorldMatrix);
         internal override Vector3 Closest(Vector3 p)
         {
             if (!HasTris) return sharedMesh == null ? transform.position : LocalBox().Closest(p);
-            Matrix4x4 m = transform.localToWorldMatrix;
-            var v = sharedMesh.m_vertices; var tr = sharedMesh.m_triangles;
+            var v = World(); var tr = sharedMesh.m_triangles;
             Vector3 best = p; float bd = float.MaxValue;
             for (int i = 0; i + 2 < tr.Length; i += 3)
             {
-                Vector3 q = Geo.ClosestOnTriangle(p, m.MultiplyPoint3x4(v[tr[i]]), m.MultiplyPoint3x4(v[tr[i + 1]]), m.MultiplyPoint3x4(v[tr[i + 2]]));
+                Vector3 q = Geo.ClosestOnTriangle(p, v[tr[i]], v[tr[i + 1]], v[tr[i + 2]]);
                 float d = (q - p).sqrMagnitude;
                 if (d < bd) { bd = d; best = q; }
             }
@@ -256,10 +266,10 @@ namespace UnityEngine
             if (!HasTris) { Geo.Obb box = LocalBox(); return Geo.BoxBox(box.c, box.r, box.h, bc, br, bh); }
             Bounds wb = bounds;
             if (!wb.Intersects(Geo.Transform(new Bounds(Vector3.zero, bh * 2f), Matrix4x4.TRS(bc, br, Vector3.one)))) return false;
-            Matrix4x4 m = transform.localToWorldMatrix; Quaternion inv = Quaternion.Inverse(br);
-            var v = sharedMesh.m_vertices; var tr = sharedMesh.m_triangles;
+            Quaternion inv = Quaternion.Inverse(br);
+            var v = World(); var tr = sharedMesh.m_triangles;
             for (int i = 0; i + 2 < tr.Length; i += 3)
-                if (Geo.TriBox(inv * (m.MultiplyPoint3x4(v[tr[i]]) - bc), inv * (m.MultiplyPoint3x4(v[tr[i + 1]]) - bc), inv * (m.MultiplyPoint3x4(v[tr[i + 2]]) - bc), bh)) return true;
+                if (Geo.TriBox(inv * (v[tr[i]] - bc), inv * (v[tr[i + 1]] - bc), inv * (v[tr[i + 2]] - bc), bh)) return true;
             return false;
         }
         Geo.Obb LocalBox() { Bounds b = sharedMesh.bounds; return new Geo.Obb(transform.TransformPoint(b.center), transform.rotation, Vector3.Scale(LossyAbs(), b.extents)); }
@@ -278,12 +288,11 @@ namespace UnityEngine
                 dist = t; normal = box.r * n; point = o + dir * t - normal * rad;
                 return true;
             }
-            Matrix4x4 m = transform.localToWorldMatrix;
-            var v = sharedMesh.m_vertices; var tr = sharedMesh.m_triangles;
+            var v = World(); var tr = sharedMesh.m_triangles;
             float best = max; bool hit = false;
             for (int i = 0; i + 2 < tr.Length; i += 3)
             {
-                Vector3 a = m.MultiplyPoint3x4(v[tr[i]]), b = m.MultiplyPoint3x4(v[tr[i + 1]]), c = m.MultiplyPoint3x4(v[tr[i + 2]]);
+                Vector3 a = v[tr[i]], b = v[tr[i + 1]], c = v[tr[i + 2]];
                 Vector3 n = Vector3.Cross(b - a, c - a);
                 if (Vector3.Dot(n, dir) >= 0f) continue;
                 n = n.normalized;

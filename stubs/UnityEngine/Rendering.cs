@@ -314,8 +314,6 @@ namespace UnityEngine
             if (s != null) s_shaders[name] = s;
             return s;
         }
-        // Lets the game stand-in declare shaders its content uses (stand-in extra).
-        internal static Shader Declare(string name, params (string, ShaderPropertyType)[] props) { var s = new Shader(name, props); s_shaders[name] = s; return s; }
         public static int PropertyToID(string name)
         {
             if (name == null) return 0;
