@@ -11,7 +11,6 @@ namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
     public enum HumanBodyBones { Hips = 0, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand, LastBone = 55 }
 
     public class AnimatorControllerParameter
@@ -33,13 +32,8 @@ namespace UnityEngine
     public class AnimationClip : Object
     {
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 30f;
-        public bool legacy { get; set; }
-        public WrapMode wrapMode { get; set; }
         public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
-        public bool isLooping { get; set; }
     }
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
     public sealed class AnimationEvent
     {
         public string functionName { get; set; } = "";
@@ -49,9 +43,7 @@ namespace UnityEngine
         public Object objectReferenceParameter { get; set; }
         public float time { get; set; }
         public AnimatorStateInfo animatorStateInfo { get; internal set; }
-        public AnimatorClipInfo animatorClipInfo { get; internal set; }
     }
-    public struct AnimatorClipInfo { public AnimationClip clip => null; public float weight => 1f; }
 
     public struct AnimatorStateInfo
     {
@@ -67,18 +59,7 @@ namespace UnityEngine
         public float normalizedTime => m_time;
         public float length => m_length;
         public float speed => m_speed;
-        public float speedMultiplier => 1f;
         public bool loop => m_loop;
-    }
-    public struct AnimatorTransitionInfo
-    {
-        public float normalizedTime => 0f;
-        public int nameHash => 0;
-        public int fullPathHash => 0;
-        public int userNameHash => 0;
-        public bool anyState => false;
-        public bool IsName(string name) => false;
-        public bool IsUserName(string name) => false;
     }
 
     public class Animator : Behaviour
@@ -97,20 +78,8 @@ namespace UnityEngine
         string m_next; float m_fade, m_fadeTime;
         public float speed { get; set; } = 1f;
         public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
         public bool applyRootMotion { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool logWarnings { get; set; } = true;
-        public bool fireEvents { get; set; } = true;
-        public bool hasBoundPlayables => false;
-        public bool isInitialized => true;
         public int layerCount => 1;
-        public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
-        public Vector3 velocity => Vector3.zero;
-        public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
-        public Quaternion rootRotation { get => transform.rotation; set => transform.rotation = value; }
-        public float humanScale => 1f;
         public RuntimeAnimatorController runtimeAnimatorController
         {
             get => m_controller;
@@ -164,12 +133,9 @@ namespace UnityEngine
         public void SetTrigger(int id) { m_triggers[id] = true; }
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) { m_triggers.Remove(id); }
-        public bool IsParameterControlledByCurve(string name) => false;
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Enter(stateName, float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime);
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => Enter(NameOf(stateNameHash), float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime);
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = 0f) => Enter(stateName, 0f);
-        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = 0f) => Enter(NameOf(stateNameHash), 0f);
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) => Fade(stateName, normalizedTransitionDuration);
         public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) => Fade(NameOf(stateHashName), normalizedTransitionDuration);
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Fade(stateName, fixedTransitionDuration);
@@ -185,11 +151,7 @@ namespace UnityEngine
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => Info(m_state, m_time);
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => m_next != null ? Info(m_next, 0f) : default;
-        public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex) => default;
         public bool IsInTransition(int layerIndex) => m_next != null;
-        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
-        public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
-        public int GetCurrentAnimatorClipInfoCount(int layerIndex) => 0;
         AnimatorStateInfo Info(string state, float t)
         {
             bool def = state == DefaultState;
@@ -199,12 +161,6 @@ namespace UnityEngine
                 m_time = t, m_length = 1f, m_speed = 1f, m_loop = def,
             };
         }
-        public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : m_layerWeights.TryGetValue(layerIndex, out float w) ? w : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) => m_layerWeights[layerIndex] = weight;
-        Dictionary<int, float> m_layerWeights = new Dictionary<int, float>();
-        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "";
-        public int GetLayerIndex(string layerName) => layerName == "Base Layer" ? 0 : -1;
-        public bool HasState(int layerIndex, int stateID) => true;
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
         public void Rebind()
         {
@@ -217,9 +173,6 @@ namespace UnityEngine
                 else if (p.type == AnimatorControllerParameterType.Bool) m_bools[h] = p.defaultBool;
             }
         }
-        public void WriteDefaultValues() { }
-        public void StartPlayback() { }
-        public void StopPlayback() { }
 
         public void Update(float deltaTime) => Advance(deltaTime);
         internal void Advance(float dt)

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+#pragma warning disable SYSLIB0050
 
 namespace UnityEngine
 {
@@ -85,7 +86,7 @@ namespace UnityEngine
         static GameObject Build(GameObject src, Transform parent, Map map, List<(Component, Component)> pairs)
         {
             Transform t = (Transform)Component.Create(src.m_transform.GetType(), null, null);
-            var go = new GameObject(src.m_name, t) { layer = src.layer, tag = src.tag, isStatic = src.isStatic };
+            var go = new GameObject(src.m_name, t) { layer = src.layer, tag = src.tag };
             go.hideFlags = src.hideFlags;
             go.m_activeSelf = src.m_activeSelf;
             go.m_activeInHierarchy = false;

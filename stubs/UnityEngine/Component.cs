@@ -55,7 +55,6 @@ namespace UnityEngine
         public void BroadcastMessage(string methodName, object parameter) => m_gameObject.BroadcastMessage(methodName, parameter);
         public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options) => m_gameObject.BroadcastMessage(methodName, parameter, options);
         public void BroadcastMessage(string methodName, SendMessageOptions options) => m_gameObject.BroadcastMessage(methodName, options);
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_gameObject.SendMessageUpwards(methodName, value, options);
 
         // Engine hooks: registration when attached, activity changes, destruction.
         internal virtual void OnAdded() { }
@@ -95,9 +94,6 @@ namespace UnityEngine
         internal Messages.Info m_info;
 
         public override bool isActiveAndEnabled => m_enabledActive && !m_destroyed;
-        public bool didAwake => m_awoken;
-        public bool didStart => m_started;
-        public bool useGUILayout { get; set; } = true;
         public static void print(object message) => Debug.Log(message);
 
         internal override void OnAdded() { EngineLoop.Register(this); }

@@ -47,8 +47,6 @@ namespace UnityEngine
         public Transform transform => m_transform;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeInHierarchy && !m_destroyed;
-        [Obsolete] public bool active { get => activeInHierarchy; set => SetActive(value); }
-        public bool isStatic { get; set; }
         public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
         public bool CompareTag(string t) => tag == t;
 
@@ -215,10 +213,6 @@ namespace UnityEngine
         {
             foreach (GameObject go in Walk(false).ToArray()) go.SendMessage(methodName, parameter, options);
         }
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            for (Transform t = m_transform; t != null; t = t.m_parent) t.m_gameObject.SendMessage(methodName, value, options);
-        }
 
         public static GameObject Find(string name)
         {
@@ -238,8 +232,6 @@ namespace UnityEngine
             return null;
         }
         public static GameObject FindWithTag(string tag) => AllInScene().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => AllInScene().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
 
@@ -271,5 +263,4 @@ namespace UnityEngine
     }
 
     public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
-    public class UnassignedReferenceException : Exception { public UnassignedReferenceException(string message) : base(message) { } }
 }

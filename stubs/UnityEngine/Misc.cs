@@ -18,17 +18,12 @@ namespace UnityEngine
         }
         public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString());
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, "Assertion failed: " + message); }
         public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
         public static void DrawRay(Vector3 start, Vector3 dir) { }
@@ -41,14 +36,11 @@ namespace UnityEngine
     {
         public static bool isBatchMode => true;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool isFocused => true;
         public static bool runInBackground { get; set; } = true;
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "enginestandin");
-        public static string dataPath => AppContext.BaseDirectory;
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static string version { get; set; } = "1.0.0";
-        public static string unityVersion => "6000.0.0f1";
         public static int targetFrameRate { get; set; } = -1;
         public static event Action quitting;
         public static void Quit() { quitting?.Invoke(); }
@@ -106,26 +98,16 @@ namespace UnityEngine
         public static void Save() { }
     }
 
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public sealed class Camera : Behaviour
     {
         internal static readonly List<Camera> s_cameras = new List<Camera>();
         public static Camera main => s_cameras.FirstOrDefault(c => c && c.isActiveAndEnabled && c.gameObject.tag == "MainCamera");
-        public static Camera[] allCameras => s_cameras.Where(c => c && c.isActiveAndEnabled).ToArray();
         internal override void OnAdded() { s_cameras.Add(this); }
         internal override void MarkDestroyed() { base.MarkDestroyed(); s_cameras.Remove(this); }
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public float aspect { get; set; } = 16f / 9f;
-        public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public RenderTexture targetTexture { get; set; }
-        public Vector3 WorldToScreenPoint(Vector3 p) => Vector3.zero;
-        public Ray ScreenPointToRay(Vector3 p) => new Ray(transform.position, transform.forward);
     }
 }
 

@@ -72,11 +72,6 @@ namespace UnityEngine
         bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public bool providesContacts { get; set; }
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
-        public int layerOverridePriority { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial(); set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody
@@ -227,7 +222,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; }
         internal override void OnAdded()
         {
             base.OnAdded();
@@ -304,7 +298,6 @@ namespace UnityEngine
             return hit;
         }
     }
-    public enum MeshColliderCookingOptions { None = 0 }
 
     // The ground as a height field: Height(x, z) gives the world y of the surface (stand-in extra).
     public class TerrainCollider : Collider
@@ -372,21 +365,13 @@ namespace UnityEngine
         public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
-        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
         public RigidbodyInterpolation interpolation { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public float maxDepenetrationVelocity { get; set; } = 1E+32f;
         public float maxAngularVelocity { get; set; } = 7f;
-        public float maxLinearVelocity { get; set; } = 1E+16f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
-        public int solverVelocityIterations { get; set; } = 1;
         public bool detectCollisions { get; set; } = true;
         public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
-        public LayerMask excludeLayers { get; set; }
-        public LayerMask includeLayers { get; set; }
         internal bool m_sleeping;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -397,13 +382,6 @@ namespace UnityEngine
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
         public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += Change(torque, mode); }
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-        public void AddExplosionForce(float force, Vector3 position, float radius, float upwards = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 d = worldCenterOfMass - position; float m = d.magnitude;
-            if (radius > 0f && m > radius) return;
-            AddForce((m > 1e-5f ? d / m : Vector3.up) * force * (radius > 0f ? 1f - m / radius : 1f) + Vector3.up * upwards, mode);
-        }
         Vector3 Change(Vector3 f, ForceMode mode)
         {
             float dt = Time.fixedDeltaTime, m = mass > 0f ? mass : 1f;
@@ -416,12 +394,10 @@ namespace UnityEngine
             }
         }
         public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 p) => GetPointVelocity(transform.TransformPoint(p));
         public void Sleep() { m_sleeping = true; linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
         public void WakeUp() { m_sleeping = false; }
         public bool IsSleeping() => m_sleeping;
         public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
-        public void ResetInertiaTensor() { }
         internal override void OnAdded() { s_all.Add(this); }
         internal override void MarkDestroyed() { base.MarkDestroyed(); s_all.Remove(this); }
         internal void Integrate(float dt)
@@ -500,12 +476,6 @@ namespace UnityEngine
         public const int AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static int defaultSolverIterations { get; set; } = 6;
         public static void SyncTransforms() { }
         internal static readonly HashSet<(Collider, Collider)> s_ignored = new HashSet<(Collider, Collider)>();
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
@@ -558,12 +528,6 @@ namespace UnityEngine
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Sweep(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, true, false).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
         static int Fill<T>(T[] src, T[] dst) { int n = Math.Min(src.Length, dst.Length); Array.Copy(src, dst, n); return n; }
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -572,16 +536,8 @@ namespace UnityEngine
             hitInfo = h.Count > 0 ? h[0] : default;
             return h.Count > 0;
         }
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Sweep(origin, direction, Math.Max(radius, 1e-6f), maxDistance, layerMask, queryTriggerInteraction, true, true).ToArray();
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Candidates(layerMask, queryTriggerInteraction).Where(c => (c.Closest(position) - position).sqrMagnitude <= radius * radius).ToArray();
@@ -594,33 +550,8 @@ namespace UnityEngine
             Quaternion q = orientation.x == 0 && orientation.y == 0 && orientation.z == 0 && orientation.w == 0 ? Quaternion.identity : orientation;
             return Candidates(layerMask, queryTriggerInteraction).Where(c => c.OverlapsBox(center, halfExtents, q)).ToArray();
         }
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapBox(center, halfExtents, orientation, layermask, queryTriggerInteraction).Length > 0;
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Candidates(layerMask, queryTriggerInteraction).Where(c => CapsuleHits(c, point0, point1, radius)).ToArray();
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
-        static bool CapsuleHits(Collider c, Vector3 a, Vector3 b, float r)
-        {
-            int n = Math.Max(1, (int)Math.Ceiling((b - a).magnitude / Math.Max(0.05f, r * 0.5f)));
-            for (int i = 0; i <= n; i++) { Vector3 p = Vector3.Lerp(a, b, i / (float)n); if ((c.Closest(p) - p).sqrMagnitude <= r * r) return true; }
-            return false;
-        }
-        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
-        {
-            direction = Vector3.zero; distance = 0f;
-            Bounds a = colliderA.bounds, b = colliderB.bounds;
-            a.center += positionA - colliderA.transform.position; b.center += positionB - colliderB.transform.position;
-            if (!a.Intersects(b)) return false;
-            Vector3 d = a.center - b.center;
-            Vector3 o = a.extents + b.extents - new Vector3(Math.Abs(d.x), Math.Abs(d.y), Math.Abs(d.z));
-            int ax = o.x < o.y ? (o.x < o.z ? 0 : 2) : (o.y < o.z ? 1 : 2);
-            Vector3 dir = Vector3.zero; dir[ax] = d[ax] >= 0 ? 1f : -1f;
-            direction = dir; distance = o[ax];
-            return true;
-        }
 
         // One fixed step: non-kinematic bodies move by their velocity, then trigger enter/stay/exit messages go out.
         internal static readonly HashSet<(Collider trigger, Collider other)> s_pairs = new HashSet<(Collider, Collider)>();

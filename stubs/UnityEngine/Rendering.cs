@@ -84,21 +84,11 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs);
-        public void SetUVs(int channel, List<Vector3> uvs) => m_uvs[channel] = uvs == null ? new Vector4[0] : uvs.Select(x => (Vector4)x).ToArray();
-        public void SetUVs(int channel, List<Vector4> uvs) => m_uvs[channel] = uvs == null ? new Vector4[0] : uvs.ToArray();
         public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(m_vertices); }
-        public void GetNormals(List<Vector3> v) { v.Clear(); v.AddRange(m_normals); }
-        public void GetTangents(List<Vector4> v) { v.Clear(); v.AddRange(m_tangents); }
-        public void GetColors(List<Color> v) { v.Clear(); v.AddRange(m_colors); }
-        public void GetUVs(int channel, List<Vector2> v) { v.Clear(); v.AddRange(GetUV(channel)); }
-        public void GetTriangles(List<int> v, int submesh) { v.Clear(); v.AddRange(m_submeshes[submesh]); }
         public void RecalculateBounds()
         {
             if (m_vertices.Length == 0) { m_bounds = new Bounds(); return; }
@@ -252,7 +242,6 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 value) => m_values[id] = value;
         public void SetTexture(string name, Texture value) => m_values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int id, Texture value) => m_values[id] = value;
-        public void SetMatrix(int id, Matrix4x4 value) => m_values[id] = value;
         public Color GetColor(string name) => Get<Color>(Shader.PropertyToID(name));
         public Color GetColor(int id) => Get<Color>(id);
         public float GetFloat(string name) => Get<float>(Shader.PropertyToID(name));
@@ -263,8 +252,6 @@ namespace UnityEngine
         public Texture GetTexture(int id) => Get<Texture>(id);
         public bool HasProperty(int id) => m_values.ContainsKey(id);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasColor(int id) => m_values.TryGetValue(id, out object v) && v is Color;
-        public bool HasFloat(int id) => m_values.TryGetValue(id, out object v) && v is float;
     }
 
     public sealed class Shader : Object
@@ -360,10 +347,6 @@ namespace UnityEngine
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
         public bool HasProperty(string name) => (m_shader != null && m_shader.Has(name)) || m_values.ContainsKey(Shader.PropertyToID(name));
         public bool HasProperty(int id) { string n = Shader.NameOf(id); return n != null && HasProperty(n); }
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasFloat(string name) => HasProperty(name);
-        public bool HasTexture(string name) => HasProperty(name);
-        public bool HasVector(string name) => HasProperty(name);
         T Get<T>(int id, T def) => m_values.TryGetValue(id, out object v) && v is T t ? t : def;
         static Color DefaultColor(int id) { string n = Shader.NameOf(id); return n == "_EmissionColor" ? Color.black : Color.white; }
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
@@ -378,8 +361,6 @@ namespace UnityEngine
         public int GetInt(int id) => (int)GetFloat(id);
         public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetInt(int id, int value) => SetFloat(id, value);
-        public int GetInteger(string name) => GetInt(name);
-        public void SetInteger(string name, int value) => SetInt(name, value);
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int id) => m_values.TryGetValue(id, out object v) ? v is Vector4 w ? w : v is Color c ? (Vector4)c : Vector4.zero : Vector4.zero;
         public void SetVector(string name, Vector4 value) => m_values[Shader.PropertyToID(name)] = value;
@@ -392,9 +373,6 @@ namespace UnityEngine
         public void SetTextureScale(string name, Vector2 value) => m_values[Shader.PropertyToID(name + "_ST#scale")] = value;
         public Vector2 GetTextureOffset(string name) => Get(Shader.PropertyToID(name + "_ST#offset"), Vector2.zero);
         public void SetTextureOffset(string name, Vector2 value) => m_values[Shader.PropertyToID(name + "_ST#offset")] = value;
-        public Matrix4x4 GetMatrix(string name) => Get(Shader.PropertyToID(name), Matrix4x4.identity);
-        public void SetMatrix(string name, Matrix4x4 value) => m_values[Shader.PropertyToID(name)] = value;
-        public string[] GetTexturePropertyNames() => m_shader == null ? new string[0] : m_shader.m_props.Where(p => p.type == ShaderPropertyType.Texture).Select(p => p.name).ToArray();
         public void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.m_values) m_values[kv.Key] = kv.Value; m_keywords = new HashSet<string>(mat.m_keywords); }
         internal override Object CloneAsset() => new Material(this);
     }
@@ -437,27 +415,11 @@ namespace UnityEngine
             return y * m_width + x;
         }
         public Color GetPixel(int x, int y) { int i = Idx(x, y); return i < 0 ? Color.clear : (Color)m_pixels[i]; }
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = color; }
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
         public Color[] GetPixels() => m_pixels.Select(c => (Color)c).ToArray();
-        public Color[] GetPixels(int mipLevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
         public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
-        public Color32[] GetPixels32(int mipLevel) => GetPixels32();
         public void SetPixels(Color[] colors) { if (colors.Length < m_pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than array passed in."); for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = colors[i]; }
-        public void SetPixels(Color[] colors, int mipLevel) => SetPixels(colors);
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
         public void SetPixels32(Color32[] colors) { if (colors.Length < m_pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than array passed in."); Array.Copy(colors, m_pixels, m_pixels.Length); }
-        public void SetPixels32(Color32[] colors, int mipLevel) => SetPixels32(colors);
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
@@ -494,8 +456,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public bool Create() => true;
         public void Release() { }
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { }
@@ -561,48 +521,9 @@ namespace UnityEngine
             }
             return false;
         }
-        public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex);
     }
 
     // A minimal valid PNG (8-bit RGBA, stored deflate blocks).
-    internal static class Png
-    {
-        internal static byte[] Encode(Texture2D t)
-        {
-            int w = Math.Max(1, t.width), h = Math.Max(1, t.height);
-            var raw = new System.IO.MemoryStream();
-            for (int y = h - 1; y >= 0; y--)
-            {
-                raw.WriteByte(0);
-                for (int x = 0; x < w; x++) { Color32 c = t.GetPixel(x, y); raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a); }
-            }
-            byte[] data = raw.ToArray();
-            var z = new System.IO.MemoryStream();
-            using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Fastest, true)) zs.Write(data, 0, data.Length);
-            var o = new System.IO.MemoryStream();
-            o.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
-            var ihdr = new byte[13];
-            Be(ihdr, 0, w); Be(ihdr, 4, h); ihdr[8] = 8; ihdr[9] = 6;
-            Chunk(o, "IHDR", ihdr); Chunk(o, "IDAT", z.ToArray()); Chunk(o, "IEND", new byte[0]);
-            return o.ToArray();
-        }
-        static void Be(byte[] b, int i, int v) { b[i] = (byte)(v >> 24); b[i + 1] = (byte)(v >> 16); b[i + 2] = (byte)(v >> 8); b[i + 3] = (byte)v; }
-        static void Chunk(System.IO.Stream s, string type, byte[] data)
-        {
-            var len = new byte[4]; Be(len, 0, data.Length); s.Write(len, 0, 4);
-            byte[] td = new byte[4 + data.Length];
-            for (int i = 0; i < 4; i++) td[i] = (byte)type[i];
-            Array.Copy(data, 0, td, 4, data.Length);
-            s.Write(td, 0, td.Length);
-            var crc = new byte[4]; Be(crc, 0, (int)Crc(td)); s.Write(crc, 0, 4);
-        }
-        static uint Crc(byte[] b)
-        {
-            uint c = 0xFFFFFFFF;
-            foreach (byte x in b) { c ^= x; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1; }
-            return c ^ 0xFFFFFFFF;
-        }
-    }
 
     public sealed class Sprite : Object
     {
@@ -615,8 +536,6 @@ namespace UnityEngine
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null) return null;

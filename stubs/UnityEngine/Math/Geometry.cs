@@ -78,8 +78,6 @@ namespace UnityEngine
         public float xMax { get => m_Width + m_XMin; set => m_Width = value - m_XMin; }
         public float yMax { get => m_Height + m_YMin; set => m_Height = value - m_YMin; }
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public bool Contains(Vector3 p) => Contains((Vector2)p);
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public static bool operator ==(Rect a, Rect b) => a.Equals(b);
         public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
         public bool Equals(Rect o) => m_XMin == o.m_XMin && m_YMin == o.m_YMin && m_Width == o.m_Width && m_Height == o.m_Height;
@@ -115,13 +113,6 @@ namespace UnityEngine
         public Keyframe[] keys { get => (Keyframe[])m_keys.Clone(); set => m_keys = value == null ? new Keyframe[0] : (Keyframe[])value.Clone(); }
         public int length => m_keys.Length;
         public Keyframe this[int i] => m_keys[i];
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            var l = new System.Collections.Generic.List<Keyframe>(m_keys); int i = 0;
-            while (i < l.Count && l[i].time < key.time) i++;
-            l.Insert(i, key); m_keys = l.ToArray(); return i;
-        }
         public float Evaluate(float t)
         {
             var k = m_keys;
@@ -134,12 +125,5 @@ namespace UnityEngine
             float s = (t - a.time) / dt, s2 = s * s, s3 = s2 * s;
             return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * a.outTangent * dt + (-2 * s3 + 3 * s2) * b.value + (s3 - s2) * b.inTangent * dt;
         }
-        public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
-        {
-            float tan = t1 != t0 ? (v1 - v0) / (t1 - t0) : 0f;
-            return new AnimationCurve(new Keyframe(t0, v0, 0f, tan), new Keyframe(t1, v1, tan, 0f));
-        }
-        public static AnimationCurve Constant(float t0, float t1, float v) => new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v));
-        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
     }
 }

@@ -42,11 +42,8 @@ namespace UnityEngine
         public static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
         public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
-        public Vector4 GetRow(int r) => new Vector4(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
         public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
-        public void SetRow(int r, Vector4 v) { this[r, 0] = v.x; this[r, 1] = v.y; this[r, 2] = v.z; this[r, 3] = v.w; }
         public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-        public bool isIdentity => this == identity;
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -95,11 +92,7 @@ namespace UnityEngine
             m.m03 = t.x; m.m13 = t.y; m.m23 = t.z;
             return m;
         }
-        public void SetTRS(Vector3 t, Quaternion r, Vector3 s) { this = TRS(t, r, s); }
         public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
-        public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
-        public Matrix4x4 transpose { get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
-        public float determinant => Det(this);
         static float Det(Matrix4x4 m)
         {
             float a = m.m22 * m.m33 - m.m23 * m.m32, b = m.m21 * m.m33 - m.m23 * m.m31, c = m.m21 * m.m32 - m.m22 * m.m31;

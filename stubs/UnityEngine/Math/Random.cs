@@ -16,7 +16,6 @@ namespace UnityEngine
             st.s0 = s; st.s1 = s * 1812433253u + 1u; st.s2 = st.s1 * 1812433253u + 1u; st.s3 = st.s2 * 1812433253u + 1u;
             for (int i = 0; i < 8; i++) Next();
         }
-        public static State state { get => st; set => st = value; }
         static uint Next()
         {
             uint t = st.s0 ^ (st.s0 << 11);
@@ -41,8 +40,7 @@ namespace UnityEngine
             get { float z = Range(-1f, 1f), a = value * 2f * Mathf.PI, r = (float)Math.Sqrt(1f - z * z); return new Vector3((float)Math.Cos(a) * r, (float)Math.Sin(a) * r, z); }
         }
         public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
-        public static Quaternion rotation => rotationUniform;
-        public static Quaternion rotationUniform
+        public static Quaternion rotation
         {
             get
             {
@@ -50,16 +48,6 @@ namespace UnityEngine
                 float a = (float)Math.Sqrt(1f - u1), b = (float)Math.Sqrt(u1);
                 return new Quaternion(a * (float)Math.Sin(u2), a * (float)Math.Cos(u2), b * (float)Math.Sin(u3), b * (float)Math.Cos(u3));
             }
-        }
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hMin, float hMax) => ColorHSV(hMin, hMax, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hMin, float hMax, float sMin, float sMax) => ColorHSV(hMin, hMax, sMin, sMax, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hMin, float hMax, float sMin, float sMax, float vMin, float vMax) => ColorHSV(hMin, hMax, sMin, sMax, vMin, vMax, 1f, 1f);
-        public static Color ColorHSV(float hMin, float hMax, float sMin, float sMax, float vMin, float vMax, float aMin, float aMax)
-        {
-            Color c = Color.HSVToRGB(Mathf.Lerp(hMin, hMax, value), Mathf.Lerp(sMin, sMax, value), Mathf.Lerp(vMin, vMax, value), true);
-            c.a = Mathf.Lerp(aMin, aMax, value);
-            return c;
         }
     }
 }
