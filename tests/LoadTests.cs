@@ -1,0 +1,36 @@
+// Job 1: the load, through BelbetraPlugin as the loader stand-in creates it.
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using ChildrenOfTheAncientHeart;
+using Xunit;
+
+public class LoadTests : IClassFixture<TestWorld>
+{
+    private readonly TestWorld world;
+
+    public LoadTests(TestWorld world) => this.world = world;
+
+    [Fact]
+    public void PluginLoadsPatchesRegistersCommandsAndSavesConfig()
+    {
+        Assert.IsType<BelbetraPlugin>(Chainloader.PluginInfos[BelbetraPlugin.Id].Instance);
+        Assert.Contains(TestWorld.Log, l => l.Contains("BELBETRA 1.2.2 loaded"));
+        Assert.DoesNotContain(TestWorld.Log, l => l.Contains("Patch ") && l.Contains(" failed"));
+
+        Assert.Contains(world.Run("belbetra"), l => l.StartsWith("belbetra spawn [monster] [1-10]"));
+        Assert.Contains("Usage: hypno report", world.Run("hypno"));
+
+        string file = Path.Combine(Paths.ConfigPath, BelbetraPlugin.Id + ".cfg");
+        string text = File.ReadAllText(file);
+        Assert.Contains("CastleChests = 4", text);
+        try
+        {
+            File.WriteAllText(file, text.Replace("CastleChests = 4", "CastleChests = 7"));
+            Assert.Equal(7, new ConfigFile(file).Bind("Treasure", "CastleChests", 4, "").Value);
+        }
+        finally { File.WriteAllText(file, text); }
+    }
+}
