@@ -74,6 +74,61 @@ namespace ChildrenOfTheAncientHeart
             get { return Pelvis != null && Legs.Length >= 2; }
         }
 
+        /// <summary>
+        /// Maps the rig under root: the first pelvis and head name present, the first spine row with
+        /// any bone present, and the first family row whose legs are found, each leg only when its
+        /// thigh, shin and foot are all there and each arm when both its bones are.
+        /// </summary>
+        internal static BelbetraRigMap Find(Transform root)
+        {
+            System.Collections.Generic.Dictionary<string, Transform> map = new System.Collections.Generic.Dictionary<string, Transform>();
+            Collect(root, map);
+            BelbetraRigMap rig = new BelbetraRigMap();
+            rig.Pelvis = First(map, PelvisNames);
+            rig.Head = First(map, HeadNames);
+            foreach (string[] row in SpineNames)
+            {
+                System.Collections.Generic.List<Transform> spine = new System.Collections.Generic.List<Transform>();
+                foreach (string name in row)
+                {
+                    if (map.TryGetValue(name, out Transform bone)) spine.Add(bone);
+                }
+                if (spine.Count > 0)
+                {
+                    rig.Spine = spine.ToArray();
+                    break;
+                }
+            }
+            foreach (string[] family in Families)
+            {
+                System.Collections.Generic.List<Leg> legs = new System.Collections.Generic.List<Leg>();
+                System.Collections.Generic.List<Arm> arms = new System.Collections.Generic.List<Arm>();
+                for (int side = 0; side < 10; side += 5)
+                {
+                    Leg leg = new Leg { Thigh = First(map, family[side]), Shin = First(map, family[side + 1]), Foot = First(map, family[side + 2]) };
+                    if (leg.Thigh != null && leg.Shin != null && leg.Foot != null) legs.Add(leg);
+                    Arm arm = new Arm { Upper = First(map, family[side + 3]), Fore = First(map, family[side + 4]) };
+                    if (arm.Upper != null && arm.Fore != null) arms.Add(arm);
+                }
+                if (legs.Count > 0)
+                {
+                    rig.Legs = legs.ToArray();
+                    rig.Arms = arms.ToArray();
+                    break;
+                }
+            }
+            return rig;
+        }
+
+        private static Transform First(System.Collections.Generic.Dictionary<string, Transform> map, params string[] names)
+        {
+            foreach (string name in names)
+            {
+                if (map.TryGetValue(name, out Transform bone)) return bone;
+            }
+            return null;
+        }
+
         internal static void Collect(Transform t, System.Collections.Generic.Dictionary<string, Transform> map)
         {
             foreach (Transform c in t)

@@ -113,7 +113,7 @@ namespace ChildrenOfTheAncientHeart
                 foreach (ZDO z in all.Where(z => z.GetPrefab() == altarHash &&
                     z.GetInt(BelbetraAltarSocket.StateHash) == 2))
                 {
-                    ZDOID eliteId = z.GetConnectionZDOID(ZDOExtraData.ConnectionType.Target);
+                    ZDOID eliteId = z.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
                     // With a linked target, the elite is alive while its ZDO still exists. Without
                     // a link, any ZDO of the elite prefab anywhere in the world counts as alive.
                     bool alive = eliteId.IsNone() ? all.Any(e => e.GetPrefab() == eliteHash) : ZDOMan.instance.GetZDO(eliteId) != null;

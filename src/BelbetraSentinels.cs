@@ -26,7 +26,7 @@ namespace ChildrenOfTheAncientHeart
         {
             nview = GetComponent<ZNetView>();
             if (nview == null || nview.GetZDO() == null) return;
-            nview.Register<long>("BELBETRA_Music", RPC_Music);
+            nview.Register("BELBETRA_Music", RPC_Music);
         }
 
         public string GetHoverName() { return "Statue of True Love"; }

@@ -202,6 +202,7 @@ namespace ChildrenOfTheAncientHeart
                 weapon.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackAnimation = "attack_poke";
                 weapon.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackRange = 3.4f;
                 weapon.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackHeight = 1.4f;
+                items.Add(weapon);
             }
 
             // 2. CorruptedLeap — the Elaking's jump, poisoning and tarring what it hits.

@@ -323,7 +323,7 @@ public sealed class BelbetraBeastDonor : MonoBehaviour
 
     // Clones the donor prefab's model under the creature, strips it down to its bones and animator, hides it and
     // records the rest rotations of every bone pair in creature-local space.
-    internal static void Build(GameObject creature, ZNetScene scene, string donorPrefab, Dictionary<string, Transform> targetBones, Pair[] pairs, string hip, string targetRoot, string targetPelvis)
+    internal static void Build(GameObject creature, ZNetScene scene, string donorPrefab, Dictionary<string, Transform> targetBones, Pair[] pairs, string hip = null, string targetRoot = null, string targetPelvis = null)
     {
         GameObject prefab = scene.GetPrefab(donorPrefab) ?? throw new InvalidOperationException("Donor prefab missing: " + donorPrefab);
         Animator prefabAnimator = prefab.GetComponentsInChildren<Animator>(true).FirstOrDefault() ?? throw new InvalidOperationException("Donor Animator missing: " + donorPrefab);
