@@ -48,6 +48,8 @@ public static class GameBoot
         Make<GameCamera>("_GameCamera");
         Make<Pathfinding>("_Pathfinding");
         Make<RandEventSystem>("_RandEventSystem");
+        Make<EnemyHud>("_EnemyHud");
+        Make<DamageText>("_DamageText");
 
         SpawnPoint = zones.m_spawnPoint;
         zones.UpdateTerrain(SpawnPoint);

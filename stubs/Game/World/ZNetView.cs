@@ -63,7 +63,6 @@ public class ZNetView : MonoBehaviour
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
-    public void Register<T>(string name, Action<T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f, true);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);

@@ -10,24 +10,18 @@ public class RoutedMethod
 {
     public Delegate m_action;
     public Type[] m_types;
-    public bool m_senderOnly;   // Action<T> handlers that take only the sender
-    public RoutedMethod(Delegate action, bool senderOnly = false)
+    public RoutedMethod(Delegate action)
     {
         m_action = action;
-        m_senderOnly = senderOnly;
         Type[] g = action.GetType().GetGenericArguments();
-        m_types = senderOnly || g.Length == 0 ? new Type[0] : g[1..];
+        m_types = g.Length == 0 ? new Type[0] : g[1..];
     }
 
     public void Invoke(long sender, object[] args)
     {
-        var call = new object[m_senderOnly ? 1 : m_types.Length + 1];
-        if (m_senderOnly) call[0] = Convert(sender, m_action.GetType().GetGenericArguments()[0]);
-        else
-        {
-            call[0] = sender;
-            for (int i = 0; i < m_types.Length; i++) call[i + 1] = Convert(args != null && i < args.Length ? args[i] : null, m_types[i]);
-        }
+        var call = new object[m_types.Length + 1];
+        call[0] = sender;
+        for (int i = 0; i < m_types.Length; i++) call[i + 1] = Convert(args != null && i < args.Length ? args[i] : null, m_types[i]);
         try { m_action.DynamicInvoke(call); }
         catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
     }
