@@ -57,11 +57,6 @@ public static class ZDOVars
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_roomData = "roomData".GetStableHashCode();
     public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_inUse = "InUse".GetStableHashCode();
-    public static readonly int s_seed = "seed".GetStableHashCode();
 }
 
 public class ZDO

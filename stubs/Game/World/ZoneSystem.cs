@@ -124,11 +124,11 @@ public class ZoneSystem : MonoBehaviour
     }
 
     // The highest solid surface below maxUp metres above p: pieces and colliders, else the terrain.
-    public bool GetSolidHeight(Vector3 p, out float height, float maxUp = 50f)
+    public bool GetSolidHeight(Vector3 p, out float height, float maxUp = 10f)
         => GetSolidHeight(p, maxUp, out height, out _, out _);
 
     public bool GetSolidHeight(Vector3 p, out float height, out Vector3 normal, out GameObject go)
-        => GetSolidHeight(p, 50f, out height, out normal, out go);
+        => GetSolidHeight(p, 10f, out height, out normal, out go);
 
     private bool GetSolidHeight(Vector3 p, float maxUp, out float height, out Vector3 normal, out GameObject go)
     {
