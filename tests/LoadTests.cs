@@ -20,6 +20,7 @@ public class LoadTests : IClassFixture<TestWorld>
         Assert.Contains(TestWorld.Log, l => l.Contains("BELBETRA 1.2.2 loaded"));
         Assert.DoesNotContain(TestWorld.Log, l => l.Contains("Patch ") && l.Contains(" failed"));
 
+        Assert.True(Terminal.commands.ContainsKey("belbetra") && Terminal.commands.ContainsKey("hypno"));
         Assert.Contains(world.Run("belbetra"), l => l.StartsWith("belbetra spawn [monster] [1-10]"));
         Assert.Contains("Usage: hypno report", world.Run("hypno"));
 

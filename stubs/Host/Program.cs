@@ -15,11 +15,11 @@ if (!BepInEx.Logging.Logger.Listeners.Any(l => l is ConsoleLogListener)) BepInEx
 Chainloader.Start(Path.Combine(AppContext.BaseDirectory, "Belbetra.dll"));
 GameBoot.Boot();
 
-// Standard input is read on its own thread; lines run on the main thread between frames.
+// Standard input is read on its own thread; lines run on the main thread between frames (the game stand-in prints what they add).
 BlockingCollection<string> lines = new BlockingCollection<string>();
 new Thread(() =>
 {
-    for (string line; (line = Console.ReadLine()) != null;) lines.Add(line);
+    for (string line; (line = System.Console.ReadLine()) != null;) lines.Add(line);
     lines.CompleteAdding();
 }) { IsBackground = true }.Start();
 
@@ -27,8 +27,7 @@ Stopwatch clock = Stopwatch.StartNew();
 double nextFrame = 0, end = double.MaxValue;
 while (clock.Elapsed.TotalSeconds < end)
 {
-    while (lines.TryTake(out string line))
-        foreach (string output in GameBoot.RunConsole(line)) Console.WriteLine(output);
+    while (lines.TryTake(out string line)) GameBoot.RunConsole(line);
     if (lines.IsCompleted && end == double.MaxValue) end = clock.Elapsed.TotalSeconds + 3;
     if (clock.Elapsed.TotalSeconds < nextFrame) { Thread.Sleep(1); continue; }
     EngineLoop.Step();
