@@ -10,7 +10,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using UnityEngine;
 
-Paths.SetRoot(Directory.GetCurrentDirectory());
+Paths.SetRoot(args.Length > 0 ? args[0] : Directory.GetCurrentDirectory());
 if (!BepInEx.Logging.Logger.Listeners.Any(l => l is ConsoleLogListener)) BepInEx.Logging.Logger.Listeners.Add(new ConsoleLogListener());
 Chainloader.Start(Path.Combine(AppContext.BaseDirectory, "Belbetra.dll"));
 GameBoot.Boot();
