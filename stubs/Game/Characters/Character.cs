@@ -164,8 +164,8 @@ public partial class Character : MonoBehaviour
     public void Damage(HitData hit)
     {
         if (hit == null) return;
-        if (m_nview == null || m_nview.IsOwner()) RPC_Damage(0L, hit);
-        else if (m_nview.IsValid()) m_nview.InvokeRPC("Damage", hit);
+        if (m_nview == null) RPC_Damage(0L, hit);
+        else m_nview.InvokeRPC("Damage", hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

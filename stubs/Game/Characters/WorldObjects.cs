@@ -33,8 +33,8 @@ public class Destructible : MonoBehaviour
     public void Damage(HitData hit)
     {
         if (hit == null) return;
-        if (m_nview == null || m_nview.IsOwner()) RPC_Damage(0L, hit);
-        else if (m_nview.IsValid()) m_nview.InvokeRPC("Damage", hit);
+        if (m_nview == null) RPC_Damage(0L, hit);
+        else m_nview.InvokeRPC("Damage", hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -114,8 +114,8 @@ public class WearNTear : MonoBehaviour
     public void Damage(HitData hit)
     {
         if (hit == null) return;
-        if (m_nview == null || m_nview.IsOwner()) RPC_Damage(0L, hit);
-        else if (m_nview.IsValid()) m_nview.InvokeRPC("WNTDamage", hit);
+        if (m_nview == null) RPC_Damage(0L, hit);
+        else m_nview.InvokeRPC("WNTDamage", hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
