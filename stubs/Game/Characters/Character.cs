@@ -149,7 +149,7 @@ public partial class Character : MonoBehaviour
         return capsule != null ? transform.TransformPoint(capsule.center) : transform.position + Vector3.up;
     }
 
-    public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : m_velocity;
+    public Vector3 GetVelocity() => m_body != null && !m_body.isKinematic ? m_body.linearVelocity : m_velocity;
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool highlight = false) { }
 
@@ -247,7 +247,7 @@ public partial class Character : MonoBehaviour
     public void ForceJump(Vector3 force, bool effects = true)
     {
         m_onGround = false;
-        if (m_body != null) m_body.linearVelocity = force; else m_velocity = force;
+        if (m_body != null && !m_body.isKinematic) m_body.linearVelocity = force; else m_velocity = force;
     }
 
     protected virtual float GetAttackSpeedFactor() => 1f;
@@ -297,7 +297,7 @@ public partial class Character : MonoBehaviour
             float turn = (m_run ? m_runTurnSpeed : m_turnSpeed) * GetAttackRotationFactor();
             transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(face.normalized), turn * dt);
         }
-        if (m_body != null) m_body.linearVelocity = vel;
+        if (m_body != null && !m_body.isKinematic) m_body.linearVelocity = vel;
         else
         {
             m_velocity = vel;
