@@ -65,6 +65,10 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged += OnContainerChanged;
+        WearNTear wnt = GetComponent<WearNTear>();
+        if (wnt != null) wnt.m_onDestroyed += OnDestroyed;
+        Destructible destructible = GetComponent<Destructible>();
+        if (destructible != null) destructible.m_onDestroyed += OnDestroyed;
         CheckForChanges();
     }
 

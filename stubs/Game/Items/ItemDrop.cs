@@ -9,12 +9,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
 
-    public void Awake()
-    {
-        // Each instance owns its item data; the shared data stays shared with the prefab.
-        m_itemData = m_itemData.Clone();
-    }
-
     public void SetStack(int stack) { m_itemData.m_stack = stack; }
 
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
@@ -80,21 +74,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
 
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-
-        public bool IsWeapon()
-        {
-            ItemType t = m_shared.m_itemType;
-            return t == ItemType.OneHandedWeapon || t == ItemType.TwoHandedWeapon || t == ItemType.TwoHandedWeaponLeft
-                || t == ItemType.Bow || t == ItemType.Torch || t == ItemType.Attach_Atgeir;
-        }
-
-        public bool IsEquipable()
-        {
-            ItemType t = m_shared.m_itemType;
-            return IsWeapon() || t == ItemType.Shield || t == ItemType.Helmet || t == ItemType.Chest || t == ItemType.Legs
-                || t == ItemType.Hands || t == ItemType.Shoulder || t == ItemType.Utility || t == ItemType.Tool
-                || t == ItemType.Ammo || t == ItemType.Trinket;
-        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool compact = false)

@@ -110,21 +110,15 @@ public partial class Player
         return true;
     }
 
-    // The profile: known recipes and materials, custom data, the stored row count and the inventory.
+    // The profile: known recipes and materials, custom data, unique keys ("invrows" sets the height) and the inventory.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(ZPackage pkg)
     {
         pkg.Write(1);
         WriteSet(pkg, m_knownRecipes);
         WriteSet(pkg, m_knownMaterial);
-        pkg.Write(m_customData.Count);
-        foreach (KeyValuePair<string, string> entry in m_customData)
-        {
-            pkg.Write(entry.Key);
-            pkg.Write(entry.Value);
-        }
-        string rows;
-        pkg.Write(TryGetUniqueKeyValue("invrows", out rows) ? rows : "");
+        WriteMap(pkg, m_customData);
+        WriteMap(pkg, m_uniques);
         GetInventory().Save(pkg);
     }
 
@@ -133,21 +127,12 @@ public partial class Player
         pkg.ReadInt();
         ReadSet(pkg, m_knownRecipes);
         ReadSet(pkg, m_knownMaterial);
-        m_customData.Clear();
-        int count = pkg.ReadInt();
-        for (int i = 0; i < count; i++)
-        {
-            string key = pkg.ReadString();
-            m_customData[key] = pkg.ReadString();
-        }
-        string rows = pkg.ReadString();
+        ReadMap(pkg, m_customData);
+        ReadMap(pkg, m_uniques);
         Inventory inv = GetInventory();
+        string rows;
         int height;
-        if (rows.Length > 0 && int.TryParse(rows, out height))
-        {
-            AddUniqueKeyValue("invrows", rows);
-            inv.m_height = height;
-        }
+        if (TryGetUniqueKeyValue("invrows", out rows) && int.TryParse(rows, out height)) inv.m_height = height;
         foreach (ItemDrop.ItemData item in inv.GetEquippedItems()) UnequipItem(item, false);
         inv.Load(pkg);
         // Items saved as worn are put on again.
@@ -162,6 +147,27 @@ public partial class Player
     {
         pkg.Write(set.Count);
         foreach (string name in set) pkg.Write(name);
+    }
+
+    private static void WriteMap(ZPackage pkg, Dictionary<string, string> map)
+    {
+        pkg.Write(map.Count);
+        foreach (KeyValuePair<string, string> entry in map)
+        {
+            pkg.Write(entry.Key);
+            pkg.Write(entry.Value);
+        }
+    }
+
+    private static void ReadMap(ZPackage pkg, Dictionary<string, string> map)
+    {
+        map.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            string key = pkg.ReadString();
+            map[key] = pkg.ReadString();
+        }
     }
 
     private static void ReadSet(ZPackage pkg, HashSet<string> set)
