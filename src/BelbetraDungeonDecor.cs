@@ -208,7 +208,7 @@ namespace ChildrenOfTheAncientHeart
                 Vector3 right = turning * Vector3.right, up = turning * Vector3.up;
                 Vector3 centre = point + (piece == 1
                     ? standing * Vector3.up * (sizes[first].y * scale * .55f) + standing * Vector3.right * (sizes[first].x * scale * .15f)
-                    : piece == 2 ? -standing * Vector3.right * (sizes[first].x * scale * .45f) : Vector3.zero);
+                    : piece == 2 ? -(standing * Vector3.right) * (sizes[first].x * scale * .45f) : Vector3.zero);
                 float height = scale * (piece == 0 ? 1f : .85f);
                 bool held = false;
                 // Each failed fit shrinks the patch to 72 percent, up to three tries: a scale of 8
