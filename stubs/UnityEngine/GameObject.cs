@@ -47,8 +47,6 @@ namespace UnityEngine
         public Transform transform => m_transform;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeInHierarchy && !m_destroyed;
-        [Obsolete] public bool active { get => activeInHierarchy; set => SetActive(value); }
-        public bool isStatic { get; set; }
         public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
         public bool CompareTag(string t) => tag == t;
 
@@ -87,6 +85,7 @@ namespace UnityEngine
         {
             if (m_destroyed) throw new MissingReferenceException("The object of type 'GameObject' has been destroyed but you are still trying to access it.");
             if (type == typeof(Transform)) return m_transform;
+            if (type == typeof(RectTransform)) return m_transform as RectTransform ?? ReplaceTransform();
             if (type.IsAbstract || !typeof(Component).IsAssignableFrom(type)) { Debug.LogError("AddComponent asking for invalid type " + type); return null; }
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (Type t in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
@@ -96,6 +95,20 @@ namespace UnityEngine
             c.OnAdded();
             if (m_activeInHierarchy) c.OnGameObjectActivated();
             return c;
+        }
+
+        // A plain Transform becomes a RectTransform in place, keeping its place in the hierarchy.
+        RectTransform ReplaceTransform()
+        {
+            Transform old = m_transform;
+            var rt = new RectTransform { m_gameObject = this, m_localPosition = old.m_localPosition, m_localRotation = old.m_localRotation, m_localScale = old.m_localScale, m_parent = old.m_parent };
+            rt.m_children.AddRange(old.m_children);
+            foreach (Transform c in rt.m_children) c.m_parent = rt;
+            if (old.m_parent != null) old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = rt;
+            m_components[m_components.IndexOf(old)] = rt;
+            m_transform = rt;
+            old.m_children.Clear(); old.m_parent = null; old.m_destroyed = true;
+            return rt;
         }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
@@ -200,10 +213,6 @@ namespace UnityEngine
         {
             foreach (GameObject go in Walk(false).ToArray()) go.SendMessage(methodName, parameter, options);
         }
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            for (Transform t = m_transform; t != null; t = t.m_parent) t.m_gameObject.SendMessage(methodName, value, options);
-        }
 
         public static GameObject Find(string name)
         {
@@ -223,8 +232,6 @@ namespace UnityEngine
             return null;
         }
         public static GameObject FindWithTag(string tag) => AllInScene().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => AllInScene().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
 
@@ -256,5 +263,4 @@ namespace UnityEngine
     }
 
     public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
-    public class UnassignedReferenceException : Exception { public UnassignedReferenceException(string message) : base(message) { } }
 }
