@@ -329,12 +329,17 @@ namespace UnityEngine
             dist = 0; point = normal = default;
             if (Height == null) return false;
             Func<float, float> f = t => { Vector3 p = o + dir * t; return p.y - rad - H(p.x, p.z); };
-            if (f(0f) <= 0f) return false;
-            float step = 0.5f, prev = 0f;
-            for (float t = step; ; t += step)
+            float h0 = f(0f);
+            if (h0 <= 0f) return false;
+            // Steps no longer than the height above ground allows for slopes up to about 63 degrees; exact for vertical rays.
+            float div = Math.Max(0f, -dir.y) + 2f * (float)Math.Sqrt(dir.x * dir.x + dir.z * dir.z);
+            float prev = 0f, t = 0f, ft = h0;
+            for (int n = 0; n < 100000 && t < max; n++)
             {
-                bool last = t >= max; if (last) t = max;
-                if (f(t) <= 0f)
+                prev = t;
+                t = Math.Min(max, t + Math.Max(0.05f, div > 1e-6f ? ft / div : 1f));
+                ft = f(t);
+                if (ft <= 0f)
                 {
                     float lo = prev, hi = t;
                     for (int k = 0; k < 30; k++) { float mid = (lo + hi) * 0.5f; if (f(mid) <= 0f) hi = mid; else lo = mid; }
@@ -342,10 +347,8 @@ namespace UnityEngine
                     point = new Vector3(p.x, H(p.x, p.z), p.z); normal = Normal(p.x, p.z);
                     return true;
                 }
-                if (last) return false;
-                prev = t;
-                if (t > 64f) step = 2f;
             }
+            return false;
         }
     }
 
