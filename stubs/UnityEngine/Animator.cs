@@ -198,6 +198,7 @@ namespace UnityEngine
                 if (!a.m_destroyed && a.m_enabled && a.m_gameObject.m_activeInHierarchy) a.Advance(dt);
         }
         internal override void OnAdded() { s_all.Add(this); }
+        internal override void AfterClone() => Rebind();
         internal override void MarkDestroyed() { base.MarkDestroyed(); s_all.Remove(this); }
     }
 

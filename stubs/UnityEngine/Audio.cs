@@ -49,6 +49,8 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { m_playing = false; m_time = 0f; }
         public void Pause() { m_time = time; m_playing = false; }
+        internal override void AfterClone() => OnGameObjectDeactivated();
+        internal override void OnGameObjectDeactivated() { m_playing = false; m_time = 0f; }
         internal override void OnGameObjectActivated() { if (playOnAwake && clip != null && m_enabled) Play(); }
     }
 }

@@ -93,6 +93,8 @@ namespace UnityEngine
         public void Emit(int count) { m_count = Math.Min(m_count + Math.Max(0, count), main.maxParticles); }
         public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true) { time = t; }
         public bool IsAlive(bool withChildren = true) => m_playing || m_count > 0;
+        internal override void AfterClone() => OnGameObjectDeactivated();
+        internal override void OnGameObjectDeactivated() { m_playing = m_paused = false; m_count = 0; }
         internal override void OnGameObjectActivated() { if (main.playOnAwake && !m_playing) m_playing = true; }
 
         public struct MainModule
