@@ -228,8 +228,11 @@ public class MonsterAI : BaseAI
                 m_lastAttackTime = Time.time;
             return true;
         }
-        ItemDrop.ItemData current = humanoid.GetCurrentWeapon();
-        float reach = current != null ? Mathf.Max(1f, current.m_shared.m_aiAttackRange * 0.8f) : 1.5f;
+        // Closes in to the shortest reach among its weapons; the longer ones fire on the way when ready.
+        float reach = float.MaxValue;
+        foreach (ItemDrop.ItemData item in humanoid.GetInventory().GetAllItems())
+            if (Humanoid.IsWeapon(item) && item.m_shared.m_aiAttackRange > 0f) reach = Mathf.Min(reach, item.m_shared.m_aiAttackRange);
+        reach = reach < float.MaxValue ? Mathf.Max(1f, reach * 0.8f) : 1.5f;
         if (MoveTo(dt, target.transform.position, reach, true)) m_character.SetLookDir(flat);
         return true;
     }
