@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+#pragma warning disable SYSLIB0050
 
 namespace UnityEngine
 {
@@ -85,7 +86,7 @@ namespace UnityEngine
         static GameObject Build(GameObject src, Transform parent, Map map, List<(Component, Component)> pairs)
         {
             Transform t = (Transform)Component.Create(src.m_transform.GetType(), null, null);
-            var go = new GameObject(src.m_name, t) { layer = src.layer, tag = src.tag, isStatic = src.isStatic };
+            var go = new GameObject(src.m_name, t) { layer = src.layer, tag = src.tag };
             go.hideFlags = src.hideFlags;
             go.m_activeSelf = src.m_activeSelf;
             go.m_activeInHierarchy = false;
@@ -131,7 +132,7 @@ namespace UnityEngine
                 bool engine = IsEngine(x);
                 foreach (FieldInfo f in x.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || f.IsLiteral) continue;
+                    if ((f.Attributes & FieldAttributes.NotSerialized) != 0 || f.IsLiteral) continue;
                     if (!engine && (f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false)))) continue;
                     if (!Serializable(f.FieldType, engine)) continue;
                     list.Add(new FieldPlan { Field = f, Plain = IsPlain(f.FieldType) });
@@ -166,7 +167,7 @@ namespace UnityEngine
             if (t.IsInterface || t.IsAbstract || t.ContainsGenericParameters) return false;
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Nullable<>)) return false;
             if (s_serializable.TryGetValue(t, out bool s)) return s;
-            s = (t.IsSerializable || IsEngine(t)) && (t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null || IsEngine(t))
+            s = ((t.Attributes & TypeAttributes.Serializable) != 0 || t.IsEnum || IsEngine(t)) && (t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null || IsEngine(t))
                 && t.Namespace != "System" && !(t.Namespace ?? "").StartsWith("System.");
             s_serializable[t] = s;
             return s;
