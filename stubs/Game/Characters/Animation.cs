@@ -31,12 +31,6 @@ public class ZSyncAnimation : MonoBehaviour
 
     public void SetBool(int hash, bool value) { if (m_animator != null) m_animator.SetBool(hash, value); }
 
-    public void SetBool(string name, bool value) => SetBool(GetHash(name), value);
-
-    public void SetFloat(int hash, float value) { if (m_animator != null) m_animator.SetFloat(hash, value); }
-
-    public void SetFloat(string name, float value) => SetFloat(GetHash(name), value);
-
     public void SetSpeed(float speed) { if (m_animator != null) m_animator.speed = speed; }
 
     public float GetSpeed() => m_animator != null ? m_animator.speed : 1f;

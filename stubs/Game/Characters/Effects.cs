@@ -60,13 +60,6 @@ public class EffectList
         return null;
     }
 
-    public bool HasEffects()
-    {
-        if (m_effectPrefabs == null) return false;
-        foreach (EffectData e in m_effectPrefabs) if (e != null && e.m_enabled && e.m_prefab != null) return true;
-        return false;
-    }
-
     // Stand-in helper: removes a networked object through the scene (owner only), a plain one at once.
     public static void DestroyObject(GameObject go)
     {

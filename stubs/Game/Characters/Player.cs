@@ -29,8 +29,6 @@ public partial class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    public void SetLocalPlayer() => m_localPlayer = this;
-
     public static List<Player> GetAllPlayers() => s_players;
 
     public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)

@@ -60,8 +60,6 @@ public class SEMan
         return null;
     }
 
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-
     public void ModifySpeed(float baseSpeed, ref float speed)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed);
@@ -119,8 +117,6 @@ public class StatusEffect : ScriptableObject
     public virtual bool IsDone() => m_ttl > 0f && m_time >= m_ttl;
 
     public void ResetTime() => m_time = 0f;
-
-    public float GetRemaningTime() => m_ttl - m_time;
 
     public virtual void ModifySpeed(float baseSpeed, ref float speed) { }
 
