@@ -65,10 +65,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged += OnContainerChanged;
-        WearNTear wnt = GetComponent<WearNTear>();
-        if (wnt != null) wnt.m_onDestroyed += OnDestroyed;
-        Destructible destructible = GetComponent<Destructible>();
-        if (destructible != null) destructible.m_onDestroyed += OnDestroyed;
         CheckForChanges();
     }
 
@@ -177,7 +173,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         else player.Message(MessageHud.MessageType.Center, "In use");
     }
 
-    // Called when the container is broken: its owner drops everything it held.
+    // Called by Destructible/WearNTear when the container is broken: its owner drops everything it held.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroyed()
     {
