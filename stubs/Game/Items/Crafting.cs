@@ -10,7 +10,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
@@ -78,7 +77,6 @@ public class PieceTable : MonoBehaviour
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
-    public Sprite m_icon;
     public float m_rangeBuild = 10f;
     public int m_level = 1;
 

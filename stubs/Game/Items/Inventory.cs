@@ -157,7 +157,6 @@ public class Inventory
         item.m_variant = variant;
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
-        item.m_pickedUp = pickedUp;
         item.m_equipped = equipped;
         item.m_worldLevel = (int)Game.m_worldLevel;
         bool placed = position.x >= 0 && position.y >= 0 ? AddItem(item, position) : AddItem(item);
@@ -328,7 +327,6 @@ public class Inventory
         {
             pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
             pkg.Write(item.m_stack);
-            pkg.Write(item.m_durability);
             pkg.Write(item.m_gridPos.x);
             pkg.Write(item.m_gridPos.y);
             pkg.Write(item.m_equipped);
@@ -337,7 +335,6 @@ public class Inventory
             pkg.Write(item.m_crafterID.ToString());
             pkg.Write(item.m_crafterName ?? "");
             pkg.Write(item.m_worldLevel);
-            pkg.Write(item.m_pickedUp);
             Dictionary<string, string> data = item.m_customData ?? new Dictionary<string, string>();
             pkg.Write(data.Count);
             foreach (KeyValuePair<string, string> entry in data)
@@ -358,7 +355,6 @@ public class Inventory
         {
             string prefabName = pkg.ReadString();
             int stack = pkg.ReadInt();
-            float durability = pkg.ReadSingle();
             Vector2i pos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
             bool equipped = pkg.ReadBool();
             int quality = pkg.ReadInt();
@@ -366,7 +362,6 @@ public class Inventory
             long crafterID = long.Parse(pkg.ReadString());
             string crafterName = pkg.ReadString();
             int worldLevel = pkg.ReadInt();
-            bool pickedUp = pkg.ReadBool();
             Dictionary<string, string> data = new Dictionary<string, string>();
             int entries = pkg.ReadInt();
             for (int e = 0; e < entries; e++)
@@ -380,14 +375,12 @@ public class Inventory
             ItemDrop.ItemData item = drop.m_itemData.Clone();
             item.m_dropPrefab = prefab;
             item.m_stack = stack;
-            item.m_durability = durability;
             item.m_equipped = equipped;
             item.m_quality = quality;
             item.m_variant = variant;
             item.m_crafterID = crafterID;
             item.m_crafterName = crafterName;
             item.m_worldLevel = worldLevel;
-            item.m_pickedUp = pickedUp;
             item.m_customData = data;
             if (!AddItem(item, pos)) AddItem(item);
         }

@@ -235,7 +235,6 @@ public class InventoryGrid : MonoBehaviour
         foreach (InventoryElement element in m_elements)
         {
             ItemDrop.ItemData item = m_inventory.GetItemAt(element.m_pos.x, element.m_pos.y);
-            element.m_used = item != null;
             element.m_icon.sprite = item != null ? item.GetIcon() : null;
             element.m_icon.enabled = element.m_icon.sprite != null;
             element.m_icon.color = item != null && item == dragItem ? Color.grey : Color.white;
@@ -273,5 +272,4 @@ public class InventoryElement : MonoBehaviour
 {
     public Vector2i m_pos;
     public Image m_icon;
-    public bool m_used;
 }

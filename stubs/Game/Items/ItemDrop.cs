@@ -7,7 +7,6 @@ using UnityEngine;
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
 
     public void SetStack(int stack) { m_itemData.m_stack = stack; }
 
@@ -49,11 +48,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public enum AiTarget { Enemy, FriendHurt, Friend }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
         public int m_quality = 1;
         public int m_variant;
         public int m_worldLevel;
-        public bool m_pickedUp;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
         public Vector2i m_gridPos;
@@ -107,7 +104,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_blockable = true;
             public bool m_dodgeable = true;
             public Attack m_attack = new Attack();
-            public Attack m_secondaryAttack = new Attack();
             public StatusEffect m_attackStatusEffect;
             public float m_attackStatusEffectChance = 1f;
             public StatusEffect m_consumeStatusEffect;

@@ -58,13 +58,4 @@ public class ObjectDB : MonoBehaviour
         foreach (StatusEffect se in m_StatusEffects) if (se != null && se.NameHash() == nameHash) return se;
         return null;
     }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-        {
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
-        }
-        return null;
-    }
 }
