@@ -149,6 +149,7 @@ public class SE_Stats : StatusEffect
     public override void ModifySpeed(float baseSpeed, ref float speed) => speed += baseSpeed * m_speedModifier;
 }
 
+// Deals the fire handed to it in ticks of m_damageInterval over its time; the last tick takes what is left.
 public class SE_Burning : StatusEffect
 {
     public float m_damageInterval = 1f;
@@ -171,9 +172,10 @@ public class SE_Burning : StatusEffect
     {
         base.UpdateStatusEffect(dt);
         m_timer += dt;
-        if (m_timer < m_damageInterval) return;
+        bool last = IsDone();
+        if (m_timer < m_damageInterval && !last) return;
         m_timer -= m_damageInterval;
-        float d = Mathf.Min(m_fireDamagePerHit, m_fireDamageLeft);
+        float d = last ? m_fireDamageLeft : Mathf.Min(m_fireDamagePerHit, m_fireDamageLeft);
         m_fireDamageLeft -= d;
         Tick(d);
     }
@@ -211,9 +213,10 @@ public class SE_Poison : StatusEffect
     {
         base.UpdateStatusEffect(dt);
         m_timer += dt;
-        if (m_timer < m_damageInterval) return;
+        bool last = IsDone();
+        if (m_timer < m_damageInterval && !last) return;
         m_timer -= m_damageInterval;
-        float d = Mathf.Min(m_damagePerHit, m_damageLeft);
+        float d = last ? m_damageLeft : Mathf.Min(m_damagePerHit, m_damageLeft);
         m_damageLeft -= d;
         Tick(d);
     }
