@@ -1,4 +1,5 @@
 // Stand-in for the game's Destructible and WearNTear (own code, written from the plug-in's callers).
+using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -9,6 +10,7 @@ public class Destructible : MonoBehaviour
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public GameObject m_spawnWhenDestroyed;
+    public Action m_onDestroyed;
 
     protected ZNetView m_nview;
     protected bool m_destroyed;
@@ -48,14 +50,13 @@ public class Destructible : MonoBehaviour
         if (GetHealth() <= 0f) DestroyNow();
     }
 
-    // Broken: effects, a container's contents dropped, the spawned remains, and the object removed.
+    // Broken: effects, the listeners told (a Container drops its contents), the spawned remains, and the object removed.
     public void DestroyNow()
     {
         if (m_destroyed) return;
         m_destroyed = true;
         if (m_destroyedEffect != null) m_destroyedEffect.Create(transform.position, transform.rotation, transform);
-        Container container = GetComponent<Container>();
-        if (container != null) container.OnDestroyed();
+        m_onDestroyed?.Invoke();
         if (m_spawnWhenDestroyed != null) Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation);
         EffectList.DestroyObject(gameObject);
     }
@@ -75,6 +76,7 @@ public class WearNTear : MonoBehaviour
     public HitData.DamageModifiers m_damages;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
+    public Action m_onDestroyed;
 
     private ZNetView m_nview;
     private bool m_destroyed;
@@ -136,8 +138,7 @@ public class WearNTear : MonoBehaviour
         if (m_destroyed) return;
         m_destroyed = true;
         if (m_destroyedEffect != null) m_destroyedEffect.Create(transform.position, transform.rotation, transform);
-        Container container = GetComponent<Container>();
-        if (container != null) container.OnDestroyed();
+        m_onDestroyed?.Invoke();
         EffectList.DestroyObject(gameObject);
     }
 }
