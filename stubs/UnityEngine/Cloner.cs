@@ -79,6 +79,7 @@ namespace UnityEngine
                 Vector3 ps = parent.lossyScale;
                 rt.m_localScale = new Vector3(ps.x != 0 ? ws.x / ps.x : 0, ps.y != 0 ? ws.y / ps.y : 0, ps.z != 0 ? ws.z / ps.z : 0);
             }
+            rt.Touch();
             root.UpdateActive(parent == null || parent.m_gameObject.m_activeInHierarchy);
             return root;
         }

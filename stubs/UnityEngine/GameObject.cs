@@ -106,7 +106,7 @@ namespace UnityEngine
             foreach (Transform c in rt.m_children) c.m_parent = rt;
             if (old.m_parent != null) old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = rt;
             m_components[m_components.IndexOf(old)] = rt;
-            m_transform = rt;
+            m_transform = rt; rt.Touch();
             old.m_children.Clear(); old.m_parent = null; old.m_destroyed = true;
             return rt;
         }

@@ -87,7 +87,23 @@ namespace UnityEngine
         internal override void MarkDestroyed() { base.MarkDestroyed(); s_all.Remove(this); }
         internal bool Live => !m_destroyed && m_Enabled && m_gameObject.m_activeInHierarchy;
 
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        // World shape, recomputed when a transform on the parent chain or a shape property changed.
+        [NonSerialized] internal int m_ver = -1;
+        [NonSerialized] internal Bounds m_bounds;
+        [NonSerialized] internal Vector3 m_c, m_h, m_a, m_b;
+        [NonSerialized] internal Quaternion m_r;
+        [NonSerialized] internal float m_rad;
+        internal void Refresh()
+        {
+            int s = 0;
+            for (Transform t = transform; t != null; t = t.m_parent) if (t.m_stamp > s) s = t.m_stamp;
+            if (s == m_ver) return;
+            Compute();
+            m_ver = s;
+        }
+        internal virtual void Compute() { m_bounds = new Bounds(transform.position, Vector3.zero); }
+        internal void Changed() => m_ver = -1;
+        public virtual Bounds bounds { get { Refresh(); return m_bounds; } }
         public Vector3 ClosestPoint(Vector3 p) => Closest(p);
         public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -112,23 +128,18 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        internal void World(out Vector3 c, out Quaternion r, out Vector3 h)
+        Vector3 m_center, m_size = Vector3.one;
+        public Vector3 center { get => m_center; set { m_center = value; Changed(); } }
+        public Vector3 size { get => m_size; set { m_size = value; Changed(); } }
+        internal override void Compute()
         {
-            c = transform.TransformPoint(center); r = transform.rotation;
-            h = Vector3.Scale(LossyAbs(), size) * 0.5f; h = new Vector3(Math.Abs(h.x), Math.Abs(h.y), Math.Abs(h.z));
+            m_c = transform.TransformPoint(m_center); m_r = transform.rotation;
+            Vector3 h = Vector3.Scale(LossyAbs(), m_size) * 0.5f; m_h = h = new Vector3(Math.Abs(h.x), Math.Abs(h.y), Math.Abs(h.z));
+            Vector3 ax = m_r * new Vector3(h.x, 0, 0), ay = m_r * new Vector3(0, h.y, 0), az = m_r * new Vector3(0, 0, h.z);
+            Vector3 e = new Vector3(Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x), Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y), Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
+            m_bounds = new Bounds(m_c, e * 2f);
         }
-        public override Bounds bounds
-        {
-            get
-            {
-                World(out Vector3 c, out Quaternion r, out Vector3 h);
-                Vector3 ax = r * new Vector3(h.x, 0, 0), ay = r * new Vector3(0, h.y, 0), az = r * new Vector3(0, 0, h.z);
-                Vector3 e = new Vector3(Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x), Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y), Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
-                return new Bounds(c, e * 2f);
-            }
-        }
+        internal void World(out Vector3 c, out Quaternion r, out Vector3 h) { Refresh(); c = m_c; r = m_r; h = m_h; }
         internal override Vector3 Closest(Vector3 p)
         {
             World(out Vector3 c, out Quaternion r, out Vector3 h);
@@ -160,10 +171,15 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal void World(out Vector3 c, out float r) { c = transform.TransformPoint(center); Vector3 s = LossyAbs(); r = Math.Abs(radius) * Math.Max(s.x, Math.Max(s.y, s.z)); }
-        public override Bounds bounds { get { World(out Vector3 c, out float r); return new Bounds(c, Vector3.one * r * 2f); } }
+        Vector3 m_center; float m_radius = 0.5f;
+        public Vector3 center { get => m_center; set { m_center = value; Changed(); } }
+        public float radius { get => m_radius; set { m_radius = value; Changed(); } }
+        internal override void Compute()
+        {
+            m_c = transform.TransformPoint(m_center); Vector3 s = LossyAbs(); m_rad = Math.Abs(m_radius) * Math.Max(s.x, Math.Max(s.y, s.z));
+            m_bounds = new Bounds(m_c, Vector3.one * m_rad * 2f);
+        }
+        internal void World(out Vector3 c, out float r) { Refresh(); c = m_c; r = m_rad; }
         internal override Vector3 Closest(Vector3 p)
         {
             World(out Vector3 c, out float r);
@@ -182,25 +198,24 @@ namespace UnityEngine
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-        internal void World(out Vector3 a, out Vector3 b, out float r)
+        Vector3 m_center; float m_radius = 0.5f, m_height = 2f; int m_direction = 1;
+        public Vector3 center { get => m_center; set { m_center = value; Changed(); } }
+        public float radius { get => m_radius; set { m_radius = value; Changed(); } }
+        public float height { get => m_height; set { m_height = value; Changed(); } }
+        public int direction { get => m_direction; set { m_direction = value; Changed(); } }
+        internal override void Compute()
         {
             Vector3 s = LossyAbs();
-            int d = Mathf.Clamp(direction, 0, 2);
+            int d = Mathf.Clamp(m_direction, 0, 2);
             float other = d == 0 ? Math.Max(s.y, s.z) : d == 1 ? Math.Max(s.x, s.z) : Math.Max(s.x, s.y);
-            r = Math.Abs(radius) * other;
-            float half = Math.Max(0f, Math.Abs(height) * s[d] * 0.5f - r);
+            float r = m_rad = Math.Abs(m_radius) * other;
+            float half = Math.Max(0f, Math.Abs(m_height) * s[d] * 0.5f - r);
             Vector3 axis = Vector3.zero; axis[d] = 1f;
-            Vector3 c = transform.TransformPoint(center), w = transform.rotation * axis;
-            a = c - w * half; b = c + w * half;
+            Vector3 c = transform.TransformPoint(m_center), w = transform.rotation * axis;
+            m_a = c - w * half; m_b = c + w * half;
+            m_bounds = new Bounds(m_a, Vector3.one * r * 2f); m_bounds.Encapsulate(new Bounds(m_b, Vector3.one * r * 2f));
         }
-        public override Bounds bounds
-        {
-            get { World(out Vector3 a, out Vector3 b, out float r); var bb = new Bounds(a, Vector3.one * r * 2f); bb.Encapsulate(new Bounds(b, Vector3.one * r * 2f)); return bb; }
-        }
+        internal void World(out Vector3 a, out Vector3 b, out float r) { Refresh(); a = m_a; b = m_b; r = m_rad; }
         internal override Vector3 Closest(Vector3 p)
         {
             World(out Vector3 a, out Vector3 b, out float r);
@@ -220,7 +235,8 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        Mesh m_mesh;
+        public Mesh sharedMesh { get => m_mesh; set { m_mesh = value; Changed(); } }
         public bool convex { get; set; }
         internal override void OnAdded()
         {
@@ -228,18 +244,26 @@ namespace UnityEngine
             if (sharedMesh == null) { var mf = GetComponent<MeshFilter>(); if (mf != null) sharedMesh = mf.sharedMesh; }
         }
         bool HasTris => sharedMesh != null && sharedMesh.m_triangles.Length >= 3 && sharedMesh.m_vertices.Length > 0;
-        [NonSerialized] Vector3[] m_world, m_worldSrc; [NonSerialized] Matrix4x4 m_worldAt;
-        // The mesh's vertices in world space, kept until the mesh or the transform changes.
+        [NonSerialized] Vector3[] m_world, m_worldSrc; [NonSerialized] Bounds m_meshBounds;
+        internal override void Compute()
+        {
+            m_world = null;
+            m_bounds = m_mesh == null ? new Bounds(transform.position, Vector3.zero) : Geo.Transform(m_mesh.bounds, transform.localToWorldMatrix);
+            if (m_mesh != null) { m_worldSrc = m_mesh.m_vertices; m_meshBounds = m_mesh.bounds; }
+        }
+        // The mesh's vertices in world space, kept until the mesh or a transform on the chain changes.
         Vector3[] World()
         {
-            Matrix4x4 m = transform.localToWorldMatrix; Vector3[] v = sharedMesh.m_vertices;
-            if (m_world != null && ReferenceEquals(m_worldSrc, v) && m_worldAt == m) return m_world;
+            Refresh();
+            Vector3[] v = m_mesh.m_vertices;
+            if (!ReferenceEquals(m_worldSrc, v) || m_meshBounds != m_mesh.bounds) { Changed(); Refresh(); }
+            if (m_world != null) return m_world;
+            Matrix4x4 m = transform.localToWorldMatrix;
             var w = new Vector3[v.Length];
             for (int i = 0; i < v.Length; i++) w[i] = m.MultiplyPoint3x4(v[i]);
-            m_world = w; m_worldSrc = v; m_worldAt = m;
-            return w;
+            return m_world = w;
         }
-        public override Bounds bounds => sharedMesh == null ? new Bounds(transform.position, Vector3.zero) : Geo.Transform(sharedMesh.bounds, transform.localToWorldMatrix);
+        public override Bounds bounds { get { if (m_mesh != null && (!ReferenceEquals(m_worldSrc, m_mesh.m_vertices) || m_meshBounds != m_mesh.bounds)) Changed(); Refresh(); return m_bounds; } }
         internal override Vector3 Closest(Vector3 p)
         {
             if (!HasTris) return sharedMesh == null ? transform.position : LocalBox().Closest(p);
@@ -303,7 +327,7 @@ namespace UnityEngine
     public class TerrainCollider : Collider
     {
         public Func<float, float, float> Height;
-        public override Bounds bounds => new Bounds(new Vector3(0f, 0f, 0f), new Vector3(2e5f, 2e5f, 2e5f));
+        internal override void Compute() { m_bounds = new Bounds(new Vector3(0f, 0f, 0f), new Vector3(2e5f, 2e5f, 2e5f)); }
         float H(float x, float z) => Height != null ? Height(x, z) : float.NegativeInfinity;
         internal override Vector3 Closest(Vector3 p) { float h = H(p.x, p.z); return p.y <= h ? p : new Vector3(p.x, h, p.z); }
         internal override bool Inside(Vector3 p) => p.y <= H(p.x, p.z);
@@ -501,8 +525,11 @@ namespace UnityEngine
             if (m < 1e-9f || float.IsNaN(m)) return hits;
             dir /= m;
             if (max < 0f) return hits;
+            var ray = new Ray(o, dir);
             foreach (Collider c in Candidates(mask, q))
             {
+                Bounds bb = c.bounds; bb.Expand(r * 2f + 1e-3f);
+                if (!bb.Contains(o) && (!bb.IntersectRay(ray, out float enter) || enter > max)) continue;
                 if (r > 0f && (c.Closest(o) - o).sqrMagnitude <= r * r)
                 {
                     if (reportStartOverlap) hits.Add(new RaycastHit { m_Collider = c, point = Vector3.zero, normal = -dir, distance = 0f });
@@ -543,15 +570,17 @@ namespace UnityEngine
             => Sweep(origin, direction, Math.Max(radius, 1e-6f), maxDistance, layerMask, queryTriggerInteraction, true, true).ToArray();
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Candidates(layerMask, queryTriggerInteraction).Where(c => (c.Closest(position) - position).sqrMagnitude <= radius * radius).ToArray();
+            => Candidates(layerMask, queryTriggerInteraction).Where(c => SphereHits(c, position, radius)).ToArray();
+        static bool SphereHits(Collider c, Vector3 p, float r) => c.bounds.SqrDistance(p) <= r * r && (c.Closest(p) - p).sqrMagnitude <= r * r;
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Candidates(layerMask, queryTriggerInteraction).Any(c => (c.Closest(position) - position).sqrMagnitude <= radius * radius);
+            => Candidates(layerMask, queryTriggerInteraction).Any(c => SphereHits(c, position, radius));
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             Quaternion q = orientation.x == 0 && orientation.y == 0 && orientation.z == 0 && orientation.w == 0 ? Quaternion.identity : orientation;
-            return Candidates(layerMask, queryTriggerInteraction).Where(c => c.OverlapsBox(center, halfExtents, q)).ToArray();
+            Bounds qb = Geo.Transform(new Bounds(Vector3.zero, halfExtents * 2f), Matrix4x4.TRS(center, q, Vector3.one));
+            return Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(qb) && c.OverlapsBox(center, halfExtents, q)).ToArray();
         }
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapBox(center, halfExtents, orientation, layermask, queryTriggerInteraction).Length > 0;

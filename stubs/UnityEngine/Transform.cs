@@ -16,21 +16,25 @@ namespace UnityEngine
         internal readonly List<Transform> m_children = new List<Transform>();
         internal Transform() { }
 
-        public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
-        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = Quaternion.Normalize(value); }
-        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
+        // Stamps let colliders keep their world shape until something on their parent chain changes.
+        internal int m_stamp;
+        static int s_clock;
+        internal void Touch() => m_stamp = ++s_clock;
+        public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; Touch(); } }
+        public Quaternion localRotation { get => m_localRotation; set { m_localRotation = Quaternion.Normalize(value); Touch(); } }
+        public Vector3 localScale { get => m_localScale; set { m_localScale = value; Touch(); } }
+        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public bool hasChanged { get; set; } = true;
 
         public Vector3 position
         {
             get => m_parent == null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
-            set => m_localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
+            set => localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
         }
         public Quaternion rotation
         {
             get { Quaternion q = m_localRotation; for (Transform t = m_parent; t != null; t = t.m_parent) q = t.m_localRotation * q; return q; }
-            set => m_localRotation = Quaternion.Normalize(m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value);
+            set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale
@@ -82,7 +86,7 @@ namespace UnityEngine
         }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { m_localPosition = p; localRotation = r; }
+        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
         public void GetLocalPositionAndRotation(out Vector3 p, out Quaternion r) { p = m_localPosition; r = m_localRotation; }
         public void Translate(Vector3 v) => Translate(v, Space.Self);
@@ -148,6 +152,7 @@ namespace UnityEngine
                 if (p == null) m_localScale = ws;
                 else { Vector3 ps = p.lossyScale; m_localScale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z)); }
             }
+            Touch();
             if (!m_gameObject.m_destroying) m_gameObject.UpdateActive(p == null || p.m_gameObject.m_activeInHierarchy);
         }
         internal static void RemoveRoot(GameObject go)
@@ -200,7 +205,7 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
-        public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, m_localPosition.z); set { anchoredPosition = value; m_localPosition.z = value.z; } }
+        public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, m_localPosition.z); set { anchoredPosition = value; m_localPosition.z = value.z; Touch(); } }
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 offsetMin
