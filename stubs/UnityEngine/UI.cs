@@ -58,6 +58,7 @@ namespace UnityEngine
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
     public enum TextAnchor { UpperLeft = 0, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
@@ -94,6 +95,7 @@ namespace UnityEngine.UI
 {
     using UnityEngine.EventSystems;
 
+    [RequireComponent(typeof(RectTransform))]
     public class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
@@ -155,6 +157,7 @@ namespace UnityEngine.UI
     {
         public Sprite highlightedSprite { get; set; } public Sprite pressedSprite { get; set; } public Sprite selectedSprite { get; set; } public Sprite disabledSprite { get; set; }
     }
+    [RequireComponent(typeof(RectTransform))]
     public class Selectable : UIBehaviour
     {
         public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
