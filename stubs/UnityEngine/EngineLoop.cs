@@ -229,6 +229,7 @@ namespace UnityEngine
                 object y = top.Current;
                 if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { co.m_stack.Push(nested); continue; }
                 if (y is Coroutine other && other.m_done) continue;
+                if (y is CustomYieldInstruction cy && !SafeKeepWaiting(cy)) continue;
                 co.m_wait = y;
                 co.m_waitFrame = Time.s_frame;
                 co.m_waitPhase = s_phase;
