@@ -60,8 +60,6 @@ public class SEMan
         return null;
     }
 
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-
     public void ModifySpeed(float baseSpeed, ref float speed)
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed);
@@ -120,8 +118,6 @@ public class StatusEffect : ScriptableObject
 
     public void ResetTime() => m_time = 0f;
 
-    public float GetRemaningTime() => m_ttl - m_time;
-
     public virtual void ModifySpeed(float baseSpeed, ref float speed) { }
 
     public virtual void OnDamaged(HitData hit, Character attacker) { }
@@ -153,6 +149,7 @@ public class SE_Stats : StatusEffect
     public override void ModifySpeed(float baseSpeed, ref float speed) => speed += baseSpeed * m_speedModifier;
 }
 
+// Deals the fire handed to it in ticks of m_damageInterval over its time; the last tick takes what is left.
 public class SE_Burning : StatusEffect
 {
     public float m_damageInterval = 1f;
@@ -175,9 +172,10 @@ public class SE_Burning : StatusEffect
     {
         base.UpdateStatusEffect(dt);
         m_timer += dt;
-        if (m_timer < m_damageInterval) return;
+        bool last = IsDone();
+        if (m_timer < m_damageInterval && !last) return;
         m_timer -= m_damageInterval;
-        float d = Mathf.Min(m_fireDamagePerHit, m_fireDamageLeft);
+        float d = last ? m_fireDamageLeft : Mathf.Min(m_fireDamagePerHit, m_fireDamageLeft);
         m_fireDamageLeft -= d;
         Tick(d);
     }
@@ -215,9 +213,10 @@ public class SE_Poison : StatusEffect
     {
         base.UpdateStatusEffect(dt);
         m_timer += dt;
-        if (m_timer < m_damageInterval) return;
+        bool last = IsDone();
+        if (m_timer < m_damageInterval && !last) return;
         m_timer -= m_damageInterval;
-        float d = Mathf.Min(m_damagePerHit, m_damageLeft);
+        float d = last ? m_damageLeft : Mathf.Min(m_damagePerHit, m_damageLeft);
         m_damageLeft -= d;
         Tick(d);
     }
