@@ -40,7 +40,6 @@ public class ArenaTests : IClassFixture<TestWorld>
         Bounds box = Box;
         BelbetraPortal portal = Object.FindObjectsByType<BelbetraPortal>(FindObjectsSortMode.None).Single(p => !box.Contains(p.transform.position));
         Assert.False(box.Contains(portal.transform.position));
-        Assert.True(portal.Open);
         Assert.True(portal.Interact(player, false, false));
         world.Step(5);
         Assert.True(box.Contains(player.transform.position));

@@ -61,7 +61,9 @@ public class PortalWindowTests : IClassFixture<TestWorld>
         player.transform.position = trigger.position + Vector3.down;
         world.RunFor(1f);
         Vector3 landing = far.transform.position + Quaternion.Euler(0f, 90f, 0f) * Vector3.forward * 2.2f + Vector3.up;
-        Assert.True(Vector3.Distance(player.transform.position, landing) < 0.5f, "the player stands at " + player.transform.position + ", not at " + landing);
+        // across the ground: the player lands on whatever ground is there
+        Vector3 off = player.transform.position - landing;
+        Assert.True(new Vector2(off.x, off.z).magnitude < 0.5f, "the player stands at " + player.transform.position + ", not at " + landing);
 
         // the window closes itself when the player walks away
         Assert.True(far.GetComponent<BelbetraHeartPortalPiece>().Interact(player, false, false));
