@@ -33,7 +33,8 @@ public class ArenaTests : IClassFixture<TestWorld>
         // down to the dungeon's bottom: its tick makes the mist and shows the exit portal
         Player player = Player.m_localPlayer;
         Assert.Contains("To the heart chamber.", world.Run("belbetra goto heart"));
-        world.RunFor(8f);
+        // the first dungeon tick inside makes the mist; it is over before the player could fall out
+        world.RunFor(1.5f);
         Assert.Contains(TestWorld.Log, l => l.Contains("red haze on 12 levels"));
         Assert.DoesNotContain(TestWorld.Log, l => l.Contains("BELBETRA tick (dungeon) failed") || l.Contains("BELBETRA tick (arena) failed"));
 
