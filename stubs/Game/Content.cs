@@ -31,8 +31,8 @@ public static partial class GameContent
         s_mesh = new Mesh { name = "placeholder" };
         s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
 
-        BuildStatusEffects();
         foreach (string e in Effects.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)) BuildEffect(e);
+        BuildStatusEffects();
         foreach (string p in Projectiles) BuildProjectile(p.Split(' '));
         foreach (string a in Attacks) BuildAttack(a);
         foreach (string m in Materials.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)) BuildMaterial(m);
@@ -114,17 +114,19 @@ public static partial class GameContent
     {
         Add(ScriptableObject.CreateInstance<SE_Burning>(), "Burning");
         Add(ScriptableObject.CreateInstance<SE_Frost>(), "Frost");
-        Add(ScriptableObject.CreateInstance<SE_Poison>(), "Poison");
+        Add(ScriptableObject.CreateInstance<SE_Poison>(), "Poison").m_startEffects = List(Made("vfx_Poison"));
         Add(ScriptableObject.CreateInstance<SE_Stats>(), "Tared").m_ttl = 10f;
         Add(ScriptableObject.CreateInstance<SE_Stats>(), "Wet").m_ttl = 60f;
         var shield = ScriptableObject.CreateInstance<SE_Shield>();
         Add(shield, "GoblinShaman_shield").m_ttl = 30f;
+        shield.m_startEffects = List(Made("vfx_GoblinShield"));
     }
 
     static StatusEffect Add(StatusEffect se, string name)
     {
         se.name = name;
         se.m_name = "$se_" + name.ToLowerInvariant();
+        se.m_icon = s_icon;
         if (se.m_ttl <= 0f) se.m_ttl = 5f;
         s_db.m_StatusEffects.Add(se);
         return se;
@@ -253,7 +255,6 @@ public static partial class GameContent
             New("flare", flame).AddComponent<ParticleSystem>();
             New("Embers", flame).AddComponent<ParticleSystem>();
             New("Point light", Path(go.transform, "attach/equiped")).AddComponent<Light>();
-            go.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackAnimation = "swing_axe";
         }
         if (parts[0] == "Hammer") go.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = go.AddComponent<PieceTable>();
         Register(go);
