@@ -103,11 +103,12 @@ public partial class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput() => !m_dead && !m_teleporting;
 
-    // A dead player stays in the world (no respawn here).
+    // A dead player leaves his inventory in a tombstone and stays in the world (no respawn here).
     protected override void OnDeath()
     {
         if (m_dead) return;
         m_dead = true;
+        CreateTombStone();
         if (m_deathEffects != null) m_deathEffects.Create(transform.position, transform.rotation, transform);
     }
 }
