@@ -16,7 +16,9 @@ public class CastleTests : IClassFixture<TestWorld>
     public CastleTests(TestWorld world)
     {
         this.world = world;
-        world.Step(5);
+        world.RunFor(1f);   // the world's first castle tick makes the castle
+        Player.m_localPlayer.SetMaxHealth(1e7f);   // the summoned monsters may fight the player; the tests look at the world
+        Player.m_localPlayer.SetHealth(1e7f);
         File.Delete(SpawnsFile);
         File.Delete(BlueprintFile);
         if (!HasSite) world.Run("belbetra castle create");
@@ -126,7 +128,7 @@ public class CastleTests : IClassFixture<TestWorld>
         Hit(Wall(), 1e6f);
         world.Step(2);
         player.transform.position = Site + Vector3.up;
-        Assert.Contains(world.Run("belbetra castle save"), l => l.StartsWith("BELBETRA: saved 22 pieces"));
+        var sv = world.Run("belbetra castle save"); Assert.True(sv[0].StartsWith("BELBETRA: saved 22 pieces"), string.Join("|", sv) + File.ReadAllText(BlueprintFile));
         Assert.Contains("#Pieces", File.ReadAllLines(BlueprintFile));
         Assert.Contains(world.Run("belbetra castle edit"), l => l.StartsWith("BELBETRA: edit mode OFF"));
         world.RunFor(5f);
@@ -270,7 +272,7 @@ public class CastleTests : IClassFixture<TestWorld>
         finally
         {
             if (editing) world.Run("belbetra castle edit");
-            Object.Destroy(built);
+            built.GetComponent<ZNetView>().Destroy();
             Rebuild();
         }
     }

@@ -1,5 +1,4 @@
 // Jobs 19-20: the heart chamber, the altars and the statue, through the console and the pieces' own Interact / UseItem.
-using System.Collections.Generic;
 using System.Linq;
 using ChildrenOfTheAncientHeart;
 using UnityEngine;
@@ -13,10 +12,13 @@ public class HeartTests : IClassFixture<TestWorld>
     public HeartTests(TestWorld world)
     {
         this.world = world;
-        world.Step(5);
+        world.RunFor(1f);   // the world's first castle tick makes the castle and its dungeon
+        Player.m_localPlayer.SetMaxHealth(1e7f);   // the summoned monsters may fight the player; the tests look at the world
+        Player.m_localPlayer.SetHealth(1e7f);
         world.Run("belbetra heart reset");
     }
 
+    private static readonly Vector3 ClimbFoot = new Vector3(0f, 0f, 4f);   // the climb line of colossus_steps.txt
     private static Player Me => Player.m_localPlayer;
     private static bool Key(string name) => ZoneSystem.instance.GetGlobalKey(name);
     private static int Count(string prefab) => ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetPrefab() == prefab.GetStableHashCode());
@@ -25,6 +27,8 @@ public class HeartTests : IClassFixture<TestWorld>
     private static int State(BelbetraAltarSocket altar) => altar.GetComponent<ZNetView>().GetZDO().GetInt("belbetra_altar_state");
     private static ZDOID Elite(BelbetraAltarSocket altar) => altar.GetComponent<ZNetView>().GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
 
+    private static void Remove(Component piece) => piece.GetComponent<ZNetView>().Destroy();
+
     private static void Kill(GameObject creature)
     {
         var hit = new HitData();
@@ -32,16 +36,16 @@ public class HeartTests : IClassFixture<TestWorld>
         creature.GetComponent<Character>().Damage(hit);
     }
 
-    private BelbetraAltarSocket PlaceAltar(string key)
+    // The piece a console line puts 3 m ahead of the player, who stands near the spawn.
+    private T PlaceAhead<T>(string line, string reply) where T : Component
     {
         Me.TeleportTo(GameBoot.SpawnPoint + new Vector3(0f, 1f, 3f), Quaternion.identity, true);
         world.Step(2);
-        Assert.StartsWith("BELBETRA: placed ", world.Run("belbetra altar " + key)[0]);
+        Assert.Equal(reply, world.Run(line)[0]);
         world.Step(2);
-        BelbetraAltarSocket altar = Object.FindObjectsByType<BelbetraAltarSocket>(FindObjectsSortMode.None)
-            .Where(a => a.Key == key).OrderBy(a => Vector3.Distance(a.transform.position, Me.transform.position)).First();
-        Assert.Equal(3f, Utils.DistanceXZ(altar.transform.position, Me.transform.position), 1);
-        return altar;
+        T piece = Object.FindObjectsByType<T>(FindObjectsSortMode.None).OrderBy(a => Vector3.Distance(a.transform.position, Me.transform.position)).First();
+        Assert.Equal(3f, Utils.DistanceXZ(piece.transform.position, Me.transform.position), 1);
+        return piece;
     }
 
     [Fact]
@@ -86,7 +90,7 @@ public class HeartTests : IClassFixture<TestWorld>
         Assert.True(Key("belbetra_colossus_awake"));
 
         // the beard carries the player from its foot to the top
-        Me.TeleportTo(colossus.transform.TransformPoint(BelbetraColossusFoot), Quaternion.identity, true);
+        Me.TeleportTo(colossus.transform.TransformPoint(ClimbFoot), Quaternion.identity, true);
         world.Step(2);
         Assert.True(beard.Interact(Me, false, false));
         world.RunFor(6.5f);
@@ -99,43 +103,40 @@ public class HeartTests : IClassFixture<TestWorld>
         Assert.Equal(0, colossus.GetComponent<ZNetView>().GetZDO().GetInt("belbetra_colossus_heart"));
     }
 
-    private static readonly Vector3 BelbetraColossusFoot = new Vector3(0f, 0f, 4f);   // the climb line of colossus_steps.txt
-
     [Theory]
     [InlineData("key", "BELBETRA_EmberforgeKey", "BELBETRA_Glodnir_Elite")]
     [InlineData("gem", "BELBETRA_EmeraldCrystal", "IT_Eitrskarn_Elite")]
     [InlineData("shield", "BELBETRA_FrostpeakAegis", "BELBETRA_Hrimvald_Elite")]
-    public void AltarTakesItsTokenSummonsItsEliteAndTheEliteDeathSetsTheBossKey(string key, string token, string elite)
+    public void DungeonAltarTakesItsTokenSummonsItsEliteAndTheEliteDeathSetsTheBossKey(string key, string token, string elite)
     {
-        BelbetraAltarSocket altar = PlaceAltar(key);
+        world.Run("belbetra goto heart");
+        world.RunFor(1f);
+        BelbetraAltarSocket altar = Object.FindObjectsByType<BelbetraAltarSocket>(FindObjectsSortMode.None).Single(a => a.Key == key);
         Give(token);
         Assert.True(altar.Interact(Me, false, false));
         Assert.Equal(0, Held(token));
         Assert.True(Key("belbetra_altar_" + key));
         Assert.Equal(1, State(altar));
 
+        // 6 s later its elite stands on the floor before it, linked to it
         world.RunFor(6.5f);
         Assert.Equal(2, State(altar));
         GameObject summoned = ZNetScene.instance.FindInstance(Elite(altar));
         Assert.StartsWith(elite, summoned.name);
-        Assert.True(Vector3.Distance(summoned.transform.position, altar.transform.position) < 6f);
+        Assert.Equal(altar.transform.position.y, summoned.transform.position.y, 0);
+        Assert.True(Utils.DistanceXZ(summoned.transform.position, altar.transform.position) < 10f);
 
         Kill(summoned);
         world.RunFor(5.5f);
         Assert.Equal(3, State(altar));
         Assert.True(Key("belbetra_boss_" + key));
         world.Run("belbetra heart reset");
-        Object.Destroy(altar.gameObject);
     }
 
     [Fact]
     public void StatueStartsAndStopsTheMusic()
     {
-        Assert.Equal("BELBETRA: placed Statue of True Love.", world.Run("belbetra statue")[0]);
-        world.Step(2);
-        BelbetraSentinels statue = Object.FindObjectsByType<BelbetraSentinels>(FindObjectsSortMode.None)
-            .OrderBy(s => Vector3.Distance(s.transform.position, Me.transform.position)).First();
-        Assert.Equal(3f, Utils.DistanceXZ(statue.transform.position, Me.transform.position), 1);
+        BelbetraSentinels statue = PlaceAhead<BelbetraSentinels>("belbetra statue", "BELBETRA: placed Statue of True Love.");
         Assert.True(statue.Interact(Me, false, false));
         world.RunFor(1.5f);
         Assert.True(statue.GetComponent<AudioSource>().isPlaying);
@@ -143,13 +144,13 @@ public class HeartTests : IClassFixture<TestWorld>
         world.RunFor(1f);
         Assert.False(statue.GetComponent<AudioSource>().isPlaying);
         Assert.Equal(0L, statue.GetComponent<ZNetView>().GetZDO().GetLong("belbetra_music_start"));
-        Object.Destroy(statue.gameObject);
+        Remove(statue);
     }
 
     [Fact]
     public void AltarRefusesWrongOrMissingTokensAndResolvesOnlyWhenItsOwnEliteDies()
     {
-        BelbetraAltarSocket altar = PlaceAltar("gem");
+        BelbetraAltarSocket altar = PlaceAhead<BelbetraAltarSocket>("belbetra altar gem", "BELBETRA: placed Altar of the Crystal.");
         Assert.False(altar.Interact(Me, false, false));
         ItemDrop.ItemData wrong = Give("BELBETRA_EmberforgeKey");
         Assert.True(altar.UseItem(Me, wrong));
@@ -174,8 +175,8 @@ public class HeartTests : IClassFixture<TestWorld>
         world.RunFor(5.5f);
         Assert.Equal(3, State(altar));
         Assert.True(Key("belbetra_boss_gem"));
-        Object.Destroy(other);
-        Object.Destroy(altar.gameObject);
+        Remove(other.GetComponent<Character>());
+        Remove(altar);
         foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().ToList()) Me.GetInventory().RemoveItem(item);
         world.Run("belbetra heart reset");
     }
@@ -194,6 +195,7 @@ public class HeartTests : IClassFixture<TestWorld>
         world.RunFor(2f);
         Assert.Equal(missing == null, Key("belbetra_heart_burst"));
         Assert.Equal(missing == null ? 0 : 1, Count("BELBETRA_Heart"));
+        foreach (ItemDrop left in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)) Remove(left);
         world.Run("belbetra heart reset");
     }
 }
