@@ -1022,6 +1022,9 @@ namespace ChildrenOfTheAncientHeart
             ZoneSystem.instance.RemoveGlobalKey("belbetra_dungeon");
             ZoneSystem.instance.RemoveGlobalKey("belbetra_dungeon_template_1");
             ZoneSystem.instance.RemoveGlobalKey(DungeonFrameKey);
+            // The mechanism went with the dungeon's objects, so its key goes too (mended: kept, a
+            // castle made again never got its mechanism).
+            ZoneSystem.instance.RemoveGlobalKey("belbetra_mechanism_placed");
             ClearSite();
             return "BELBETRA: castle removed (objects: " + removed + "). The ground goes back to what it was.";
         }

@@ -393,6 +393,8 @@ public static partial class GameContent
         {
             var container = go.AddComponent<Container>();
             container.m_name = "$piece_chest";
+            // The game's treasure chests roll their loot from a drop table.
+            if (kind == "chest") container.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = Made("Coins"), m_stackMin = 5, m_stackMax = 20, m_weight = 1f });
         }
         switch (kind)
         {

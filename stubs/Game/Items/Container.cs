@@ -65,6 +65,11 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged += OnContainerChanged;
+        // Told when its Destructible or WearNTear breaks.
+        WearNTear wear = GetComponent<WearNTear>();
+        if (wear != null) wear.m_onDestroyed += OnDestroyed;
+        Destructible destructible = GetComponent<Destructible>();
+        if (destructible != null) destructible.m_onDestroyed += OnDestroyed;
         CheckForChanges();
     }
 

@@ -8,6 +8,13 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
 
+    // An item in the world knows the registered prefab it was made from, not its own copy.
+    public void Awake()
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab != null) m_itemData.m_dropPrefab = prefab;
+    }
+
     public void SetStack(int stack) { m_itemData.m_stack = stack; }
 
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
