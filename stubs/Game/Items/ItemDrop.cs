@@ -8,7 +8,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
 
-    // An item in the world knows the registered prefab it was made from, not its own copy.
+    // A world copy's item points at its prefab, not at the copy (which would save and match as "X(Clone)").
     public void Awake()
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
