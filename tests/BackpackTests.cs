@@ -59,6 +59,14 @@ public class BackpackTests : IClassFixture<TestWorld>
         return shown.GetInventory();
     }
 
+    // What the pack's data holds of its rows.
+    private static Inventory Rows(ItemDrop.ItemData pack)
+    {
+        var rows = new Inventory("rows", null, 8, 1);
+        rows.Load(new ZPackage(pack.m_customData["belbetra_bp"]));
+        return rows;
+    }
+
     private static int Stack(Inventory inv, int x, int y) => inv.GetItemAt(x, y)?.m_stack ?? 0;
 
     [Fact]
@@ -88,6 +96,12 @@ public class BackpackTests : IClassFixture<TestWorld>
         world.Step(1);
         Assert.False(panel.Find("frame").gameObject.activeSelf);
         Assert.Equal(1, PlayerPrefs.GetInt("BELBETRA_BackpackDockHidden"));
+        InventoryGui.instance.Hide();
+        world.Step(20);
+        Dock();
+        world.Step(1);
+        Assert.True(panel.gameObject.activeSelf);
+        Assert.False(panel.Find("frame").gameObject.activeSelf);
         panel.Find("toggle").GetComponent<Button>().onClick.Invoke();
 
         // saving folds the added row into the pack; loading wears it again and unfolds it
@@ -103,17 +117,14 @@ public class BackpackTests : IClassFixture<TestWorld>
         Assert.Equal("Stone", Inv.GetItemAt(5, 4)?.m_dropPrefab.name);
         Assert.Equal(20, Stack(Dock(), 0, 0));
 
-        // only one pack at a time
+        // only one pack at a time: the worn one comes off and its row is emptied back into the grid
         Wear(1);
         Assert.False(loaded.m_equipped);
         Assert.Contains(GameOutput.HudMessages, l => l.Contains("One backpack at a time: Masterwork Backpack taken off"));
-
-        // taking it off folds the row back into the grid
-        P.UseItem(Inv, Inv.GetEquippedItems().Single(), true);
-        world.Step(2);
         Assert.Equal(4, Inv.GetHeight());
         Assert.Equal(10, Inv.CountItems("$item_stone"));
         Assert.True(Inv.GetAllItems().All(i => i.m_gridPos.y < 4));
+        P.UseItem(Inv, Inv.GetEquippedItems().Single(), true);
     }
 
     [Theory]
@@ -169,6 +180,18 @@ public class BackpackTests : IClassFixture<TestWorld>
         Assert.False(dock.AddItem(Item("BELBETRA_Backpack1", 1), new Vector2i(1, 1)));
         Assert.Equal(20, dock.GetAllItems().Sum(i => i.m_stack));
         Assert.Contains("belbetra_bpx", pack.m_customData.Keys);
+
+        // dragged from the grid: a whole stack over the cap stays in the hand, a split that fits goes in
+        InventoryGui gui = InventoryGui.instance;
+        ItemDrop.ItemData fine = Put("FineWood", 50, 4, 2);
+        gui.OnSelectedItem(gui.m_playerGrid, fine, fine.m_gridPos, InventoryGrid.Modifier.Select);
+        gui.OnSelectedItem(gui.m_containerGrid, null, new Vector2i(1, 0), InventoryGrid.Modifier.Select);
+        Assert.Same(fine, gui.m_dragItem);
+        gui.SetupDragItem(null, null, 0);
+        gui.OnSelectedItem(gui.m_playerGrid, fine, fine.m_gridPos, InventoryGrid.Modifier.Split);
+        gui.OnSelectedItem(gui.m_containerGrid, null, new Vector2i(1, 0), InventoryGrid.Modifier.Select);
+        Assert.Equal(25, Stack(dock, 1, 0));
+        Assert.Equal(25, fine.m_stack);
     }
 
     [Fact]
@@ -178,11 +201,11 @@ public class BackpackTests : IClassFixture<TestWorld>
         ItemDrop.ItemData pack = Wear(3);
         Put("Stone", 7, 6, 4);
         Put("Flint", 3, 0, 4);
+        Assert.Equal(7, Stack(Rows(pack), 6, 0));
 
-        // folded: the row lies in the pack's data, rows counted from 0
+        // the row is mirrored into the pack's data while worn, and folded there on saving, rows counted from 0
         P.Save(new ZPackage());
-        var rows = new Inventory("rows", null, 8, 1);
-        rows.Load(new ZPackage(pack.m_customData["belbetra_bp"]));
+        Inventory rows = Rows(pack);
         Assert.Equal(7, Stack(rows, 6, 0));
         Assert.Equal(3, Stack(rows, 0, 0));
         // unfolded again at once, in the same cells
