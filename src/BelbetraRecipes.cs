@@ -127,14 +127,14 @@ namespace ChildrenOfTheAncientHeart
 
         /// <summary>
         /// Safe to call again on a reinitialised ObjectDB; recipes already present are not added
-        /// twice.
+        /// twice, and those of an earlier world (their item gone) not at all.
         /// </summary>
         internal static void Register(ObjectDB db)
         {
             if (db == null || db.m_recipes == null || all.Count == 0) return;
             foreach (var recipe in all)
             {
-                if (recipe != null && !db.m_recipes.Contains(recipe)) db.m_recipes.Add(recipe);
+                if (recipe != null && recipe.m_item != null && !db.m_recipes.Contains(recipe)) db.m_recipes.Add(recipe);
             }
         }
 

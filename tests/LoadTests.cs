@@ -1,4 +1,4 @@
-// Job 1: the load, through BelbetraPlugin as the loader stand-in creates it.
+// Job 1: the load, through BelbetraPlugin as the loader stand-in creates it, and the hub's count once the world is in.
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -33,5 +33,13 @@ public class LoadTests : IClassFixture<TestWorld>
             Assert.Equal(7, new ConfigFile(file).Bind("Treasure", "CastleChests", 4, "").Value);
         }
         finally { File.WriteAllText(file, text); }
+
+        // the hub banner at the start, and 25 s after the world appears the content count, nothing missing
+        world.RunFor(26f);
+        Assert.Contains(TestWorld.Log, l => l.StartsWith("[Info:Gardemex]") && l.Contains("H Y P N O G O O G I C") && l.Contains("WORKING"));
+        string count = TestWorld.Log.Last(l => l.StartsWith("[Info:Gardemex]") && l.Contains("LOADED"));
+        foreach (string row in new[] { "Creatures", "Elites", "Structures", "Items", "Recipes" }) Assert.Matches(row + " ·+ (\\d+)/\\1\\n", count);
+        Assert.Contains("Recipes ··························· 11/11", count);
+        Assert.DoesNotContain(TestWorld.Log, l => l.Contains("missing or not loaded"));
     }
 }

@@ -33,8 +33,8 @@ public static class GameBoot
         GameContent.Build(scene, db);
 
         Make<ZNet>("_ZNet");                    // makes ZDOMan and ZRoutedRpc
+        db.gameObject.SetActive(true);          // ObjectDB.Awake first: the plug-in's scene registration adds to ObjectDB.instance
         scene.gameObject.SetActive(true);       // ZNetScene.Awake indexes the prefabs; the plug-in registers its own
-        db.gameObject.SetActive(true);          // ObjectDB.Awake; the plug-in adds its items and recipes
         ZoneSystem zones = Make<ZoneSystem>("_ZoneSystem");
         zones.GenerateLocationsIfNeeded();
         Make<Game>("_Game");
