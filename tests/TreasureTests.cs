@@ -1,4 +1,4 @@
-// Jobs 23-26: treasure chests, the key and gear clocks, loot and rumours, through the console and the game's own calls.
+// Jobs 23, 24 and 26: treasure chests, the key and gear clocks and rumours, through the console and the game's own calls (job 25: LootTests).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,7 +46,7 @@ public class TreasureTests : IClassFixture<TestWorld>
         Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c.name.StartsWith(prefab + "(Clone)"))
             .OrderBy(c => Vector3.Distance(c.transform.position, at)).FirstOrDefault();
 
-    private static HitData Hit(Character attacker, float blunt)
+    internal static HitData Hit(Character attacker, float blunt)
     {
         HitData hit = new HitData();
         hit.m_damage.m_blunt = blunt;
@@ -182,51 +182,6 @@ public class TreasureTests : IClassFixture<TestWorld>
         ZoneSystem.instance.RemoveGlobalKey("defeated_dragon");
     }
 
-    private static List<ItemDrop> DropsNear(Vector3 at, float range) =>
-        Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => Vector3.Distance(d.transform.position, at) < range).ToList();
-
-    private Vector3 Kill(string kind, string prefab)
-    {
-        world.Run("belbetra spawn " + kind);
-        world.Step(2);
-        Character creature = Object.FindObjectsByType<Character>(FindObjectsSortMode.None).First(c => c.name.StartsWith(prefab + "(Clone)"));
-        Vector3 at = creature.transform.position;
-        creature.SetHealth(1f);
-        creature.Damage(Hit(Player.m_localPlayer, 50f));
-        world.Step(2);
-        Assert.True(creature == null, prefab + " still lives");
-        return at;
-    }
-
-    [Fact]
-    public void LootPrintsTheTableAndCreaturesDropByIt()
-    {
-        List<string> table = world.Run("belbetra loot");
-        Assert.Contains("StoneMonsters = 100% Stone 3-6; 25% Obsidian 2-4; 15% Crystal 1-2   (BELBETRA_StoneSoldier, BELBETRA_StoneWarrior, BELBETRA_StonePikeman, BELBETRA_StoneStag, BELBETRA_StoneGreyling)", table);
-        Assert.Contains("   Stone: 100.0% of deaths, 3-6", table);
-        Assert.Contains(world.Run("belbetra loot 1000"), l => l.StartsWith("   Obsidian: ") && l.EndsWith("% of deaths, 2-4"));
-
-        Player player = Player.m_localPlayer;
-        player.TeleportTo(new Vector3(40f, 60f, 40f), Quaternion.identity, true);
-        world.RunFor(1f);
-        Vector3 at = Kill("soldier", "BELBETRA_StoneSoldier");
-        int stones = DropsNear(at, 3f).Where(d => d.name.StartsWith("Stone(Clone)")).Sum(d => d.m_itemData.m_stack);
-        Assert.InRange(stones, 3, 6);
-
-        at = Kill("renrarel", "BELBETRA_Renrarel");
-        List<ItemDrop> drops = DropsNear(at, 6f);
-        ItemDrop letter = Assert.Single(drops, d => d.name.StartsWith("BELBETRA_Letter"));
-        Assert.Single(drops, d => d.name.StartsWith("BELBETRA_RenrarelHeart"));
-
-        // reading the letter
-        Assert.True(letter.Interact(player, false, false));
-        player.UseItem(null, player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "BELBETRA_Letter"), true);
-        Assert.Equal(TextViewer.Style.Rune, TextViewer.instance.m_style);
-        Assert.Equal("Letter", TextViewer.instance.m_topic);
-        Assert.StartsWith("You fool! You came here seeking a reward.", TextViewer.instance.m_text);
-        player.GetInventory().RemoveItem("Letter", 1);
-    }
-
     [Fact]
     public void AskingForARumourPinsItOnTheMapAndClearForgetsIt()
     {
@@ -264,5 +219,99 @@ public class TreasureTests : IClassFixture<TestWorld>
         world.Run("belbetra treasure keys reset");
         Player.m_localPlayer.TeleportTo(Vector3.up * 50f, Quaternion.identity, true);
         world.RunFor(1f);
+    }
+
+    // ---- the rules the jobs rest on
+
+    private static string Clock(string key) => ZoneSystem.instance.GetGlobalKey(key, out string value) ? value : null;
+
+    // "min-max@chance": a missing max copies min, a missing or bad chance is 100; the amount keeps to
+    // the range (a min above max falls to max) and a max of 0 or a chance of 0 gives nothing.
+    [Theory]
+    [InlineData("5-30@100", 5, 30, 100f, 5, 30)]
+    [InlineData("7", 7, 7, 100f, 7, 7)]
+    [InlineData(" 1 - 3 @ 25% ", 1, 3, 25f, 0, 3)]
+    [InlineData("2-4@x", 2, 4, 100f, 2, 4)]
+    [InlineData("4-@50", 4, 4, 50f, 0, 4)]
+    [InlineData("6-3@100", 6, 3, 100f, 3, 3)]
+    [InlineData("0-0@0", 0, 0, 0f, 0, 0)]
+    [InlineData("2-4@0", 2, 4, 0f, 0, 0)]
+    [InlineData("abc", 0, 0, 100f, 0, 0)]
+    public void LootRollsReadMinMaxAtChance(string value, int min, int max, float chance, int lowest, int highest)
+    {
+        using (new Setting().Set("Treasure.Loot.wood", "Gold", value))
+        {
+            object roll = Call("BelbetraTreasure", "Get", "wood", "Gold");
+            Assert.Equal((min, max, chance), ((int)roll.GetType().GetField("Min").GetValue(roll), (int)roll.GetType().GetField("Max").GetValue(roll), (float)roll.GetType().GetField("Chance").GetValue(roll)));
+            int[] amounts = Enumerable.Range(0, 300).Select(_ => (int)Call("BelbetraTreasure", "Amount", roll)).ToArray();
+            Assert.Equal((lowest, highest), (amounts.Min(), amounts.Max()));
+        }
+    }
+
+    // The world's deck of chest kinds: every kind with a weight gets a place, the rest by weight, the
+    // deck has exactly as many as asked; bad or zero weights leave wood.
+    [Theory]
+    [InlineData("wood:55,cult:28,reliquary:13,ancient:4", 320, 175, 90, 42, 13)]
+    [InlineData("wood:1000,ancient:1", 10, 9, 0, 0, 1)]
+    [InlineData("wood:0,cult:0,reliquary:0,ancient:0", 5, 5, 0, 0, 0)]
+    [InlineData("gold:5,cult:-3,reliquary:x,ancient", 4, 4, 0, 0, 0)]
+    [InlineData(" CULT : 1 ", 3, 0, 3, 0, 0)]
+    public void TheKindDeckDealsEveryWeightedKind(string chances, int count, int wood, int cult, int reliquary, int ancient)
+    {
+        using (new Setting().Set("Treasure", "WorldChances", chances))
+        {
+            var deck = ((System.Collections.IEnumerable)Call("BelbetraTreasure", "Deck", count, new System.Random(7))).Cast<object>()
+                .Select(k => (string)k.GetType().GetField("Id").GetValue(k)).ToList();
+            Assert.Equal(count, deck.Count);
+            Assert.Equal((wood, cult, reliquary, ancient), (deck.Count(k => k == "wood"), deck.Count(k => k == "cult"), deck.Count(k => k == "reliquary"), deck.Count(k => k == "ancient")));
+        }
+    }
+
+    // The key clock "mask:lastDay:misses": cargo climbs its steps by the misses, land chests by their kind's
+    // chance once the boss gate is open; a found key sets its bit, the day and clears the misses.
+    [Theory]
+    [InlineData("Cargo", "0:0:0", false, "0:0:1")]
+    [InlineData("Cargo", "0:0:2", true, "[124]:1:0")]
+    [InlineData("Cargo", "7:0:0", false, "7:0:0")]
+    [InlineData("ancient", "0:0:0", true, "[124]:1:0")]
+    [InlineData("wood", "0:0:0", false, "0:0:0")]
+    [InlineData("ancient", "1:0:0", false, "1:0:0")]
+    [InlineData("ancient", "junk", true, "[124]:1:0")]
+    public void TheKeyClockCountsItsOddsInItsKey(string draw, string state, bool key, string after)
+    {
+        using (new Setting().Set("Treasure.Keys", "LandKeyChances", "wood:0,ancient:100").Set("Treasure.Keys", "CargoKeyChanceSteps", "0,0,100")
+            .Set("Treasure.Keys", "FirstKeyBoss", "").Set("Treasure.Keys", "NextKeyBoss", "defeated_bonemass"))
+        {
+            ZoneSystem.instance.SetGlobalKey("belbetra_keyclock " + state);
+            string given = (string)(draw == "Cargo" ? Call("BelbetraKeyClock", "Cargo") : Call("BelbetraKeyClock", "Land", draw, Heightmap.Biome.Mountain));
+            Assert.Equal(key, given != null);
+            if (key) Assert.Contains(given, AltarKeys);
+            Assert.Matches("^" + after + "$", Clock("belbetra_keyclock"));
+        }
+        world.Run("belbetra treasure keys reset");
+    }
+
+    // While keys are missing the dungeon's n-th chest without one holds one for certain; the gear clock
+    // "found:opened" reads the old "belbetra_partclock" too.
+    [Fact]
+    public void TheDungeonAndGearClocksKeepTheirCount()
+    {
+        using (new Setting().Set("Treasure.Keys", "LandKeyChances", "wood:0").Set("Treasure.Keys", "DungeonKeyEvery", 3))
+        {
+            world.Run("belbetra treasure keys reset");
+            Assert.Null(Call("BelbetraKeyClock", "Dungeon", "wood"));
+            Assert.Null(Call("BelbetraKeyClock", "Dungeon", "wood"));
+            Assert.Equal("2", Clock("belbetra_dungeon_keymiss"));
+            Assert.Contains((string)Call("BelbetraKeyClock", "Dungeon", "wood"), AltarKeys);
+            Assert.Equal("0", Clock("belbetra_dungeon_keymiss"));
+            Assert.True(ZoneSystem.instance.GetGlobalKey("belbetra_dungeon_key"));
+            Assert.Matches("^[124]:1:0$", Clock("belbetra_keyclock"));
+        }
+        world.Run("belbetra treasure keys reset");
+        ZoneSystem.instance.SetGlobalKey("belbetra_partclock 2:0");
+        Assert.StartsWith("Cogwheel: the world has found its first", world.Run("belbetra treasure keys")[1]);
+        ZoneSystem.instance.SetGlobalKey("belbetra_gearclock 0:4");
+        Assert.StartsWith("Cogwheel: not found yet; chests of the game opened in Swamp, Mountains, Plains, Mistlands: 4 ", world.Run("belbetra treasure keys")[1]);
+        world.Run("belbetra treasure keys reset");
     }
 }
