@@ -62,7 +62,8 @@ public class TreasureTests : IClassFixture<TestWorld>
     public void TreasureCommandsPlaceFillBuryGenerateAndClearChests()
     {
         Player player = Player.m_localPlayer;
-        // the world's chests were scattered once when it loaded
+        // the world's chests were scattered once when it loaded (the server's tick runs once a second)
+        for (int i = 0; i < 6 && !ZoneSystem.instance.GetGlobalKey("belbetra_treasure_gen"); i++) world.RunFor(0.5f);
         Assert.True(ZoneSystem.instance.GetGlobalKey("belbetra_treasure_gen"));
         Assert.StartsWith("BELBETRA treasure known here: ", world.Run("belbetra treasure")[0]);
 
