@@ -1126,7 +1126,7 @@ internal static class BelbetraTreasure
             ZoneSystem.instance.RemoveGlobalKey(key);
         }
         // Resetting castleDone lets the castle fill again after a clear.
-        castleDone = false;
+        castleDone = null;
         return n;
     }
 
@@ -1273,7 +1273,7 @@ internal static class BelbetraTreasure
         return "BELBETRA treasure: " + placed + " chests under the stairs of the dungeon" + (removed > 0 ? " (" + removed + " earlier ones removed)." : ".");
     }
 
-    private static bool castleDone;
+    private static ZDOMan castleDone;   // the world filled (mended: a bool kept the next world of the session from its chests)
 
     internal static int PlaceCastle()
     {
@@ -1301,7 +1301,7 @@ internal static class BelbetraTreasure
         {
             return;
         }
-        if (castleDone || ZoneSystem.instance.GetGlobalKey(CastleKey))
+        if (ReferenceEquals(castleDone, ZDOMan.instance) || ZoneSystem.instance.GetGlobalKey(CastleKey))
         {
             return;
         }
@@ -1333,7 +1333,7 @@ internal static class BelbetraTreasure
             }
 
             // castleDone guards the same session even before the global key comes back.
-            castleDone = true;
+            castleDone = ZDOMan.instance;
             ZoneSystem.instance.SetGlobalKey(CastleKey);
             BelbetraPlugin.Log.LogInfo("BELBETRA treasure: " + placed + " chests in the castle (made by the server).");
         }

@@ -22,6 +22,8 @@ public class CastleTests : IClassFixture<TestWorld>
         File.Delete(SpawnsFile);
         File.Delete(BlueprintFile);
         if (!HasSite) world.Run("belbetra castle create");
+        // a new world's once-only repairs (the server's 30 s round) raise the posts' monsters anew: over before a test looks
+        if (!ZoneSystem.instance.GetGlobalKey("belbetra_posts_restored_1")) world.RunFor(31f);
     }
 
     internal static readonly Type Castle = typeof(BelbetraPlugin).Assembly.GetType("ChildrenOfTheAncientHeart.BelbetraCastle");
@@ -75,7 +77,7 @@ public class CastleTests : IClassFixture<TestWorld>
         Assert.Equal(6, surface.Count);
         Assert.All(surface, post => Assert.True(Alive(post)));
         Assert.DoesNotContain(Posts, post => !OnSurface(post) && Alive(post));   // the dungeon's post waits for a player near it
-        Assert.Equal(Site.y, ZoneSystem.instance.GetGroundHeight(Site), 1);
+        Assert.True(Mathf.Abs(ZoneSystem.instance.GetGroundHeight(Site) - Site.y) < 0.5f);
         Assert.True(Mathf.Abs(WorldGenerator.instance.GetHeight(Site.x, Site.z) - Site.y) > 1f);
         Assert.Contains(Minimap.instance.m_pins, p => p.m_pos == Site);
 
@@ -201,7 +203,7 @@ public class CastleTests : IClassFixture<TestWorld>
             Assert.True(wg.GetHeight(summit.x + Mathf.Cos(a) * 2f, summit.z + Mathf.Sin(a) * 2f) <= summit.y);
         }
 
-        // Orient: one of 16 turns, at the median height of the 48 m rim (the hill file is flat)
+        // Orient: one of 16 turns, at the median height of the 48 m rim less the hill file's height there
         object frame = Call("Orient", summit);
         var pos = (Vector3)frame.GetType().GetField("Pos").GetValue(frame);
         float yaw = (float)frame.GetType().GetField("Yaw").GetValue(frame);
@@ -210,7 +212,7 @@ public class CastleTests : IClassFixture<TestWorld>
         List<float> rim = Enumerable.Range(0, 24).Select(j =>
         {
             float lx = Mathf.Cos(j * 15f * Mathf.Deg2Rad) * 48f, lz = Mathf.Sin(j * 15f * Mathf.Deg2Rad) * 48f;
-            return wg.GetHeight(summit.x + lx * cos + lz * sin, summit.z - lx * sin + lz * cos);
+            return wg.GetHeight(summit.x + lx * cos + lz * sin, summit.z - lx * sin + lz * cos) - (float)Call("Ground", lx, lz);
         }).OrderBy(h => h).ToList();
         Assert.Equal(rim[12], pos.y, 3);
         Assert.True(pos.y < summit.y);

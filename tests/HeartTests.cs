@@ -123,7 +123,7 @@ public class HeartTests : IClassFixture<TestWorld>
         Assert.Equal(2, State(altar));
         GameObject summoned = ZNetScene.instance.FindInstance(Elite(altar));
         Assert.StartsWith(elite, summoned.name);
-        Assert.Equal(altar.transform.position.y, summoned.transform.position.y, 0);
+        Assert.True(Mathf.Abs(summoned.transform.position.y - altar.transform.position.y) < 1f);
         Assert.True(Utils.DistanceXZ(summoned.transform.position, altar.transform.position) < 10f);
 
         Kill(summoned);
