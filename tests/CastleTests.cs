@@ -1,4 +1,4 @@
-// Jobs 16-17: the castle from the console as the game runs it, then the rules it rests on (site, files, protections, clean-up).
+// Jobs 16-18: the castle and its dungeon from the console as the game runs them, then the rules they rest on (site, files, protections, clean-up).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,10 +26,10 @@ public class CastleTests : IClassFixture<TestWorld>
         if (!ZoneSystem.instance.GetGlobalKey("belbetra_posts_restored_1")) world.RunFor(31f);
     }
 
-    internal static readonly Type Castle = typeof(BelbetraPlugin).Assembly.GetType("ChildrenOfTheAncientHeart.BelbetraCastle");
+    private static readonly Type Castle = typeof(BelbetraPlugin).Assembly.GetType("ChildrenOfTheAncientHeart.BelbetraCastle");
     private const BindingFlags Statics = BindingFlags.Static | BindingFlags.NonPublic;
-    internal static Vector3 Site => (Vector3)Castle.GetProperty("SitePos", Statics).GetValue(null);
-    internal static bool HasSite => (bool)Castle.GetField("HasSite", Statics).GetValue(null);
+    private static Vector3 Site => (Vector3)Castle.GetProperty("SitePos", Statics).GetValue(null);
+    private static bool HasSite => (bool)Castle.GetField("HasSite", Statics).GetValue(null);
     private static object Call(string method, params object[] args) => Castle.GetMethod(method, Statics).Invoke(null, args);
     private static string SpawnsFile => Path.Combine(BepInEx.Paths.ConfigPath, "belbetra-castle-spawns.txt");
     private static string BlueprintFile => Path.Combine(BepInEx.Paths.ConfigPath, "belbetra-castle.blueprint");
@@ -168,7 +168,12 @@ public class CastleTests : IClassFixture<TestWorld>
         Assert.StartsWith("BELBETRA: gates / boarded-up openings restored: 1 (standing: 0)", world.Run("belbetra castle gates")[0]);
         Assert.StartsWith("BELBETRA: gates / boarded-up openings restored: 0 (standing: 1)", world.Run("belbetra castle gates")[0]);
 
-        // inside: rooms, gate, environment, mist and growth
+        // the castle's gate grows its tendrils when a player comes near; inside: rooms, gate, environment, mist and growth
+        Player player = Player.m_localPlayer;
+        Transform castleGate = GameObject.Find("BELBETRA dungeon gate").transform;
+        player.TeleportTo(castleGate.position + castleGate.forward * 5f, Quaternion.identity, true);
+        world.RunFor(2f);
+        Assert.NotNull(GameObject.Find("BELBETRA growth castle gate"));
         Assert.Contains("To dungeon.", world.Run("belbetra goto dungeon"));
         world.RunFor(3f);
         Assert.Equal(8, Object.FindObjectsByType<DungeonGenerator>(FindObjectsSortMode.None).Single().transform.childCount);
@@ -179,7 +184,6 @@ public class CastleTests : IClassFixture<TestWorld>
         Assert.NotNull(GameObject.Find("BELBETRA dungeon exit"));
 
         // the entrance moved before the player; the exit portal once the colossus is awake
-        Player player = Player.m_localPlayer;
         Assert.Equal("BELBETRA: the way into the dungeon now stands in front of you.", world.Run("belbetra castle entrance")[0]);
         world.RunFor(1f);
         Assert.True(Utils.DistanceXZ(GameObject.Find("BELBETRA dungeon gate").transform.position, player.transform.position + player.transform.forward * 2.5f) < 2.2f);
