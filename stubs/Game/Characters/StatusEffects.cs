@@ -130,8 +130,22 @@ public class StatusEffect : ScriptableObject
         m_startEffectInstances = null;
     }
 
-    // Stand-in helper for the damage-over-time effects: a tick lands as plain damage, so it is not handed back to an effect.
-    protected void Tick(float damage)
+    // Stand-in helper for the damage-over-time effects: every interval (and at the end, with what is left) a tick
+    // lands as plain damage, so it is not handed back to an effect.
+    private float m_tickTimer;
+
+    protected void TickDamage(float dt, float interval, ref float left, float perHit)
+    {
+        m_tickTimer += dt;
+        bool last = IsDone();
+        if (m_tickTimer < interval && !last) return;
+        m_tickTimer -= interval;
+        float d = last ? left : Mathf.Min(perHit, left);
+        left -= d;
+        Tick(d);
+    }
+
+    private void Tick(float damage)
     {
         if (m_character == null || damage <= 0f) return;
         HitData hit = new HitData();
@@ -155,7 +169,6 @@ public class SE_Burning : StatusEffect
     public float m_damageInterval = 1f;
     private float m_fireDamageLeft;
     private float m_fireDamagePerHit;
-    private float m_timer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddFireDamage(float damage)
@@ -171,13 +184,7 @@ public class SE_Burning : StatusEffect
     public override void UpdateStatusEffect(float dt)
     {
         base.UpdateStatusEffect(dt);
-        m_timer += dt;
-        bool last = IsDone();
-        if (m_timer < m_damageInterval && !last) return;
-        m_timer -= m_damageInterval;
-        float d = last ? m_fireDamageLeft : Mathf.Min(m_fireDamagePerHit, m_fireDamageLeft);
-        m_fireDamageLeft -= d;
-        Tick(d);
+        TickDamage(dt, m_damageInterval, ref m_fireDamageLeft, m_fireDamagePerHit);
     }
 }
 
@@ -197,7 +204,6 @@ public class SE_Poison : StatusEffect
     public float m_damageInterval = 1f;
     private float m_damageLeft;
     private float m_damagePerHit;
-    private float m_timer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddDamage(float damage)
@@ -212,13 +218,7 @@ public class SE_Poison : StatusEffect
     public override void UpdateStatusEffect(float dt)
     {
         base.UpdateStatusEffect(dt);
-        m_timer += dt;
-        bool last = IsDone();
-        if (m_timer < m_damageInterval && !last) return;
-        m_timer -= m_damageInterval;
-        float d = last ? m_damageLeft : Mathf.Min(m_damagePerHit, m_damageLeft);
-        m_damageLeft -= d;
-        Tick(d);
+        TickDamage(dt, m_damageInterval, ref m_damageLeft, m_damagePerHit);
     }
 }
 
