@@ -457,8 +457,6 @@ namespace UnityEngine
         public bool enablePreprocessing { get; set; } = true;
         public float massScale { get; set; } = 1f;
         public float connectedMassScale { get; set; } = 1f;
-        public Vector3 currentForce => Vector3.zero;
-        public Vector3 currentTorque => Vector3.zero;
     }
     public class CharacterJoint : Joint
     {
