@@ -294,12 +294,14 @@ public class CastleTests : IClassFixture<TestWorld>
         Assert.DoesNotContain(Zdos, z => z.GetInt("belbetra_castle") == 1 || z.GetInt("belbetra_dungeon") == 1);
         Assert.Empty(Posts);
         Assert.Empty(Object.FindObjectsByType<BelbetraCastleSpawner>(FindObjectsSortMode.None));
-        foreach (string key in new[] { "belbetra_castle", "belbetra_dungeon", "belbetra_dungeon_template_1", "belbetra_dungeon_frame_1" })
+        foreach (string key in new[] { "belbetra_castle", "belbetra_dungeon", "belbetra_dungeon_template_1", "belbetra_dungeon_frame_1", "belbetra_treasure_dungeon4" })
             Assert.False(ZoneSystem.instance.GetGlobalKey(key), key);
         Assert.Equal(WorldGenerator.instance.GetHeight(site.x, site.z), ZoneSystem.instance.GetGroundHeight(site), 1);
         Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_pos == site);
         Assert.StartsWith("BELBETRA: this world has no castle.", world.Run("belbetra castle info")[0]);
         Assert.StartsWith("BELBETRA: this world has no castle.", world.Run("belbetra castle destroy")[0]);
-        world.Run("belbetra castle create");
+        // a castle made again gets its dungeon's chests anew
+        world.Run("belbetra world refresh");
+        Assert.Contains(Zdos, z => z.GetInt("belbetra_treasure") == 1 && z.GetInt("belbetra_dungeon") == 1);
     }
 }
