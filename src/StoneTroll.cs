@@ -410,23 +410,11 @@ internal static class StoneTroll
     /// </summary>
     private static Dictionary<Transform, Vector3> ApplyLayout(GameObject root)
     {
-        Dictionary<string, Transform> byName = new Dictionary<string, Transform>();
-        foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
-            if (!byName.ContainsKey(t.name)) byName[t.name] = t;
-
-        Dictionary<Transform, Vector3> bones = new Dictionary<Transform, Vector3>();
-        foreach (TrollPose.Bone b in TrollPose.Bones)
-        {
-            // Any TrollPose bone missing from the object throws an exception. For the ragdoll,
-            // that exception is caught above.
-            if (!byName.TryGetValue(b.Name, out Transform t))
-                throw new InvalidOperationException("Troll bone missing on " + root.name + ": " + b.Name);
-            // Rest is in root-local space. Setting the world position moves each bone and its
-            // children, so the order of TrollPose.Bones matters for nested bones.
-            t.position = root.transform.TransformPoint(b.Rest);
-            bones[t] = t.localPosition;
-        }
-        return bones;
+        // Any TrollPose bone missing from the object throws an exception. For the ragdoll, that
+        // exception is caught above. Apply also records the leg ratio and the vanilla positions
+        // read after it.
+        return BelbetraBoneLayout.Apply(root, TrollPose.Bones
+            .Select(b => new KeyValuePair<string, Vector3>(b.Name, b.Rest)));
     }
 }
 

@@ -301,6 +301,17 @@ public class CreatureTests : IClassFixture<TestWorld>
     }
 
     [Fact]
+    public void TheTrollsLegLayoutIsRecordedAndItsFeetArePlanted()
+    {
+        Fight.Fresh(world);
+        BelbetraBoneLayout layout = Fight.Spawn(world, "troll", 8f).GetComponent<BelbetraBoneLayout>();
+        Assert.InRange(layout.LegRatio, 0.5f, 2f);
+        Assert.True(layout.FootOld > 0f && layout.FootNew > 0f);
+        world.Step(2);
+        Assert.True((bool)typeof(BelbetraBoneLayout).GetField("legsKnown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(layout));
+    }
+
+    [Fact]
     public void ACreatureSpawnedAtAnotherLevelIsSetToLevel1()
     {
         Player player = Fight.Fresh(world);
