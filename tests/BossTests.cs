@@ -273,6 +273,15 @@ public class BossTests : IClassFixture<TestWorld>
         float hp = player.GetHealth();
         world.RunFor(2.01f);
         Assert.Equal(2f * perSecond, hp - player.GetHealth(), 2);
+        // to its end, with no larger last tick
+        float last = player.GetHealth(), most = 0f;
+        Assert.True(Fight.Until(world, () =>
+        {
+            most = Mathf.Max(most, last - player.GetHealth());
+            last = player.GetHealth();
+            return !player.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning);
+        }, 10f));
+        Assert.Equal(perSecond, most, 2);
         player.m_damageModifiers = default;
     }
 

@@ -130,8 +130,8 @@ public class StatusEffect : ScriptableObject
         m_startEffectInstances = null;
     }
 
-    // Stand-in helper for the damage-over-time effects: every interval (and at the end, with what is left) a tick
-    // lands as plain damage, so it is not handed back to an effect.
+    // Stand-in helper for the damage-over-time effects: every interval (and once at the end) a tick of at most the
+    // damage per hit lands as plain damage, so it is not handed back to an effect.
     private float m_tickTimer;
 
     protected void TickDamage(float dt, float interval, ref float left, float perHit)
@@ -140,7 +140,7 @@ public class StatusEffect : ScriptableObject
         bool last = IsDone();
         if (m_tickTimer < interval && !last) return;
         m_tickTimer -= interval;
-        float d = last ? left : Mathf.Min(perHit, left);
+        float d = Mathf.Min(perHit, left);
         left -= d;
         Tick(d);
     }
@@ -163,7 +163,7 @@ public class SE_Stats : StatusEffect
     public override void ModifySpeed(float baseSpeed, ref float speed) => speed += baseSpeed * m_speedModifier;
 }
 
-// Deals the fire handed to it in ticks of m_damageInterval over its time; the last tick takes what is left.
+// Deals the fire handed to it in ticks of m_damageInterval over its time.
 public class SE_Burning : StatusEffect
 {
     public float m_damageInterval = 1f;
