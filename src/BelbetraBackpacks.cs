@@ -2087,7 +2087,9 @@ namespace ChildrenOfTheAncientHeart
                         if (item.m_shared.m_name != requirement.m_resItem.m_itemData.m_shared.m_name) continue;
                         carried = new Dictionary<string, string>();
                         string data;
-                        if (item.m_customData != null && item.m_customData.TryGetValue(RowsKey, out data)) carried[RowsKey] = data;
+                        // The worn pack's rows live in the inventory, where they stay once the pack
+                        // is taken, so only its slots are carried.
+                        if (item != wornItem && item.m_customData != null && item.m_customData.TryGetValue(RowsKey, out data)) carried[RowsKey] = data;
                         if (item.m_customData != null && item.m_customData.TryGetValue(ExtrasKey, out data)) carried[ExtrasKey] = data;
                         return;
                     }

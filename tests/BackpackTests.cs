@@ -275,6 +275,35 @@ public class BackpackTests : IClassFixture<TestWorld>
         Assert.True(Dock().AddItem(Item("SurtlingCore", 2), new Vector2i(2, 0)));
         P.UseItem(Inv, old, true);
         world.Step(2);
+        CraftMasterwork();
+        Assert.False(Inv.ContainsItem(old));
+        Wear(4);
+        Assert.Equal(2, Stack(Dock(), 2, 0));
+    }
+
+    [Fact]
+    public void UpgradeCraftedFromTheWornPackNeitherLosesNorDoublesItsRows()
+    {
+        Fresh();
+        Wear(3);
+        Put("Flint", 30, 0, 4);
+        CraftMasterwork();
+        world.Step(20);
+        // the taken pack's row is emptied into the grid, and the upgrade brings no copy of it
+        Assert.Equal(4, Inv.GetHeight());
+        Assert.Equal(30, Inv.CountItems("$item_flint"));
+        Wear(4);
+        Assert.Equal(30, Inv.CountItems("$item_flint"));
+        var saved = new ZPackage();
+        P.Save(saved);
+        P.Load(new ZPackage(saved.GetArray()));
+        world.Step(2);
+        Assert.Equal(30, Inv.CountItems("$item_flint"));
+    }
+
+    // The Masterwork Backpack crafted at a workbench from the Superior Backpack in the inventory.
+    private static void CraftMasterwork()
+    {
         GameObject bench = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), P.transform.position, Quaternion.identity);
         bench.GetComponent<CraftingStation>().m_level = 5;
         try
@@ -283,10 +312,7 @@ public class BackpackTests : IClassFixture<TestWorld>
                 Inv.AddItem(ObjectDB.instance.GetItemPrefab(name), count);
             InventoryGui.instance.m_craftRecipe = ObjectDB.instance.m_recipes.First(r => r.m_item.name == "BELBETRA_Backpack4");
             InventoryGui.instance.DoCrafting(P);
-            Assert.False(Inv.ContainsItem(old));
-            Wear(4);
-            Assert.Equal(2, Stack(Dock(), 2, 0));
         }
-        finally { Object.Destroy(bench); }
+        finally { ZNetScene.instance.Destroy(bench); }
     }
 }
