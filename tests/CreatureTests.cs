@@ -198,6 +198,20 @@ public class CreatureTests : IClassFixture<TestWorld>
     }
 
     [Fact]
+    public void WarriorsDonorSwingStrikesThePlayerOnce()
+    {
+        Player player = Fight.Fresh(world);
+        Humanoid warrior = Fight.Spawn(world, "warrior", 2.5f, true);
+        float hp = player.GetHealth();
+        Fight.Attack(warrior, "_auto", player);
+        world.Step(1);
+        Assert.True(warrior.GetComponent<BelbetraDonorRig>().DonorObject.activeSelf);
+        // the donor's clip event lands the swing, once (its 99)
+        Assert.True(Fight.Until(world, () => !warrior.InAttack(), 2f));
+        Assert.Equal(99f, hp - player.GetHealth(), 2);
+    }
+
+    [Fact]
     public void PikemanHopsBackFromAClosePlayerAndChainsHisCombo()
     {
         Player player = Fight.Fresh(world);

@@ -3,6 +3,7 @@
 // over one second of frame time (scaled by speed), then the animator returns to the default state.
 // IsTag: the plug-in asks IsTag("attack") to learn whether an attack animation (always reached by a trigger) is running,
 // so every state entered by a trigger, Play or CrossFade other than the default carries the tag "attack"; the default state has none.
+// Clip events: the clips carry none; instead a state entered by a trigger calls stateEvent once, half way through its run.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,6 +77,9 @@ namespace UnityEngine
         string m_state = DefaultState;
         float m_time;
         string m_next; float m_fade, m_fadeTime;
+        bool m_eventDue;
+        // Stand-in extra: where a clip event would fire; the game stand-in sets it.
+        public static Action<Animator> stateEvent;
         public float speed { get; set; } = 1f;
         public AnimatorCullingMode cullingMode { get; set; }
         public bool applyRootMotion { get; set; }
@@ -141,7 +145,7 @@ namespace UnityEngine
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Fade(stateName, fixedTransitionDuration);
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Fade(NameOf(stateHashName), fixedTransitionDuration);
         static string Short(string n) { if (n == null) return null; int i = n.LastIndexOf('.'); return i >= 0 && n.StartsWith("Base Layer.") ? n.Substring(i + 1) : n; }
-        void Enter(string state, float t) { if (state == null) return; m_state = Short(state); m_time = t; m_next = null; }
+        void Enter(string state, float t) { if (state == null) return; m_state = Short(state); m_time = t; m_next = null; m_eventDue = false; }
         void Fade(string state, float duration)
         {
             if (state == null) return;
@@ -164,7 +168,7 @@ namespace UnityEngine
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
         public void Rebind()
         {
-            m_state = DefaultState; m_time = 0f; m_next = null; m_triggers.Clear();
+            m_state = DefaultState; m_time = 0f; m_next = null; m_eventDue = false; m_triggers.Clear();
             foreach (var p in m_params)
             {
                 int h = StringToHash(p.name);
@@ -182,14 +186,15 @@ namespace UnityEngine
                 int h = m_triggers.Keys.First();
                 m_triggers.Remove(h);
                 string n = NameOf(h);
-                if (n != null) Enter(n, 0f);
+                if (n != null) { Enter(n, 0f); m_eventDue = m_state != DefaultState; }
             }
             if (m_next != null)
             {
                 m_fade += dt * speed;
-                if (m_fade >= m_fadeTime) { m_state = m_next; m_time = 0f; m_next = null; }
+                if (m_fade >= m_fadeTime) { m_state = m_next; m_time = 0f; m_next = null; m_eventDue = false; }
             }
             m_time += dt * speed;
+            if (m_eventDue && m_time >= 0.5f) { m_eventDue = false; stateEvent?.Invoke(this); }
             if (m_state != DefaultState && m_time >= 1f) { m_state = DefaultState; m_time = 0f; }
         }
         internal static void UpdateAll(float dt)

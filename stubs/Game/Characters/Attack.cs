@@ -8,8 +8,7 @@ public class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area }
 
-    // Stand-in timing: the clip's trigger event and its end, in seconds at animation speed 1.
-    public const float TriggerTime = 0.5f;
+    // Stand-in timing: the attack's end, in seconds at animation speed 1 (its trigger event comes from the animator).
     public const float Duration = 1.5f;
 
     public AttackType m_attackType;
@@ -45,7 +44,6 @@ public class Attack
     public int m_currentAttackChainLevel;
     public int m_nextAttackChainLevel;
     internal float m_time;
-    internal bool m_eventSent;
     internal bool m_triggered;
 
     public Attack Clone() => (Attack)MemberwiseClone();

@@ -184,8 +184,8 @@ public partial class Humanoid : Character
 
     public override bool InAttack() => m_currentAttack != null;
 
-    // The engine's clips carry no events, so the attack's trigger event is raised once, part way through it,
-    // on the animator's event receiver (or straight on the character when there is none).
+    // The attack's trigger event comes from its animation state, half way through it, on the receivers of the animator
+    // that plays it (GameBoot sets Animator.stateEvent); the attack ends after its duration.
     private void UpdateAttack(float dt)
     {
         Attack attack = m_currentAttack;
@@ -196,14 +196,7 @@ public partial class Humanoid : Character
             return;
         }
         attack.m_time += dt * (m_zanim != null ? m_zanim.GetSpeed() : 1f);
-        if (!attack.m_eventSent && attack.m_time >= Attack.TriggerTime)
-        {
-            attack.m_eventSent = true;
-            CharacterAnimEvent animEvent = GetComponentInChildren<CharacterAnimEvent>();
-            if (animEvent != null) animEvent.OnAttackTrigger();
-            else OnAttackTrigger();
-        }
-        if (m_currentAttack == attack && attack.m_time >= Attack.Duration) EndAttack();
+        if (attack.m_time >= Attack.Duration) EndAttack();
     }
 
     private void EndAttack()

@@ -26,6 +26,8 @@ public static class GameBoot
         foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>()) if (go != null && go.transform.parent == null) s_before.Add(go);
 
         WorldGenerator.Initialize(WorldSeed);
+        // The placeholder clips carry no events: an attack state raises the game's attack trigger event half way through it.
+        Animator.stateEvent = a => a.gameObject.SendMessage("OnAttackTrigger", SendMessageOptions.DontRequireReceiver);
         Make<EnvMan>("_EnvMan");
         Make<DungeonDB>("_DungeonDB");
         ZNetScene scene = Make<ZNetScene>("_NetScene", false);
