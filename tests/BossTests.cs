@@ -182,6 +182,41 @@ public class BossTests : IClassFixture<TestWorld>
         Assert.Equal(60f, hp - player.GetHealth(), 2);
     }
 
+    [Fact]
+    public void EitrskarnsAttacksBackToBackEachRunTheirMoveAndHisSpeedComesBack()
+    {
+        Player player = Fight.Fresh(world);
+        Humanoid eitrskarn = Fight.Spawn(world, "eitrskarn", 6f, true);
+        ZDO zdo = eitrskarn.GetComponent<ZNetView>().GetZDO();
+        Animator animator = eitrskarn.GetComponentInChildren<Animator>();
+        // from 6 m only his leap is ready
+        Fight.Item(eitrskarn, "_StonefallSlam").m_lastAttackTime = Time.time;
+        Fight.Item(eitrskarn, "_EarthenFissure").m_lastAttackTime = Time.time;
+        Fight.Item(eitrskarn, "_CorruptedLeapStrike").m_lastAttackTime = Time.time - 10f;
+        Fight.Attack(eitrskarn, "_StaffStrike", player);
+        eitrskarn.GetComponent<MonsterAI>().enabled = true;
+
+        // the AI follows the strike with the leap a frame after it ends, and the leap coils and jumps
+        Assert.True(Fight.Until(world, () => !eitrskarn.InAttack(), 2f));
+        world.Step(1);
+        Assert.True(eitrskarn.InAttack());
+        Assert.EndsWith("_CorruptedLeapStrike", eitrskarn.GetCurrentWeapon().m_dropPrefab.name);
+        Assert.True(Fight.Until(world, () => zdo.GetInt("IT_Eitrskarn_windup") == 1, 0.1f));
+        Assert.True(Fight.Until(world, () => !eitrskarn.IsOnGround(), 1f));
+
+        // and the staff strike straight after the leap runs at his own speed again and lands
+        Assert.True(Fight.Until(world, () => !eitrskarn.InAttack(), 3f));
+        Fight.Cure(player);
+        float hp = player.GetHealth();
+        world.Step(1);
+        Assert.True(eitrskarn.InAttack());
+        Assert.EndsWith("_StaffStrike", eitrskarn.GetCurrentWeapon().m_dropPrefab.name);
+        world.Step(1);
+        Assert.Equal(1f, animator.speed);
+        Assert.True(Fight.Until(world, () => !eitrskarn.InAttack(), 2f));
+        Assert.Equal(60f, hp - player.GetHealth(), 2);
+    }
+
     // ---- job 13: Renrarel
 
     [Fact]

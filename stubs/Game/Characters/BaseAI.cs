@@ -209,7 +209,8 @@ public class MonsterAI : BaseAI
             MoveTo(dt, target.transform.position, 1.5f, true);
             return true;
         }
-        if (humanoid.InAttack())
+        // The frame an attack ended still counts as in it: the next one starts a frame later at the earliest.
+        if (humanoid.InAttack() || humanoid.m_lastAttackEndFrame == Time.frameCount)
         {
             StopMoving();
             m_character.SetLookDir(flat);

@@ -32,6 +32,7 @@ public partial class Humanoid : Character
     public Attack m_currentAttack;
     public Attack m_previousAttack;
     protected float m_lastAttackEnd = -1000f;
+    internal int m_lastAttackEndFrame = -1;
 
     protected override void Awake()
     {
@@ -204,6 +205,7 @@ public partial class Humanoid : Character
         m_previousAttack = m_currentAttack;
         m_currentAttack = null;
         m_lastAttackEnd = Time.time;
+        m_lastAttackEndFrame = Time.frameCount;
     }
 
     public override void OnAttackTrigger()
