@@ -32,6 +32,7 @@ public partial class Humanoid : Character
     public Attack m_currentAttack;
     public Attack m_previousAttack;
     protected float m_lastAttackEnd = -1000f;
+    internal int m_lastAttackEndFrame = -1;
 
     protected override void Awake()
     {
@@ -184,8 +185,8 @@ public partial class Humanoid : Character
 
     public override bool InAttack() => m_currentAttack != null;
 
-    // The engine's clips carry no events, so the attack's trigger event is raised once, part way through it,
-    // on the animator's event receiver (or straight on the character when there is none).
+    // The attack's trigger event comes from its animation state, half way through it, on the receivers of the animator
+    // that plays it (GameBoot sets Animator.stateEvent); the attack ends after its duration.
     private void UpdateAttack(float dt)
     {
         Attack attack = m_currentAttack;
@@ -196,14 +197,7 @@ public partial class Humanoid : Character
             return;
         }
         attack.m_time += dt * (m_zanim != null ? m_zanim.GetSpeed() : 1f);
-        if (!attack.m_eventSent && attack.m_time >= Attack.TriggerTime)
-        {
-            attack.m_eventSent = true;
-            CharacterAnimEvent animEvent = GetComponentInChildren<CharacterAnimEvent>();
-            if (animEvent != null) animEvent.OnAttackTrigger();
-            else OnAttackTrigger();
-        }
-        if (m_currentAttack == attack && attack.m_time >= Attack.Duration) EndAttack();
+        if (attack.m_time >= Attack.Duration) EndAttack();
     }
 
     private void EndAttack()
@@ -211,6 +205,7 @@ public partial class Humanoid : Character
         m_previousAttack = m_currentAttack;
         m_currentAttack = null;
         m_lastAttackEnd = Time.time;
+        m_lastAttackEndFrame = Time.frameCount;
     }
 
     public override void OnAttackTrigger()
