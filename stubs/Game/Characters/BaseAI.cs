@@ -210,7 +210,7 @@ public class MonsterAI : BaseAI
             return true;
         }
         // The frame an attack ended still counts as in it: the next one starts a frame later at the earliest.
-        if (humanoid.InAttack() || humanoid.m_lastAttackEndFrame == Time.frameCount)
+        if (humanoid.InAttack() || humanoid.m_lastAttackEnd == Time.time)
         {
             StopMoving();
             m_character.SetLookDir(flat);

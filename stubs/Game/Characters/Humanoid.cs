@@ -31,8 +31,7 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData m_utilityItem;
     public Attack m_currentAttack;
     public Attack m_previousAttack;
-    protected float m_lastAttackEnd = -1000f;
-    internal int m_lastAttackEndFrame = -1;
+    protected internal float m_lastAttackEnd = -1000f;
 
     protected override void Awake()
     {
@@ -205,7 +204,6 @@ public partial class Humanoid : Character
         m_previousAttack = m_currentAttack;
         m_currentAttack = null;
         m_lastAttackEnd = Time.time;
-        m_lastAttackEndFrame = Time.frameCount;
     }
 
     public override void OnAttackTrigger()
