@@ -150,7 +150,7 @@ namespace ChildrenOfTheAncientHeart
             if (!legsKnown)
             {
                 var hips = new List<Transform>(); var hv = new List<Vector3>();
-                for (int i = 0; i < Bones.Length; i++)
+                for (int i = 0; i < Bones.Length && i < Vanilla.Length; i++)
                     if (Bones[i] != null && Bones[i].name.EndsWith("UpLeg"))
                     { hips.Add(Bones[i]); hv.Add(Vanilla[i]); }
                 hipJoints = hips.ToArray(); hipVanilla = hv.ToArray();
