@@ -1245,7 +1245,12 @@ namespace ChildrenOfTheAncientHeart
                 // to spawn a new one.
                 ZDOID id = z.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
                 ZDO monster = id.IsNone() ? null : ZDOMan.instance.GetZDO(id);
-                if (monster != null) { ZDOMan.instance.DestroyZDO(monster); removed++; }
+                if (monster != null)
+                {
+                    monster.SetOwner(ZDOMan.GetSessionID());
+                    ZDOMan.instance.DestroyZDO(monster);
+                    removed++;
+                }
                 z.Set(ForceHash, 1);
                 moved++;
             }

@@ -155,7 +155,9 @@ namespace ChildrenOfTheAncientHeart
                     }
                     else
                     {
-                        // The monster is not loaded here, so its ZDO is destroyed directly.
+                        // The monster is not loaded here, so its ZDO is owned and destroyed
+                        // directly.
+                        old.SetOwner(ZDOMan.GetSessionID());
                         ZDOMan.instance.DestroyZDO(old);
                     }
                 }
