@@ -123,7 +123,7 @@ namespace ChildrenOfTheAncientHeart
                         look.transform.localScale = fit;
                         // This cancels the mesh's bounds centre so the rock sits centred on the
                         // block, then sinks it by 26% of the block height.
-                        look.transform.localPosition = -Vector3.Scale(bounds.center, fit) + Vector3.down * size.y * 0.26f;
+                        look.transform.localPosition = -(look.transform.localRotation * Vector3.Scale(bounds.center, fit)) + Vector3.down * size.y * 0.26f;
                         look.AddComponent<MeshFilter>().sharedMesh = rockMesh;
                         look.AddComponent<MeshRenderer>().sharedMaterials = rockMaterials;
                     }
