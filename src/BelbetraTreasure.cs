@@ -1151,7 +1151,7 @@ internal static class BelbetraTreasure
         try
         {
             if (ZNet.instance.IsServer() && ZoneSystem.instance.LocationsGenerated && WorldGenerator.instance is not null
-                && !ZoneSystem.instance.GetGlobalKey(GeneratedKey) && ZNetScene.instance.GetPrefab(Kinds[0].Prefab) != null)
+                && !ZoneSystem.instance.GetGlobalKey(GeneratedKey) && Kinds.All(k => ZNetScene.instance.GetPrefab(k.Prefab) != null))
             {
                 BelbetraPlugin.Log.LogInfo(Generate());
             }
@@ -1301,7 +1301,8 @@ internal static class BelbetraTreasure
         {
             return;
         }
-        if (ReferenceEquals(castleDone, ZDOMan.instance) || ZoneSystem.instance.GetGlobalKey(CastleKey))
+        if (ReferenceEquals(castleDone, ZDOMan.instance) || ZoneSystem.instance.GetGlobalKey(CastleKey)
+            || !Kinds.All(k => ZNetScene.instance.GetPrefab(k.Prefab) != null))
         {
             return;
         }
