@@ -92,8 +92,11 @@ public class CastleTests : IClassFixture<TestWorld>
         Assert.Contains(GameOutput.HudMessages, m => m.Contains("The Cultists of the Ancient Heart are gathering their strength..."));
         Assert.True(ZoneSystem.instance.GetGlobalKey("belbetra_castle_lastwave"));
 
-        // respawn raises them again
+        // respawn raises them again, also in place of a monster another peer simulates
+        ZDO foreign = ZDOMan.instance.GetZDO(surface[1].GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned));
+        foreign.SetOwner(ZDOMan.GetSessionID() + 1);
         Assert.Contains(world.Run("belbetra castle respawn"), l => l.StartsWith("BELBETRA: posts: 7"));
+        Assert.Null(ZDOMan.instance.GetZDO(foreign.m_uid));
         world.Run("belbetra castle tp");
         world.RunFor(5f);
         Assert.All(Posts.Where(OnSurface), post => Assert.True(Alive(post)));

@@ -115,6 +115,14 @@ public class TreasureTests : IClassFixture<TestWorld>
         Assert.Matches("^[1-9][0-9]* chests and crates removed\\.$", world.Run("belbetra treasure clear")[0]);
         Assert.DoesNotContain(ZDOMan.instance.m_objectsByID.Values, z => z.GetInt(flag) == 1);
         Assert.False(ZoneSystem.instance.GetGlobalKey("belbetra_treasure_gen"));
+        // the server's tick waits while a chest kind is not registered, and makes no chest meanwhile
+        int cultHash = "BELBETRA_Chest_Cult".GetStableHashCode();
+        GameObject cultPrefab = ZNetScene.instance.m_namedPrefabs[cultHash];
+        ZNetScene.instance.m_namedPrefabs.Remove(cultHash);
+        world.RunFor(32f);
+        ZNetScene.instance.m_namedPrefabs[cultHash] = cultPrefab;
+        Assert.DoesNotContain(ZDOMan.instance.m_objectsByID.Values, z => z.GetInt(flag) == 1);
+        Assert.False(ZoneSystem.instance.GetGlobalKey("belbetra_treasure_gen"));
         Assert.Contains("buried chests (", world.Run("belbetra treasure generate")[0]);
         Assert.True(ZoneSystem.instance.GetGlobalKey("belbetra_treasure_gen"));
         Assert.True(ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetInt(flag) == 1) > 100);
