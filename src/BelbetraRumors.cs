@@ -164,8 +164,7 @@ internal static class BelbetraRumors
 			int prefab = zdo.GetPrefab();
 			bool cargo = BelbetraTreasure.IsCargo(prefab);
 			// With a chest search, cargo and the plain wood chests (kind 0) are skipped, so only
-			// the kinds 2 to 4 that the marks and their labels know are told (mended: the test ran
-			// the other way round, so only wood chests were told, labelled as ancient, and dropped).
+			// the kinds 2 to 4 that the marks and their labels know are told.
 			if (cargoOnly ? !cargo : (cargo || ChestKind(prefab) < 2))
 			{
 				continue;

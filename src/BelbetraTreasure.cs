@@ -1273,7 +1273,7 @@ internal static class BelbetraTreasure
         return "BELBETRA treasure: " + placed + " chests under the stairs of the dungeon" + (removed > 0 ? " (" + removed + " earlier ones removed)." : ".");
     }
 
-    private static ZDOMan castleDone;   // the world filled (mended: a bool kept the next world of the session from its chests)
+    private static ZDOMan castleDone;   // the world filled, so the next world of the session gets its chests too
 
     internal static int PlaceCastle()
     {
