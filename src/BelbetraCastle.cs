@@ -1378,6 +1378,7 @@ namespace ChildrenOfTheAncientHeart
             foreach (ZDO z in BelbetraHeartChamber.AllZdos().Where(z => z.GetPrefab() == torch).ToList())
             {
                 if (Utils.DistanceXZ(z.GetPosition(), frame.Pos) > 150f) continue;
+                z.SetOwner(ZDOMan.GetSessionID());
                 ZDOMan.instance.DestroyZDO(z);
                 removed++;
             }

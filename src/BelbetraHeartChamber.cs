@@ -490,6 +490,7 @@ namespace ChildrenOfTheAncientHeart
             // changes the dictionary that AllZdos enumerates.
             foreach (ZDO z in AllZdos().Where(z => z.GetPrefab() == colossusHash || z.GetPrefab() == heartHash).ToList())
             {
+                z.SetOwner(ZDOMan.GetSessionID());
                 ZDOMan.instance.DestroyZDO(z);
                 ++removed;
             }
