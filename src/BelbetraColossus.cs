@@ -30,7 +30,7 @@ namespace ChildrenOfTheAncientHeart
             // Each step holds a local position, then a yaw in degrees and a box size.
             var steps = new List<KeyValuePair<Vector3, KeyValuePair<float, Vector3>>>();
             Vector3 beard = Vector3.zero, beardSize = Vector3.zero;
-            var stepHas = new List<bool>();
+            var stepIsStone = new List<bool>();
             using (var file = new StreamReader(StoneSoldier.Resource("colossus_steps.txt")))
             {
                 string line;
@@ -48,7 +48,7 @@ namespace ChildrenOfTheAncientHeart
                             new Vector3(n[0], n[1], n[2]), new KeyValuePair<float, Vector3>(n[3], new Vector3(n[4], n[5], n[6]))));
                         // An optional eighth value above 0.5 marks the step as a visible stone.
                         // Unmarked steps are bare colliders.
-                        stepHas.Add(n.Length > 7 && n[7] > 0.5f);
+                        stepIsStone.Add(n.Length > 7 && n[7] > 0.5f);
                     }
                     else if (f[0] == "socket")
                     {
@@ -96,8 +96,8 @@ namespace ChildrenOfTheAncientHeart
             int made = 0, stones = 0;
             foreach (var step in steps)
             {
-                // stepHas is filled alongside steps, so the same index pairs a step with its flag.
-                var heart = stepHas[made++];
+                // stepIsStone is filled alongside steps, so the same index pairs a step with its flag.
+                var isStone = stepIsStone[made++];
                 var block = new GameObject("stone " + (made - 1));
                 block.transform.SetParent(stoneRoot.transform, false);
                 block.transform.localPosition = step.Key;
@@ -105,7 +105,7 @@ namespace ChildrenOfTheAncientHeart
                 if (solid >= 0) block.layer = solid;
                 Vector3 size = step.Value.Value;
                 block.AddComponent<BoxCollider>().size = size;
-                if (heart)
+                if (isStone)
                 {
                     stones++;
                     var look = new GameObject("look");
