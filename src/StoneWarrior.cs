@@ -37,13 +37,13 @@ namespace ChildrenOfTheAncientHeart
             // Clones live under the Soldier's hidden storage object.
             var store = StoneSoldier.storage ?? throw new InvalidOperationException("BELBETRA storage missing (Soldier must register first).");
             var owned = StoneSoldier.owned;
-            var jh = jotun.GetComponent<Humanoid>();
+            var jotunHumanoid = jotun.GetComponent<Humanoid>();
 
-            var drop = seeker.GetComponent<Character>();
-            var dh = seeker.GetComponent<Humanoid>();
+            var seekerCharacter = seeker.GetComponent<Character>();
+            var seekerHumanoid = seeker.GetComponent<Humanoid>();
             // Every item with "2HAxe" in its name from Jotun's random sets; Find takes the first
             // whose name ends in the suffix and throws if there is none.
-            var natives = jh.m_randomSets.SelectMany(s => s.m_items)
+            var natives = jotunHumanoid.m_randomSets.SelectMany(s => s.m_items)
                 .Where(i => i != null && i.name.Contains("2HAxe")).ToList();
             GameObject Find(List<GameObject> list, string suffix) =>
                 list.FirstOrDefault(i => i.name.EndsWith(suffix))
@@ -53,14 +53,14 @@ namespace ChildrenOfTheAncientHeart
             var emptyMesh = new Mesh { name = "BELBETRA empty" };
             owned.Add(emptyMesh);
             var data = StoneSoldier.MeshData.Read("warrior5_body.bin");
-            StoneSoldier.AverageHit(dh.m_defaultItems.Where(i => i != null && !StoneSoldier.IsTaunt(i)));
+            StoneSoldier.AverageHit(seekerHumanoid.m_defaultItems.Where(i => i != null && !StoneSoldier.IsTaunt(i)));
 
-            float baseHit = 100f, seek = 350f;
+            float baseHit = 100f, health = 350f;
             var sb = new StringBuilder();
             sb.AppendLine("Stone Warrior (base JotunWarrior, level reference SeekerBrute)");
             sb.AppendLine("Faction " + StoneSoldier.CultistFaction(scene) + " (Fenring Cultist)");
-            sb.AppendLine("HP " + seek.ToString("0") + ", base hit " + baseHit.ToString("0.0"));
-            var groundslam = dh.m_defaultItems.FirstOrDefault(i =>
+            sb.AppendLine("HP " + health.ToString("0") + ", base hit " + baseHit.ToString("0.0"));
+            var groundslam = seekerHumanoid.m_defaultItems.FirstOrDefault(i =>
                 i != null && i.name.ToLowerInvariant().Contains("groundslam"));
             var slamFx = groundslam != null
                 ? groundslam.GetComponent<ItemDrop>().m_itemData.m_shared : null;
@@ -154,7 +154,7 @@ namespace ChildrenOfTheAncientHeart
             // These are added before RegisterItems runs at the end, so the axes are included.
             StoneSoldier.itemPrefabs.AddRange(list);
 
-            var jotunDeath = ((Character)jh).m_deathEffects.m_effectPrefabs.Select(e => e.m_prefab)
+            var jotunDeath = ((Character)jotunHumanoid).m_deathEffects.m_effectPrefabs.Select(e => e.m_prefab)
                 .FirstOrDefault(p => p != null && p.GetComponent<Ragdoll>() != null);
             GameObject primaryRagdoll = null;
 
@@ -168,14 +168,14 @@ namespace ChildrenOfTheAncientHeart
                 rag.m_dropItems = true;
             }
 
-            var go2 = UnityEngine.Object.Instantiate(jotun, store.transform, false);
-            go2.name = PrefabName;
-            var humanoid = go2.GetComponent<Humanoid>();
+            var prefab = UnityEngine.Object.Instantiate(jotun, store.transform, false);
+            prefab.name = PrefabName;
+            var humanoid = prefab.GetComponent<Humanoid>();
             ((Character)humanoid).m_name = "Stone Warrior";
             ((Character)humanoid).m_faction = StoneSoldier.CultistFaction(scene);
-            ((Character)humanoid).m_health = seek;
-            ((Character)humanoid).m_damageModifiers = drop.m_damageModifiers;
-            ((Character)humanoid).m_staggerDamageFactor = drop.m_staggerDamageFactor;
+            ((Character)humanoid).m_health = health;
+            ((Character)humanoid).m_damageModifiers = seekerCharacter.m_damageModifiers;
+            ((Character)humanoid).m_staggerDamageFactor = seekerCharacter.m_staggerDamageFactor;
             ((Character)humanoid).m_defeatSetGlobalKey = "";
             ((Character)humanoid).m_tolerateFire = true;
             // Only our axes: one item set, no other default or random gear.
@@ -186,30 +186,30 @@ namespace ChildrenOfTheAncientHeart
             humanoid.m_randomItems = new Humanoid.RandomItem[0];
             humanoid.m_randomSets = new[] { new Humanoid.ItemSet { m_name = "Stone Axe", m_items = list.ToArray() } };
             // Hit effects, alert effects and idle sound are taken from the Stone Golem.
-            var gcharacter = golem != null ? golem.GetComponent<Character>() : null;
-            if (gcharacter != null) ((Character)humanoid).m_hitEffects = gcharacter.m_hitEffects;
-            var ggai = golem != null ? golem.GetComponent<BaseAI>() : null;
-            var wai = go2.GetComponent<BaseAI>();
-            if (ggai != null && wai != null)
+            var golemCharacter = golem != null ? golem.GetComponent<Character>() : null;
+            if (golemCharacter != null) ((Character)humanoid).m_hitEffects = golemCharacter.m_hitEffects;
+            var golemAi = golem != null ? golem.GetComponent<BaseAI>() : null;
+            var warriorAi = prefab.GetComponent<BaseAI>();
+            if (golemAi != null && warriorAi != null)
             {
-                wai.m_alertedEffects = ggai.m_alertedEffects;
-                wai.m_idleSound = ggai.m_idleSound;
+                warriorAi.m_alertedEffects = golemAi.m_alertedEffects;
+                warriorAi.m_idleSound = golemAi.m_idleSound;
             }
             ((Character)humanoid).m_deathEffects = StoneSoldier.BuildDeathEffects(null, primaryRagdoll);
-            var drops = go2.GetComponent<CharacterDrop>();
+            var drops = prefab.GetComponent<CharacterDrop>();
             if (drops != null) { drops.m_drops.Clear(); if (stone != null) drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = stone, m_amountMin = 8, m_amountMax = 12, m_chance = 1f }); }
             // Level effects and LOD groups are removed before the skin is applied, so only the new
             // skinned mesh remains.
-            foreach (var level in go2.GetComponentsInChildren<LevelEffects>(true)) UnityEngine.Object.DestroyImmediate(level);
-            foreach (var group in go2.GetComponentsInChildren<LODGroup>(true)) UnityEngine.Object.DestroyImmediate(group);
-            StoneSoldier.ApplySkin(go2, data, material, owned, null, null);
-            foreach (var animator in go2.GetComponentsInChildren<Animator>(true))
+            foreach (var level in prefab.GetComponentsInChildren<LevelEffects>(true)) UnityEngine.Object.DestroyImmediate(level);
+            foreach (var group in prefab.GetComponentsInChildren<LODGroup>(true)) UnityEngine.Object.DestroyImmediate(group);
+            StoneSoldier.ApplySkin(prefab, data, material, owned, null, null);
+            foreach (var animator in prefab.GetComponentsInChildren<Animator>(true))
                 animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
 
             // A rig failure is only logged; the creature is registered regardless.
             try
             {
-                BelbetraDonorRig.Build(go2, scene);
+                BelbetraDonorRig.Build(prefab, scene);
             }
             catch (Exception e)
             {
@@ -217,16 +217,16 @@ namespace ChildrenOfTheAncientHeart
             }
 
             // The combo name matches the exec attack item created above.
-            go2.AddComponent<BelbetraComboDriver>().ComboName = ComboItemName;
-            go2.AddComponent<BelbetraCreature>();
-            go2.AddComponent<BelbetraPoise>();
-            BelbetraHeadForward.Add(go2);
+            prefab.AddComponent<BelbetraComboDriver>().ComboName = ComboItemName;
+            prefab.AddComponent<BelbetraCreature>();
+            prefab.AddComponent<BelbetraPoise>();
+            BelbetraHeadForward.Add(prefab);
 
             // Items and the ragdoll are registered before the creature that refers to them, and
             // ObjectDB last.
             foreach (var it in list) StoneSoldier.RegisterScene(scene, it);
             if (primaryRagdoll != null) StoneSoldier.RegisterScene(scene, primaryRagdoll);
-            StoneSoldier.RegisterScene(scene, go2);
+            StoneSoldier.RegisterScene(scene, prefab);
             StoneSoldier.RegisterItems(ObjectDB.instance);
             report = sb.ToString().TrimEnd();
             BelbetraPlugin.Log.LogInfo(report);
