@@ -154,7 +154,7 @@ namespace ChildrenOfTheAncientHeart
             // These are added before RegisterItems runs at the end, so the axes are included.
             StoneSoldier.itemPrefabs.AddRange(list);
 
-            var jotunDeath = ((Character)jotunHumanoid).m_deathEffects.m_effectPrefabs.Select(e => e.m_prefab)
+            var jotunDeath = jotunHumanoid.m_deathEffects.m_effectPrefabs.Select(e => e.m_prefab)
                 .FirstOrDefault(p => p != null && p.GetComponent<Ragdoll>() != null);
             GameObject primaryRagdoll = null;
 
@@ -171,13 +171,13 @@ namespace ChildrenOfTheAncientHeart
             var prefab = UnityEngine.Object.Instantiate(jotun, store.transform, false);
             prefab.name = PrefabName;
             var humanoid = prefab.GetComponent<Humanoid>();
-            ((Character)humanoid).m_name = "Stone Warrior";
-            ((Character)humanoid).m_faction = StoneSoldier.CultistFaction(scene);
-            ((Character)humanoid).m_health = health;
-            ((Character)humanoid).m_damageModifiers = seekerCharacter.m_damageModifiers;
-            ((Character)humanoid).m_staggerDamageFactor = seekerCharacter.m_staggerDamageFactor;
-            ((Character)humanoid).m_defeatSetGlobalKey = "";
-            ((Character)humanoid).m_tolerateFire = true;
+            humanoid.m_name = "Stone Warrior";
+            humanoid.m_faction = StoneSoldier.CultistFaction(scene);
+            humanoid.m_health = health;
+            humanoid.m_damageModifiers = seekerCharacter.m_damageModifiers;
+            humanoid.m_staggerDamageFactor = seekerCharacter.m_staggerDamageFactor;
+            humanoid.m_defeatSetGlobalKey = "";
+            humanoid.m_tolerateFire = true;
             // Only our axes: one item set, no other default or random gear.
             humanoid.m_defaultItems = new GameObject[0];
             humanoid.m_randomWeapon = new GameObject[0];
@@ -187,7 +187,7 @@ namespace ChildrenOfTheAncientHeart
             humanoid.m_randomSets = new[] { new Humanoid.ItemSet { m_name = "Stone Axe", m_items = list.ToArray() } };
             // Hit effects, alert effects and idle sound are taken from the Stone Golem.
             var golemCharacter = golem != null ? golem.GetComponent<Character>() : null;
-            if (golemCharacter != null) ((Character)humanoid).m_hitEffects = golemCharacter.m_hitEffects;
+            if (golemCharacter != null) humanoid.m_hitEffects = golemCharacter.m_hitEffects;
             var golemAi = golem != null ? golem.GetComponent<BaseAI>() : null;
             var warriorAi = prefab.GetComponent<BaseAI>();
             if (golemAi != null && warriorAi != null)
@@ -195,7 +195,7 @@ namespace ChildrenOfTheAncientHeart
                 warriorAi.m_alertedEffects = golemAi.m_alertedEffects;
                 warriorAi.m_idleSound = golemAi.m_idleSound;
             }
-            ((Character)humanoid).m_deathEffects = StoneSoldier.BuildDeathEffects(null, primaryRagdoll);
+            humanoid.m_deathEffects = StoneSoldier.BuildDeathEffects(null, primaryRagdoll);
             var drops = prefab.GetComponent<CharacterDrop>();
             if (drops != null) { drops.m_drops.Clear(); if (stone != null) drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = stone, m_amountMin = 8, m_amountMax = 12, m_chance = 1f }); }
             // Level effects and LOD groups are removed before the skin is applied, so only the new
