@@ -157,8 +157,8 @@ namespace ChildrenOfTheAncientHeart
             foreach (Transform bone in prefab.GetComponentsInChildren<Transform>(true)) if (!references.ContainsKey(bone.name)) references[bone.name] = bone;
 
             BelbetraGreylingBehaviour feign = prefab.AddComponent<BelbetraGreylingBehaviour>();
-            var stones = GreylingPose.Bones;
-            int count = stones.Length;
+            var poseBones = GreylingPose.Bones;
+            int count = poseBones.Length;
             feign.Bones = new Transform[count];
             feign.LocalPos = new Vector3[count];
             feign.Lengths = new float[count];
@@ -167,14 +167,14 @@ namespace ChildrenOfTheAncientHeart
             for (int i = 0; i < count; i++)
             {
                 Transform bone;
-                if (!references.TryGetValue(stones[i].Name, out bone)) throw new InvalidOperationException("Greyling bone missing: " + stones[i].Name);
+                if (!references.TryGetValue(poseBones[i].Name, out bone)) throw new InvalidOperationException("Greyling bone missing: " + poseBones[i].Name);
                 // Scaled before recording, so LocalPos holds the lengthened position that
                 // BelbetraBoneLengths restores each frame.
-                bone.localPosition *= stones[i].Length;
+                bone.localPosition *= poseBones[i].Length;
                 feign.Bones[i] = bone;
                 feign.LocalPos[i] = bone.localPosition;
-                feign.Lengths[i] = stones[i].Length;
-                feign.Stone[i] = stones[i].Stone;
+                feign.Lengths[i] = poseBones[i].Length;
+                feign.Stone[i] = poseBones[i].Stone;
             }
             Quaternion toLocal = Quaternion.Inverse(prefab.transform.rotation);
             // Rest is stored relative to the prefab's own rotation, so LateUpdate can re-apply it
@@ -199,10 +199,10 @@ namespace ChildrenOfTheAncientHeart
             prefab.AddComponent<BelbetraCreature>();
             foreach (GameObject weapon in weapons) StoneSoldier.RegisterScene(scene, weapon);
 
-            GameObject stoned = StoneSoldier.BuildRagdoll(scene, greyling, prefab, PrefabName + "_Ragdoll", body, material, visual.name, 1.1f, stones.Select(b => new KeyValuePair<string, float>(b.Name, b.Length)));
+            GameObject ragdoll = StoneSoldier.BuildRagdoll(scene, greyling, prefab, PrefabName + "_Ragdoll", body, material, visual.name, 1.1f, poseBones.Select(b => new KeyValuePair<string, float>(b.Name, b.Length)));
             // Death effects are rebuilt a second time, now with the stone ragdoll the first call
             // did not have.
-            humanoid.m_deathEffects = StoneSoldier.BuildDeathEffects(humanoid.m_deathEffects, stoned);
+            humanoid.m_deathEffects = StoneSoldier.BuildDeathEffects(humanoid.m_deathEffects, ragdoll);
 
             StoneSoldier.RegisterScene(scene, prefab);
             StoneSoldier.RegisterItems(ObjectDB.instance);
