@@ -88,7 +88,7 @@ namespace ChildrenOfTheAncientHeart
 
             StringBuilder text = new StringBuilder();
             text.AppendLine(
-                "Stone Greyling (base Greyling x" + 1.1f.ToString() +
+                "Stone Greyling (base Greyling x" + GreylingPose.RigScale.ToString() +
                 ", level reference Seeker)");
             text.AppendLine("Faction " + humanoid.m_faction.ToString() + " (Fenring Cultist)");
             // The numbers here mirror the constants in BelbetraGreylingBehaviour and must be kept in
@@ -150,7 +150,7 @@ namespace ChildrenOfTheAncientHeart
 
             Animator animator = prefab.GetComponentInChildren<Animator>(true) ?? throw new InvalidOperationException("Greyling Animator missing.");
             Transform visual = animator.transform;
-            visual.localScale *= 1.1f;
+            visual.localScale *= GreylingPose.RigScale;
 
             Dictionary<string, Transform> references = new Dictionary<string, Transform>();
             // The first bone of each name wins, should names repeat in the hierarchy.
@@ -182,7 +182,7 @@ namespace ChildrenOfTheAncientHeart
             for (int i = 0; i < count; i++) feign.Rest[i] = toLocal * feign.Bones[i].rotation;
             feign.Visual = visual;
             feign.VisualPos = visual.localPosition;
-            feign.Drop = 0.3f;
+            feign.Drop = GreylingPose.StoneDrop;
             feign.RushItem = "BELBETRA_StoneGreyling_rush";
             feign.QuickItem = "BELBETRA_StoneGreyling_quick";
             StoneSoldier.ApplySkin(prefab, body, material, owned, null, null);
@@ -191,15 +191,15 @@ namespace ChildrenOfTheAncientHeart
             CapsuleCollider capsule = prefab.GetComponent<CapsuleCollider>();
             if (capsule != null)
             {
-                capsule.radius *= 1.1f;
-                capsule.height *= 1.1f;
+                capsule.radius *= GreylingPose.RigScale;
+                capsule.height *= GreylingPose.RigScale;
                 // Centre recomputed so the enlarged capsule still rests its base at the feet.
                 capsule.center = new Vector3(0f, capsule.height * 0.5f, 0f);
             }
             prefab.AddComponent<BelbetraCreature>();
             foreach (GameObject weapon in weapons) StoneSoldier.RegisterScene(scene, weapon);
 
-            GameObject ragdoll = StoneSoldier.BuildRagdoll(scene, greyling, prefab, PrefabName + "_Ragdoll", body, material, visual.name, 1.1f, poseBones.Select(b => new KeyValuePair<string, float>(b.Name, b.Length)));
+            GameObject ragdoll = StoneSoldier.BuildRagdoll(scene, greyling, prefab, PrefabName + "_Ragdoll", body, material, visual.name, GreylingPose.RigScale, poseBones.Select(b => new KeyValuePair<string, float>(b.Name, b.Length)));
             // Death effects are rebuilt a second time, now with the stone ragdoll the first call
             // did not have.
             humanoid.m_deathEffects = StoneSoldier.BuildDeathEffects(humanoid.m_deathEffects, ragdoll);
