@@ -44,33 +44,33 @@ namespace ChildrenOfTheAncientHeart {
             // The seal is re-checked at most twice a second rather than every frame.
             if (Time.time < next) { return; }
             next = Time.time + 0.5f;
-            var key = true;
+            var unsealed = true;
             // Cleared on each check so Interact never shows a reason that no longer applies.
-            shut = "";
+            sealReason = "";
             if (toArena) {
-                var keys = ZoneSystem.instance;
+                var zone = ZoneSystem.instance;
                 var mech = BelbetraMechanism.Nearest(transform.position, MechanismRange);
                 // Checks run in order and stop at the first unmet one, so the player sees only the
                 // earliest missing step; a portal with no mechanism in range skips the last check.
-                if (keys == null || !keys.GetGlobalKey("belbetra_colossus_awake")) {
-                    key = false;
-                    shut = "The colossus has no heart.";
-                } else if (!BelbetraHeartChamber.Kinds.All(k => keys.GetGlobalKey(BelbetraHeartChamber.BossGlobalKey(k.Key)))) {
-                    key = false;
-                    shut = "The three guardians of the altars still live.";
+                if (zone == null || !zone.GetGlobalKey("belbetra_colossus_awake")) {
+                    unsealed = false;
+                    sealReason = "The colossus has no heart.";
+                } else if (!BelbetraHeartChamber.Kinds.All(k => zone.GetGlobalKey(BelbetraHeartChamber.BossGlobalKey(k.Key)))) {
+                    unsealed = false;
+                    sealReason = "The three guardians of the altars still live.";
                 } else if (mech != null && !mech.IsWorking) {
-                    key = false;
-                    shut = "The portal is dead. Something old must turn before it wakes.";
+                    unsealed = false;
+                    sealReason = "The portal is dead. Something old must turn before it wakes.";
                 }
             }
             // Visuals change only on the first check or when the open state flips, so a steady
             // portal does no work.
-            if (known && key == open) { return; }
+            if (known && unsealed == open) { return; }
             // The first check sets the look silently, so a portal that loads already open shows no
             // spawn effect or sound.
-            var woke = !known;
+            var firstCheck = !known;
             known = true;
-            open = key;
+            open = unsealed;
             if (dead != null) { dead.SetActive(!open); }
             if (thorn != null) { thorn.Lit = open; }
             if (open) {
@@ -82,7 +82,7 @@ namespace ChildrenOfTheAncientHeart {
                     BelbetraPlugin.Log.LogWarning("BELBETRA portal: portal_wood/_target_found_red not found, the open portal is invisible.");
                 }
                 // Only a portal that opens after it has been seen plays the spawn flash and sound.
-                if (!woke) {
+                if (!firstCheck) {
                     BelbetraHeartChamber.Fx("vfx_spawn", transform.position + Vector3.up * 1.4f, false, 1.5f);
                     BelbetraHeartChamber.Fx("sfx_spawn", transform.position + Vector3.up * 1.4f, false, 1f);
                 }
@@ -92,7 +92,7 @@ namespace ChildrenOfTheAncientHeart {
                 foreach (var a in swirl.GetComponentsInChildren<AudioSource>(true)) { a.Stop(); }
                 // A swirl removed on the first check goes at once; one closed during play gets
                 // three seconds to fade and fall quiet.
-                Destroy(swirl, woke ? 0f : 3f);
+                Destroy(swirl, firstCheck ? 0f : 3f);
                 swirl = null;
             }
         }
@@ -141,7 +141,7 @@ namespace ChildrenOfTheAncientHeart {
             if (hold || user == null) { return false; }
             if (!open) {
                 // An empty reason falls back to the generic sealed message.
-                user.Message(MessageHud.MessageType.Center, shut.Length > 0 ? shut : "The portal is sealed.");
+                user.Message(MessageHud.MessageType.Center, sealReason.Length > 0 ? sealReason : "The portal is sealed.");
                 return true;
             }
             var player = user as Player;
@@ -155,7 +155,7 @@ namespace ChildrenOfTheAncientHeart {
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 
         private bool toArena = true;
-        private string shut = "";
+        private string sealReason = "";
     }
 
     /// Turns the gate core about its local z axis at Speed degrees a second.
