@@ -32,15 +32,15 @@ internal static class RenrarelHitBoxes
         var scale = hull.transform.lossyScale;
         // Dividing by the inherited Y scale undoes it; the floor of 1e-4 avoids dividing by zero
         // on a collapsed bone.
-        var width = Mathf.Max(1e-4f, Mathf.Abs(scale.y));
+        var lengthScale = Mathf.Max(1e-4f, Mathf.Abs(scale.y));
         // The radius is scaled by the larger of the two cross axes, so it is unscaled by that.
-        var girth = Mathf.Max(1e-4f, Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z)));
+        var crossScale = Mathf.Max(1e-4f, Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z)));
         var capsule = hull.AddComponent<CapsuleCollider>();
         // Direction 1 is the local Y axis, which the rotation above aligned with the limb.
         capsule.direction = 1;
-        capsule.radius = radius / girth;
+        capsule.radius = radius / crossScale;
         // Height includes both end caps: a 4-unit limb with radius 0.5 gives height 5 before
         // unscaling.
-        capsule.height = (length + radius * 2f) / width;
+        capsule.height = (length + radius * 2f) / lengthScale;
     }
 }
