@@ -43,15 +43,15 @@ internal static class BelbetraItems
         model.AddComponent<MeshFilter>().sharedMesh = BelbetraAssets.Sheet();
         // This copy of the material gets its own texture, so the shared material is left
         // unchanged. The normal map is removed so the atlas bump does not apply to the icon.
-        Material heart = new(BelbetraAssets.Material()) { name = "BELBETRA contract", mainTexture = icon.texture };
-        if (heart.HasProperty("_BumpMap"))
+        Material contractMaterial = new(BelbetraAssets.Material()) { name = "BELBETRA contract", mainTexture = icon.texture };
+        if (contractMaterial.HasProperty("_BumpMap"))
         {
-            heart.SetTexture("_BumpMap", null);
-            heart.DisableKeyword("_NORMALMAP");
+            contractMaterial.SetTexture("_BumpMap", null);
+            contractMaterial.DisableKeyword("_NORMALMAP");
         }
 
-        StoneSoldier.owned.Add(heart);
-        model.AddComponent<MeshRenderer>().sharedMaterial = heart;
+        StoneSoldier.owned.Add(contractMaterial);
+        model.AddComponent<MeshRenderer>().sharedMaterial = contractMaterial;
         ItemDrop drop = prefab.GetComponent<ItemDrop>();
         ItemDrop flint = body.GetComponent<ItemDrop>();
         drop.m_itemData = flint.m_itemData.Clone();
