@@ -343,10 +343,10 @@ namespace ChildrenOfTheAncientHeart
             if (active != shown)
             {
                 /* Leaving the wind-up hands the synced speed back to the animator. */
-                float mark = nview.GetZDO().GetFloat(SpeedKey, 1f);
-                if (shown == 1 && animator != null && mark >= 0f)
+                float syncedSpeed = nview.GetZDO().GetFloat(SpeedKey, 1f);
+                if (shown == 1 && animator != null && syncedSpeed >= 0f)
                 {
-                    animator.speed = active == 0 ? 1f : mark;
+                    animator.speed = active == 0 ? 1f : syncedSpeed;
                 }
                 if (active == 2 && shown != 2)
                 {
@@ -382,13 +382,13 @@ namespace ChildrenOfTheAncientHeart
                 return;
             }
             // The landing adds up to 85 percent of a crouch.
-            float cw = Mathf.Max(crouch, land * 0.85f);
-            if (cw < 0.01f && air < 0.01f)
+            float crouchWeight = Mathf.Max(crouch, land * 0.85f);
+            if (crouchWeight < 0.01f && air < 0.01f)
             {
                 MeasureStand();
                 return;
             }
-            Apply(cw, air);
+            Apply(crouchWeight, air);
         }
 
         /* The rest height of the feet over the creature's origin, smoothed while it stands on the ground and is
@@ -415,7 +415,7 @@ namespace ChildrenOfTheAncientHeart
             restFoot = restFoot < 0f ? foot : Mathf.Lerp(restFoot, foot, 0.05f);
         }
 
-        private void Apply(float cw, float aw)
+        private void Apply(float crouchWeight, float airWeight)
         {
             Vector3 forward = transform.forward;
             Vector3 right = transform.right;
@@ -434,9 +434,9 @@ namespace ChildrenOfTheAncientHeart
             leg /= legs.Length;
 
             // A full crouch drops the pelvis by 30 percent of the leg length.
-            rig.Pelvis.position -= Vector3.up * (leg * 0.30f * cw);
+            rig.Pelvis.position -= Vector3.up * (leg * 0.30f * crouchWeight);
 
-            float roll = 16f * cw + 6f * aw;
+            float roll = 16f * crouchWeight + 6f * airWeight;
             for (int i = 0; i < rig.Spine.Length; i++)
             {
                 Transform child = i + 1 < rig.Spine.Length ? rig.Spine[i + 1] : rig.Head;
@@ -446,7 +446,7 @@ namespace ChildrenOfTheAncientHeart
 
             foreach (BelbetraRigMap.Arm arm in rig.Arms)
             {
-                BelbetraPose.Tip(arm.Upper, arm.Fore, -20f * cw, forward, right);
+                BelbetraPose.Tip(arm.Upper, arm.Fore, -20f * crouchWeight, forward, right);
             }
 
             // Before any standing reading exists, the floor is guessed at 10 percent of the leg
@@ -456,18 +456,18 @@ namespace ChildrenOfTheAncientHeart
             {
                 // Crouching pulls each foot straight down to the floor, keeping its horizontal
                 // place.
-                Vector3 want = Vector3.Lerp(measured[i], new Vector3(measured[i].x, ground, measured[i].z), cw);
-                if (aw > 0f)
+                Vector3 want = Vector3.Lerp(measured[i], new Vector3(measured[i].x, ground, measured[i].z), crouchWeight);
+                if (airWeight > 0f)
                 {
                     /* Tucked: lifted under the hip and a little forward. */
                     Vector3 want2 = legs[i].Thigh.position - Vector3.up * (leg * 0.6f) + forward * (leg * 0.2f);
-                    want = Vector3.Lerp(want, want2, aw);
+                    want = Vector3.Lerp(want, want2, airWeight);
                 }
                 if (BelbetraPose.Solve(legs[i], want, forward))
                 {
                     // Feet keep most of the animated rotation on the ground; in flight they follow
                     // the leg.
-                    legs[i].Foot.rotation = Quaternion.Slerp(legs[i].Foot.rotation, vanilla[i], 0.75f * (1f - aw));
+                    legs[i].Foot.rotation = Quaternion.Slerp(legs[i].Foot.rotation, vanilla[i], 0.75f * (1f - airWeight));
                 }
             }
         }
