@@ -63,12 +63,12 @@ namespace ChildrenOfTheAncientHeart
             // Non-owners return before counting, so only the owner's tries use up the limit of 40.
             if (++snapTries > 40) return;
             int mask = UnityEngine.LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
-            UnityEngine.Vector3 c = transform.position + UnityEngine.Vector3.up * 0.9f;
+            UnityEngine.Vector3 rayStart = transform.position + UnityEngine.Vector3.up * 0.9f;
             float best = float.MaxValue;
             bool found = false;
             // The ray starts 0.9 m above the pillar's base and reaches 2.4 m down, so it finds
             // floor from 0.9 m above to 1.5 m below the base.
-            foreach (UnityEngine.RaycastHit h in UnityEngine.Physics.RaycastAll(c, UnityEngine.Vector3.down, 2.4f, mask, UnityEngine.QueryTriggerInteraction.Ignore))
+            foreach (UnityEngine.RaycastHit h in UnityEngine.Physics.RaycastAll(rayStart, UnityEngine.Vector3.down, 2.4f, mask, UnityEngine.QueryTriggerInteraction.Ignore))
             {
                 // Hits on the pillar's own colliders are skipped, or the pillar would count as its
                 // own floor.
@@ -188,11 +188,11 @@ namespace ChildrenOfTheAncientHeart
                 return;
             }
             Vector3 pt = SummonPoint();
-            GameObject e = UnityEngine.Object.Instantiate<GameObject>(prefab, pt, Quaternion.LookRotation(-transform.forward));
-            ZNetView ezn = e.GetComponent<ZNetView>();
-            if ((UnityEngine.Object)ezn != (UnityEngine.Object)null && ezn.GetZDO() != null)
-                nview.GetZDO().SetConnection(ZDOExtraData.ConnectionType.Spawned, ezn.GetZDO().m_uid);
-            BaseAI ai = e.GetComponent<BaseAI>();
+            GameObject elite = UnityEngine.Object.Instantiate<GameObject>(prefab, pt, Quaternion.LookRotation(-transform.forward));
+            ZNetView eliteView = elite.GetComponent<ZNetView>();
+            if ((UnityEngine.Object)eliteView != (UnityEngine.Object)null && eliteView.GetZDO() != null)
+                nview.GetZDO().SetConnection(ZDOExtraData.ConnectionType.Spawned, eliteView.GetZDO().m_uid);
+            BaseAI ai = elite.GetComponent<BaseAI>();
             if ((UnityEngine.Object)ai != (UnityEngine.Object)null) ai.Alert();
         }
 
@@ -208,20 +208,20 @@ namespace ChildrenOfTheAncientHeart
 
         private void RPC_Fx(long sender, int stage)
         {
-            bool o = nview.IsOwner();
+            bool owner = nview.IsOwner();
             // Each client works out the point itself, so effects appear where the elite will
             // stand.
             Vector3 pt = SummonPoint();
             if (stage == 0)
             {
-                BelbetraHeartChamber.Fx("vfx_prespawn", pt, o);
-                BelbetraHeartChamber.Fx("sfx_prespawn", pt, o);
+                BelbetraHeartChamber.Fx("vfx_prespawn", pt, owner);
+                BelbetraHeartChamber.Fx("sfx_prespawn", pt, owner);
             }
             else
             {
-                BelbetraHeartChamber.Fx("vfx_spawn", pt, o);
-                BelbetraHeartChamber.Fx("sfx_spawn", pt, o);
-                BelbetraHeartChamber.Fx("sfx_eikthyr_spawn", pt, o);
+                BelbetraHeartChamber.Fx("vfx_spawn", pt, owner);
+                BelbetraHeartChamber.Fx("sfx_spawn", pt, owner);
+                BelbetraHeartChamber.Fx("sfx_eikthyr_spawn", pt, owner);
             }
         }
 
@@ -244,10 +244,10 @@ namespace ChildrenOfTheAncientHeart
             shown = state;
             // The token mesh shows only from state 1 on; state 0 or -1 leaves the hollow as it is.
             if ((UnityEngine.Object)Visual == (UnityEngine.Object)null || state <= 0) return;
-            Mesh m; Mesh b; Material mat; Material backMat;
-            BelbetraHeartChamber.UseAltar(this, out m, out b, out mat, out backMat);
-            Visual.GetComponent<MeshFilter>().sharedMesh = m;
-            Visual.GetComponent<MeshRenderer>().sharedMaterial = mat;
+            Mesh frontMesh; Mesh backMesh; Material frontMaterial; Material backMat;
+            BelbetraHeartChamber.UseAltar(this, out frontMesh, out backMesh, out frontMaterial, out backMat);
+            Visual.GetComponent<MeshFilter>().sharedMesh = frontMesh;
+            Visual.GetComponent<MeshRenderer>().sharedMaterial = frontMaterial;
             // The back part is made once per altar and kept, so changing between states 1 and 2
             // does not add a second one.
             if (backPart == null)
@@ -256,7 +256,7 @@ namespace ChildrenOfTheAncientHeart
                 backPart.transform.SetParent(Visual.transform.parent, false);
                 backPart.transform.localPosition = Visual.transform.localPosition;
                 backPart.transform.localRotation = Visual.transform.localRotation;
-                backPart.AddComponent<MeshFilter>().sharedMesh = b;
+                backPart.AddComponent<MeshFilter>().sharedMesh = backMesh;
                 backPart.AddComponent<MeshRenderer>().sharedMaterial = backMat;
             }
         }
