@@ -38,7 +38,7 @@ namespace ChildrenOfTheAncientHeart
             piece = GetComponent<Piece>();
             // Without a ZDO the altar is neither listed nor given RPC handlers, so the heart core
             // never sees it and no insert can reach it.
-            if ((UnityEngine.Object)nview == (UnityEngine.Object)null || nview.GetZDO() == null) return;
+            if (nview == null || nview.GetZDO() == null) return;
             All.Add(this);
             nview.Register("BELBETRA_Insert", RPC_Insert);
             nview.Register<int>("BELBETRA_AltarFx", RPC_Fx);
@@ -72,7 +72,7 @@ namespace ChildrenOfTheAncientHeart
             {
                 // Hits on the pillar's own colliders are skipped, or the pillar would count as its
                 // own floor.
-                if (((UnityEngine.Component)h.collider).transform.IsChildOf(transform)) continue;
+                if (h.collider.transform.IsChildOf(transform)) continue;
                 if (h.distance < best) { best = h.distance; found = true; }
             }
             if (!found) return; // not ready: try again later, up to 40 times
@@ -182,7 +182,7 @@ namespace ChildrenOfTheAncientHeart
             // an elite that cannot be resolved leaves nothing to call up
             string eliteName = kind != null ? BelbetraPlugin.ResolveKind(kind.Value.Elite) : null;
             var prefab = eliteName != null ? ZNetScene.instance.GetPrefab(eliteName) : null;
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
             {
                 BelbetraPlugin.Log.LogWarning("BELBETRA altar: elite " + (kind != null ? kind.Value.Elite : Key) + " not available.");
                 return;
@@ -190,10 +190,10 @@ namespace ChildrenOfTheAncientHeart
             Vector3 pt = SummonPoint();
             GameObject elite = UnityEngine.Object.Instantiate<GameObject>(prefab, pt, Quaternion.LookRotation(-transform.forward));
             ZNetView eliteView = elite.GetComponent<ZNetView>();
-            if ((UnityEngine.Object)eliteView != (UnityEngine.Object)null && eliteView.GetZDO() != null)
+            if (eliteView != null && eliteView.GetZDO() != null)
                 nview.GetZDO().SetConnection(ZDOExtraData.ConnectionType.Spawned, eliteView.GetZDO().m_uid);
             BaseAI ai = elite.GetComponent<BaseAI>();
-            if ((UnityEngine.Object)ai != (UnityEngine.Object)null) ai.Alert();
+            if (ai != null) ai.Alert();
         }
 
         private Vector3 SummonPoint()
@@ -202,7 +202,7 @@ namespace ChildrenOfTheAncientHeart
             // the raised point is used.
             Vector3 pt = transform.position + transform.forward * 5f + Vector3.up * 1.5f;
             float h;
-            if ((UnityEngine.Object)ZoneSystem.instance != (UnityEngine.Object)null && ZoneSystem.instance.FindFloor(pt, out h)) pt.y = h;
+            if (ZoneSystem.instance != null && ZoneSystem.instance.FindFloor(pt, out h)) pt.y = h;
             return pt;
         }
 
@@ -243,7 +243,7 @@ namespace ChildrenOfTheAncientHeart
         {
             shown = state;
             // The token mesh shows only from state 1 on; state 0 or -1 leaves the hollow as it is.
-            if ((UnityEngine.Object)Visual == (UnityEngine.Object)null || state <= 0) return;
+            if (Visual == null || state <= 0) return;
             Mesh frontMesh; Mesh backMesh; Material frontMaterial; Material backMat;
             BelbetraHeartChamber.UseAltar(this, out frontMesh, out backMesh, out frontMaterial, out backMat);
             Visual.GetComponent<MeshFilter>().sharedMesh = frontMesh;
