@@ -334,7 +334,7 @@ namespace ChildrenOfTheAncientHeart
             // interaction counts as handled.
             if (!PrivateArea.CheckAccess(this.transform.position, 0f, true, false))
             {
-                ((Character)human).Message(MessageHud.MessageType.Center, "$piece_noaccess");
+                human.Message(MessageHud.MessageType.Center, "$piece_noaccess");
                 return true;
             }
             // Shift + E names the portal, E chooses its destination.
@@ -384,7 +384,7 @@ namespace ChildrenOfTheAncientHeart
             nextEnter = Time.time + 2f;
             if (ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoPortals))
             {
-                ((Character)player).Message(MessageHud.MessageType.Center, "$msg_blocked");
+                player.Message(MessageHud.MessageType.Center, "$msg_blocked");
                 return;
             }
             float strength;
@@ -395,13 +395,13 @@ namespace ChildrenOfTheAncientHeart
                 if (RandEventSystem.instance.GetBossEvent() != null ||
                     (ZoneSystem.instance.GetGlobalKey(GlobalKeys.activeBosses, out strength) && strength > 0f))
                 {
-                    ((Character)player).Message(MessageHud.MessageType.Center, "$msg_blockedbyboss");
+                    player.Message(MessageHud.MessageType.Center, "$msg_blockedbyboss");
                     return;
                 }
             }
             if (!player.IsTeleportable(false))
             {
-                ((Character)player).Message(MessageHud.MessageType.Center, "$msg_noteleport");
+                player.Message(MessageHud.MessageType.Center, "$msg_noteleport");
                 return;
             }
             // A missing position falls back to the world origin; a missing exit distance falls
