@@ -92,7 +92,7 @@ public sealed class BelbetraFireFloor : MonoBehaviour
 
         // The warning reaches players up to 30 beyond the circle's edge as well, so people coming
         // in can see it.
-        if (local != null && Utils.DistanceXZ(local.transform.position, centre) < 36.0f + 30.0f)
+        if (local != null && Utils.DistanceXZ(local.transform.position, centre) < Radius + 30.0f)
         {
             local.Message(MessageHud.MessageType.Center, "The floor is about to burn - get up on the rocks!");
         }
