@@ -31,11 +31,11 @@ namespace ChildrenOfTheAncientHeart
                         if (material.HasProperty(key)) material.SetFloat(key, 0.25f);
                     if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", 0f);
                 }
-                float z = opening / MembraneTop;
+                float scale = opening / MembraneTop;
                 var gate = new GameObject("thorn gate");
                 gate.transform.SetParent(parent, false);
                 gate.transform.localPosition = localFloor;
-                gate.transform.localScale = Vector3.one * z;
+                gate.transform.localScale = Vector3.one * scale;
 
                 gate.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var mr = gate.AddComponent<MeshRenderer>();
