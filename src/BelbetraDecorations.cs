@@ -62,14 +62,14 @@ namespace ChildrenOfTheAncientHeart
         /// <summary>Registers every carving as a hammer piece, made from the soldiers' materials and paid for in stone.</summary>
         internal static void Register(ZNetScene scene, GameObject storage, GameObject source, int layer, PieceTable table)
         {
-            GameObject stone = scene.GetPrefab("StoneGolem"), brute = StoneSoldier.Need(scene, "JotunWarrior");
-            GameObject stone50 = scene.GetPrefab("Stone");
-            ItemDrop stone50Item = stone50 != null ? stone50.GetComponent<ItemDrop>() : null;
+            GameObject golem = scene.GetPrefab("StoneGolem"), jotun = StoneSoldier.Need(scene, "JotunWarrior");
+            GameObject stone = scene.GetPrefab("Stone");
+            ItemDrop stoneItem = stone != null ? stone.GetComponent<ItemDrop>() : null;
             // Drop carvings already in the table, and empty entries, before adding them again.
             if (table != null) table.m_pieces.RemoveAll(p => p == null || p.name.StartsWith(Prefix, StringComparison.Ordinal));
             foreach (Kind kind in Kinds)
             {
-                Material material = StoneSoldier.CreateMaterial(stone, brute, "deco_" + kind.Key + ".jpg", "deco_" + kind.Key + "_n.jpg", true);
+                Material material = StoneSoldier.CreateMaterial(golem, jotun, "deco_" + kind.Key + ".jpg", "deco_" + kind.Key + "_n.jpg", true);
                 material.name = "BELBETRA carving " + kind.Key;
                 BelbetraAltars.AddPiece(scene, storage, source, layer, table, PrefabName(kind.Key), kind.Name,
                     "deco_" + kind.Key + ".bin", "deco_" + kind.Key + "_icon.png", material, false, true);
@@ -79,7 +79,7 @@ namespace ChildrenOfTheAncientHeart
                 Piece piece = prefab.GetComponent<Piece>();
                 piece.m_description = "A carving from the cave of Renrarel.";
                 // Without the stone prefab the carving is free to build, with no requirements.
-                piece.m_resources = stone50Item != null ? new[] { new Piece.Requirement { m_resItem = stone50Item, m_amount = StoneCost, m_recover = true } } : new Piece.Requirement[0];
+                piece.m_resources = stoneItem != null ? new[] { new Piece.Requirement { m_resItem = stoneItem, m_amount = StoneCost, m_recover = true } } : new Piece.Requirement[0];
             }
             BelbetraPlugin.Log.LogDebug("BELBETRA carvings registered: " + string.Join(", ", Kinds.Select(k => PrefabName(k.Key))) + (table != null ? " (hammer, Misc tab, after the letter)." : " (no hammer table found)."));
         }
