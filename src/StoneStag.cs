@@ -28,7 +28,7 @@ namespace ChildrenOfTheAncientHeart
             GameObject moose = StoneSoldier.Need(scene, "Moose");
             Character seeker = StoneSoldier.Need(scene, "Seeker").GetComponent<Character>()
                 ?? throw new InvalidOperationException("Seeker is not a Character.");
-            GameObject zonePrefab = StoneSoldier.Need(scene, "JotunWarrior");
+            GameObject jotun = StoneSoldier.Need(scene, "JotunWarrior");
             GameObject golem = scene.GetPrefab("StoneGolem");
             // The shared storage object and owned asset list come from the soldier's registration,
             // so this method must run after it.
@@ -36,7 +36,7 @@ namespace ChildrenOfTheAncientHeart
                 ?? throw new InvalidOperationException("BELBETRA storage missing (Soldier must register first).");
             List<UnityEngine.Object> assets = StoneSoldier.owned;
 
-            Material skin = StoneSoldier.CreateMaterial(golem, zonePrefab, "stag5.jpg", "stag5_n.jpg", true);
+            Material skin = StoneSoldier.CreateMaterial(golem, jotun, "stag5.jpg", "stag5_n.jpg", true);
             StoneSoldier.MeshData mesh = StoneSoldier.MeshData.Read("stag5_body.bin");
 
             GameObject stag = UnityEngine.Object.Instantiate(moose, storage.transform, false);
@@ -226,7 +226,7 @@ namespace ChildrenOfTheAncientHeart
             }
 
             GameObject ragdoll = StoneSoldier.BuildRagdoll(scene, moose, stag, "BELBETRA_StoneStag_Ragdoll",
-                mesh, skin, (animator.transform).name,
+                mesh, skin, animator.transform.name,
                 0.57f, null);
             stagCharacter.m_deathEffects = StoneSoldier.BuildDeathEffects(stagCharacter.m_deathEffects, ragdoll);
 
@@ -282,7 +282,7 @@ namespace ChildrenOfTheAncientHeart
             this.look = Mathf.MoveTowards(this.look, engaged ? 1f : 0f, Time.deltaTime * 1.8f);
             // Smoothstep of look: the 0..1 ramp eases in and out, so at look 0.5 the yaw share is
             // also 0.5, but near 0 and 1 it changes slowly.
-            float breathe = this.look * this.look * (3f - 2f * this.look);
+            float yawWeight = this.look * this.look * (3f - 2f * this.look);
             Quaternion rootRotation = this.transform.rotation;
             Quaternion inverseRootRotation = Quaternion.Inverse(rootRotation);
             // All deltas are read before any bone is written, so setting a parent bone in the
@@ -302,7 +302,7 @@ namespace ChildrenOfTheAncientHeart
                     continue;
                 }
                 Quaternion yaw = Quaternion.AngleAxis(
-                    -this.HeadYaw * this.Untwist[i] * breathe, Vector3.up);
+                    -this.HeadYaw * this.Untwist[i] * yawWeight, Vector3.up);
                 // Order matters: rest first, then the sculpt, then this bone's share of the head
                 // yaw, then the animated delta, then back to world space through the root.
                 this.Bones[i].rotation =
