@@ -131,8 +131,8 @@ namespace ChildrenOfTheAncientHeart
                 shared.m_attack = shared.m_attack.Clone();
                 // Reach shrinks by the same 0.57 factor as the body scale, so the shorter model
                 // still hits at a fitting distance.
-                shared.m_attack.m_attackRange *= 0.57f;
-                shared.m_aiAttackRange *= 0.57f;
+                shared.m_attack.m_attackRange *= StagPose.RigScale;
+                shared.m_aiAttackRange *= StagPose.RigScale;
                 if (attack.name.Contains("sweep"))
                 {
                     shared.m_attackForce = 140f;
@@ -167,7 +167,7 @@ namespace ChildrenOfTheAncientHeart
                 ?? throw new InvalidOperationException("Moose Animator missing.");
             // The body scale is set before the skin is applied, and the ragdoll below uses the
             // same 0.57.
-            animator.transform.localScale *= 0.57f;
+            animator.transform.localScale *= StagPose.RigScale;
             StoneSoldier.ApplySkin(stag, mesh, skin, assets, null, null);
             // The animator always animates, even off screen, so the neck driver gets a fresh pose
             // to work from every frame.
@@ -213,7 +213,7 @@ namespace ChildrenOfTheAncientHeart
                 driver.Sculpt[i] = StagPose.Bones[i].Sculpt;
                 driver.Untwist[i] = StagPose.Bones[i].Untwist;
             }
-            driver.HeadYaw = -77.005f;
+            driver.HeadYaw = StagPose.HeadYaw;
 
             stag.AddComponent<BelbetraCreature>();
             stag.AddComponent<BelbetraSidestep>();
@@ -227,7 +227,7 @@ namespace ChildrenOfTheAncientHeart
 
             GameObject ragdoll = StoneSoldier.BuildRagdoll(scene, moose, stag, "BELBETRA_StoneStag_Ragdoll",
                 mesh, skin, animator.transform.name,
-                0.57f, null);
+                StagPose.RigScale, null);
             stagCharacter.m_deathEffects = StoneSoldier.BuildDeathEffects(stagCharacter.m_deathEffects, ragdoll);
 
             StoneSoldier.RegisterScene(scene, stag);
