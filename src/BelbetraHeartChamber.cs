@@ -339,14 +339,14 @@ namespace ChildrenOfTheAncientHeart
             // a box that can be hit.
             box.size = Vector3.Max(mesh.bounds.size, new Vector3(0.08f, 0.08f, 0.08f));
             ItemDrop drop = item.GetComponent<ItemDrop>();
-            ItemDrop source2 = source.GetComponent<ItemDrop>();
+            ItemDrop rubyDrop = source.GetComponent<ItemDrop>();
             // The item data is cloned, and then the shared data is copied shallowly through
             // MemberwiseClone. Setting name, icon and weight below therefore leaves the Ruby
             // template untouched. Fields that are not reassigned here still point to the same
             // objects as the Ruby.
-            drop.m_itemData = source2.m_itemData.Clone();
+            drop.m_itemData = rubyDrop.m_itemData.Clone();
             var shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(source2.m_itemData.m_shared, null);
+                .Invoke(rubyDrop.m_itemData.m_shared, null);
             shared.m_name = name;
             shared.m_description = description;
             shared.m_icons = new[] { BelbetraAltars.LoadIcon(resource + "_icon.png") };
