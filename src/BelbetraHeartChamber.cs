@@ -579,8 +579,7 @@ namespace ChildrenOfTheAncientHeart
             // Sub-command is the third word, as in "belbetra heart place". Matching ignores case, and
             // a missing word shows the status.
             string sub = args.Length > 2 ? args[2].ToLowerInvariant() : "";
-            bool built = BelbetraDungeon.Exists;
-            if (!built)
+            if (!BelbetraDungeon.Exists)
             {
                 args.Context.AddString("BELBETRA: this world has no dungeon (belbetra castle dungeon).");
                 return;
