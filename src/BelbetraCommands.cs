@@ -316,10 +316,10 @@ namespace ChildrenOfTheAncientHeart
             // so this throws instead of going on.
             var storage = StoneSoldier.storage ?? throw new InvalidOperationException("BELBETRA storage missing.");
 
-            AddIcon(scene, storage, Thread, "thread.bin", "thread.jpg", "thread_n.jpg", "item_thread_icon.png",
+            AddItem(scene, storage, Thread, "thread.bin", "thread.jpg", "thread_n.jpg", "item_thread_icon.png",
                 "Midnight Thread", "Dark, fine thread that holds a knot like a vow. Sewn into leather it does not rot and does not fray.",
                 0.1f, 50, null, false, SmallGroundScale);
-            AddIcon(scene, storage, Scraps, "scraps.bin", "scraps.jpg", "scraps_n.jpg", "item_scraps_icon.png",
+            AddItem(scene, storage, Scraps, "scraps.bin", "scraps.jpg", "scraps_n.jpg", "item_scraps_icon.png",
                 "Leather Scraps", "Offcuts of hide, too small to make anything of - but a good many together, and thread, make a bag.",
                 0.2f, 50, null, false, SmallGroundScale);
 
@@ -335,22 +335,22 @@ namespace ChildrenOfTheAncientHeart
             BelbetraBackpacks.Prefabs.Clear();
             for (int i = 0; i < 4; i++)
             {
-                AddIcon(scene, storage, PackPrefix + (i + 1), "pack_" + i + ".bin", "pack_" + i + ".jpg", "pack_n.jpg",
+                AddItem(scene, storage, PackPrefix + (i + 1), "pack_" + i + ".bin", "pack_" + i + ".jpg", "pack_n.jpg",
                     "item_pack" + i + "_icon.png", names[i], descriptions[i], 1f, 1, i >= 2 ? "pack_" + i + "_e.jpg" : null, true);
             }
 
             // magic dust for upgrading a backpack: one blue, one green, one red
-            AddIcon(scene, storage, PowderBlue, "powder.bin", "powder_blue.jpg", "powder_n.jpg", "item_powder_blue_icon.png",
+            AddItem(scene, storage, PowderBlue, "powder.bin", "powder_blue.jpg", "powder_n.jpg", "item_powder_blue_icon.png",
                 "Sack of Frost Dust", "The Frostpeak Aegis, ground to a fine blue dust that glitters like frost and never melts. Magic dust for upgrading a backpack.",
                 0.5f, 20, null, false, 1f);
-            AddIcon(scene, storage, PowderGreen, "powder.bin", "powder_green.jpg", "powder_n.jpg", "item_powder_green_icon.png",
+            AddItem(scene, storage, PowderGreen, "powder.bin", "powder_green.jpg", "powder_n.jpg", "item_powder_green_icon.png",
                 "Sack of Emerald Dust", "The Emerald Crystal Cluster, ground to a green dust with a faint smell of eitr. Magic dust for upgrading a backpack.",
                 0.5f, 20, null, false, 1f);
-            AddIcon(scene, storage, PowderRed, "powder.bin", "powder_red.jpg", "powder_n.jpg", "item_powder_red_icon.png",
+            AddItem(scene, storage, PowderRed, "powder.bin", "powder_red.jpg", "powder_n.jpg", "item_powder_red_icon.png",
                 "Sack of Ember Dust", "The Emberforge Key, ground to a red dust that is warm to the touch. Magic dust for upgrading a backpack.",
                 0.5f, 20, null, false, 1f);
 
-            // Runs after every AddIcon, so each item added above is in itemPrefabs before the
+            // Runs after every AddItem, so each item added above is in itemPrefabs before the
             // ObjectDB is filled.
             StoneSoldier.RegisterItems(ObjectDB.instance);
 
@@ -364,7 +364,7 @@ namespace ChildrenOfTheAncientHeart
         /// One item: Ruby's item body with its mesh, material, collider and item data
         /// exchanged for the mod's own, registered with the scene.
         /// </summary>
-        private static void AddIcon(ZNetScene scene, GameObject storage, string prefabName, string meshRes,
+        private static void AddItem(ZNetScene scene, GameObject storage, string prefabName, string meshRes,
             string colour, string normal, string iconRes, string name, string description,
             float weight, int stack, string? glow, bool backpack = false, float ground = GroundScale)
         {
