@@ -90,10 +90,10 @@ internal static class BelbetraRumors
 		int count = player.m_customData.TryGetValue(countKey, out string? raw)
 			&& int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out int counted) ? counted : 0;
 		// The count before this ask decides: asks 1, 3, 5 are for chests and 2, 4, 6 for cargo.
-		bool water = count % 2 == 1;
+		bool cargo = count % 2 == 1;
 		player.m_customData[countKey] = (count + 1).ToString(CultureInfo.InvariantCulture);
 
-		ZRoutedRpc.instance.InvokeRoutedRPC("BELBETRA_RumorKind", new object[] { player.transform.position, water ? 1 : 0 });
+		ZRoutedRpc.instance.InvokeRoutedRPC("BELBETRA_RumorKind", new object[] { player.transform.position, cargo ? 1 : 0 });
 		return true;
 	}
 
@@ -105,7 +105,7 @@ internal static class BelbetraRumors
 
 	private static void OnAskKind(long sender, Vector3 from, int kind) => Answer(sender, from, kind == 1);
 
-	private static void Answer(long sender, Vector3 from, bool water)
+	private static void Answer(long sender, Vector3 from, bool cargo)
 	{
 		if (ZNet.instance == null || !ZNet.instance.IsServer())
 		{
@@ -114,9 +114,9 @@ internal static class BelbetraRumors
 
 		// Cargo is asked for while fewer than three have been found; where there is none left,
 		// a chest is looked for instead.
-		water = water || BelbetraKeyClock.Found < 3;
-		ZDO? chest = Nearest(from, water);
-		if (chest == null && water)
+		cargo = cargo || BelbetraKeyClock.Found < 3;
+		ZDO? chest = Nearest(from, cargo);
+		if (chest == null && cargo)
 		{
 			chest = Nearest(from, false);
 		}
