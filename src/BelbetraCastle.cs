@@ -224,8 +224,8 @@ namespace ChildrenOfTheAncientHeart
             var dir = f.DirToWorld(EntranceDir.normalized);
             // The start height is the hand-made hill at the gate. It is not the world height
             // there, because the site is not yet shaped when Orient calls this.
-            float ground = f.Pos.y + Ground(EntranceX, EntranceZ);
-            result.Add(new Vector3(pos.x, ground, pos.y));
+            float height = f.Pos.y + Ground(EntranceX, EntranceZ);
+            result.Add(new Vector3(pos.x, height, pos.y));
             cost = 0f;
             int calm = 0;
             float waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
@@ -234,7 +234,7 @@ namespace ChildrenOfTheAncientHeart
             {
                 float nowDist = Vector2.Distance(pos,
                     new Vector2(f.Pos.x, f.Pos.z));
-                float bestValue = float.MaxValue, bestStep = 0f, bestHeight = ground;
+                float bestValue = float.MaxValue, bestOver = 0f, bestHeight = height;
                 Vector2 bestDir = dir;
                 // Thirteen headings in 12 degree steps give up to 60 degrees either way. The first
                 // three steps have only the straight one.
@@ -252,7 +252,7 @@ namespace ChildrenOfTheAncientHeart
                     // The window per 2 m step is 0.64 m down and 0.24 m up. "over" is how far the
                     // ground leaves that window. The step itself is clamped into it, so the trail
                     // may cut into or float above the ground.
-                    float floor = ground - 0.64f, ceiling = ground + 0.24f;
+                    float floor = height - 0.64f, ceiling = height + 0.24f;
                     float over = h < floor ? floor - h : h > ceiling ? h - ceiling : 0f;
                     // Each 12 degrees of turn costs 0.12, so a straight step that is 0.2 m out of
                     // range still beats a 24 degree turn that stays in range.
@@ -266,27 +266,27 @@ namespace ChildrenOfTheAncientHeart
                     if (cd < OuterRadius && cd < nowDist + 0.8f) value += 6f;
                     if (value < bestValue)
                     {
-                        bestValue = value; bestStep = over; bestDir = d;
+                        bestValue = value; bestOver = over; bestDir = d;
                         bestHeight = Mathf.Clamp(h, floor, ceiling);
                     }
                 }
                 dir = bestDir;
                 pos += dir * PathStep;
-                ground = bestHeight;
+                height = bestHeight;
 
-                var point = new Vector3(pos.x, ground, pos.y);
+                var point = new Vector3(pos.x, height, pos.y);
                 result.Add(point);
                 // Every step costs at least 0.3, so among equally smooth trails the shorter one
                 // wins in Orient.
-                cost += bestStep + 0.3f;
+                cost += bestOver + 0.3f;
 
                 // The trail ends where the ground has been even for a while, or at the water.
-                bool calmNow = bestStep < 0.35f && Slope(f, wg, pos) < 0.55f;
+                bool calmNow = bestOver < 0.35f && Slope(f, wg, pos) < 0.55f;
                 calm = calmNow ? calm + 1 : 0;
                 // The trail ends after PathCalmSteps (12) calm steps in a row, but never before
                 // step 9, or when it comes within 1 m of the water level. PathMaxSteps caps it at
                 // 600 m.
-                if (step > 8 && calm >= PathCalmSteps || ground < waterLevel + 1f) break;
+                if (step > 8 && calm >= PathCalmSteps || height < waterLevel + 1f) break;
             }
             // The calm tail is cut back so that only PathCalmSteps/4 (3) calm steps remain. With
             // calm = 12, the last 9 points are removed.
@@ -754,7 +754,7 @@ namespace ChildrenOfTheAncientHeart
             // The key is set first, so this cleanup runs once per world even if it throws
             // part-way.
             ZoneSystem.instance.SetGlobalKey(FloatKey);
-            var floating = new List<ZDO>();
+            var farPieces = new List<ZDO>();
             foreach (ZDO z in BelbetraHeartChamber.AllZdos().Where(
                 z => z.GetInt(FlagHash, 0) == 1).ToList())
             {
@@ -764,11 +764,11 @@ namespace ChildrenOfTheAncientHeart
                 // Pieces of the mod itself (BELBETRA names) are never removed here.
                 if (prefab == null || prefab.name.StartsWith("BELBETRA", StringComparison.Ordinal))
                     continue;
-                floating.Add(z);
+                farPieces.Add(z);
             }
-            var cells = FloatingCells(frame, floating.Select(z => z.GetPosition()));
+            var cells = FloatingCells(frame, farPieces.Select(z => z.GetPosition()));
             int removed = 0;
-            foreach (ZDO z in floating)
+            foreach (ZDO z in farPieces)
             {
                 if (!cells.Contains(CellOf(frame, z.GetPosition()))) continue;
                 // The session becomes owner before the destroy, which is the pattern this file
@@ -778,7 +778,7 @@ namespace ChildrenOfTheAncientHeart
                 removed++;
             }
             return "BELBETRA castle: " + removed + " pieces beyond the hill that hung in the air removed ("
-                + cells.Count + " places, " + floating.Count + " far pieces in all).";
+                + cells.Count + " places, " + farPieces.Count + " far pieces in all).";
         }
 
         // Blueprint line: prefab;category;x;y;z;qx;qy;qz;qw;"info";sx;sy;sz (castle-local).
@@ -1126,11 +1126,11 @@ namespace ChildrenOfTheAncientHeart
         internal static void WorldLoading(ZoneSystem zones)
         {
             var field = AccessTools.Field(typeof(ZoneSystem), "m_generatedZones");
-            var zones2 = field.GetValue(zones) as System.Collections.IEnumerable;
+            var generated = field.GetValue(zones) as System.Collections.IEnumerable;
             // This is true only on the server when the zone system has not yet generated a single
             // zone.
             newWorld = ZNet.instance != null && ZNet.instance.IsServer()
-                && zones2 != null && !zones2.GetEnumerator().MoveNext();
+                && generated != null && !generated.GetEnumerator().MoveNext();
         }
 
         // --- map icon -------------------------------------------------------------
@@ -1237,7 +1237,7 @@ namespace ChildrenOfTheAncientHeart
         {
             if (!ZNet.instance.IsServer()) return "BELBETRA: server / host of the world only.";
             int spawner = StringExtensionMethods.GetStableHashCode(SpawnerName);
-            int moved = 0, removed = 0;
+            int posts = 0, removed = 0;
             var spawners = BelbetraHeartChamber.AllZdos().Where(z => z.GetPrefab() == spawner).ToList();
             foreach (ZDO z in spawners)
             {
@@ -1252,12 +1252,12 @@ namespace ChildrenOfTheAncientHeart
                     removed++;
                 }
                 z.Set(ForceHash, 1);
-                moved++;
+                posts++;
             }
             // Setting this key makes the repair run only once per world from Waves. The console
             // command runs it again at any time.
             ZoneSystem.instance.SetGlobalKey(RestoredKey);
-            return "BELBETRA: posts: " + moved + ", monsters removed from wrong places: " + removed
+            return "BELBETRA: posts: " + posts + ", monsters removed from wrong places: " + removed
                 + ". New ones appear on their posts when someone comes near.";
         }
 
