@@ -301,8 +301,7 @@ namespace ChildrenOfTheAncientHeart
             LoadGround();
             frame = f; siteValue = value;
             path.Clear();
-            float cost;
-            path.AddRange(BuildPath(f, out cost));
+            path.AddRange(BuildPath(f, out _));
             // The trail box starts inverted so the first point sets it. An empty trail leaves it
             // inverted, and then NearestOnPath's box test fails for every point.
             pathMinX = pathMinZ = float.MaxValue;
@@ -1839,8 +1838,8 @@ namespace ChildrenOfTheAncientHeart
             // Natural things are blocked within 58 m of the middle, and within 4 m of the trail's
             // centre line.
             if (Utils.DistanceXZ(point, frame.Pos) < ClearRadius) return true;
-            float d, h;
-            return NearestOnPath(point.x, point.z, out d, out h) && d < PathHalf + 1.5f;
+            float d;
+            return NearestOnPath(point.x, point.z, out d, out _) && d < PathHalf + 1.5f;
         }
 
         // Position and turn of the castle. Local heights above DungeonLocalMin belong
