@@ -715,7 +715,7 @@ namespace ChildrenOfTheAncientHeart
         {
             Vector3 p = f.PlainToLocal(world);
             // The dungeon's pieces are never far.
-            return p.y <= 2500f && Mathf.Sqrt(p.x * p.x + p.z * p.z) >= FarFrom;
+            return p.y <= Frame.DungeonLocalMin && Mathf.Sqrt(p.x * p.x + p.z * p.z) >= FarFrom;
         }
 
         // Cell of 12 m in the site's plain frame.
@@ -1276,14 +1276,14 @@ namespace ChildrenOfTheAncientHeart
             int moved = 0, reposted = 0;
             // This is the turn from the site's yaw to the fixed dungeon turn, applied on top of
             // each moved ZDO's rotation.
-            Quaternion rot = Quaternion.Euler(0f, 270f - frame.Yaw, 0f);
+            Quaternion rot = Quaternion.Euler(0f, Frame.DungeonYaw - frame.Yaw, 0f);
             foreach (ZDO z in BelbetraHeartChamber.AllZdos().Where(
                 z => z.GetInt(FlagHash, 0) == 1 || z.GetPrefab() == spawner).ToList())
             {
                 Vector3 at = z.GetPosition();
                 // Only ZDOs placed more than 2500 m above the site are moved. Their plain local
                 // place is re-mapped through ToWorld, which applies the dungeon frame.
-                if (at.y - frame.Pos.y <= 2500f) continue;
+                if (at.y - frame.Pos.y <= Frame.DungeonLocalMin) continue;
                 z.SetOwner(ZDOMan.GetSessionID());
                 z.SetPosition(frame.ToWorld(frame.PlainToLocal(at)));
                 z.SetRotation(rot * z.GetRotation());
