@@ -216,7 +216,7 @@ internal static class BelbetraTendril
         {
             // Branch points sit in the middle 60% of the parent, clamped so along±1 exists.
             int along = Mathf.Clamp((int)(parent.Count * (0.2f + 0.6f * (float)random.NextDouble())), 1, parent.Count - 2);
-            var hole = parent[along];
+            var fork = parent[along];
             var tangent = (parent[along + 1] - parent[along - 1]).normalized;
             // The y offset of -0.8 biases branches downward.
             var spread = new Vector3((float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.8f, (float)random.NextDouble() - 0.5f) * 2f;
@@ -227,11 +227,11 @@ internal static class BelbetraTendril
 
             List<Vector3> span;
             // Hits closer than 2.5 m are ignored, giving a free hang instead.
-            if (Physics.Raycast(hole + dir * 0.6f, dir, out var hit, 30f, Solid) && !Ours(hit.collider) && hit.distance > 2.5f)
-                span = Hang(hit.point + hit.normal * 0.3f, hole, dir);
+            if (Physics.Raycast(fork + dir * 0.6f, dir, out var hit, 30f, Solid) && !Ours(hit.collider) && hit.distance > 2.5f)
+                span = Hang(hit.point + hit.normal * 0.3f, fork, dir);
             else
-                span = Hang(hole + dir * (3f + (float)random.NextDouble() * 4f) +
-                            Vector3.down * (4f + (float)random.NextDouble() * 6f), hole, dir);
+                span = Hang(fork + dir * (3f + (float)random.NextDouble() * 4f) +
+                            Vector3.down * (4f + (float)random.NextDouble() * 6f), fork, dir);
             if (Clear(span, heart) || attempt == 5)
                 return Build(span, 0.12f, false, 0.55f + 0.2f * (float)random.NextDouble());
         }
