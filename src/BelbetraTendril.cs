@@ -301,7 +301,7 @@ internal static class BelbetraTendril
         var head = BelbetraHeartChamber.TendrilHead;
         var body = BelbetraHeartChamber.TendrilBody;
         if (head == null || body == null || raw.Count < 2) return null;
-        float scale = 1f * thickness;
+        float scale = thickness;
         float headLength = BelbetraHeartChamber.TendrilHeadLength * thickness;
         float tileLength = BelbetraHeartChamber.TendrilTileLength * thickness;
 
