@@ -102,12 +102,12 @@ namespace ObriNia
             buttonTemplate = null;
             InventoryGui igui = InventoryGui.instance;
 
-            TMP_FontAsset f1 = null;
+            TMP_FontAsset descriptionFont = null;
             try
             {
                 // The recipe description's colour also becomes bodyColor, so mod text matches the
                 // game's text.
-                f1 = igui != null && igui.m_recipeDecription != null
+                descriptionFont = igui != null && igui.m_recipeDecription != null
                     ? igui.m_recipeDecription.font : null;
                 if (igui != null && igui.m_recipeDecription != null)
                 {
@@ -123,34 +123,34 @@ namespace ObriNia
             catch { titleFont = null; }
             // Fallback order: the description font, then any font named like Averia, then
             // TextMeshPro's default, then any font that draws the test glyphs.
-            TMP_FontAsset f2 = Draws(f1) ? f1 : null;
-            if (f2 == null)
+            TMP_FontAsset usableFont = Draws(descriptionFont) ? descriptionFont : null;
+            if (usableFont == null)
             {
                 foreach (TMP_FontAsset f in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
                 {
                     if (f != null && f.name.IndexOf("Averia", StringComparison.OrdinalIgnoreCase) >= 0
-                        && Draws(f)) { f2 = f; break; }
+                        && Draws(f)) { usableFont = f; break; }
                 }
             }
-            if (f2 == null)
+            if (usableFont == null)
             {
                 try
                 {
                     TMP_FontAsset d = TMP_Settings.defaultFontAsset;
-                    if (Draws(d)) f2 = d;
+                    if (Draws(d)) usableFont = d;
                 }
                 catch { }
             }
-            if (f2 == null)
+            if (usableFont == null)
             {
                 foreach (TMP_FontAsset f in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
                 {
-                    if (Draws(f)) { f2 = f; break; }
+                    if (Draws(f)) { usableFont = f; break; }
                 }
             }
             // When no font passes Draws, the description font is still used even though it may
             // lack glyphs; it may itself be null.
-            font = f2 != null ? f2 : f1; // else the first found, better than nothing
+            font = usableFont != null ? usableFont : descriptionFont; // else the first found, better than nothing
 
             // Without the crafting panel, skin stays false and buttons fall back to plain boxes,
             // though the fonts above still apply.
