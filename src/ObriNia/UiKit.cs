@@ -388,7 +388,7 @@ namespace ObriNia
             if (Target == null) return;
             bool on = Target.interactable;
             // Disabled buttons show a fixed grey label, whatever the mod's colour is.
-            if (Label != null) Label.color = on ? (Color)Colour : new Color(0.5f, 0.48f, 0.45f, 1f);
+            if (Label != null) Label.color = on ? Colour : new Color(0.5f, 0.48f, 0.45f, 1f);
             // The edge is switched only when its state changes, to avoid setting it active every
             // frame.
             if (Edge != null && Edge.activeSelf != on) Edge.SetActive(on);
