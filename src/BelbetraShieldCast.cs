@@ -140,14 +140,14 @@ public sealed class BelbetraShieldCast : MonoBehaviour
         }
 
         var up = Vector3.up;
-        var out_ = transform.right * side;
+        var outward = transform.right * side;
         var fwd = transform.forward;
         // For example, on the right side (side 1) the upper arm aims up, 0.35 outward and 0.15
         // forward.
-        Aim(upper, lower.position - upper.position, up + out_ * 0.35f + fwd * 0.15f, w);
+        Aim(upper, lower.position - upper.position, up + outward * 0.35f + fwd * 0.15f, w);
         if (hand != null)
         {
-            Aim(lower, hand.position - lower.position, up + out_ * 0.1f + fwd * 0.1f, w);
+            Aim(lower, hand.position - lower.position, up + outward * 0.1f + fwd * 0.1f, w);
         }
     }
 
