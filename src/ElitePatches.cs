@@ -24,7 +24,7 @@ namespace ChildrenOfTheAncientHeart
                     }
                     // Each Prefix check runs only on the owner, which applies damage
                     // authoritatively; without the gate the modifiers would stack on every client.
-                    ZNetView view = ((Component)__instance).GetComponent<ZNetView>();
+                    ZNetView view = __instance.GetComponent<ZNetView>();
                     if (view == null || !view.IsValid() || !view.IsOwner())
                     {
                         return;
@@ -67,29 +67,29 @@ namespace ChildrenOfTheAncientHeart
                     {
                         return;
                     }
-                    BelbetraPoise poise = ((Component)__instance).GetComponent<BelbetraPoise>();
+                    BelbetraPoise poise = __instance.GetComponent<BelbetraPoise>();
                     if (poise != null && __instance.InAttack())
                     {
                         // Poise: a creature mid-attack cannot be staggered.
                         hit.m_staggerMultiplier = 0f;
                     }
 
-                    BelbetraSidestep side = ((Component)__instance).GetComponent<BelbetraSidestep>();
+                    BelbetraSidestep side = __instance.GetComponent<BelbetraSidestep>();
                     if (side != null && attacker != null
-                        && Vector3.Distance(((Component)attacker).transform.position, ((Component)__instance).transform.position) < 6f)
+                        && Vector3.Distance(attacker.transform.position, __instance.transform.position) < 6f)
                     {
-                        side.Trigger(((Component)attacker).transform.position);
+                        side.Trigger(attacker.transform.position);
                     }
 
-                    BelbetraGuard guard = ((Component)__instance).GetComponent<BelbetraGuard>();
+                    BelbetraGuard guard = __instance.GetComponent<BelbetraGuard>();
                     if (guard != null && attacker != null && Time.time >= guard.nextBlock && !__instance.InAttack()
                         && !__instance.IsStaggering())
                     {
-                        Vector3 toward = ((Component)attacker).transform.position - ((Component)__instance).transform.position;
+                        Vector3 toward = attacker.transform.position - __instance.transform.position;
                         toward.y = 0f;
                         // Blocks only hits from within 70 degrees of facing, and not from an
                         // attacker standing on top of it.
-                        if (toward.sqrMagnitude > 0.01f && Vector3.Angle(((Component)__instance).transform.forward, toward) < 70f)
+                        if (toward.sqrMagnitude > 0.01f && Vector3.Angle(__instance.transform.forward, toward) < 70f)
                         {
                             guard.nextBlock = Time.time + 2.5f;
                             // Takes a quarter of the damage with no stagger or push; blocking has
@@ -130,7 +130,7 @@ namespace ChildrenOfTheAncientHeart
                     {
                         return;
                     }
-                    ZNetView view = ((Component)__instance).GetComponent<ZNetView>();
+                    ZNetView view = __instance.GetComponent<ZNetView>();
                     if (view == null || !view.IsValid() || !view.IsOwner() || __instance.IsDead())
                     {
                         return;
@@ -163,7 +163,7 @@ namespace ChildrenOfTheAncientHeart
             {
                 try
                 {
-                    Character owner = ((StatusEffect)__instance).m_character;
+                    Character owner = __instance.m_character;
                     if (owner == null || Left == null || PerHit == null || !BelbetraBurnCap.Struck.TryGetValue(owner, out Vector3 shot))
                     {
                         return;
@@ -174,10 +174,10 @@ namespace ChildrenOfTheAncientHeart
                     {
                         return;
                     }
-                    ((StatusEffect)__instance).m_ttl = Mathf.Max(0.5f, shot.z - 0.1f);
+                    __instance.m_ttl = Mathf.Max(0.5f, shot.z - 0.1f);
                     // Tick count rounds up; e.g. ttl 2.9, interval 1 gives 3 ticks, so Left is 3 *
                     // Tick.
-                    int ticks = Mathf.Max(1, Mathf.CeilToInt(((StatusEffect)__instance).m_ttl / Mathf.Max(0.1f, __instance.m_damageInterval)));
+                    int ticks = Mathf.Max(1, Mathf.CeilToInt(__instance.m_ttl / Mathf.Max(0.1f, __instance.m_damageInterval)));
                     PerHit.SetValue(__instance, shot.y);
                     Left.SetValue(__instance, shot.y * ticks);
                 }
@@ -195,14 +195,14 @@ namespace ChildrenOfTheAncientHeart
             {
                 try
                 {
-                    Character owner = ((StatusEffect)__instance).m_character;
+                    Character owner = __instance.m_character;
                     // Frost from a mild-frost attacker in the last second is held to 5 s and
                     // marked mild, which FrostSlowPatch reads.
                     if (owner != null && BelbetraMildFrost.Struck.TryGetValue(owner, out float when) && Time.time - when <= 1f)
                     {
-                        if (((StatusEffect)__instance).m_ttl > 5f)
+                        if (__instance.m_ttl > 5f)
                         {
-                            ((StatusEffect)__instance).m_ttl = 5f;
+                            __instance.m_ttl = 5f;
                         }
                         if (!BelbetraMildFrost.Mild.TryGetValue(__instance, out _))
                         {
