@@ -200,9 +200,9 @@ namespace ChildrenOfTheAncientHeart
                     // marked mild, which FrostSlowPatch reads.
                     if (owner != null && BelbetraMildFrost.Struck.TryGetValue(owner, out float when) && Time.time - when <= 1f)
                     {
-                        if (__instance.m_ttl > 5f)
+                        if (__instance.m_ttl > BelbetraMildFrost.MaxSeconds)
                         {
-                            __instance.m_ttl = 5f;
+                            __instance.m_ttl = BelbetraMildFrost.MaxSeconds;
                         }
                         if (!BelbetraMildFrost.Mild.TryGetValue(__instance, out _))
                         {
