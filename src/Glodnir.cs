@@ -64,9 +64,9 @@ internal static class Glodnir
     internal static void Register(ZNetScene scene)
     {
         GameObject source = StoneSoldier.Need(scene, "DvergerMageFire"),
-            donor = StoneSoldier.Need(scene, "JotunWarrior"),
-            beast = scene.GetPrefab("StoneGolem"),
-            sprayer = scene.GetPrefab("GoblinShaman");
+            jotun = StoneSoldier.Need(scene, "JotunWarrior"),
+            golem = scene.GetPrefab("StoneGolem"),
+            shaman = scene.GetPrefab("GoblinShaman");
         // Glodnir must register after the stone soldier, because the shared storage object and the
         // owned list come from there. Without it this throws and nothing of his is registered.
         GameObject storage = StoneSoldier.storage
@@ -75,38 +75,38 @@ internal static class Glodnir
         var sourceHumanoid = source.GetComponent<Humanoid>()
             ?? throw new InvalidOperationException("DvergerMageFire is not a Humanoid.");
 
-        Material material = StoneSoldier.CreateMaterial(beast, donor, "glodnir5.jpg", "glodnir5_n.jpg", true);
+        Material material = StoneSoldier.CreateMaterial(golem, jotun, "glodnir5.jpg", "glodnir5_n.jpg", true);
         // A warm tint over the texture.
         material.color = new Color(1.55f, 1.12f, 0.98f);
 
         // The mage's fire field, shrunk, spawned by his own fireball.
-        const float ScaleGreen = 0.25f;
-        GameObject cover = UnityEngine.Object.Instantiate(
+        const float FieldScale = 0.25f;
+        GameObject fireField = UnityEngine.Object.Instantiate(
             StoneSoldier.Need(scene, "DvergerStaffFire_fire_aoe"), storage.transform, false);
-        cover.name = "BELBETRA_Glodnir_fire_aoe";
+        fireField.name = "BELBETRA_Glodnir_fire_aoe";
         // Only the children are shrunk, not the root, so the Aoe radius and timeout set below are
         // the only size and time of the field itself.
-        foreach (Transform c in cover.transform) c.localScale *= ScaleGreen;
-        foreach (ParticleSystem ps in cover.GetComponentsInChildren<ParticleSystem>(true))
+        foreach (Transform c in fireField.transform) c.localScale *= FieldScale;
+        foreach (ParticleSystem ps in fireField.GetComponentsInChildren<ParticleSystem>(true))
         {
             ParticleSystem.MainModule m = ps.main;
             // Hierarchy scaling makes the particles follow the shrunken transforms. Without it
             // they would keep their full size.
             m.scalingMode = ParticleSystemScalingMode.Hierarchy;
         }
-        Aoe field = cover.GetComponent<Aoe>();
+        Aoe field = fireField.GetComponent<Aoe>();
         // The Aoe and the timed destruction share 3.5 s, so the field stops burning when it
         // disappears.
         if (field != null) { field.m_radius = 1.5f; field.m_ttl = 3.5f; }
-        TimedDestruction tl = cover.GetComponent<TimedDestruction>();
+        TimedDestruction tl = fireField.GetComponent<TimedDestruction>();
         if (tl != null) tl.m_timeout = 3.5f;
-        StoneSoldier.RegisterScene(scene, cover);
+        StoneSoldier.RegisterScene(scene, fireField);
         GameObject bolt = UnityEngine.Object.Instantiate(
             StoneSoldier.Need(scene, "DvergerStaffFire_fireball_projectile"), storage.transform, false);
         bolt.name = "BELBETRA_Glodnir_fireball_projectile";
         Projectile spell = bolt.GetComponent<Projectile>();
         // His fireball leaves the shrunken field where it hits, with 70% of the mage's splash.
-        if (spell != null) { spell.m_spawnOnHit = cover; spell.m_aoe *= 0.7f; }
+        if (spell != null) { spell.m_spawnOnHit = fireField; spell.m_aoe *= 0.7f; }
         StoneSoldier.RegisterScene(scene, bolt);
 
         material.name = "BELBETRA Glodnir";
@@ -197,7 +197,7 @@ internal static class Glodnir
                 // The fire burst "throws" the shrunken fire field itself, at zero speed, so the
                 // field appears where he stands rather than flying off.
                 a.m_attackProjectile = spec.Projectile == "DvergerStaffFire_fire_aoe"
-                    ? cover : StoneSoldier.Need(scene, spec.Projectile);
+                    ? fireField : StoneSoldier.Need(scene, spec.Projectile);
                 a.m_attackType = Attack.AttackType.Projectile;
                 a.m_projectiles = 1;
                 a.m_projectileBursts = 1;
@@ -218,12 +218,12 @@ internal static class Glodnir
         // is added further on.
         try
         {
-            Humanoid sprayerHumanoid = sprayer != null ? sprayer.GetComponent<Humanoid>() : null;
-            GameObject ownAttack = sprayerHumanoid != null
-                ? sprayerHumanoid.m_defaultItems.FirstOrDefault(i => i != null && i.name == "GoblinShaman_attack_protect")
+            Humanoid shamanHumanoid = shaman != null ? shaman.GetComponent<Humanoid>() : null;
+            GameObject protectItem = shamanHumanoid != null
+                ? shamanHumanoid.m_defaultItems.FirstOrDefault(i => i != null && i.name == "GoblinShaman_attack_protect")
                 : null;
-            SE_Shield donorShield = ownAttack != null
-                ? ownAttack.GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect as SE_Shield
+            SE_Shield donorShield = protectItem != null
+                ? protectItem.GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect as SE_Shield
                 : null;
             if (donorShield != null)
             {
@@ -238,14 +238,14 @@ internal static class Glodnir
                 // check keeps a second registration from adding it twice.
                 if (ObjectDB.instance != null && !ObjectDB.instance.m_StatusEffects.Contains(own))
                     ObjectDB.instance.m_StatusEffects.Add(own);
-                GameObject item = UnityEngine.Object.Instantiate(ownAttack, storage.transform, false);
+                GameObject item = UnityEngine.Object.Instantiate(protectItem, storage.transform, false);
                 item.name = "BELBETRA_Glodnir_shield";
                 var drop = item.GetComponent<ItemDrop>();
-                drop.m_itemData = ownAttack.GetComponent<ItemDrop>().m_itemData.Clone();
+                drop.m_itemData = protectItem.GetComponent<ItemDrop>().m_itemData.Clone();
                 // The same shallow copy as for the spells: the goblin's protect item keeps its own
                 // shared data and attack.
                 var shared = (ItemDrop.ItemData.SharedData)AccessTools.Method(typeof(object), "MemberwiseClone", null, null)
-                    .Invoke(ownAttack.GetComponent<ItemDrop>().m_itemData.m_shared, null);
+                    .Invoke(protectItem.GetComponent<ItemDrop>().m_itemData.m_shared, null);
                 shared.m_attack = shared.m_attack.Clone();
                 drop.m_itemData.m_shared = shared;
                 drop.m_itemData.m_dropPrefab = item;
@@ -355,18 +355,18 @@ internal static class Glodnir
         // Not aggravatable, unafraid of fire; the Goblin Shaman's hit, death, alert and idle effects.
         var glodnirAi = glodnir.GetComponent<BaseAI>();
         if (glodnirAi != null) { glodnirAi.m_aggravatable = false; glodnirAi.m_avoidFire = false; glodnirAi.m_afraidOfFire = false; }
-        var sprayCharacter = sprayer != null ? sprayer.GetComponent<Character>() : null;
-        var sprayAi = sprayer != null ? sprayer.GetComponent<BaseAI>() : null;
-        if (sprayCharacter != null) self.m_hitEffects = sprayCharacter.m_hitEffects;
-        if (sprayAi != null && glodnirAi != null)
+        var shamanCharacter = shaman != null ? shaman.GetComponent<Character>() : null;
+        var shamanAi = shaman != null ? shaman.GetComponent<BaseAI>() : null;
+        if (shamanCharacter != null) self.m_hitEffects = shamanCharacter.m_hitEffects;
+        if (shamanAi != null && glodnirAi != null)
         {
-            glodnirAi.m_alertedEffects = sprayAi.m_alertedEffects;
-            glodnirAi.m_idleSound = sprayAi.m_idleSound;
+            glodnirAi.m_alertedEffects = shamanAi.m_alertedEffects;
+            glodnirAi.m_idleSound = shamanAi.m_idleSound;
         }
         self.m_deathEffects = StoneSoldier.BuildDeathEffects(
-            (sprayCharacter != null ? sprayCharacter.m_deathEffects : sourceHumanoid.m_deathEffects), corpse);
-        CharacterDrop leroj = glodnir.GetComponent<CharacterDrop>();
-        if (leroj != null) leroj.m_drops.Clear();
+            (shamanCharacter != null ? shamanCharacter.m_deathEffects : sourceHumanoid.m_deathEffects), corpse);
+        CharacterDrop characterDrop = glodnir.GetComponent<CharacterDrop>();
+        if (characterDrop != null) characterDrop.m_drops.Clear();
 
         foreach (LevelEffects le in glodnir.GetComponentsInChildren<LevelEffects>(true))
             UnityEngine.Object.DestroyImmediate(le);
