@@ -322,9 +322,8 @@ internal static class Hrimvald
     float totalDps = 0f;
     foreach (var s in specs)
     {
-      var Source = s.Source;
-      var sourceItem = Source.GetComponent<ItemDrop>();
-      var item = UnityEngine.Object.Instantiate(Source, storage.transform, false);
+      var sourceItem = s.Source.GetComponent<ItemDrop>();
+      var item = UnityEngine.Object.Instantiate(s.Source, storage.transform, false);
       item.name = "BELBETRA_Hrimvald_" + s.Name;
       var itemDrop = item.GetComponent<ItemDrop>();
       itemDrop.m_itemData = sourceItem.m_itemData.Clone();
