@@ -574,19 +574,19 @@ public sealed class BelbetraHrimvaldBehaviour : MonoBehaviour
       // Upper legs are the hip joints; the lower legs and feet give the
       // ratio of stretched to original leg length.
       var thighs = new List<Transform>(); var vanilla = new List<Vector3>();
-      float legNow = 0f, legWant = 0f;
+      float stretchedLeg = 0f, originalLeg = 0f;
       for (int i = 0; i < Bones.Length; ++i)
       {
         if (Bones[i] == null) continue;
         string bn = Bones[i].name;
         if (bn.EndsWith("UpLeg")) { thighs.Add(Bones[i]); vanilla.Add(LocalPos[i] / Mathf.Max(0.01f, Lengths[i])); }
-        else if (bn.EndsWith("midleg") || bn.EndsWith("LowLeg") || bn.EndsWith("Foot")) { legNow += LocalPos[i].magnitude; legWant += (LocalPos[i] / Mathf.Max(0.01f, Lengths[i])).magnitude; }
+        else if (bn.EndsWith("midleg") || bn.EndsWith("LowLeg") || bn.EndsWith("Foot")) { stretchedLeg += LocalPos[i].magnitude; originalLeg += (LocalPos[i] / Mathf.Max(0.01f, Lengths[i])).magnitude; }
         if (Bones[i] == Hips) hipIndex = i;
       }
       hipJoints = thighs.ToArray(); hipVanilla = vanilla.ToArray();
       // Ratio of stretched to original lower-leg length. For example, 1.2 against 1.0 gives 1.15 …
       // rather, 1.2. It is clamped to 0.5–2, and is 1 when there is no leg length.
-      LegRatio = legWant > 1e-6f ? Mathf.Clamp(legNow / legWant, 0.5f, 2f) : 1f;
+      LegRatio = originalLeg > 1e-6f ? Mathf.Clamp(stretchedLeg / originalLeg, 0.5f, 2f) : 1f;
     }
     // Foot heights were measured in prefab space, so they are scaled to the current world scale.
     float s = transform.lossyScale.y;
