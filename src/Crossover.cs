@@ -584,8 +584,8 @@ public sealed class BelbetraHrimvaldBehaviour : MonoBehaviour
         if (Bones[i] == Hips) hipIndex = i;
       }
       hipJoints = thighs.ToArray(); hipVanilla = vanilla.ToArray();
-      // Ratio of stretched to original lower-leg length. For example, 1.2 against 1.0 gives 1.15 …
-      // rather, 1.2. It is clamped to 0.5–2, and is 1 when there is no leg length.
+      // Ratio of the stretched to the original length of the lower legs and feet. For example,
+      // 1.2 against 1.0 gives 1.2. It is clamped to 0.5–2, and is 1 when there is no original length.
       LegRatio = originalLeg > 1e-6f ? Mathf.Clamp(stretchedLeg / originalLeg, 0.5f, 2f) : 1f;
     }
     // Foot heights were measured in prefab space, so they are scaled to the current world scale.
