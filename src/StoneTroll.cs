@@ -178,11 +178,8 @@ internal static class StoneTroll
                          dpsTarget.ToString("0.0") + ", blunt");
 
         List<GameObject> items = new List<GameObject>();
-        foreach (AttackSpec a in Attacks)
+        foreach (AttackSpec spec in Attacks)
         {
-            // The struct is copied into a local so the lambda-free code below can read it; this
-            // has no effect on the Attacks array.
-            var spec = a;
             GameObject source = FindItem(StoneSoldier.Need(scene, spec.Source).GetComponent<Humanoid>()
                 ?? throw new InvalidOperationException(spec.Source + " is not a Humanoid."), spec.Item);
             GameObject item = UnityEngine.Object.Instantiate(source, holder.transform, false);
