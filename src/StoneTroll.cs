@@ -141,7 +141,7 @@ internal static class StoneTroll
         List<UnityEngine.Object> owned = StoneSoldier.owned;
         Humanoid trollHumanoid = troll.GetComponent<Humanoid>()
             ?? throw new InvalidOperationException("Troll is not a Humanoid.");
-        Character brutish = brute.GetComponent<Character>()
+        Character bruteCharacter = brute.GetComponent<Character>()
             ?? throw new InvalidOperationException("SeekerBrute is not a Character.");
         Humanoid seeker = brute.GetComponent<Humanoid>()
             ?? throw new InvalidOperationException("SeekerBrute is not a Humanoid.");
@@ -184,10 +184,10 @@ internal static class StoneTroll
                 ?? throw new InvalidOperationException(spec.Source + " is not a Humanoid."), spec.Item);
             GameObject item = UnityEngine.Object.Instantiate(source, holder.transform, false);
             item.name = "BELBETRA_StoneTroll_" + spec.Suffix;
-            ItemDrop dropSource = item.GetComponent<ItemDrop>();
+            ItemDrop itemDrop = item.GetComponent<ItemDrop>();
             ItemDrop original = source.GetComponent<ItemDrop>()
                 ?? throw new InvalidOperationException("Attack item missing ItemDrop: " + source.name);
-            dropSource.m_itemData = original.m_itemData.Clone();
+            itemDrop.m_itemData = original.m_itemData.Clone();
             // MemberwiseClone makes a shallow copy of the shared data, so the edits below do not
             // change the original creature's items. The Attack is cloned separately on the next
             // lines so that the range scaling does not leak back. Other reference fields are still
@@ -197,9 +197,9 @@ internal static class StoneTroll
                     .Invoke(original.m_itemData.m_shared, null);
             shared.m_attack = shared.m_attack.Clone();
             Attack attack = shared.m_attack;
-            dropSource.m_itemData.m_shared = shared;
+            itemDrop.m_itemData.m_shared = shared;
             // The drop prefab points at the copy, not the source item.
-            dropSource.m_itemData.m_dropPrefab = item;
+            itemDrop.m_itemData.m_dropPrefab = item;
             // Stala wartosc blunt za trafienie, chop i pickaxe w tej samej proporcji.
             HitData.DamageTypes baseDamages = shared.m_damages;
             float hit = ArmourHit * spec.Mult;
@@ -304,8 +304,8 @@ internal static class StoneTroll
         h.m_health = health;
         // These are reference assignments, so the troll shares the modifier and stagger settings
         // of SeekerBrute.
-        h.m_damageModifiers = brutish.m_damageModifiers;
-        h.m_staggerDamageFactor = brutish.m_staggerDamageFactor;
+        h.m_damageModifiers = bruteCharacter.m_damageModifiers;
+        h.m_staggerDamageFactor = bruteCharacter.m_staggerDamageFactor;
         h.m_defeatSetGlobalKey = "";
         h.m_tolerateFire = true;
         h.m_defaultItems = new GameObject[0];
