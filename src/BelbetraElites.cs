@@ -161,26 +161,26 @@ internal static class BelbetraElites
                 character.m_name = spec.Name;
                 character.m_health = spec.Hp;
 
-                var att = elite.AddComponent<BelbetraElite>();
-                att.Glow = spec.Color;
+                var eliteBehaviour = elite.AddComponent<BelbetraElite>();
+                eliteBehaviour.Glow = spec.Color;
                 // A measured BaseDps takes precedence over the estimate from the items.
                 var baseDps = spec.BaseDps > 0 ? spec.BaseDps : Dps(elite.GetComponent<Humanoid>());
                 // three phases, each scaled to the phase's own DPS and boosted
-                att.Damage = new float[3];
+                eliteBehaviour.Damage = new float[3];
                 for (var i = 0; i < 3; i++)
                 {
                     // A base DPS of 1 or less falls back to 1 before the boost. Eitrskarn: 85 ×
                     // 0.6 / 63 ≈ 0.81, then × 2.5 ≈ 2.02.
-                    att.Damage[i] = (baseDps > 1 ? PhaseDps[i] * BelbetraElite.Cooldown[i] / baseDps : 1) * DamageBoost;
+                    eliteBehaviour.Damage[i] = (baseDps > 1 ? PhaseDps[i] * BelbetraElite.Cooldown[i] / baseDps : 1) * DamageBoost;
                 }
 
-                var cross = new List<float>();
-                var crossScale = new List<float>();
+                var softTotals = new List<float>();
+                var softScales = new List<float>();
 
                 if (spec.SoftTotals != null)
                 {
-                    cross.AddRange(spec.SoftTotals);
-                    crossScale.AddRange(spec.SoftScales);
+                    softTotals.AddRange(spec.SoftTotals);
+                    softScales.AddRange(spec.SoftScales);
                 }
 
                 // attacks with measured per-hit values: matched by their total
@@ -191,15 +191,15 @@ internal static class BelbetraElites
                     {
                         // With measured hits, the phase multiplier is set to 1 and the per-attack
                         // scale does all the work.
-                        att.Damage[i] = 1;
+                        eliteBehaviour.Damage[i] = 1;
                     }
 
                     for (var i = 0; i < spec.ExactTotals.Length; i++)
                     {
-                        cross.Add(spec.ExactTotals[i]);
+                        softTotals.Add(spec.ExactTotals[i]);
                         // The scale turns a matched total into the measured hit. For example, 105
                         // / 75 = 1.4.
-                        crossScale.Add(spec.ExactHits[i] / spec.ExactTotals[i]);
+                        softScales.Add(spec.ExactHits[i] / spec.ExactTotals[i]);
                     }
                 }
 
@@ -213,14 +213,14 @@ internal static class BelbetraElites
                         {
                             // Matched by the item's current total damage. An item whose name
                             // doesn't end with the suffix adds no entry.
-                            cross.Add(item.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.GetTotalDamage());
-                            crossScale.Add(spec.SoftScales[i]);
+                            softTotals.Add(item.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.GetTotalDamage());
+                            softScales.Add(spec.SoftScales[i]);
                         }
                     }
                 }
 
-                att.SoftTotals = cross.ToArray();
-                att.SoftScales = crossScale.ToArray();
+                eliteBehaviour.SoftTotals = softTotals.ToArray();
+                eliteBehaviour.SoftScales = softScales.ToArray();
 
                 if (spec.BurnTick > 0)
                 {
@@ -251,7 +251,7 @@ internal static class BelbetraElites
                     {
                         // For example, the strongest weapon at 150 limits the multiplier to 300 /
                         // 150 = 2.
-                        att.Damage[i] = Mathf.Min(att.Damage[i], HitCap / greatest);
+                        eliteBehaviour.Damage[i] = Mathf.Min(eliteBehaviour.Damage[i], HitCap / greatest);
                     }
                 }
 
@@ -273,7 +273,7 @@ internal static class BelbetraElites
                 // exception before this skips that elite but not the others.
                 StoneSoldier.RegisterScene(scene, elite);
                 lines.Add(spec.Name + " (" + spec.Key + "): HP " + character.m_health.ToString("0") +
-                          ", base DPS " + baseDps.ToString("0.0") + ", damage x" + att.Damage[0].ToString("0.00") +
+                          ", base DPS " + baseDps.ToString("0.0") + ", damage x" + eliteBehaviour.Damage[0].ToString("0.00") +
                           ", cooldowns x" + BelbetraElite.Cooldown[0] +
                           ", pause between attacks " + BelbetraElite.Pause[0] + " s, speed x" + BelbetraElite.Speed[0]);
             }
