@@ -102,10 +102,10 @@ internal static class BelbetraPartClock {
             return null;
         }
 
-        float[] steep = steps.Value.Split(',').Select(p => float.TryParse(p.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : 100f).ToArray();
+        float[] stepChances = steps.Value.Split(',').Select(p => float.TryParse(p.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : 100f).ToArray();
         // The step index is capped at the last entry, so with "25,50,75,100" the fifth and later
         // cargo items use 100%. An entry that does not parse counts as 100.
-        if (steep.Length > 0 && UnityEngine.Random.value * 100f >= steep[Mathf.Min(misses, steep.Length - 1)]) {
+        if (stepChances.Length > 0 && UnityEngine.Random.value * 100f >= stepChances[Mathf.Min(misses, stepChances.Length - 1)]) {
             Write(mask, misses + 1, lastDay);
             return null;
         }
