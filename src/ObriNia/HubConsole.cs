@@ -149,20 +149,20 @@ namespace ObriNia
             // parts are written as they are.
             foreach (Line l in lines) b.Append('\n').Append(l.Text.TrimEnd());
             TextWriter stream = null;
-            MethodInfo code = null;
+            MethodInfo setConsoleColor = null;
             try
             {
                 // BepInEx's ConsoleManager is reached by reflection; if any member is missing, the
                 // block goes to the log source as one line.
                 Type manager = typeof(Paths).Assembly.GetType("BepInEx.ConsoleManager");
-                code = manager?.GetMethod("SetConsoleColor", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
+                setConsoleColor = manager?.GetMethod("SetConsoleColor", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
                 if (manager?.GetProperty("ConsoleActive", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) is bool on && on)
                 {
                     stream = manager.GetProperty("ConsoleStream", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) as TextWriter;
                 }
             }
             catch (Exception) { stream = null; }
-            if (stream == null || code == null)
+            if (stream == null || setConsoleColor == null)
             {
                 // No console to print to: one ordinary line.
                 source.LogInfo(b.ToString());
@@ -195,7 +195,7 @@ namespace ObriNia
                             // The stream is flushed before the colour changes, so text already
                             // buffered keeps its earlier colour.
                             stream.Flush();
-                            code.Invoke(null, new object[] { part.Value == Violet ? ConsoleColor.Magenta : part.Value });
+                            setConsoleColor.Invoke(null, new object[] { part.Value == Violet ? ConsoleColor.Magenta : part.Value });
                             stream.Write(part.Key);
                         }
                     }
@@ -208,7 +208,7 @@ namespace ObriNia
             {
                 // Always resets to white, even after a failure, so the next log lines are not
                 // tinted.
-                try { code.Invoke(null, new object[] { ConsoleColor.White }); } catch (Exception) { }
+                try { setConsoleColor.Invoke(null, new object[] { ConsoleColor.White }); } catch (Exception) { }
             }
         }
 
