@@ -571,7 +571,7 @@ internal static class ModReport
         }
 
         // the patched methods by class and method name, as a trace names them
-        Dictionary<string, List<MethodBase>> allPatches = new(StringComparer.Ordinal);
+        Dictionary<string, List<MethodBase>> patchedByName = new(StringComparer.Ordinal);
         foreach (MethodBase m in Harmony.GetAllPatchedMethods())
         {
             if (m.DeclaringType == null)
@@ -581,10 +581,10 @@ internal static class ModReport
 
             // Keyed by the short class name and method name only, so two classes of the same name
             // in different namespaces share one list, and a trace line lists both.
-            string m0 = m.DeclaringType.Name + "." + m.Name;
-            if (!allPatches.TryGetValue(m0, out List<MethodBase> list))
+            string key = m.DeclaringType.Name + "." + m.Name;
+            if (!patchedByName.TryGetValue(key, out List<MethodBase> list))
             {
-                allPatches[m0] = list = new List<MethodBase>();
+                patchedByName[key] = list = new List<MethodBase>();
             }
 
             list.Add(m);
@@ -614,12 +614,12 @@ internal static class ModReport
                     // the class may be nested or carry its namespace: only its last part is looked up
                     string cls = dmd.Groups[1].Value.Replace('+', '.').Replace('/', '.');
                     // A trace may write "Ns.Outer+Inner" or "Ns/Outer"; both end as "Inner", the
-                    // way allPatches is keyed (DeclaringType.Name).
+                    // way patchedByName is keyed (DeclaringType.Name).
                     cls = cls.Substring(cls.LastIndexOf('.') + 1);
                     string key = cls + "." + dmd.Groups[2].Value;
                     // The "game " prefix keeps these keys apart from the "  mod: " lines in the
                     // same set, so one patched method is listed once per error.
-                    if (seen.Add("game " + key) && allPatches.TryGetValue(key, out List<MethodBase> ap))
+                    if (seen.Add("game " + key) && patchedByName.TryGetValue(key, out List<MethodBase> ap))
                     {
                         foreach (MethodBase patched in ap)
                         {
