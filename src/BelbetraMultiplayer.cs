@@ -193,12 +193,12 @@ namespace ChildrenOfTheAncientHeart
             var who = peer != null ? peer.m_playerName : sender.ToString();
             // The report: build + '|' + version; a build before 1.2.0 sends no version.
             int cut = report.IndexOf('|');
-            // Despite its name this holds the build id. A report with no '|' is compared whole,
-            // e.g. "0123abcd4567" with the version "a version before 1.2.0".
-            var version = cut < 0 ? report : report.Substring(0, cut);
-            var theirs = cut < 0 ? "a version before 1.2.0" : report.Substring(cut + 1);
+            // A report with no '|' is compared whole, e.g. "0123abcd4567" with the version
+            // "a version before 1.2.0".
+            var theirBuild = cut < 0 ? report : report.Substring(0, cut);
+            var theirVersion = cut < 0 ? "a version before 1.2.0" : report.Substring(cut + 1);
             // Only the build must match; the version text is only shown in the log.
-            if (version == Build)
+            if (theirBuild == Build)
             {
                 BelbetraPlugin.Log.LogInfo("BELBETRA multiplayer: " + who + " runs the server's build (" + Build + ").");
                 // Chacun reçoit les réglages du serveur.
@@ -206,7 +206,7 @@ namespace ChildrenOfTheAncientHeart
                 return;
             }
 
-            BelbetraPlugin.Log.LogWarning("BELBETRA multiplayer: " + who + " runs another build of belbetra.dll (" + theirs + ", build " + version + "; the server has 1.2.2, build " + Build + ")." + (kick.Value ? " He is sent away in a few seconds ([Multiplayer] KickOtherBuilds)." : ""));
+            BelbetraPlugin.Log.LogWarning("BELBETRA multiplayer: " + who + " runs another build of belbetra.dll (" + theirVersion + ", build " + theirBuild + "; the server has 1.2.2, build " + Build + ")." + (kick.Value ? " He is sent away in a few seconds ([Multiplayer] KickOtherBuilds)." : ""));
             var motif = "This server runs BELBETRA 1.2.2 (build " + Build + "); your belbetra.dll is another build. Install the server's file.";
             if (kick.Value) SendAway(sender, motif);
             else ZRoutedRpc.instance.InvokeRoutedRPC(sender, "BELBETRA_Notice", motif);
