@@ -207,9 +207,9 @@ namespace ChildrenOfTheAncientHeart
             }
 
             BelbetraPlugin.Log.LogWarning("BELBETRA multiplayer: " + who + " runs another build of belbetra.dll (" + theirVersion + ", build " + theirBuild + "; the server has 1.2.2, build " + Build + ")." + (kick.Value ? " He is sent away in a few seconds ([Multiplayer] KickOtherBuilds)." : ""));
-            var motif = "This server runs BELBETRA 1.2.2 (build " + Build + "); your belbetra.dll is another build. Install the server's file.";
-            if (kick.Value) SendAway(sender, motif);
-            else ZRoutedRpc.instance.InvokeRoutedRPC(sender, "BELBETRA_Notice", motif);
+            var reason = "This server runs BELBETRA 1.2.2 (build " + Build + "); your belbetra.dll is another build. Install the server's file.";
+            if (kick.Value) SendAway(sender, reason);
+            else ZRoutedRpc.instance.InvokeRoutedRPC(sender, "BELBETRA_Notice", reason);
         }
 
 
