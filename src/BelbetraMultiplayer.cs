@@ -148,8 +148,7 @@ namespace ChildrenOfTheAncientHeart
                 BelbetraHeartPortals.ServerCheck();
                 SendAwayDue();
 
-                var list = world.GetPeers();
-                foreach (var peer in list)
+                foreach (var peer in world.GetPeers())
                 {
                     if (peer == null) continue;
                     // The grace period starts only once the character has spawned, not at
