@@ -138,7 +138,7 @@ namespace ChildrenOfTheAncientHeart
                     {
                         hello = true;
                         // Build + '|' + version.
-                        registered.InvokeRoutedRPC("BELBETRA_Hello", Build + "|1.2.2");
+                        registered.InvokeRoutedRPC("BELBETRA_Hello", Build + "|" + BelbetraPlugin.Version);
                     }
                     return;
                 }
