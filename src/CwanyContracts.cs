@@ -161,12 +161,12 @@ internal static class CwanyContracts
                 }
 
                 Contract found = Pool[tier][index];
-                ItemDrop.ItemData.SharedData what = Shared(found.Trophy);
+                ItemDrop.ItemData.SharedData trophy = Shared(found.Trophy);
                 Player local = Player.m_localPlayer;
                 // Counts the local player's stack, capped at Count, so progress reads 3/3 at most;
                 // with no player or unknown trophy it shows 0.
-                int have = local != null && what != null ? Mathf.Min(found.Count, local.GetInventory().CountItems(what.m_name, -1, true)) : 0;
-                return "Target: <color=yellow>" + found.Count + " x " + (what != null ? what.m_name : found.Trophy) + "</color>\n" +
+                int have = local != null && trophy != null ? Mathf.Min(found.Count, local.GetInventory().CountItems(trophy.m_name, -1, true)) : 0;
+                return "Target: <color=yellow>" + found.Count + " x " + (trophy != null ? trophy.m_name : found.Trophy) + "</color>\n" +
                        "Progress: <color=yellow>" + have + "/" + found.Count + "</color>\n" +
                        "Reward: <color=yellow>Whatever falls off the cart</color>\n" +
                        "Issued by: <color=yellow>Cwanytyp</color>";
@@ -201,8 +201,8 @@ internal static class CwanyContracts
 
         // Tier must be 0 to 2 and Contract a valid index, as Load enforces.
         Contract c = Pool[state.Tier][state.Contract];
-        ItemDrop.ItemData.SharedData name = Shared(c.Trophy);
-        return c.Count + "× " + (name != null ? Localization.instance.Localize(name.m_name) : c.Trophy);
+        ItemDrop.ItemData.SharedData trophy = Shared(c.Trophy);
+        return c.Count + "× " + (trophy != null ? Localization.instance.Localize(trophy.m_name) : c.Trophy);
     }
 
     internal static void Assign(CwanyState state)
