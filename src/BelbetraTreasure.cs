@@ -956,10 +956,10 @@ internal static class BelbetraTreasure
         // kinds and rotations on every run.
         System.Random rng = new System.Random(wg.GetSeed() ^ 376996);
         float water = zs.m_waterLevel;
-        // 13 is the number of spots in UnderStairs, so this reserves the most the dungeon can take
+        // UnderStairs holds the dungeon's 13 spots, so this reserves the most the dungeon can take
         // at the highest per-floor count, plus the castle. With the defaults, 4 + 13 * 3 = 43 of
         // 400 are held back.
-        int reserved = castleChests.Value + 13 * dungeonPerFloorMax.Value;
+        int reserved = castleChests.Value + UnderStairs.Length * dungeonPerFloorMax.Value;
         List<KeyValuePair<Vector3, Heightmap.Biome>> spots = new List<KeyValuePair<Vector3, Heightmap.Biome>>();
 
         // A spacing below 200 m is raised to 200, which caps the grid at 100 x 100 cells.
