@@ -1029,14 +1029,13 @@ internal static class BelbetraTreasure
         {
             KeyValuePair<Vector3, Heightmap.Biome> spot = spots[i];
             Kind kind = decks[i];
-            string prefab = kind.Prefab;
             Vector3 position = new Vector3(spot.Key.x, spot.Key.y - DepthFor(kind.Prefab), spot.Key.z);
             Quaternion rotation = Quaternion.Euler(0f, (float)rng.NextDouble() * 360f, 0f);
             Heightmap.Biome biome = spot.Value;
             // Only ancient chests carry a key index; every other kind stores -1.
             int keyIndex = kind.Id == "ancient" ? ancient++ : -1;
             // every open-world chest is buried; only dungeon and castle chests lie open.
-            NewZdo(prefab, position, rotation, (int)biome, keyIndex, true);
+            NewZdo(kind.Prefab, position, rotation, (int)biome, keyIndex, true);
             int n;
             counts.TryGetValue(kind.Id, out n);
             counts[kind.Id] = n + 1;
