@@ -295,17 +295,17 @@ internal static class BelbetraTreasure
 
                 // The chest takes hits as a Destructible instead of a WearNTear piece,
                 // with the piece's damage modifiers and effects.
-                WearNTear used = go.GetComponent<WearNTear>();
+                WearNTear wearNTear = go.GetComponent<WearNTear>();
                 // A Destructible holds the hits, using the damage modifiers and effects of the
                 // WearNTear removed below.
-                Destructible lid = go.GetComponent<Destructible>() ?? go.AddComponent<Destructible>();
-                lid.m_health = 50f;
+                Destructible destructible = go.GetComponent<Destructible>() ?? go.AddComponent<Destructible>();
+                destructible.m_health = 50f;
 
-                if (used != null)
+                if (wearNTear != null)
                 {
-                    lid.m_damages = used.m_damages;
-                    lid.m_destroyedEffect = used.m_destroyedEffect;
-                    lid.m_hitEffect = used.m_hitEffect;
+                    destructible.m_damages = wearNTear.m_damages;
+                    destructible.m_destroyedEffect = wearNTear.m_destroyedEffect;
+                    destructible.m_hitEffect = wearNTear.m_hitEffect;
                 }
                 // The copy from WearNTear is taken first; its components are destroyed only after
                 // that.
