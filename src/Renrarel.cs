@@ -139,22 +139,22 @@ namespace ChildrenOfTheAncientHeart
 
         internal static void Register(ZNetScene scene)
         {
-            GameObject givePrefab = StoneSoldier.Need(scene, "TrollFrost");
-            GameObject taker0Prefab = StoneSoldier.Need(scene, "Troll");
-            GameObject taker1Prefab = StoneSoldier.Need(scene, "JotunWarrior");
-            GameObject takerPrefab = scene.GetPrefab("StoneGolem");
+            GameObject frostTrollPrefab = StoneSoldier.Need(scene, "TrollFrost");
+            GameObject trollPrefab = StoneSoldier.Need(scene, "Troll");
+            GameObject jotunPrefab = StoneSoldier.Need(scene, "JotunWarrior");
+            GameObject golemPrefab = scene.GetPrefab("StoneGolem");
             // Soldier registration must run first, because its storage and owned list are reused
             // here.
             GameObject storage = StoneSoldier.storage
                 ?? throw new InvalidOperationException("BELBETRA storage missing (Soldier must register first).");
             List<UnityEngine.Object> owned = StoneSoldier.owned;
 
-            var give0 = givePrefab.GetComponent<Humanoid>()
+            var frostTroll = frostTrollPrefab.GetComponent<Humanoid>()
                 ?? throw new InvalidOperationException("TrollFrost is not a Humanoid.");
-            var giveTake = taker0Prefab.GetComponent<Humanoid>()
+            var troll = trollPrefab.GetComponent<Humanoid>()
                 ?? throw new InvalidOperationException("Troll is not a Humanoid.");
 
-            Material skin = StoneSoldier.CreateMaterial(takerPrefab, taker1Prefab,
+            Material skin = StoneSoldier.CreateMaterial(golemPrefab, jotunPrefab,
                 "renrarel5.jpg", "renrarel5_n.jpg", true);
             skin.name = "BELBETRA Renrarel";
             // Emission is set only when the shader exposes both properties. The same flag is
@@ -175,12 +175,12 @@ namespace ChildrenOfTheAncientHeart
             report.AppendLine("Renrarel (base TrollFrost, the sculpt x" + Scale.ToString("0.00") +
                 ", " + (RigHeight * Scale).ToString("0") + " m), HP " + Health.ToString("0"));
 
-            GameObject[] weapons = (give0.m_defaultItems ??
-                new GameObject[0]).Concat((give0.m_randomSets ??
+            GameObject[] weapons = (frostTroll.m_defaultItems ??
+                new GameObject[0]).Concat((frostTroll.m_randomSets ??
                 new Humanoid.ItemSet[0]).SelectMany(s => s.m_items ?? new GameObject[0]))
                 .Where(i => i != null).ToArray();
 
-            GameObject throw0 = Weapon(weapons, storage, report, "trollsnow_throw", "throw", null,
+            GameObject throwItem = Weapon(weapons, storage, report, "trollsnow_throw", "throw", null,
                 160f, 100f, 80f, 200f, 10f);
             var arms = new List<GameObject>
             {
@@ -188,7 +188,7 @@ namespace ChildrenOfTheAncientHeart
                 Weapon(weapons, storage, report, "trollsnow_punch_r", "punch_r", null, 143f, 100f, 40f, 0f, 5f),
                 Weapon(weapons, storage, report, "trollsnow_groundslam", "groundslam", null, 156f, 100f, 40f, 0f, 16f),
                 Weapon(weapons, storage, report, "trollsnow_groundslam_r", "groundslam_r", null, 156f, 100f, 40f, 0f, 16f),
-                throw0,
+                throwItem,
                 Skill(weapons, storage, report, "BELBETRA_Renrarel_fire", "trollsnow_groundslam", "fire", 60f)
             }.Where(w => w != null).ToList();
             // With every attack missing the boss would have no items at all, so registration stops
@@ -204,7 +204,7 @@ namespace ChildrenOfTheAncientHeart
                 // Only the throw and the two slams get these tier and skill values. They set those
                 // arms apart from the punches and the fire skill. Anything that tells the attacks
                 // apart by these values must change with them.
-                if (arm == throw0)
+                if (arm == throwItem)
                 {
                     s.m_toolTier = 101;
                     s.m_skillType = Skills.SkillType.Fishing;
@@ -219,7 +219,7 @@ namespace ChildrenOfTheAncientHeart
             StoneSoldier.itemPrefabs.AddRange(arms);
 
             var props = new List<GameObject>();
-            Attack throwAttack = throw0 != null ? throw0.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack : null;
+            Attack throwAttack = throwItem != null ? throwItem.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack : null;
             GameObject trollBall = scene.GetPrefab("troll_throw_projectile");
             if (throwAttack != null && trollBall != null)
             {
@@ -259,15 +259,15 @@ namespace ChildrenOfTheAncientHeart
                 BelbetraPlugin.Log.LogWarning("Renrarel: projectile_meteor missing - no rain of fire.");
             }
 
-            GameObject takeDeath = giveTake.m_deathEffects.m_effectPrefabs
+            GameObject trollRagdoll = troll.m_deathEffects.m_effectPrefabs
                 .Select(e => e.m_prefab)
                 .FirstOrDefault(p => p != null && p.GetComponent<Ragdoll>() != null);
             GameObject death = null;
-            if (takeDeath != null)
+            if (trollRagdoll != null)
             {
                 try
                 {
-                    death = UnityEngine.Object.Instantiate(takeDeath, storage.transform, false);
+                    death = UnityEngine.Object.Instantiate(trollRagdoll, storage.transform, false);
                     death.name = "BELBETRA_Renrarel_Ragdoll";
                     // Level effects and LODs are stripped before the bones move and the new skin
                     // goes on, so nothing swaps the reshaped mesh back.
@@ -295,8 +295,8 @@ namespace ChildrenOfTheAncientHeart
 
                     // The ragdoll's main model must be the new skin, or the ragdoll would keep the
                     // removed mesh.
-                    SkinnedMeshRenderer bodyTwo = StoneSoldier.ApplySkin(death, body, skin, owned, null, null);
-                    death.GetComponent<Ragdoll>().m_mainModel = bodyTwo;
+                    SkinnedMeshRenderer ragdollSkin = StoneSoldier.ApplySkin(death, body, skin, owned, null, null);
+                    death.GetComponent<Ragdoll>().m_mainModel = ragdollSkin;
                     death.transform.localScale = Vector3.one * Scale;
                 }
                 catch (Exception e)
@@ -310,83 +310,83 @@ namespace ChildrenOfTheAncientHeart
                 }
             }
 
-            GameObject gcPrefab = UnityEngine.Object.Instantiate(givePrefab, storage.transform, false);
-            gcPrefab.name = PrefabName;
+            GameObject bossPrefab = UnityEngine.Object.Instantiate(frostTrollPrefab, storage.transform, false);
+            bossPrefab.name = PrefabName;
 
-            var gc = gcPrefab.GetComponent<Humanoid>();
-            gc.m_name = "Renrarel";
-            gc.m_boss = true;
-            gc.m_faction = StoneSoldier.CultistFaction(scene);
-            gc.m_health = Health;
-            gc.m_defeatSetGlobalKey = "defeated_belbetra_renrarel";
-            gc.m_tolerateFire = true;
-            gc.m_damageModifiers = new HitData.DamageModifiers
+            var boss = bossPrefab.GetComponent<Humanoid>();
+            boss.m_name = "Renrarel";
+            boss.m_boss = true;
+            boss.m_faction = StoneSoldier.CultistFaction(scene);
+            boss.m_health = Health;
+            boss.m_defeatSetGlobalKey = "defeated_belbetra_renrarel";
+            boss.m_tolerateFire = true;
+            boss.m_damageModifiers = new HitData.DamageModifiers
             {
                 m_blunt = HitData.DamageModifier.Resistant, m_slash = HitData.DamageModifier.Resistant,
                 m_pierce = HitData.DamageModifier.Resistant, m_chop = HitData.DamageModifier.Ignore,
                 m_pickaxe = HitData.DamageModifier.Weak, m_fire = HitData.DamageModifier.Immune,
                 m_poison = HitData.DamageModifier.Immune, m_spirit = HitData.DamageModifier.Immune
             };
-            gc.m_deathAnimation = false;
-            gc.m_walkSpeed = 3f;
-            gc.m_speed = 5f;
-            gc.m_runSpeed = 5.5f;
-            gc.m_turnSpeed = 45f;
-            gc.m_runTurnSpeed = 50f;
+            boss.m_deathAnimation = false;
+            boss.m_walkSpeed = 3f;
+            boss.m_speed = 5f;
+            boss.m_runSpeed = 5.5f;
+            boss.m_turnSpeed = 45f;
+            boss.m_runTurnSpeed = 50f;
 
-            gc.m_defaultItems = new GameObject[0];
+            boss.m_defaultItems = new GameObject[0];
             // Every vanilla loadout is emptied, so the only items the boss carries are the single
             // set built from arms.
-            gc.m_randomWeapon = new GameObject[0];
-            gc.m_randomArmor = new GameObject[0];
-            gc.m_randomShield = new GameObject[0];
-            gc.m_randomItems = new Humanoid.RandomItem[0];
-            gc.m_randomSets = new[] { new Humanoid.ItemSet { m_name = "Renrarel", m_items = arms.ToArray() } };
+            boss.m_randomWeapon = new GameObject[0];
+            boss.m_randomArmor = new GameObject[0];
+            boss.m_randomShield = new GameObject[0];
+            boss.m_randomItems = new Humanoid.RandomItem[0];
+            boss.m_randomSets = new[] { new Humanoid.ItemSet { m_name = "Renrarel", m_items = arms.ToArray() } };
 
-            Character clear = takerPrefab != null ? takerPrefab.GetComponent<Character>() : null;
-            if (clear != null)
+            Character golem = golemPrefab != null ? golemPrefab.GetComponent<Character>() : null;
+            if (golem != null)
             {
-                gc.m_hitEffects = clear.m_hitEffects;
+                boss.m_hitEffects = golem.m_hitEffects;
             }
 
-            gc.m_deathEffects = StoneSoldier.BuildDeathEffects(null, death);
+            boss.m_deathEffects = StoneSoldier.BuildDeathEffects(null, death);
 
-            BaseAI taiBase = gcPrefab.GetComponent<BaseAI>();
-            if (taiBase != null)
+            BaseAI baseAI = bossPrefab.GetComponent<BaseAI>();
+            if (baseAI != null)
             {
-                taiBase.m_avoidFire = false;
-                taiBase.m_afraidOfFire = false;
+                baseAI.m_avoidFire = false;
+                baseAI.m_afraidOfFire = false;
             }
-            var tai = taiBase as MonsterAI;
-            if (tai != null)
+            var monsterAI = baseAI as MonsterAI;
+            if (monsterAI != null)
             {
-                tai.m_minAttackInterval = 1.5f;
+                monsterAI.m_minAttackInterval = 1.5f;
             }
 
-            CharacterDrop drop = gcPrefab.GetComponent<CharacterDrop>();
+            CharacterDrop drop = bossPrefab.GetComponent<CharacterDrop>();
             if (drop != null)
             {
                 drop.m_drops.Clear();
             }
 
-            foreach (LevelEffects old in gcPrefab.GetComponentsInChildren<LevelEffects>(true))
+            foreach (LevelEffects old in bossPrefab.GetComponentsInChildren<LevelEffects>(true))
             {
                 UnityEngine.Object.DestroyImmediate(old);
             }
-            foreach (LODGroup lod in gcPrefab.GetComponentsInChildren<LODGroup>(true))
+            foreach (LODGroup lod in bossPrefab.GetComponentsInChildren<LODGroup>(true))
             {
                 UnityEngine.Object.DestroyImmediate(lod);
             }
 
             // References into Visual_OLD are moved onto Visual before it is destroyed. Otherwise
             // behaviours would point at destroyed transforms.
-            Transform oldVisual = gcPrefab.transform.Find("Visual_OLD");
-            Transform newVisual = gcPrefab.transform.Find("Visual");
+            Transform oldVisual = bossPrefab.transform.Find("Visual_OLD");
+            Transform newVisual = bossPrefab.transform.Find("Visual");
             if (oldVisual != null)
             {
                 if (newVisual != null)
                 {
-                    Rebind(gcPrefab, oldVisual, newVisual);
+                    Rebind(bossPrefab, oldVisual, newVisual);
                 }
 
                 UnityEngine.Object.DestroyImmediate(oldVisual.gameObject);
@@ -395,33 +395,33 @@ namespace ChildrenOfTheAncientHeart
             // The root is scaled by Build only while the bones are laid out. The frame undoes that
             // scale with 1/Build, so the sculpt data is read at unit scale and turned 180 degrees
             // to face the rig.
-            gcPrefab.transform.localScale = Vector3.one * Build;
+            bossPrefab.transform.localScale = Vector3.one * Build;
 
             var frame = new GameObject("BELBETRA sculpt frame").transform;
-            frame.SetParent(gcPrefab.transform, false);
+            frame.SetParent(bossPrefab.transform, false);
             frame.localRotation = Quaternion.Euler(0f, 180f, 0f);
             frame.localScale = Vector3.one / Build;
 
-            Dictionary<Transform, Vector3> plan = BelbetraBoneLayout.Apply(gcPrefab, rest, frame);
+            Dictionary<Transform, Vector3> plan = BelbetraBoneLayout.Apply(bossPrefab, rest, frame);
 
-            SkinnedMeshRenderer bodyOne = StoneSoldier.ApplySkin(gcPrefab, body, skin, owned, null, frame);
-            foreach (Animator animator in gcPrefab.GetComponentsInChildren<Animator>(true))
+            SkinnedMeshRenderer bodySkin = StoneSoldier.ApplySkin(bossPrefab, body, skin, owned, null, frame);
+            foreach (Animator animator in bossPrefab.GetComponentsInChildren<Animator>(true))
             {
                 animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
             }
 
-            BelbetraBoneLayout bones = gcPrefab.AddComponent<BelbetraBoneLayout>();
-            bones.Bones = plan.Keys.ToArray();
-            bones.Local = plan.Values.ToArray();
-            bones.Vanilla = plan.Keys.Select(BelbetraBoneLayout.VanillaOf).ToArray();
-            bones.LegRatio = BelbetraBoneLayout.LastRatio;
+            BelbetraBoneLayout layout = bossPrefab.AddComponent<BelbetraBoneLayout>();
+            layout.Bones = plan.Keys.ToArray();
+            layout.Local = plan.Values.ToArray();
+            layout.Vanilla = plan.Keys.Select(BelbetraBoneLayout.VanillaOf).ToArray();
+            layout.LegRatio = BelbetraBoneLayout.LastRatio;
             // Foot offsets are divided by Build because they were measured while the root carried
             // that scale.
-            bones.FootOld = BelbetraBoneLayout.LastFootOld / Build;
-            bones.FootNew = BelbetraBoneLayout.LastFootNew / Build;
+            layout.FootOld = BelbetraBoneLayout.LastFootOld / Build;
+            layout.FootNew = BelbetraBoneLayout.LastFootNew / Build;
             try
             {
-                HitBoxes(gcPrefab);
+                HitBoxes(bossPrefab);
             }
             catch (Exception e)
             {
@@ -430,8 +430,8 @@ namespace ChildrenOfTheAncientHeart
 
             // The vanilla weak spots are cleared because HitBoxes removed the colliders they
             // belonged to.
-            gc.m_weakSpots = new WeakSpot[0];
-            foreach (CharacterAnimEvent anim in gcPrefab.GetComponentsInChildren<CharacterAnimEvent>(true))
+            boss.m_weakSpots = new WeakSpot[0];
+            foreach (CharacterAnimEvent anim in bossPrefab.GetComponentsInChildren<CharacterAnimEvent>(true))
             {
                 // Rebind sets references to null when the kept skeleton has no bone of that name.
                 // These filters remove those nulls from the eyes and feet.
@@ -445,23 +445,23 @@ namespace ChildrenOfTheAncientHeart
                 }
             }
 
-            CapsuleCollider hips = gcPrefab.GetComponent<CapsuleCollider>();
-            if (hips != null)
+            CapsuleCollider capsule = bossPrefab.GetComponent<CapsuleCollider>();
+            if (capsule != null)
             {
                 // These values are plain sizes divided by Build, because the collider sits under
                 // the scaled root. For example, 0.85 / 1.3 = 0.6538462 and 7.46 / 1.3 = 5.738462,
                 // and the center is half the height.
-                hips.radius = 0.6538462f;
-                hips.height = 5.738462f;
-                hips.center = new Vector3(0f, 2.869231f, 0f);
+                capsule.radius = 0.6538462f;
+                capsule.height = 5.738462f;
+                capsule.center = new Vector3(0f, 2.869231f, 0f);
             }
 
-            Transform heart = gcPrefab.GetComponentsInChildren<Transform>(true)
+            Transform heart = bossPrefab.GetComponentsInChildren<Transform>(true)
                 .FirstOrDefault(t => t.name == "Spine2");
-            var pulse = gcPrefab.AddComponent<BelbetraRenrarelPulse>();
-            pulse.Body = bodyOne;
+            var pulse = bossPrefab.AddComponent<BelbetraRenrarelPulse>();
+            pulse.Body = bodySkin;
             pulse.Glows = glows;
-            pulse.Owner = gc;
+            pulse.Owner = boss;
 
             if (heart != null)
             {
@@ -478,24 +478,24 @@ namespace ChildrenOfTheAncientHeart
                 pulse.Heart = light;
             }
 
-            var sweep = new GameObject("BELBETRA body light").AddComponent<Light>();
-            sweep.transform.SetParent(gcPrefab.transform, false);
+            var bodyLight = new GameObject("BELBETRA body light").AddComponent<Light>();
+            bodyLight.transform.SetParent(bossPrefab.transform, false);
             // The position is divided by Build because the light is parented to the root, which is
             // still at Build scale here.
-            sweep.transform.localPosition = new Vector3(0f, 7.6f, 3.2f) / Build;
-            sweep.type = LightType.Point;
-            sweep.color = new Color(1f, 0.74f, 0.58f);
-            sweep.range = 52.546917f;
-            sweep.intensity = 1.7f;
-            sweep.shadows = LightShadows.None;
+            bodyLight.transform.localPosition = new Vector3(0f, 7.6f, 3.2f) / Build;
+            bodyLight.type = LightType.Point;
+            bodyLight.color = new Color(1f, 0.74f, 0.58f);
+            bodyLight.range = 52.546917f;
+            bodyLight.intensity = 1.7f;
+            bodyLight.shadows = LightShadows.None;
 
             // The final scale is Build × Scale: 1.3 × 3.7533512 ≈ 4.8793564. It is set only after
             // the layout, the hit boxes and the lights, all of which were placed under Build.
             // Changing Build without also changing this number alters the final size.
-            gcPrefab.transform.localScale = Vector3.one * 4.8793564f;
+            bossPrefab.transform.localScale = Vector3.one * 4.8793564f;
 
-            gcPrefab.AddComponent<BelbetraLevelLock>();
-            gcPrefab.AddComponent<BelbetraRenrarelSkills>();
+            bossPrefab.AddComponent<BelbetraLevelLock>();
+            bossPrefab.AddComponent<BelbetraRenrarelSkills>();
 
             // Items, props and the ragdoll are registered before the boss prefab, so the prefab's
             // references are already known to the scene.
@@ -512,7 +512,7 @@ namespace ChildrenOfTheAncientHeart
                 StoneSoldier.RegisterScene(scene, death);
             }
 
-            StoneSoldier.RegisterScene(scene, gcPrefab);
+            StoneSoldier.RegisterScene(scene, bossPrefab);
             StoneSoldier.RegisterItems(ObjectDB.instance);
 
             // The cached report starts as a not-registered message and is replaced only when
