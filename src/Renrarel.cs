@@ -163,7 +163,7 @@ namespace ChildrenOfTheAncientHeart
             if (glows)
             {
                 skin.SetTexture("_EmissionMap", BelbetraAltars.LoadTexture("renrarel5_e.jpg"));
-                skin.SetColor("_EmissionColor", BelbetraRenrarelPulse.Red(0.9f));
+                skin.SetColor("_EmissionColor", BelbetraRenrarelPulse.Red(BelbetraRenrarelPulse.Rest));
                 skin.EnableKeyword("_EMISSION");
             }
 
@@ -189,7 +189,7 @@ namespace ChildrenOfTheAncientHeart
                 Weapon(weapons, storage, report, "trollsnow_groundslam", "groundslam", null, 156f, 100f, 40f, 0f, 16f),
                 Weapon(weapons, storage, report, "trollsnow_groundslam_r", "groundslam_r", null, 156f, 100f, 40f, 0f, 16f),
                 throwItem,
-                Skill(weapons, storage, report, "BELBETRA_Renrarel_fire", "trollsnow_groundslam", "fire", 60f)
+                Skill(weapons, storage, report, "BELBETRA_Renrarel_fire", "trollsnow_groundslam", "fire", BelbetraRenrarelSkills.FirePause)
             }.Where(w => w != null).ToList();
             // With every attack missing the boss would have no items at all, so registration stops
             // here instead.
