@@ -137,11 +137,11 @@ namespace ChildrenOfTheAncientHeart
                 // The blunt value is set to a fixed figure per attack kind instead of being
                 // scaled: 103 for cleave, 104 for charge, 99 for anything else. Only chop and
                 // pickaxe follow damageScale, and every other damage type is zero.
-                float priority = swordItem.name.Contains("cleave") ? 103f
+                float blunt = swordItem.name.Contains("cleave") ? 103f
                     : swordItem.name.Contains("charge") ? 104f : 99f;
                 var damages = new HitData.DamageTypes
                 {
-                    m_blunt = priority,
+                    m_blunt = blunt,
                     m_chop = baseDamage.m_chop * damageScale,
                     m_pickaxe = baseDamage.m_pickaxe * damageScale
                 };
@@ -174,12 +174,12 @@ namespace ChildrenOfTheAncientHeart
             if (ragdoll != null)
             {
                 ragdoll.name = "BELBETRA_StoneSoldier_Ragdoll";
-                var jotunRagdoll = ApplySkin(ragdoll, bodyData, headMaterial, owned);
-                var jotunRagdollS = ragdoll.GetComponent<Ragdoll>();
-                jotunRagdollS.m_mainModel = jotunRagdoll;
+                var ragdollSkin = ApplySkin(ragdoll, bodyData, headMaterial, owned);
+                var ragdollComponent = ragdoll.GetComponent<Ragdoll>();
+                ragdollComponent.m_mainModel = ragdollSkin;
                 // With m_dropItems set, the ragdoll releases the character's drops, here the
                 // stone.
-                jotunRagdollS.m_dropItems = true;
+                ragdollComponent.m_dropItems = true;
             }
             else
             {
@@ -215,17 +215,17 @@ namespace ChildrenOfTheAncientHeart
             if (golem != null)
             {
                 // The golem is read as a Character, because hit effects are declared on Character.
-                var drake = golem.GetComponent<Character>();
-                if (drake != null)
+                var golemCharacter = golem.GetComponent<Character>();
+                if (golemCharacter != null)
                 {
-                    soldier.m_hitEffects = drake.m_hitEffects;
+                    soldier.m_hitEffects = golemCharacter.m_hitEffects;
                 }
-                var drakeAI = golem.GetComponent<BaseAI>();
+                var golemAI = golem.GetComponent<BaseAI>();
                 var soldierAI = prefab.GetComponent<BaseAI>();
-                if (drakeAI != null && soldierAI != null)
+                if (golemAI != null && soldierAI != null)
                 {
-                    soldierAI.m_alertedEffects = drakeAI.m_alertedEffects;
-                    soldierAI.m_idleSound = drakeAI.m_idleSound;
+                    soldierAI.m_alertedEffects = golemAI.m_alertedEffects;
+                    soldierAI.m_idleSound = golemAI.m_idleSound;
                 }
                 soldier.m_deathEffects = BuildDeathEffects(null, ragdoll);
             }
@@ -401,19 +401,19 @@ namespace ChildrenOfTheAncientHeart
         }
 
         /// <summary>
-        /// Any ragdoll inside golemDeath is skipped so only the given ragdoll is spawned. With both
-        /// arguments null, the result is an empty effect list.
+        /// Any ragdoll inside baseDeathEffects is skipped so only the given ragdoll is spawned. With
+        /// both arguments null, the result is an empty effect list.
         /// </summary>
-        internal static EffectList BuildDeathEffects(EffectList golemDeath, GameObject ragdoll)
+        internal static EffectList BuildDeathEffects(EffectList baseDeathEffects, GameObject ragdoll)
         {
             var effects = new List<EffectList.EffectData>();
             if (ragdoll != null)
             {
                 effects.Add(new EffectList.EffectData { m_prefab = ragdoll, m_enabled = true, m_variant = -1 });
             }
-            if (golemDeath != null)
+            if (baseDeathEffects != null)
             {
-                foreach (var e in golemDeath.m_effectPrefabs)
+                foreach (var e in baseDeathEffects.m_effectPrefabs)
                 {
                     // Every effect except the source ragdoll.
                     if (e.m_prefab != null && e.m_prefab.GetComponent<Ragdoll>() == null)
@@ -824,15 +824,15 @@ namespace ChildrenOfTheAncientHeart
             // the reference creature.
             if (alignTo != null && exact >= 0)
             {
-                var stone = alignTo.GetComponentsInChildren<Transform>(true)
+                var referenceBone = alignTo.GetComponentsInChildren<Transform>(true)
                     .FirstOrDefault(t => t.name == data.BoneNames[exact]);
-                if (stone != null)
+                if (referenceBone != null)
                 {
                     // Mesh space into armature space in one matrix: a child's
                     // local offset has its parent's scale already baked in, so
                     // world-matrix deltas scaled the figure a second time.
                     var local = skinBones[exact].localToWorldMatrix * (alignTo.worldToLocalMatrix
-                        * stone.localToWorldMatrix).inverse;
+                        * referenceBone.localToWorldMatrix).inverse;
                     holder.position = local.GetColumn(3);
                     holder.rotation = local.rotation;
                     var rp = root.transform.lossyScale;
