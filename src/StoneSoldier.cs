@@ -858,7 +858,7 @@ namespace ChildrenOfTheAncientHeart
             }
             var mesh = data.ToMesh("BELBETRA stone soldier body", owner);
             mesh.bindposes = poses;
-            var smr = ((UnityEngine.Component)holder).gameObject.AddComponent<SkinnedMeshRenderer>();
+            var smr = holder.gameObject.AddComponent<SkinnedMeshRenderer>();
             smr.sharedMesh = mesh;
             smr.bones = skinBones;
             Transform rootBone;
