@@ -154,7 +154,7 @@ internal static class BelbetraDungeon {
         // entry off its list, so two identical pieces on one spot match two entries, not one.
         var awaited = template.Objects.GroupBy(o => o.Key.GetStableHashCode()).ToDictionary(g => g.Key, g => g.Select(o => Centre() + o.Value.Key).ToList());
         var gate = new HashSet<int>(template.Objects.Where(o => IsGate(o.Key)).Select(o => o.Key.GetStableHashCode()));
-        int own = 0, generators = 0;
+        int unknownParts = 0, generators = 0;
         foreach (ZDO zdo in BelbetraHeartChamber.AllZdos().Where(z => z.GetInt(FlagHash, 0) == 1)) {
             int prefab = zdo.GetPrefab();
             // The generator is counted, not matched: exactly one must exist for the dungeon to
@@ -164,21 +164,21 @@ internal static class BelbetraDungeon {
             // Only Morkhalla_ pieces are compared; other flagged objects such as altars or the
             // colossus are left out of the check.
             if (asset == null || !asset.name.StartsWith("Morkhalla_", StringComparison.OrdinalIgnoreCase)) continue;
-            Vector3 own_p = zdo.GetPosition();
+            Vector3 position = zdo.GetPosition();
             List<Vector3> list = awaited.TryGetValue(prefab, out List<Vector3> l) ? l : null;
             // A piece matches a template entry of the same prefab within 0.3 m; the nearest match
             // is not searched, only the first one in the list.
-            int hit = list != null ? list.FindIndex(q => Vector3.Distance(q, own_p) < 0.3f) : -1;
-            if (hit < 0) { own++; continue; }  // a piece the template does not have
+            int hit = list != null ? list.FindIndex(q => Vector3.Distance(q, position) < 0.3f) : -1;
+            if (hit < 0) { unknownParts++; continue; }  // a piece the template does not have
             list.RemoveAt(hit);                 // the template's own one
         }
         // Template entries still unmatched are missing parts. Gate doors and boarded openings are
         // left out, as players may break them; they are only reported.
-        int extra = awaited.Where(o => !gate.Contains(o.Key)).Sum(o => o.Value.Count); // broken gates are not counted as missing
+        int missingParts = awaited.Where(o => !gate.Contains(o.Key)).Sum(o => o.Value.Count); // broken gates are not counted as missing
         string message;
         // Any unknown piece, any missing non-gate part, or a generator count other than one leads
         // to a full rebuild.
-        if (generators != 1 || own != 0 || extra != 0) message = $"BELBETRA dungeon: not the template's (parts it does not have: {own}, parts of it missing: {extra}, generators: {generators}) - " + RebuildFromTemplate();
+        if (generators != 1 || unknownParts != 0 || missingParts != 0) message = $"BELBETRA dungeon: not the template's (parts it does not have: {unknownParts}, parts of it missing: {missingParts}, generators: {generators}) - " + RebuildFromTemplate();
         else message = $"BELBETRA dungeon: this world's dungeon is the template's (gate walls broken: {awaited.Where(o => gate.Contains(o.Key)).Sum(o => o.Value.Count)}).";
         // The key is set either way, so ServerCheck compares only once per world, even when no
         // rebuild was needed.
@@ -318,7 +318,7 @@ internal static class BelbetraDungeon {
         if (template == null) return "BELBETRA: this build has no dungeon template.";
         GameObject generator = ZNetScene.instance.GetPrefab(GeneratorName);
         if (generator == null) return "DG_MorkHalla is missing in this game version.";
-        int restored = 0;
+        int removed = 0;
         // ToList takes a snapshot first, since ZDOs are destroyed while going through it.
         foreach (ZDO zdo in BelbetraHeartChamber.AllZdos().Where(z => z.GetInt(FlagHash, 0) == 1).ToList()) {
             GameObject asset = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
@@ -326,12 +326,12 @@ internal static class BelbetraDungeon {
             // Only Morkhalla_ pieces and the generator go; altars, the colossus and other flagged
             // objects stay.
             if (asset.name.StartsWith("Morkhalla_", StringComparison.OrdinalIgnoreCase) || asset.name == GeneratorName) {
-                zdo.SetOwner(ZDOMan.GetSessionID()); ZDOMan.instance.DestroyZDO(zdo); restored++;
+                zdo.SetOwner(ZDOMan.GetSessionID()); ZDOMan.instance.DestroyZDO(zdo); removed++;
             }
         }
         int built = BuildFromTemplate(template, generator);
         ZoneSystem.instance.SetGlobalKey(TemplateKey);
-        return $"BELBETRA: dungeon from the template - removed {restored} parts, placed {built}. Whoever is in the dungeon: leave and come in again.";
+        return $"BELBETRA: dungeon from the template - removed {removed} parts, placed {built}. Whoever is in the dungeon: leave and come in again.";
     }
 
     private static bool IsGate(string name) => name.StartsWith("Morkhalla_GateDoor", StringComparison.OrdinalIgnoreCase) || name.StartsWith("Morkhalla_WoodBoards", StringComparison.OrdinalIgnoreCase);
@@ -357,10 +357,10 @@ internal static class BelbetraDungeon {
                 GameObject asset = ZNetScene.instance.GetPrefab(o.Key);
                 if (asset == null || asset.GetComponent<ZNetView>() == null) continue;
                 Vector3 pos = centre + o.Value.Key;
-                int template_hash = o.Key.GetStableHashCode();
+                int templateHash = o.Key.GetStableHashCode();
                 // The same 0.75 m tolerance as the ghost path: a template gate with a matching
                 // piece already near its spot is skipped, so running this twice adds nothing.
-                if (standing.Any(of => of.Key == template_hash && Vector3.Distance(of.Value, pos) < 0.75f)) continue;
+                if (standing.Any(of => of.Key == templateHash && Vector3.Distance(of.Value, pos) < 0.75f)) continue;
                 NewZdo(asset, pos, Quaternion.Euler(o.Value.Value));
                 stood++;
             }
@@ -409,13 +409,13 @@ internal static class BelbetraDungeon {
         // Only the generator being built here gets the fixed rooms; returning true lets every
         // other generator, and any call while building is null, run its own layout.
         if (!ReferenceEquals(generator, building) || building == null) return true;
-        MethodInfo room = AccessTools.Method(typeof(DungeonGenerator), "PlaceRoom", new Type[] { typeof(DungeonDB.RoomData), typeof(Vector3), typeof(Quaternion), typeof(RoomConnection), typeof(ZoneSystem.SpawnMode) });
+        MethodInfo placeRoom = AccessTools.Method(typeof(DungeonGenerator), "PlaceRoom", new Type[] { typeof(DungeonDB.RoomData), typeof(Vector3), typeof(Quaternion), typeof(RoomConnection), typeof(ZoneSystem.SpawnMode) });
         Vector3 centre = generator.transform.position;
         Capturing = true;
         // Capturing stays true only while the rooms are placed, so Captured collects only the
         // pieces those rooms bring; the finally clears it even if a room is missing and Find
         // throws.
-        try { foreach (Placement p in Rooms) room.Invoke(generator, new object[] { Find(p.Room), centre + Vector3.up * p.Y, Quaternion.Euler(0f, p.Yaw, 0f), null, mode }); } finally { Capturing = false; }
+        try { foreach (Placement p in Rooms) placeRoom.Invoke(generator, new object[] { Find(p.Room), centre + Vector3.up * p.Y, Quaternion.Euler(0f, p.Yaw, 0f), null, mode }); } finally { Capturing = false; }
         // Returning false stops the generator's own room placement for this generator, so only the
         // fixed rooms stand.
         return false;
@@ -436,10 +436,10 @@ internal static class BelbetraDungeon {
         Vector3 direction = player.transform.forward;
         direction.y = 0f;
         direction.Normalize();
-        Vector3 page = player.transform.position + direction * 2.5f;
+        Vector3 spot = player.transform.position + direction * 2.5f;
         // Yaw is stored relative to the castle site and in 0..360, so the gate turns with the
         // castle; with the site yaw added back in BuildGates, the gate turns to face the player.
-        SetGate(BelbetraCastle.ToLocal(page), Mathf.Repeat(player.transform.eulerAngles.y + DefaultGateYaw - BelbetraCastle.SiteYaw, 360f));
+        SetGate(BelbetraCastle.ToLocal(spot), Mathf.Repeat(player.transform.eulerAngles.y + DefaultGateYaw - BelbetraCastle.SiteYaw, 360f));
         return "BELBETRA: the way into the dungeon now stands in front of you.";
     }
 
@@ -582,12 +582,12 @@ internal static class BelbetraDungeon {
             new[] { new Vector3(2.7f, 5.4f, -2f), new Vector3(0.4f, 5.2f, -1.1f), new Vector3(-2.5f, 6.1f, -2f) }
         };
         foreach (Vector3[] run in runs) {
-            var page = new List<Vector3>();
+            var points = new List<Vector3>();
             // Each span between points is split in eight steps and sags by up to 0.35 m in the
             // middle along a half sine, so the run hangs like a rope.
-            for (int i = 0; i < run.Length - 1; i++) for (int k = 0; k < 8; k++) page.Add(gate.TransformPoint(Vector3.Lerp(run[i], run[i + 1], k / 8f) + Vector3.down * 0.35f * Mathf.Sin(Mathf.PI * k / 8f)));
-            page.Add(gate.TransformPoint(run[run.Length - 1]));
-            GameObject tendril = BelbetraTendril.Build(page, 0.1f, false, 0.42f, 0f);
+            for (int i = 0; i < run.Length - 1; i++) for (int k = 0; k < 8; k++) points.Add(gate.TransformPoint(Vector3.Lerp(run[i], run[i + 1], k / 8f) + Vector3.down * 0.35f * Mathf.Sin(Mathf.PI * k / 8f)));
+            points.Add(gate.TransformPoint(run[run.Length - 1]));
+            GameObject tendril = BelbetraTendril.Build(points, 0.1f, false, 0.42f, 0f);
             if (tendril != null) tendril.transform.SetParent(root.transform, true);
         }
         return root;
@@ -634,11 +634,11 @@ internal static class BelbetraDungeon {
         for (int bank = 0; bank < 3; bank++) {
             // Banks lie within 24 m of the centre in x and z, levels ten metres apart; level 0 is
             // at 6.3 m, level 11 at -103.7 m.
-            Vector3 page = new Vector3(-24f + (float)random.NextDouble() * 48f, 5.5f - level * 10f + 0.8f, -24f + (float)random.NextDouble() * 48f);
-            BelbetraArena.MistBank(source, root.transform, page, 3f + (float)random.NextDouble() * 2.5f, tint, 1.1f);
+            Vector3 bankPosition = new Vector3(-24f + (float)random.NextDouble() * 48f, 5.5f - level * 10f + 0.8f, -24f + (float)random.NextDouble() * 48f);
+            BelbetraArena.MistBank(source, root.transform, bankPosition, 3f + (float)random.NextDouble() * 2.5f, tint, 1.1f);
             Light light = new GameObject("haze light").AddComponent<Light>();
             light.transform.SetParent(root.transform, false);
-            light.transform.localPosition = page + Vector3.up * 1.2f;
+            light.transform.localPosition = bankPosition + Vector3.up * 1.2f;
             light.type = LightType.Point;
             light.color = new Color(1f, 0.1f, 0.06f);
             light.range = 9f;
@@ -752,14 +752,14 @@ internal static class BelbetraDungeon {
         if (ringTexture == null) ringTexture = BelbetraAltars.LoadTexture("gate_ring.png");
         if (outerTexture == null) outerTexture = BelbetraAltars.LoadTexture("gate_outer.png");
         Shader shader = Shader.Find("Sprites/Default");
-        GameObject quad = new GameObject("dead frame");
-        quad.transform.SetParent(parent, false);
+        GameObject frame = new GameObject("dead frame");
+        frame.transform.SetParent(parent, false);
         Color dim = new Color(0.22f, 0.2f, 0.2f, 1f);
-        Quad(quad.transform, "ring", new Vector3(0f, middle, 0f), new Vector2(size, size),
+        Quad(frame.transform, "ring", new Vector3(0f, middle, 0f), new Vector2(size, size),
             new Material(shader) { mainTexture = ringTexture, color = dim }, null);
-        Quad(quad.transform, "outer", new Vector3(0f, middle, 0.05f), new Vector2(size, size),
+        Quad(frame.transform, "outer", new Vector3(0f, middle, 0.05f), new Vector2(size, size),
             new Material(shader) { mainTexture = outerTexture, color = dim }, null);
-        return quad;
+        return frame;
     }
 
     private static void Turn(GameObject quad, float speed) {
