@@ -165,7 +165,7 @@ internal static class BelbetraDungeon {
             // colossus are left out of the check.
             if (asset == null || !asset.name.StartsWith("Morkhalla_", StringComparison.OrdinalIgnoreCase)) continue;
             Vector3 position = zdo.GetPosition();
-            List<Vector3> list = awaited.TryGetValue(prefab, out List<Vector3> l) ? l : null;
+            awaited.TryGetValue(prefab, out List<Vector3> list);
             // A piece matches a template entry of the same prefab within 0.3 m; the nearest match
             // is not searched, only the first one in the list.
             int hit = list != null ? list.FindIndex(q => Vector3.Distance(q, position) < 0.3f) : -1;
@@ -515,7 +515,7 @@ internal static class BelbetraDungeon {
         if (zone != null && zone.GetComponentInParent<Location>() != null) {
             Collider collider = zone.GetComponent<Collider>();
             // Without a collider, the zone's scale around its position is taken as its box.
-            Bounds box = collider != null ? collider.bounds : new Bounds(zone.transform.position, Vector3.Scale(zone.transform.lossyScale, Vector3.one));
+            Bounds box = collider != null ? collider.bounds : new Bounds(zone.transform.position, zone.transform.lossyScale);
             if (!box.Intersects(ours)) continue;
             BelbetraPlugin.Log.LogInfo($"BELBETRA dungeon: removed the interior zone '{zone.m_environment}' of {zone.GetComponentInParent<Location>().name} overlapping the dungeon.");
             UnityEngine.Object.Destroy(zone.gameObject);
