@@ -168,22 +168,22 @@ public sealed class BelbetraRenrarelSkills : MonoBehaviour
     // one meteor per step at a random player, dropped from above with some scatter
     private IEnumerator Rain(int count)
     {
-        var cast = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("BELBETRA_Renrarel_meteor") : null;
-        if (cast == null) yield break;
+        var meteorPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("BELBETRA_Renrarel_meteor") : null;
+        if (meteorPrefab == null) yield break;
 
         for (var i = 0; i < count; i++)
         {
             if (!Mine) yield break;
-            var toward = Players();
+            var playerPositions = Players();
             // With nobody in range, meteors fall 20 units ahead of him.
-            var target = toward.Count > 0 ? toward[Random.Range(0, toward.Count)] : transform.position + transform.forward * 20f;
+            var target = playerPositions.Count > 0 ? playerPositions[Random.Range(0, playerPositions.Count)] : transform.position + transform.forward * 20f;
             var spread = Random.insideUnitCircle * RainSpread;
             var aim = new Vector3(target.x + spread.x, target.y, target.z + spread.y);
             // The start gets its own ±5 scatter so meteors come in at a slant rather than straight
             // down.
             var start = aim + Vector3.up * RainHeight + new Vector3(Random.Range(-5f, 5f), 0f, Random.Range(-5f, 5f));
 
-            var boulder = Instantiate(cast, start, Quaternion.identity);
+            var meteor = Instantiate(meteorPrefab, start, Quaternion.identity);
             var hit = new HitData();
             hit.m_damage.m_blunt = FirePause;
             hit.m_damage.m_fire = 200f;
@@ -196,7 +196,7 @@ public sealed class BelbetraRenrarelSkills : MonoBehaviour
             hit.m_skill = Skills.SkillType.Farming;
             hit.SetAttacker(character);
 
-            var projectile = boulder.GetComponent<Projectile>();
+            var projectile = meteor.GetComponent<Projectile>();
             if (projectile != null) projectile.Setup(character, (aim - start).normalized * RainPause, 50f, hit, null, null);
 
             yield return new WaitForSeconds(RainStep);
@@ -230,15 +230,15 @@ public sealed class BelbetraRenrarelSkills : MonoBehaviour
         if (!bonesLooked)
         {
             bonesLooked = true;
-            var one = GetComponentsInChildren<Transform>(true);
-            head = Bone(one, "Head");
-            chest = Bone(one, "Spine2");
-            armR = Bone(one, "RightArm");
-            foreR = Bone(one, "RightForeArm");
-            handR = Bone(one, "RightHand");
-            armL = Bone(one, "LeftArm");
-            foreL = Bone(one, "LeftForeArm");
-            handL = Bone(one, "LeftHand");
+            var transforms = GetComponentsInChildren<Transform>(true);
+            head = Bone(transforms, "Head");
+            chest = Bone(transforms, "Spine2");
+            armR = Bone(transforms, "RightArm");
+            foreR = Bone(transforms, "RightForeArm");
+            handR = Bone(transforms, "RightHand");
+            armL = Bone(transforms, "LeftArm");
+            foreL = Bone(transforms, "LeftForeArm");
+            handL = Bone(transforms, "LeftHand");
             // Hands are not posed; they follow the forearm.
             posed = new[] { chest, armR, foreR, armL, foreL, head };
             before = new Quaternion[posed.Length];
@@ -315,10 +315,10 @@ public sealed class BelbetraRenrarelSkills : MonoBehaviour
 
         // The outward direction is the arm's horizontal part; an arm pointing straight up falls
         // back to his right.
-        var out3 = Vector3.ProjectOnPlane(along, Vector3.up);
-        out3 = out3.sqrMagnitude > 1e-6f ? out3.normalized : transform.right;
+        var outward = Vector3.ProjectOnPlane(along, Vector3.up);
+        outward = outward.sqrMagnitude > 1e-6f ? outward.normalized : transform.right;
         // With ArmOut 0.28 the target leans about 16 degrees from vertical.
-        var to = (Vector3.up + out3 * ArmOut).normalized;
+        var to = (Vector3.up + outward * ArmOut).normalized;
 
         var lift = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(along, to), w);
         arm.rotation = lift * arm.rotation;
@@ -362,19 +362,19 @@ public sealed class BelbetraRenrarelSkills : MonoBehaviour
         nview.GetZDO().Set(ChannelHash, ZNet.instance.GetTime().Ticks + System.TimeSpan.FromSeconds(11.0).Ticks);
         nextRain = Mathf.Max(nextRain, Time.time + 5f + 6f + 6f);
 
-        var toward = Players();
-        if (toward.Count > 0)
+        var playerPositions = Players();
+        if (playerPositions.Count > 0)
         {
             // If the nearest player is more than 24 units off, the floor's lead point moves to
             // them, dropped onto the ground when found.
-            var nearest = toward.OrderBy(p => Utils.DistanceXZ(p, self)).First();
+            var nearest = playerPositions.OrderBy(p => Utils.DistanceXZ(p, self)).First();
             if (Utils.DistanceXZ(nearest, self) > 24f)
                 lead = Physics.Raycast(nearest + Vector3.up * 2f, Vector3.down, out var floor, 12f, BelbetraLeash.FloorMask)
                     ? floor.point : nearest;
         }
 
         var tiles = new List<Vector3>();
-        foreach (var player in toward.Take(8))
+        foreach (var player in playerPositions.Take(8))
         {
             // Up to 2 tiles per player, at most 8 players, so at most 16 tiles; tries widen the
             // ring by 0.1 each.
@@ -387,7 +387,7 @@ public sealed class BelbetraRenrarelSkills : MonoBehaviour
                 // ground no steeper than about 32 degrees.
                 if (Utils.DistanceXZ(site, self) < 9f) continue;
                 if (tiles.Any(t => Utils.DistanceXZ(t, site) < 4.5f)) continue;
-                if (toward.Any(p => Utils.DistanceXZ(p, site) < 2.6f)) continue;
+                if (playerPositions.Any(p => Utils.DistanceXZ(p, site) < 2.6f)) continue;
                 if (!Physics.Raycast(site + Vector3.up * 4f, Vector3.down, out var floor, 12f, BelbetraLeash.FloorMask) || floor.normal.y < 0.85f) continue;
                 tiles.Add(floor.point);
                 made++;
@@ -423,8 +423,8 @@ public sealed class BelbetraRenrarelSkills : MonoBehaviour
         if (ai == null || !ai.IsAlerted() || Time.time < nextLook) return;
         nextLook = Time.time + 1f;
 
-        var floor = Item(FireItem);
-        if (floor == null) return;
+        var fireItem = Item(FireItem);
+        if (fireItem == null) return;
 
         // on first alert the rain waits 15 seconds and the fire comes due
         // after the rain's pause rather than its own
@@ -433,22 +433,22 @@ public sealed class BelbetraRenrarelSkills : MonoBehaviour
             started = true;
             nextRain = Time.time + 15f;
             // Backdating the last use makes the fire due 30 s after first alert instead of 60.
-            floor.m_lastAttackTime = Time.time - FirePause + RainPause;
+            fireItem.m_lastAttackTime = Time.time - FirePause + RainPause;
         }
 
         // both spells come sooner below half his health, and sooner still
         // when every player is far off — see the constants up top
         var low = character.GetHealthPercentage() < 0.5f;
-        var toward = Players();
-        var far = toward.Count > 0 && toward.All(p => Vector3.Distance(p, transform.position) > FarRange);
+        var playerPositions = Players();
+        var far = playerPositions.Count > 0 && playerPositions.All(p => Vector3.Distance(p, transform.position) > FarRange);
         rainPause = far ? RainPauseFar : low ? RainPauseRage : RainPause;
         // The fire interval is written onto the item's shared data, so it applies wherever that
         // shared data is used.
-        floor.m_shared.m_aiAttackInterval = far ? FirePauseFar : low ? FirePauseRage : FirePause;
+        fireItem.m_shared.m_aiAttackInterval = far ? FirePauseFar : low ? FirePauseRage : FirePause;
 
         // Rain waits for any attack, stagger or running channel to finish, and needs a player
         // within range.
-        if (!roaring && Time.time >= nextRain && toward.Count > 0 && !character.InAttack() && !character.IsStaggering() && !Channelling(ai))
+        if (!roaring && Time.time >= nextRain && playerPositions.Count > 0 && !character.InAttack() && !character.IsStaggering() && !Channelling(ai))
             StartCoroutine(RainCast(low ? RainCountRage : RainCount));
     }
 
