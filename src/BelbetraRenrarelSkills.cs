@@ -360,7 +360,7 @@ public sealed class BelbetraRenrarelSkills : MonoBehaviour
 
         // hold the channel and the rain off while the floor burns
         nview.GetZDO().Set(ChannelHash, ZNet.instance.GetTime().Ticks + System.TimeSpan.FromSeconds(11.0).Ticks);
-        nextRain = Mathf.Max(nextRain, Time.time + 5f + 6f + 6f);
+        nextRain = Mathf.Max(nextRain, Time.time + BelbetraFireFloor.Warn + BelbetraFireFloor.Burn + 6f);
 
         var playerPositions = Players();
         if (playerPositions.Count > 0)
@@ -378,7 +378,7 @@ public sealed class BelbetraRenrarelSkills : MonoBehaviour
         {
             // Up to 2 tiles per player, at most 8 players, so at most 16 tiles; tries widen the
             // ring by 0.1 each.
-            for (int made = 0, tries = 0; tries < 60 && made < 2; tries++)
+            for (int made = 0, tries = 0; tries < 60 && made < BelbetraFireFloor.RocksEach; tries++)
             {
                 var angle = Random.value * Mathf.PI * 2f;
                 var range = Random.Range(3.5f, 7f + tries * 0.1f);
