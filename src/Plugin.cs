@@ -64,7 +64,7 @@ public sealed class BelbetraBeastDonor : MonoBehaviour
     private Humanoid humanoid;
     private Animator animator;
     private float vehicleSpeed = 1f;
-    private bool active, fading, saw;
+    private bool active, fading, stateSeen;
     private float startTime, until, fadeStart, lastEnd = -10f;
     private int stateHash, returnHash;
 
@@ -147,7 +147,7 @@ public sealed class BelbetraBeastDonor : MonoBehaviour
                 // chain.
                 if (!info.IsTag("attack")) returnHash = info.fullPathHash;
             }
-            active = true; fading = false; saw = false; stood = false;
+            active = true; fading = false; stateSeen = false; stood = false;
             startTime = Time.time;
             until = Time.time + spec.Length * 2 + 1; // hard safety net; the normal exit is normalizedTime
             vehicleSpeed = spec.VehicleSpeed;
@@ -187,15 +187,15 @@ public sealed class BelbetraBeastDonor : MonoBehaviour
             // keep the vehicle state running at the donor's speed
             if (animator != null && animator.speed > .01f && animator.speed != vehicleSpeed) animator.speed = vehicleSpeed;
             AnimatorStateInfo state = DonorAnimator.GetCurrentAnimatorStateInfo(0);
-            bool teMid = DonorAnimator.IsInTransition(0);
-            // teNew catches the frame where the donor is still blending into the state. A state
+            bool inTransition = DonorAnimator.IsInTransition(0);
+            // enteringState catches the frame where the donor is still blending into the state. A state
             // that is only being left is not counted, so the release check below does not fire
             // during the blend in.
-            bool seen = state.shortNameHash == stateHash, teNew = teMid && DonorAnimator.GetNextAnimatorStateInfo(0).shortNameHash == stateHash;
-            if (seen || teNew) saw = true;
+            bool inState = state.shortNameHash == stateHash, enteringState = inTransition && DonorAnimator.GetNextAnimatorStateInfo(0).shortNameHash == stateHash;
+            if (inState || enteringState) stateSeen = true;
             // Release once the donor state has been seen and has left or nearly finished, at the safety net, or when
             // the state never showed up within a second.
-            if ((saw && !teNew && (!seen || state.normalizedTime >= .96f)) || Time.time > until || (!saw && Time.time - startTime > 1f)) Finish(true, true);
+            if ((stateSeen && !enteringState && (!inState || state.normalizedTime >= .96f)) || Time.time > until || (!stateSeen && Time.time - startTime > 1f)) Finish(true, true);
             else weight = Mathf.Clamp01((Time.time - startTime) / .15f); // blend in over the first frames
         }
         if (fading)
