@@ -252,20 +252,20 @@ namespace ChildrenOfTheAncientHeart
             var random = new System.Random(level * 7919 + 104729);
             Func<float, float, float> between = (a, b) => a + (float)random.NextDouble() * (b - a);
             var root = new GameObject("BELBETRA growth level " + level);
-            int grown = 0, reachable = 0, clusters = 0;
+            int grown = 0, reachable = 0, patchCount = 0;
             for (int tried = 0; tried < Tries && grown < PerLevel; tried++)
             {
                 Vector3 at = new Vector3(
                     centre.x + between(-Half, Half),
                     floor + between(1f, 8.5f),
                     centre.z + between(-Half, Half));
-                double ceilingsOut = random.NextDouble();
+                double directionRoll = random.NextDouble();
                 float turn = between(0f, Mathf.PI * 2f);
                 // About 55 percent of tries cast sideways at walls, 25 percent down at floors and
                 // 20 percent up at ceilings.
-                Vector3 ground = ceilingsOut < .55
+                Vector3 direction = directionRoll < .55
                     ? new Vector3(Mathf.Sin(turn), 0f, Mathf.Cos(turn))
-                    : ceilingsOut < .8 ? Vector3.down : Vector3.up;
+                    : directionRoll < .8 ? Vector3.down : Vector3.up;
                 int first = random.Next(patches.Length);
                 int count = 1 + (random.NextDouble() < .7 ? 1 : 0) + (random.NextDouble() < .3 ? 1 : 0);
                 float scale = between(5.5f, 9.5f), roll = between(0f, 360f);
@@ -274,11 +274,11 @@ namespace ChildrenOfTheAncientHeart
                 if (mask < 0) mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece");
                 // A start point inside solid geometry is skipped, since a ray from there would hit
                 // the inside of a surface.
-                if (!Physics.CheckSphere(at, .4f, mask) && Hit(at, ground, 30f, out RaycastHit hit))
+                if (!Physics.CheckSphere(at, .4f, mask) && Hit(at, direction, 30f, out RaycastHit hit))
                 {
                     reachable++;
                     int made = Cluster(root, hit, first, second, third, count, scale, roll, secondTurn, thirdTurn);
-                    clusters += made;
+                    patchCount += made;
                     if (made > 0)
                         grown++;
                 }
@@ -290,7 +290,7 @@ namespace ChildrenOfTheAncientHeart
                 UnityEngine.Object.Destroy(root);
                 return null;
             }
-            BelbetraPlugin.Log.LogInfo("BELBETRA growth: level " + (level + 1) + ": " + clusters + " patches in " + grown + " places.");
+            BelbetraPlugin.Log.LogInfo("BELBETRA growth: level " + (level + 1) + ": " + patchCount + " patches in " + grown + " places.");
             return root;
         }
 
@@ -303,7 +303,7 @@ namespace ChildrenOfTheAncientHeart
             var random = new System.Random(seed);
             Func<float, float, float> between = (a, b) => a + (float)random.NextDouble() * (b - a);
             var root = new GameObject(name);
-            int grown = 0;
+            int reached = 0;
             // These settings are read by Hit and Flat for the rest of this call, and the finally
             // block puts them back so dungeon growth is unaffected.
             allowPieces = onPieces;
@@ -323,7 +323,7 @@ namespace ChildrenOfTheAncientHeart
                     float secondTurn = 180f + between(-25f, 25f), thirdTurn = 90f + between(-30f, 30f);
                     if (mask < 0) mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece");
                     if (Physics.CheckSphere(at, .3f, mask) || !Hit(at, ray, reach, out RaycastHit hit)) continue;
-                    grown++;
+                    reached++;
                     if (Cluster(root, hit, first, second, third, count, scale, roll, secondTurn, thirdTurn) > 0) clusters++;
                 }
             }
@@ -334,7 +334,7 @@ namespace ChildrenOfTheAncientHeart
             }
             // Null is returned only when no ray reached a surface; a root with reached surfaces
             // but no fitting patches is still returned empty.
-            if (grown == 0) { UnityEngine.Object.Destroy(root); return null; }
+            if (reached == 0) { UnityEngine.Object.Destroy(root); return null; }
             return root;
         }
     }
