@@ -37,14 +37,14 @@ public sealed class Cwanytyp : MonoBehaviour, Hoverable, Interactable
         n.body = go.AddComponent<Rigidbody>();
         n.body.isKinematic = true;
         n.body.interpolation = RigidbodyInterpolation.Interpolate;
-        CapsuleCollider target = go.AddComponent<CapsuleCollider>();
-        target.radius = 0.32f;
-        target.height = 1.25f;
-        target.center = new Vector3(0, 0.63f, 0);
+        CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
+        capsule.radius = 0.32f;
+        capsule.height = 1.25f;
+        capsule.center = new Vector3(0, 0.63f, 0);
         try
         {
             BelbetraAssets.AddWalker(go, "cwanytyp");
-            n.BuildCart(target);
+            n.BuildCart(capsule);
         }
         catch
         {
@@ -404,7 +404,7 @@ public sealed class Cwanytyp : MonoBehaviour, Hoverable, Interactable
         bool reward = payment.Count > contractNumber;
         // Rumours are only asked for on the third stage (Tier 2), and this is read before the tier
         // advances.
-        bool detailed = state.Tier == 2 && BelbetraRumors.Ask(player);
+        bool sharesRumor = state.Tier == 2 && BelbetraRumors.Ask(player);
         bool rewardedWay = BelbetraCastle.Reveal(player);
         // The tier cycles 0, 1, 2 and then back to 0 with the cycle count increased. The log below
         // prints both counts 1-based.
@@ -420,7 +420,7 @@ public sealed class Cwanytyp : MonoBehaviour, Hoverable, Interactable
         state.Contract = -1;
         state.Save(player);
         Say(rewardedWay ? Pick(CwanyTexts.Way)
-            : Pick(reward ? CwanyTexts.Part : CwanyTexts.Done) + (detailed ? "\n" + Pick(CwanyTexts.Rumor) : ""));
+            : Pick(reward ? CwanyTexts.Part : CwanyTexts.Done) + (sharesRumor ? "\n" + Pick(CwanyTexts.Rumor) : ""));
         player.Message(MessageHud.MessageType.Center,
             rewardedWay ? "Cwany told you about Cult location, check map" : "Contract complete");
         BelbetraPlugin.Log.LogInfo("BELBETRA Cwanytyp: contract paid; cycle=" + (state.Cycle + 1)
