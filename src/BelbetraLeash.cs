@@ -329,11 +329,11 @@ internal static class BelbetraLeash
 					// The creature is set 0.3 m above the post, so it does not land inside the
 					// floor.
 					__instance.transform.position = post + Vector3.up * 0.3f;
-					Rigidbody? tube = __instance.GetComponent<Rigidbody>();
-					if (tube != null)
+					Rigidbody? body = __instance.GetComponent<Rigidbody>();
+					if (body != null)
 					{
-						tube.position = post + Vector3.up * 0.3f;
-						tube.linearVelocity = Vector3.zero;
+						body.position = post + Vector3.up * 0.3f;
+						body.linearVelocity = Vector3.zero;
 					}
 					state.AwaySince = -1f;
 					return false;
