@@ -80,7 +80,7 @@ internal static class BelbetraLeash
 	{
 		// The ray starts 1 m above the spot, so a floor up to 2.5 m below it still counts, as does
 		// one the spot is slightly sunk into.
-		return Physics.Raycast(p + Vector3.up * 1f, Vector3.down, 3.5f, FloorMask);
+		return Physics.Raycast(p + Vector3.up, Vector3.down, 3.5f, FloorMask);
 	}
 
 	/// <summary>
