@@ -148,7 +148,7 @@ namespace ChildrenOfTheAncientHeart
             {
                 if (!BelbetraDungeon.IsOurs(__instance))
                     return true;
-                __result = 1697755873;
+                __result = BelbetraDungeon.DesignSeed;
                 return false;
             }
         }
