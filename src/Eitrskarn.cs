@@ -147,7 +147,7 @@ namespace ChildrenOfTheAncientHeart
             GameObject dverger = StoneSoldier.Need(scene, "DvergerMageFire");
             GameObject jotun = StoneSoldier.Need(scene, "JotunWarrior");
             GameObject golem = scene.GetPrefab("StoneGolem");
-            GameObject gObelisk = scene.GetPrefab("GoblinShaman");
+            GameObject goblinShaman = scene.GetPrefab("GoblinShaman");
             // Storage and the owned list come from StoneSoldier, so StoneSoldier must register
             // before this runs; every clone below is parked under that storage object.
             GameObject storage = StoneSoldier.storage
@@ -304,19 +304,19 @@ namespace ChildrenOfTheAncientHeart
             {
                 GameObject stoneAttack = UnityEngine.Object.Instantiate(Find(scene, "troll_throw_projectile"), storage.transform, false);
                 stoneAttack.name = P + "StoneProjectile";
-                Projectile base1 = stoneAttack.GetComponent<Projectile>()
+                Projectile projectile = stoneAttack.GetComponent<Projectile>()
                     ?? throw new InvalidOperationException("troll_throw_projectile has no Projectile.");
                 // Stone damage is set on the projectile itself, since the projectile is what
                 // strikes.
-                base1.m_damage = new HitData.DamageTypes { m_blunt = 48f, m_pierce = 7f };
-                base1.m_aoe = 1.6f;
-                base1.m_attackForce = 45f;
-                base1.m_dodgeable = true;
-                base1.m_blockable = true;
-                base1.m_statusEffect = "";
-                base1.m_ttl = 8f;
+                projectile.m_damage = new HitData.DamageTypes { m_blunt = 48f, m_pierce = 7f };
+                projectile.m_aoe = 1.6f;
+                projectile.m_attackForce = 45f;
+                projectile.m_dodgeable = true;
+                projectile.m_blockable = true;
+                projectile.m_statusEffect = "";
+                projectile.m_ttl = 8f;
                 // The stone's visual is shrunk to 60% of the troll rock.
-                if (base1.m_visual != null) base1.m_visual.transform.localScale *= 0.6f;
+                if (projectile.m_visual != null) projectile.m_visual.transform.localScale *= 0.6f;
                 prefabs.Add(stoneAttack);
 
                 GameObject spawner = UnityEngine.Object.Instantiate(Find(scene, "spawn_meteors"), storage.transform, false);
@@ -372,10 +372,10 @@ namespace ChildrenOfTheAncientHeart
             }
 
             // 5. EitrShield — the GoblinShaman's protective bubble, cast on himself.
-            GameObject shaman = Find(scene, "GoblinShaman_attack_protect", "GoblinShaman");
+            GameObject protectItem = Find(scene, "GoblinShaman_attack_protect", "GoblinShaman");
             // The shield is read from the shaman item's attack status; anything that is not an
             // SE_Shield leaves it null and the shield attack is left out.
-            SE_Shield baseShield = shaman.GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect as SE_Shield;
+            SE_Shield baseShield = protectItem.GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect as SE_Shield;
             SE_Shield eitrShield = null;
             if (baseShield != null)
             {
@@ -444,7 +444,7 @@ namespace ChildrenOfTheAncientHeart
                 GameObject weapon;
                 // The shield item is built even without a shield, but it only joins his attacks
                 // when the shield exists.
-                ItemDrop.ItemData.SharedData shared = CloneItem(shaman, P + "EitrShield", storage, out weapon);
+                ItemDrop.ItemData.SharedData shared = CloneItem(protectItem, P + "EitrShield", storage, out weapon);
                 shared.m_damages = default(HitData.DamageTypes);
                 shared.m_attackStatusEffect = null;
                 // Set as a consume effect with no attack status, the shield lands on him and not
@@ -504,14 +504,14 @@ namespace ChildrenOfTheAncientHeart
 
             // 7. StonefallSlam — the Goblin King's nova, retuned: a slam around
             //    him that spawns a shockwave.
-            GameObject execution = UnityEngine.Object.Instantiate(Find(scene, "vfx_gdking_stomp"), storage.transform, false);
-            execution.name = P + "StoneShockwave";
+            GameObject shockwave = UnityEngine.Object.Instantiate(Find(scene, "vfx_gdking_stomp"), storage.transform, false);
+            shockwave.name = P + "StoneShockwave";
             // The stomp effect is enlarged by 1.6.
-            execution.transform.localScale = Vector3.one * 1.6f;
+            shockwave.transform.localScale = Vector3.one * 1.6f;
             // Adds the sledge hit's waves as a visual only; when absent, the shockwave goes
             // without them.
-            Decoration(scene, "vfx_sledge_iron_hit", "waves", execution.transform);
-            prefabs.Add(execution);
+            Decoration(scene, "vfx_sledge_iron_hit", "waves", shockwave.transform);
+            prefabs.Add(shockwave);
             {
                 GameObject weapon;
                 ItemDrop.ItemData.SharedData shared = CloneItem(
@@ -522,7 +522,7 @@ namespace ChildrenOfTheAncientHeart
                 shared.m_blockable = true;
                 shared.m_attack.m_attackAnimation = "attack_nova";
                 shared.m_attack.m_attackType = Attack.AttackType.Area;
-                shared.m_attack.m_spawnOnTrigger = execution;
+                shared.m_attack.m_spawnOnTrigger = shockwave;
                 // Range and offset 0 centre the 7 m wide area on him.
                 shared.m_attack.m_attackRange = 0f;
                 shared.m_attack.m_attackOffset = 0f;
@@ -545,17 +545,17 @@ namespace ChildrenOfTheAncientHeart
             // The attack items join the shared item list.
             StoneSoldier.itemPrefabs.AddRange(items);
             // The base's ragdoll is whichever death effect prefab carries a Ragdoll.
-            GameObject soldierDeath = body.m_deathEffects.m_effectPrefabs.Select(e => e.m_prefab)
+            GameObject baseRagdoll = body.m_deathEffects.m_effectPrefabs.Select(e => e.m_prefab)
                 .FirstOrDefault(p => p != null && p.GetComponent<Ragdoll>() != null);
             GameObject deathRagdoll = null;
-            if (soldierDeath != null)
+            if (baseRagdoll != null)
             {
                 // His own ragdoll, built from the base's.
                 try
                 {
                     // Any failure in the block leaves him without a ragdoll instead of aborting
                     // registration; a partly built ragdoll is destroyed.
-                    deathRagdoll = UnityEngine.Object.Instantiate(soldierDeath, storage.transform, false);
+                    deathRagdoll = UnityEngine.Object.Instantiate(baseRagdoll, storage.transform, false);
                     deathRagdoll.name = P + "Ragdoll";
                     // Level effects and LOD groups are removed so they cannot swap the base's
                     // meshes or materials back in.
@@ -578,9 +578,9 @@ namespace ChildrenOfTheAncientHeart
                         // do not snap back when the ragdoll spawns.
                         j.connectedAnchor = j.connectedBody.transform.InverseTransformPoint(j.transform.TransformPoint(j.anchor));
                     }
-                    SkinnedMeshRenderer dummyBody = StoneSoldier.ApplySkin(deathRagdoll, meshData, material, owned);
+                    SkinnedMeshRenderer ragdollSkin = StoneSoldier.ApplySkin(deathRagdoll, meshData, material, owned);
                     Ragdoll dr = deathRagdoll.GetComponent<Ragdoll>();
-                    dr.m_mainModel = dummyBody;
+                    dr.m_mainModel = ragdollSkin;
                     dr.m_dropItems = true;
                     // The ragdoll is scaled after the skin is applied, to match the 2x body.
                     deathRagdoll.transform.localScale = Vector3.one * Eitrskarn.Scale;
@@ -622,18 +622,18 @@ namespace ChildrenOfTheAncientHeart
                 mai.m_circulateWhileCharging = false;
                 mai.m_fleeIfHurtWhenTargetCantBeReached = false;
             }
-            Character hiddenFrostSource = gObelisk != null ? gObelisk.GetComponent<Character>() : null;
-            BaseAI gObeliskBrain = gObelisk != null ? gObelisk.GetComponent<BaseAI>() : null;
+            Character shamanCharacter = goblinShaman != null ? goblinShaman.GetComponent<Character>() : null;
+            BaseAI shamanAi = goblinShaman != null ? goblinShaman.GetComponent<BaseAI>() : null;
             // Hit, alert and idle effects come from the GoblinShaman prefab when it exists, else
             // the base's remain.
-            if (hiddenFrostSource != null) humanoid.m_hitEffects = hiddenFrostSource.m_hitEffects;
-            if (gObeliskBrain != null && ai != null)
+            if (shamanCharacter != null) humanoid.m_hitEffects = shamanCharacter.m_hitEffects;
+            if (shamanAi != null && ai != null)
             {
-                ai.m_alertedEffects = gObeliskBrain.m_alertedEffects;
-                ai.m_idleSound = gObeliskBrain.m_idleSound;
+                ai.m_alertedEffects = shamanAi.m_alertedEffects;
+                ai.m_idleSound = shamanAi.m_idleSound;
             }
             humanoid.m_deathEffects = StoneSoldier.BuildDeathEffects(
-                hiddenFrostSource != null ? hiddenFrostSource.m_deathEffects : body.m_deathEffects, deathRagdoll);
+                shamanCharacter != null ? shamanCharacter.m_deathEffects : body.m_deathEffects, deathRagdoll);
             CharacterDrop drop = root.GetComponent<CharacterDrop>();
             if (drop != null) drop.m_drops.Clear();
             // The level effects of the body would swap the base's materials back in.
