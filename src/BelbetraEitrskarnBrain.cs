@@ -47,7 +47,7 @@ namespace ChildrenOfTheAncientHeart
         /// <summary>
         /// ZDO key for the windup kind: 0 none, 1 leap, 2 slam.
         /// </summary>
-        const string TeleKey = Prefix + "windup";
+        const string WindUpKey = Prefix + "windup";
         const float LeapWindUp = 0.6f;
         /// <summary>
         /// Animation speed held through the leap attack; it is pushed onto the animator each frame
@@ -277,7 +277,7 @@ namespace ChildrenOfTheAncientHeart
         {
             if (Owner)
             {
-                nview.GetZDO().Set(TeleKey, kind);
+                nview.GetZDO().Set(WindUpKey, kind);
             }
         }
 
@@ -286,7 +286,7 @@ namespace ChildrenOfTheAncientHeart
         // leap, 2 for the slam.
         void UpdateWindUpLook()
         {
-            int synced = nview.GetZDO().GetInt(TeleKey, 0);
+            int synced = nview.GetZDO().GetInt(WindUpKey, 0);
             // When a BelbetraJump can take the coil it gets a strength: 1 for the slam, 0.8 for the
             // leap. The scale squash is then skipped.
             if (jump != null && jump.Usable)
@@ -304,7 +304,7 @@ namespace ChildrenOfTheAncientHeart
                 visualScale = Visual.localScale;
                 scaleKnown = true;
             }
-            int kind = nview.GetZDO().GetInt(TeleKey, 0);
+            int kind = nview.GetZDO().GetInt(WindUpKey, 0);
             float target = kind == 2 ? 1f : kind == 1 ? 0.7f : 0f;
             // The coil sets in slowly (2.2 per second) and springs back fast (9 per second).
             crouch = Mathf.MoveTowards(crouch, target, Time.deltaTime * (target > crouch ? 2.2f : 9f));
