@@ -304,8 +304,7 @@ namespace ChildrenOfTheAncientHeart
                 visualScale = Visual.localScale;
                 scaleKnown = true;
             }
-            int kind = nview.GetZDO().GetInt(WindUpKey, 0);
-            float target = kind == 2 ? 1f : kind == 1 ? 0.7f : 0f;
+            float target = synced == 2 ? 1f : synced == 1 ? 0.7f : 0f;
             // The coil sets in slowly (2.2 per second) and springs back fast (9 per second).
             crouch = Mathf.MoveTowards(crouch, target, Time.deltaTime * (target > crouch ? 2.2f : 9f));
             // At full coil the model is 10% wider and 32% shorter; at 0.7 it is 7% wider and about
