@@ -94,8 +94,8 @@ namespace ChildrenOfTheAncientHeart
             membrane.transform.SetParent(go.transform, false);
             membrane.transform.localPosition = OpeningMiddle * Scale + sunk;
             Shader flat = Shader.Find("Sprites/Default");
-            Transform cone = HoleLayer(membrane.transform, "vortex a", BelbetraAltars.LoadTexture("hp_vortex_a.png"), flat, 1f, 0f, 1f, 1.25f);
-            Transform sec = HoleLayer(membrane.transform, "vortex b", BelbetraAltars.LoadTexture("hp_vortex_b.png"), flat, 0.93f, 0.104f, 0.8f, 1f);
+            Transform layerA = HoleLayer(membrane.transform, "vortex a", BelbetraAltars.LoadTexture("hp_vortex_a.png"), flat, 1f, 0f, 1f, 1.25f);
+            Transform layerB = HoleLayer(membrane.transform, "vortex b", BelbetraAltars.LoadTexture("hp_vortex_b.png"), flat, 0.93f, 0.104f, 0.8f, 1f);
 
             Light lamp = new GameObject("light").AddComponent<Light>();
             lamp.transform.SetParent(membrane.transform, false);
@@ -168,12 +168,12 @@ namespace ChildrenOfTheAncientHeart
             nte.m_health = (vanilla != null ? vanilla.m_health : 400f) * 2f;  // twice the game's portal
             BelbetraPlugin.Log.LogDebug("BELBETRA heart portal: health " + nte.m_health + (vanilla == null ? " (the game's portal was not found, 400 assumed)" : " (twice the game's portal)") + ".");
 
-            BelbetraHeartPortalPiece part2 = go.AddComponent<BelbetraHeartPortalPiece>();
-            part2.Runes = rune;
-            part2.Membrane = membrane;
-            part2.LayerA = cone;
-            part2.LayerB = sec;
-            part2.Lamp = lamp;
+            BelbetraHeartPortalPiece portalPiece = go.AddComponent<BelbetraHeartPortalPiece>();
+            portalPiece.Runes = rune;
+            portalPiece.Membrane = membrane;
+            portalPiece.LayerA = layerA;
+            portalPiece.LayerB = layerB;
+            portalPiece.Lamp = lamp;
 
             StoneSoldier.RegisterScene(scene, go);
             if (pieceTable != null) pieceTable.m_pieces.Add(go);
@@ -307,8 +307,8 @@ namespace ChildrenOfTheAncientHeart
             float landing = OwnExit;
             if (!heart)
             {
-                GameObject of = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(there.GetPrefab()) : null;
-                TeleportWorld tw = of != null ? of.GetComponentInChildren<TeleportWorld>(true) : null;
+                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(there.GetPrefab()) : null;
+                TeleportWorld tw = prefab != null ? prefab.GetComponentInChildren<TeleportWorld>(true) : null;
                 landing = tw != null ? tw.m_exitDistance : 1f;
             }
             Unpair(zdo);          // off whatever it was connected to before
