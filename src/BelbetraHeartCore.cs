@@ -35,7 +35,7 @@ namespace ChildrenOfTheAncientHeart
         {
             nview = GetComponent<ZNetView>();
             visual = transform.Find("visual");
-            if ((UnityEngine.Object)nview == (UnityEngine.Object)null || nview.GetZDO() == null) return;
+            if (nview == null || nview.GetZDO() == null) return;
             All.Add(this);
             nview.Register("BELBETRA_HeartBurst", RPC_Burst);
             // The burst check starts after 2 seconds and runs every second; it acts only on the
