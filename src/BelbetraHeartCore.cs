@@ -125,11 +125,11 @@ namespace ChildrenOfTheAncientHeart
                 }
                 // Counts tendrils toward MinTendrils: one per waiting altar plus the fillers built
                 // so far.
-                int toMin = waiting.Count + extras.Count;
+                int tendrilCount = waiting.Count + extras.Count;
                 // Branches are added until at least MinTendrils exist and every filler has had
                 // one, capped at 60 tries.
-                for (int i = 0; reach.Count > 0 && (toMin < BelbetraHeartCore.MinTendrils || i < reach.Count) && i < 60; i++)
-                { GameObject b = BelbetraTendril.Branch(this, reach[i % reach.Count], rng); if (b != null) { extras.Add(Keep(b)); toMin++; } }
+                for (int i = 0; reach.Count > 0 && (tendrilCount < BelbetraHeartCore.MinTendrils || i < reach.Count) && i < 60; i++)
+                { GameObject b = BelbetraTendril.Branch(this, reach[i % reach.Count], rng); if (b != null) { extras.Add(Keep(b)); tendrilCount++; } }
             }
         }
 
@@ -147,9 +147,9 @@ namespace ChildrenOfTheAncientHeart
 
         internal List<Vector3> NozzleInner(int i)
         {
-            Vector3[] lens = BelbetraHeartChamber.Nozzles[i].Inner;
+            Vector3[] inner = BelbetraHeartChamber.Nozzles[i].Inner;
             var ws = new List<Vector3>();
-            if (lens != null) foreach (Vector3 l in lens) ws.Add(transform.TransformPoint(l));
+            if (inner != null) foreach (Vector3 l in inner) ws.Add(transform.TransformPoint(l));
             return ws;
         }
 
