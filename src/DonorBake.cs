@@ -208,13 +208,13 @@ namespace ChildrenOfTheAncientHeart
             if (active)
             {
                 AnimatorStateInfo st = DonorAnimator.GetCurrentAnimatorStateInfo(0);
-                bool nextClip = DonorAnimator.IsInTransition(0);
+                bool inTransition = DonorAnimator.IsInTransition(0);
                 // The first frames after SetTrigger may still read idle, so the end check waits
                 // until a transition or a non-idle state has been seen.
-                if (!sawAttack && (nextClip || st.shortNameHash != idleHash))
+                if (!sawAttack && (inTransition || st.shortNameHash != idleHash))
                     sawAttack = true;
                 // Done once the donor is back in idle, or when the time limit runs out.
-                if (sawAttack && !nextClip && st.shortNameHash == idleHash && Time.time - startTime > 0.2f ||
+                if (sawAttack && !inTransition && st.shortNameHash == idleHash && Time.time - startTime > 0.2f ||
                     Time.time > until)
                     Finish(true);
                 else
@@ -233,15 +233,15 @@ namespace ChildrenOfTheAncientHeart
                 }
             }
             // Blend the donor's pose, relative to its rest pose, over what the animator wrote.
-            var level = transform.rotation;
-            Quaternion toLocal = Quaternion.Inverse(level);
+            var rootRotation = transform.rotation;
+            Quaternion toLocal = Quaternion.Inverse(rootRotation);
             for (int i = 0; i < Targets.Length; i++)
             {
                 if (Targets[i] == null || Donors[i] == null) continue;
                 // The donor's change from rest in warrior-local space, put back on top of the
                 // target's own rest pose; the rigs' differing bind poses therefore cancel out.
                 Quaternion delta = toLocal * Donors[i].rotation * Quaternion.Inverse(DonorRest[i]);
-                Targets[i].rotation = Quaternion.Slerp(Targets[i].rotation, level * delta * TargetRest[i], weight);
+                Targets[i].rotation = Quaternion.Slerp(Targets[i].rotation, rootRotation * delta * TargetRest[i], weight);
             }
         }
 
