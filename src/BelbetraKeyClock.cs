@@ -21,13 +21,13 @@ namespace ChildrenOfTheAncientHeart
     private static ConfigEntry<string> cargoSteps;
     private static ConfigEntry<string> firstKeyBoss;
     private static ConfigEntry<string> nextKeyBoss;
-    private static ConfigEntry<float> duplicateChance;
+    private static ConfigEntry<float> spareKeyFactor;
     private static ConfigEntry<float> earlyBiomeFactor;
     private static ConfigEntry<int> dungeonEvery;
 
     internal static void Init(ConfigFile config)
     {
-      duplicateChance = config.Bind("Treasure.Keys", "SpareKeyFactor", 0.6f, "Once the world has all three keys, a chest still has a key for the chances of LandKeyChances multiplied by this (0.6 = three in five as often); the key is any of the three. 0 = no more keys.");
+      spareKeyFactor = config.Bind("Treasure.Keys", "SpareKeyFactor", 0.6f, "Once the world has all three keys, a chest still has a key for the chances of LandKeyChances multiplied by this (0.6 = three in five as often); the key is any of the three. 0 = no more keys.");
       landChances = config.Bind("Treasure.Keys", "LandKeyChances", "wood:3,cult:5,reliquary:8,ancient:75", "Chance [%] that a chest on land (buried, in the castle, in the dungeon) holds an altar key when first opened - one the world does not have yet, whatever the day. (Until build 0.131: wood:3,cult:6,reliquary:9,ancient:100. These: with the chests of the open world alone, three keys take 61 chests in half the worlds and 120 in the unluckiest tenth.)");
       // Builds that already stored a tuning of the old default - sometimes only one step of it.
       string landNow = landChances.Value.Replace(" ", "");
@@ -99,7 +99,7 @@ namespace ChildrenOfTheAncientHeart
       var keys = Keys;
       if (found < 3 && !Open(found)) return null;
       float chance = ChanceOf(kind);
-      if (found >= 3) chance *= duplicateChance.Value;
+      if (found >= 3) chance *= spareKeyFactor.Value;
       if (biome == Heightmap.Biome.Meadows || biome == Heightmap.Biome.BlackForest || biome == Heightmap.Biome.Swamp)
         chance *= earlyBiomeFactor.Value;
       if (UnityEngine.Random.value * 100f >= chance) return null;
@@ -188,7 +188,7 @@ namespace ChildrenOfTheAncientHeart
       int found = Count(mask);
       return "Altar keys found in this world: " + found + "/3" + (found > 0 ? " (last on day " + lastDay + ")" : "") + ". "
         + "Day " + Today + ". "
-        + (found >= 3 ? ("Complete; more keys still come from chests on land (SpareKeyFactor " + duplicateChance.Value + " of LandKeyChances: " + landChances.Value + "), the dungeon gives at most one.")
+        + (found >= 3 ? ("Complete; more keys still come from chests on land (SpareKeyFactor " + spareKeyFactor.Value + " of LandKeyChances: " + landChances.Value + "), the dungeon gives at most one.")
           : ("Cargo and chests on land: " + (Open(found) ? "open" : "waiting for " + Gate(found)) + "; the next cargo " + CargoChance(misses).ToString("0") + "% (" + misses + " opened without since the last key); chests on land by LandKeyChances: " + landChances.Value + ", early biomes x" + earlyBiomeFactor.Value + ". Dungeon: certain at the latest in chest " + Mathf.Max(1, dungeonEvery.Value - ReadDungeonMisses()) + " from now. Cwanytyp once Moder is dead."));
     }
 
