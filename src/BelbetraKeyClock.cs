@@ -205,7 +205,7 @@ namespace ChildrenOfTheAncientHeart
       return container.m_defaultItems != null && container.m_defaultItems.m_drops != null && container.m_defaultItems.m_drops.Count > 0;
     }
 
-    private static void Chance(Container container)
+    private static void RequestRoll(Container container)
     {
       if (container == null) return;
       var dungeonChest = container.GetComponent<BelbetraTreasureChest>();
@@ -323,7 +323,7 @@ namespace ChildrenOfTheAncientHeart
     {
       private static void Prefix(Container __instance, bool granted)
       {
-        if (granted) try { BelbetraKeyClock.Chance(__instance); } catch (Exception e) { BelbetraPlugin.Log.LogError("BELBETRA key clock (open) failed: " + e); }
+        if (granted) try { BelbetraKeyClock.RequestRoll(__instance); } catch (Exception e) { BelbetraPlugin.Log.LogError("BELBETRA key clock (open) failed: " + e); }
       }
     }
 
@@ -334,7 +334,7 @@ namespace ChildrenOfTheAncientHeart
       {
         ZNetView view = __instance.GetComponent<ZNetView>();
         if (view == null || !view.IsValid() || !view.IsOwner()) return;
-        try { BelbetraKeyClock.Chance(__instance); } catch (Exception e) { BelbetraPlugin.Log.LogError("BELBETRA key clock (smashed) failed: " + e); }
+        try { BelbetraKeyClock.RequestRoll(__instance); } catch (Exception e) { BelbetraPlugin.Log.LogError("BELBETRA key clock (smashed) failed: " + e); }
       }
     }
   }
