@@ -156,12 +156,12 @@ namespace ObriNia
                 // known plugin GUID.
                 if (known.Toggle == null || !known.Toggle.TryGetValue(ours, out key)
                     || !OurGuids.TryGetValue(ours, out guid)) return "";
-                PluginInfo them;
+                PluginInfo ourPlugin;
                 // The config lives on our own plugin's instance; if that plugin is not loaded
                 // there is no setting to read.
-                if (!Chainloader.PluginInfos.TryGetValue(guid, out them)
-                    || them == null || them.Instance == null) return "";
-                ConfigFile config = them.Instance.Config;
+                if (!Chainloader.PluginInfos.TryGetValue(guid, out ourPlugin)
+                    || ourPlugin == null || ourPlugin.Instance == null) return "";
+                ConfigFile config = ourPlugin.Instance.Config;
                 ConfigDefinition definition = new ConfigDefinition("Compatibility", key);
                 // Only a bool entry is read; a missing key or another type gives no note.
                 if (config == null || !config.ContainsKey(definition)
