@@ -92,14 +92,14 @@ internal static class BelbetraAssets
             throw new InvalidDataException("Mesh header: " + name);
         }
 
-        int vertices = reader.ReadInt32();
-        int triangles = reader.ReadInt32();
+        int vertexCount = reader.ReadInt32();
+        int indexCount = reader.ReadInt32();
         bool skinned = reader.ReadInt32() != 0;
-        Vector3[] positions = new Vector3[vertices];
-        Vector3[] normals = new Vector3[vertices];
-        Vector2[] uv = new Vector2[vertices];
-        BoneWeight[] weights = skinned ? new BoneWeight[vertices] : null;
-        for (int i = 0; i < vertices; ++i)
+        Vector3[] positions = new Vector3[vertexCount];
+        Vector3[] normals = new Vector3[vertexCount];
+        Vector2[] uv = new Vector2[vertexCount];
+        BoneWeight[] weights = skinned ? new BoneWeight[vertexCount] : null;
+        for (int i = 0; i < vertexCount; ++i)
         {
             positions[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
             normals[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
@@ -109,8 +109,8 @@ internal static class BelbetraAssets
             if (skinned) weights[i] = Weight(reader.ReadSingle(), reader.ReadSingle());
         }
 
-        int[] tris = new int[triangles];
-        for (int i = 0; i < triangles; ++i) tris[i] = reader.ReadInt32();
+        int[] indices = new int[indexCount];
+        for (int i = 0; i < indexCount; ++i) indices[i] = reader.ReadInt32();
         Model model = new() { Skinned = skinned };
         if (skinned)
         {
@@ -120,14 +120,14 @@ internal static class BelbetraAssets
 
         // UInt16 indices reach only 65535 vertices, so larger meshes switch to 32-bit indices.
         Mesh mesh = new()
-        { name = "BELBETRA_" + name, indexFormat = vertices > 65000 ? IndexFormat.UInt32 : IndexFormat.UInt16 };
+        { name = "BELBETRA_" + name, indexFormat = vertexCount > 65000 ? IndexFormat.UInt32 : IndexFormat.UInt16 };
         mesh.vertices = positions;
         mesh.normals = normals;
         mesh.uv = uv;
-        mesh.triangles = tris;
-        Color32[] colours = new Color32[vertices];
+        mesh.triangles = indices;
+        Color32[] colours = new Color32[vertexCount];
         // White vertex colours leave the material colour unchanged.
-        for (int i = 0; i < vertices; ++i) colours[i] = new Color32(255, 255, 255, 255);
+        for (int i = 0; i < vertexCount; ++i) colours[i] = new Color32(255, 255, 255, 255);
         mesh.colors32 = colours;
         if (skinned)
         {
