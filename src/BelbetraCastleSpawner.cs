@@ -414,8 +414,9 @@ namespace ChildrenOfTheAncientHeart
             // Items are looked up by name in ObjectDB rather than ZNetScene, because items live in
             // ObjectDB.
             table.Count("Items", items.Count(n => db.m_items.Any(item => item != null && item.name == n)), items.Length);
-            // 11 is the number of recipes expected. BelbetraRecipes.In reports how many are present.
-            table.Count("Recipes", BelbetraRecipes.In(db), 11);
+            // BelbetraRecipes.Expected is the number of recipes expected. BelbetraRecipes.In reports
+            // how many are present.
+            table.Count("Recipes", BelbetraRecipes.In(db), BelbetraRecipes.Expected);
         }
         // </1.1.1>
 
