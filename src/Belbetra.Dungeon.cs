@@ -130,7 +130,7 @@ internal static class BelbetraDungeon {
     internal static void ServerCheck() {
         if (!Exists || ZNetScene.instance == null || ZDOMan.instance == null) return;
         if (!ZoneSystem.instance.GetGlobalKey(TemplateKey)) BelbetraPlugin.Log.LogInfo(CheckTemplate());
-        if (!ZoneSystem.instance.GetGlobalKey("belbetra_treasure_dungeon4") && BelbetraTreasure.Kinds.All(k => ZNetScene.instance.GetPrefab(k.Prefab) != null)) BelbetraPlugin.Log.LogInfo(BelbetraTreasure.PlaceDungeon());
+        if (!ZoneSystem.instance.GetGlobalKey("belbetra_treasure_dungeon4") && BelbetraTreasure.KindsRegistered()) BelbetraPlugin.Log.LogInfo(BelbetraTreasure.PlaceDungeon());
         // chamberChecked and altarsChecked hold the ZDOMan they last ran against, so the check
         // runs once per loaded world and again after a new ZDOMan appears.
         if (!ReferenceEquals(chamberChecked, ZDOMan.instance)) {

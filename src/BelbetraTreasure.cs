@@ -778,6 +778,10 @@ internal static class BelbetraTreasure
         return Kinds[0];
     }
 
+    // NewZdo throws on a kind whose prefab is missing, so every placement waits until all are
+    // registered rather than stopping half way.
+    internal static bool KindsRegistered() => Kinds.All(k => ZNetScene.instance.GetPrefab(k.Prefab) != null);
+
     /// <summary>
     /// Creates a persistent chest record with the type and distance of the
     /// prefab's ZNetView, marks it as ours and fills it.
@@ -1150,7 +1154,7 @@ internal static class BelbetraTreasure
         try
         {
             if (ZNet.instance.IsServer() && ZoneSystem.instance.LocationsGenerated && WorldGenerator.instance is not null
-                && !ZoneSystem.instance.GetGlobalKey(GeneratedKey) && Kinds.All(k => ZNetScene.instance.GetPrefab(k.Prefab) != null))
+                && !ZoneSystem.instance.GetGlobalKey(GeneratedKey) && KindsRegistered())
             {
                 BelbetraPlugin.Log.LogInfo(Generate());
             }
@@ -1301,7 +1305,7 @@ internal static class BelbetraTreasure
             return;
         }
         if (ReferenceEquals(castleDone, ZDOMan.instance) || ZoneSystem.instance.GetGlobalKey(CastleKey)
-            || !Kinds.All(k => ZNetScene.instance.GetPrefab(k.Prefab) != null))
+            || !KindsRegistered())
         {
             return;
         }
